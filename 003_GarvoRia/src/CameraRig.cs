@@ -12,7 +12,7 @@ namespace GarvoRia
     [RequireComponent(typeof(Camera))]
     public class CameraRig : MonoBehaviour
     {
-        public enum Mode { Follow, Szeroka, POV, Dron, Flyover, Bliska, Bok }
+        public enum Mode { Follow, Szeroka, POV, Dron, Flyover, Bliska, Bok, Nosna = Follow }
 
         public Transform target;
         public RoadPath path; // potrzebny dla Flyovera (samojezdna przebitka po mapie)

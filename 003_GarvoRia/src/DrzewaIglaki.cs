@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace GarvoRia
 {
-    public static class DrzewaIglaki
+    public static partial class DrzewaIglaki
     {
         const float Daleko = 0f, OdJezdni = 5f;
         const float Skala = 1.0f, Bill = 0f;

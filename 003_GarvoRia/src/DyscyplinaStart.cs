@@ -132,7 +132,7 @@ namespace GarvoRia
             nowaRama = null;
 
             // Nowy układ (MenuNowe); gdy jego budowa zawiedzie — awaryjny układ niżej.
-            if (MenuNowe.Aktywne && !DyscyplinaNowa.Awaria && (MenuNowe.Format != MenuNowe.UkladFormat.Poziom || Screen.width >= Screen.height))
+            if (MenuNowe.Aktywne && !DyscyplinaNowa.Awaria && (MenuNowe.Format != FormatMenu.TelPoz || Screen.width >= Screen.height))
             {
                 // The new layout is skipped when it has already failed once, and for the
                 // horizontal format on a portrait screen. Any exception here switches it off and

@@ -209,7 +209,7 @@ namespace GarvoRia
                 El a = el[nr]; a.odstep = odstep; el[nr] = a;
                 slad = -1;
             }
-            public void Pole(float x0, float x1, float baza, int wyr)
+            public void Pole(float x0, float x1, float baza, int wyr = 0)
             {
                 this.x0 = x0; this.x1 = x1; this.baza = baza; this.wyr = wyr;
                 slad = -1;

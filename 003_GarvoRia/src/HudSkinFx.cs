@@ -153,7 +153,7 @@ namespace GarvoRia
         }
 
         /// <summary>Meredekség szerinti szín.</summary>
-        static Color GradeColor(float g)
+        internal static Color GradeColor(float g)
         {
             // The bands run from steepest descent to steepest climb, and each upper bound is
             // exclusive, e.g. exactly 5 returns Amber.

@@ -21,6 +21,7 @@ namespace GarvoRia
             Flaga,        // chorągiew na maszcie
             Ok,           // krąg z fajką
             Uwaga,        // krąg z wykrzyknikiem
+            Odhaczenie = Ok, Wykrzyknik = Uwaga,
         }
 
         // viewBox 64x52
@@ -360,9 +361,9 @@ namespace GarvoRia
         }
     }
 
-    public enum KomRodzaj { Karta, Toast }
-    public enum KomKolor { Limonka, Pomaranc, Czorun }
-    public enum KomIkona { Brak, Puchar, Stoper, Flaga, Ok, Uwaga }
+    public enum KomRodzaj { Karta, Toast, Pasek, Duza }
+    public enum KomKolor { Limonka, Pomaranc, Czorun, Zloto, Srebro, Braz, Czerwien, Neutralny, Biel }
+    public enum KomIkona { Brak, Puchar, Stoper, Flaga, Ok, Uwaga, Liczba, KoronaSzara, Klocek, Korona }
 
     // Pojedynczy komunikat.
     public class Komunikat

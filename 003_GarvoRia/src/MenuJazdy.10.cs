@@ -126,7 +126,7 @@ namespace GarvoRia
                 // Multi-part routes have no delete button; only update re-fetches the parts, with
                 // overwriting.
                 if (!krotko && nowsza) usunW = MalyGuzik(paczka.transform, "AKTUALIZUJ", w - 16f, h,
-                    () => { if (pelnaWyb != null) PobierzCzesci(pelnaWyb, nadpisz: true); Odswiez(); });
+                    () => { if (pelnaWyb != null) PobierzCzesci(pelnaWyb, aktualizuj: true); Odswiez(); });
                 string podIle = "POBRANA" + (ile.Length > 0 ? " · " + ile : "");
                 string podOpis = nowsza ? "jest nowsza wersja mapy" : krotko ? "bez internetu" : "pojedziesz bez internetu";
                 Pobo(paczka.transform, tekstX, h, w - tekstX - 16f - (usunW > 0f ? usunW + PionOdstep : 0f), f, podIle, podOpis, MenuNowe.Lim);

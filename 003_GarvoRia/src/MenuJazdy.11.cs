@@ -484,7 +484,7 @@ namespace GarvoRia
                     if(args[i] == "-garvoria-menu2bieg")
                         return args[i + 1] != "off" && args[i + 1] != "0";
                 }
-                string plik = Path.Combine(BramevelPlatforma.Dane, "menu2bieg.txt");
+                string plik = System.IO.Path.Combine(BramevelPlatforma.Dane, "menu2bieg.txt");
                 if(File.Exists(plik)) return File.ReadAllText(plik).Trim() != "0";
             }
             catch(Exception e)

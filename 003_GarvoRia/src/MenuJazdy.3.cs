@@ -141,7 +141,7 @@ namespace GarvoRia
                 p.cykl = zb || e.cycle == null ? "" : e.cycle;
                 p.tytul = TrasyMapaLogika.Tytul(e.cycle, e.name, zb);
                 p.klucz = TrasyMapaLogika.Norm(p.tytul + " " + e.name + " " + e.city + " " + e.cycle + " " + TrasyMapaLogika.Skrot(e.cycle) + " " + e.region + " " + TrasyMapaLogika.NazwaFiltra(p.rodzaj));
-                TrasyMapaLogika.Punkt(e.lat, e.lon, ref p.mx, ref p.my);
+                TrasyMapaLogika.Punkt(e.lat, e.lon, out p.mx, out p.my);
                 int ko = RouteGate.KafleGora.IndexOf(e.routeId);
                 p.kolejnosc = TrasyMapaLogika.KluczKolejnosci(ko, p.rodzaj, bieg);
                 p.nowa = RouteGate.Nowe.Contains(e.routeId);

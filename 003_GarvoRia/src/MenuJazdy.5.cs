@@ -241,7 +241,7 @@ namespace GarvoRia
         }
 
         // kwadratowa mapa trasy: kadr mapy, linia trasy, odcinki z podpisami i punkt startu
-        RectTransform MapaTrasy(Transform rodzic, float x, float y, float bok, float startM, bool odcinki, bool szaro, float grubosc, bool podpisy)
+        RectTransform MapaTrasy(Transform rodzic, float x, float y, float bok, float startM, bool odcinki, bool szaro = false, float grubosc = 3f, bool podpisy = false)
         {
             PrzygotujKsztalt();
             Image tlo = MenuNowe.Prost(rodzic, "MapaTrasy", x, y, bok, bok, MapaTlo, false);

@@ -378,8 +378,8 @@ namespace GarvoRia
         }
 
         private static TMP_Text NapisW(Transform rodzic, string nazwa, string tekst,
-            float x, float h, float kroj, Color c, bool gruby, float odstep,
-            bool bezTlumaczenia, TMP_FontAsset font = null, float y = 0f)
+            float x, float h, float kroj, Color c, bool gruby, float odstep = 0f,
+            bool bezTlumaczenia = false, TMP_FontAsset font = null, float y = 0f)
         {
             var t = MenuNowe.Napis(rodzic, nazwa, tekst, x, y, 10f, h, kroj, c,
                 font != null ? font : MenuNowe.Gruby, TextAlignmentOptions.Left);

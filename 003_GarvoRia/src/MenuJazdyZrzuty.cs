@@ -1,5 +1,6 @@
 using System.Collections;
 using UnityEngine;
+using GarvoRia.Core;
 
 namespace GarvoRia
 {

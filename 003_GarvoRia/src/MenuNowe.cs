@@ -298,7 +298,7 @@ namespace GarvoRia
         }
 
         // Obwódka z czterech pasków: góra, dół, lewo, prawo
-        public static Image[] Obwodka(Transform rodzic, Color c, float gr)
+        public static Image[] Obwodka(Transform rodzic, Color c, float gr = 2f)
         {
             var r = new Image[4];
             for (int i = 0; i < 4; i++)
@@ -362,7 +362,7 @@ namespace GarvoRia
         // Pamięć gradientów wg kolorów i kierunku, żeby nie tworzyć tych samych tekstur wielokrotnie.
         static readonly Dictionary<string, Texture2D> gradienty = new Dictionary<string, Texture2D>();
 
-        public static Texture2D GradTex(Color a, Color b, bool poziomy)
+        public static Texture2D GradTex(Color a, Color b, bool poziomy = false)
         {
             // The cache key is both RGBA hex strings plus the direction, so the same pair in the
             // other direction gets its own texture.
@@ -382,7 +382,7 @@ namespace GarvoRia
             t.SetPixels(px); t.Apply(false, true); gradienty[k] = t; return t;
         }
 
-        public static RawImage Grad(Transform rodzic, string nazwa, float x, float y, float w, float h, Color a, Color b, bool poziomy, bool klik = false)
+        public static RawImage Grad(Transform rodzic, string nazwa, float x, float y, float w, float h, Color a, Color b, bool poziomy = false, bool klik = false)
         {
             var img = Pusty(rodzic, nazwa, x, y, w, h).gameObject.AddComponent<RawImage>();
             img.texture = GradTex(a, b, poziomy); img.raycastTarget = klik;

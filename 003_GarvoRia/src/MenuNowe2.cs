@@ -14,7 +14,7 @@ namespace GarvoRia
     /// </summary>
     public class MenuNowePochyl : MonoBehaviour
     {
-        public enum Rola { L, P, L2, P2, Plyta, Zn, Srodek }
+        public enum Rola { L, P, L2, P2, Plyta, Zn, Srodek, Telefon, Zegarek, Lewa = L, Prawa = P }
 
         // ---- przełącznik głębi menu2: "-garvoria-menu2glebia off" w linii poleceń
         //      albo "0" w pliku menu2glebia.txt. --

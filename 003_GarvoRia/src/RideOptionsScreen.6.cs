@@ -113,7 +113,7 @@ namespace GarvoRia
         /// <summary>Ujednolicony wiersz karty trasy; zwraca wysokość, by kolejny stał równo pod nim.
         /// pick == null = wiersz wyłączony (karta dodana); prog ≥ 0 = pasek pobierania z %.</summary>
         float KilkaRow(RectTransform parent, float y, float w, string nr, string name, string right,
-            bool on, bool dis, Action pick, float prog, string sub)
+            bool on, bool dis, Action pick, float prog = -1f, string sub = null)
         {
             bool kom = uk == Uklad.Komputer;
             // Height depends on layout and on whether there is a subtitle line. Callers stack rows

@@ -11,7 +11,7 @@ namespace GarvoRia
     /// Kolejność dzieci = kolejność punktów; pozycje liczone z transform.position.
     /// Próbkowanie po dystansie wzdłuż łamanej (interpolacja liniowa), kierunek z okna próbek.
     /// </summary>
-    public class RoadPath : MonoBehaviour
+    public partial class RoadPath : MonoBehaviour
     {
         [Tooltip("Pętla: po ostatnim punkcie wracamy do pierwszego")]
         public bool loop = true;

@@ -10,7 +10,7 @@ namespace GarvoRia
         public TMPro.TMP_Text profileName, profileStats, profileInitials, hint;
         public Image simChip;
 
-        public enum Slot { Trainer, Gears, Hr, Cadence, Pilot }
+        public enum Slot { Trainer, Gears, Hr, Cadence, Pilot, Power = Trainer }
         [System.Serializable] public class Card
         {
             public Slot slot;

@@ -41,7 +41,7 @@ namespace GarvoRia
             lat = lon = 0;
             GeoLoop loop = For(routeId);
             if (loop == null) return false;
-            return loop.SampleByDistance(distM, lapM, ref lat, ref lon);
+            return loop.SampleByDistance(distM, lapM, out lat, out lon);
         }
     }
 }

@@ -298,7 +298,7 @@ namespace GarvoRia
                 InfoModal.Show("WZROST JEST JUŻ NA KONCIE",
                     "Na Twoim koncie jest wzrost " + cm + " cm i od niego liczymy opór powietrza. "
                     + "Jeśli to pomyłka, napisz na " + Mail + ".",
-                    onPrimary: () => { try { done?.Invoke(); } catch (Exception e) { Debug.LogError("[wzrost] onDone: " + e); } });
+                    onOk: () => { try { done?.Invoke(); } catch (Exception e) { Debug.LogError("[wzrost] onDone: " + e); } });
                 return;
             }
             // Exceptions from onDone are logged so they do not escape the bridge event handler.

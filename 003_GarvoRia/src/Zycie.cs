@@ -213,7 +213,7 @@ namespace GarvoRia
         }
 
         // Wysokość terenu pod punktem; poza terenami zapas.
-        static float Ziemia(Vector3 p, float zapas)
+        internal static float Ziemia(Vector3 p, float zapas)
         {
             for (int i = 0; i < tereny.Count; i++)
             {

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
+using static GarvoRia.Grafika.GrafikaUi;
 
 namespace GarvoRia.Grafika
 {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using TMPro;
+using static GarvoRia.Grafika.GrafikaUi;
 
 namespace GarvoRia.Grafika
 {
@@ -183,7 +184,7 @@ namespace GarvoRia.Grafika
                 st_.Gotowe();
                 if (z.logo != null) GrafikaUi.Logo(k, z.logo, X0 + 20, u.st + 9f, 44);
             }
-            else if (z.logo != null) GrafikaUi.Logo(k, z.logo, X0, u.st);
+            else if (z.logo != null) GrafikaUi.Logo(k, z.logo, X0, u.st, 44);
             // 43.2 is the 27px line height (27·LH). Centring it in a 62px field moves it down (62
             // − 43.2)/2 = 9.4px.
             float wy = jasna ? 62f : 44f;   // adres wyśrodkowany względem wysokości pola logo

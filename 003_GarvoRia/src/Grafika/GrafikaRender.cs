@@ -17,6 +17,7 @@ namespace GarvoRia.Grafika
         const int Mnoznik = 2;
 
         public const int Szerokosc = 1080;
+        public const int Szer = Szerokosc;
 
         public static int Wysokosc(GrafikaFormat f) => f switch
         {

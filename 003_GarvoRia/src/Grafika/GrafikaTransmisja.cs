@@ -2,6 +2,7 @@ namespace GarvoRia.Grafika
 {
     using TMPro;
     using UnityEngine;
+    using static GarvoRia.Grafika.GrafikaUi;
 
     // Grafika na transmisję: pasek tytułowy, trasa, wiersze liczb po lewej,
     // panele wykresów po prawej i pasy wykresów na pełnej szerokości.
@@ -208,12 +209,12 @@ namespace GarvoRia.Grafika
             if (f == GrafikaFormat.Post)
             {
                 GrafikaUi.PartnerzyPod(k, d.partnerzyCiemne, b.logoY + lw + 30, F, Bialy,
-                    760, margines: 36, rozmiarTekstu: 14f);
+                    760, maxH: 36, px: 14f);
             }
             else
             {
-                GrafikaUi.PartnerzyNad(k, d.partnerzyCiemne, b.logoY - 14, F, Bialy, 760, margines: 36,
-                    rozmiarTekstu: 14f);
+                GrafikaUi.PartnerzyNad(k, d.partnerzyCiemne, b.logoY - 14, F, Bialy, 760, maxH: 36,
+                    px: 14f);
             }
             if (z.logo != null) GrafikaUi.Logo(k, z.logo, 1028, b.logoY, lw);
             GrafikaUi.TekstB(k, "GARVORIA.PL", F, 27, Bialy, 52, b.logoY + 6 + GrafikaUi.Bazowa(F, 27, LH), 500,

@@ -1,0 +1,245 @@
+// Stand-in bridge: the game's WebSocket commands, stand-in devices found by a scan, the ride loop (telemetry each second).
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.Json.Nodes;
+
+namespace Panel;
+
+sealed class Mostek
+{
+    public const string Wersja = "1.1.6";
+    sealed record Urz(string Id, string Rodzaj, string Nazwa, string Typ);
+    // Urządzenia zastępcze widoczne w skanowaniu; symulator panelu zgłasza się osobno jako SIM.
+    static readonly Urz[] Skan =
+    {
+        new("TR-01", "trainer", "GARVORIA TRAINER (STAND-IN)", "FTMS"),
+        new("HR-01", "hr", "HR STRAP (STAND-IN)", "BLE"),
+        new("CAD-01", "cadence", "CADENCE SENSOR (STAND-IN)", "BLE"),
+        new("TM-01", "run", "TREADMILL (STAND-IN)", "TREADMILL"),
+    };
+
+    readonly Store store;
+    readonly IHostApplicationLifetime life;
+    readonly List<(WebSocket ws, SemaphoreSlim lk)> klienci = new();
+    readonly Dictionary<string, string> stan = new();          // rodzaj → connected/connecting/disconnected
+    readonly Dictionary<string, Urz> wybrane = new();
+    bool sim;
+    string ctrlMode = "", runCal = "";
+    JsonObject cfg;
+    Jazda jazda, ostatnia;
+    JsonObject ostatniWynik;
+    readonly object lk = new();
+
+    public Mostek(Store s, IHostApplicationLifetime l)
+    {
+        store = s; life = l;
+        _ = Task.Run(Tik);
+        // Zamknięcie panelu zrywa połączenia od razu (gra zobaczy zerwanie i będzie łączyć ponownie).
+        life.ApplicationStopping.Register(() => { lock (lk) foreach (var k in klienci) k.ws.Abort(); });
+    }
+
+    string St(string rodzaj) => stan.TryGetValue(rodzaj, out var s) ? s : "disconnected";
+
+    public async Task Obsluz(WebSocket ws)
+    {
+        var k = (ws, new SemaphoreSlim(1));
+        lock (lk) klienci.Add(k);
+        Console.WriteLine("[panel] game connected");
+        await Wyslij(k, Urzadzenia());
+        await Wyslij(k, new JsonObject { ["type"] = "worldstatus", ["ok"] = true, ["total"] = klienci.Count });
+        var buf = new byte[64 * 1024];
+        var ramka = new MemoryStream();
+        try
+        {
+            while (ws.State == WebSocketState.Open)
+            {
+                var r = await ws.ReceiveAsync(buf, CancellationToken.None);
+                if (r.MessageType == WebSocketMessageType.Close) break;
+                ramka.Write(buf, 0, r.Count);
+                if (!r.EndOfMessage) continue;
+                string json = Encoding.UTF8.GetString(ramka.ToArray());
+                ramka.SetLength(0);
+                try { await Komenda(k, JsonNode.Parse(json) as JsonObject); }
+                catch (Exception e) { Console.WriteLine("[panel] command failed: " + e.Message); await Wyslij(k, new JsonObject { ["type"] = "error", ["message"] = e.Message }); }
+            }
+        }
+        catch (Exception) { }
+        lock (lk) klienci.Remove(k);
+        Console.WriteLine("[panel] game disconnected");
+    }
+
+    async Task Wyslij((WebSocket ws, SemaphoreSlim lk) k, JsonObject o)
+    {
+        var b = Encoding.UTF8.GetBytes(o.ToJsonString(Store.Zwarty));
+        await k.lk.WaitAsync();
+        try { if (k.ws.State == WebSocketState.Open) await k.ws.SendAsync(b, WebSocketMessageType.Text, true, CancellationToken.None); }
+        catch (Exception) { }
+        finally { k.lk.Release(); }
+    }
+
+    async Task Wszystkim(JsonObject o)
+    {
+        List<(WebSocket, SemaphoreSlim)> l;
+        lock (lk) l = klienci.ToList();
+        foreach (var k in l) await Wyslij(k, (JsonObject)o.DeepClone());
+    }
+
+    JsonObject Urzadzenia()
+    {
+        Urz tr = wybrane.GetValueOrDefault("trainer"), hr = wybrane.GetValueOrDefault("hr"), cad = wybrane.GetValueOrDefault("cadence"), run = wybrane.GetValueOrDefault("run");
+        bool trOk = St("trainer") == "connected";
+        var j = jazda ?? ostatnia;
+        return new JsonObject
+        {
+            ["type"] = "devices", ["panelVersion"] = Wersja, ["rideOpts"] = 1, ["kilka"] = 1, ["woSkip"] = 1, ["pauseBtn"] = 1, ["run"] = 1, ["kroki"] = 1,
+            ["trainerStatus"] = St("trainer"), ["trainerName"] = sim ? "SYMULATOR" : tr?.Nazwa ?? "", ["trainerKind"] = sim ? "SIM" : tr?.Typ ?? "",
+            ["trainerCtrl"] = trOk ? "ok" : "", ["trainerErg"] = trOk ? "yes" : "", ["trainerCtrlMode"] = trOk ? (ctrlMode == "" ? "sim" : ctrlMode) : "",
+            ["trainerCtrlPref"] = ctrlMode, ["trainerCadence"] = trOk,
+            ["hrStatus"] = St("hr"), ["hrName"] = hr?.Nazwa ?? "", ["hrKind"] = hr?.Typ ?? "",
+            ["cadenceStatus"] = St("cadence"), ["cadenceName"] = cad?.Nazwa ?? "", ["cadenceKind"] = cad?.Typ ?? "",
+            ["runStatus"] = St("run"), ["runName"] = sim ? "SYMULATOR BIEŻNI" : run?.Nazwa ?? "", ["runKind"] = sim ? "SIM" : run?.Typ ?? "",
+            ["runCal"] = runCal, ["runCalOk"] = runCal != "" ? 1 : 0,
+            ["krokiStatus"] = St("kroki"), ["controllerStatus"] = St("controller"),
+            ["hasLive"] = true, ["powerW"] = Math.Round(j?.P ?? 0), ["cadenceRpm"] = Math.Round(j?.Cad ?? 0), ["hrBpm"] = j?.Hr ?? -1,
+            ["runSpeedKmh"] = j != null && j.Bieg ? Math.Round(j.V * 3.6, 1) : 0, ["runSpm"] = j != null && j.Bieg ? j.Cad : 0,
+        };
+    }
+
+    // Co sekundę: krok jazdy i telemetria; co 2 s stan urządzeń.
+    async Task Tik()
+    {
+        for (long n = 0; ; n++)
+        {
+            await Task.Delay(1000);
+            try
+            {
+                Jazda j = jazda;
+                if (j != null)
+                {
+                    bool zrodlo = j.Bieg ? St("run") == "connected" : St("trainer") == "connected";
+                    JsonObject tel;
+                    lock (lk) tel = j.Krok(zrodlo, St("hr") == "connected");
+                    await Wszystkim(tel);
+                    if (j.Finished) await Koniec(true);
+                }
+                if (n % 2 == 0) await Wszystkim(Urzadzenia());
+            }
+            catch (Exception e) { Console.WriteLine("[panel] tick: " + e); }
+        }
+    }
+
+    async Task Koniec(bool ukonczona)
+    {
+        Jazda j = jazda;
+        if (j == null) return;
+        jazda = null; ostatnia = j;
+        ostatniWynik = j.Wynik(ukonczona);
+        Console.WriteLine($"[panel] ride ended: {ostatniWynik.ToJsonString()}");
+        await Wszystkim(ostatniWynik);
+        if (j.Etap && ukonczona)
+        {
+            long raceMs = j.RaceStartMs > 0 ? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - j.RaceStartMs : (long)(j.T * 1000);
+            await Wszystkim(new JsonObject
+            {
+                ["type"] = "meta", ["event"] = 1, ["eventId"] = j.Str("eventId"), ["waveId"] = j.Str("waveId"), ["raceMs"] = raceMs,
+                ["timeSec"] = ostatniWynik["timeSec"]?.DeepClone(), ["distanceM"] = ostatniWynik["distanceM"]?.DeepClone(),
+                ["avgW"] = ostatniWynik["avgW"]?.DeepClone(), ["maxW"] = ostatniWynik["maxW"]?.DeepClone(),
+            });
+            await Wszystkim(store.MetaEtapu(j, raceMs));
+        }
+    }
+
+    async Task Komenda((WebSocket ws, SemaphoreSlim lk) k, JsonObject c)
+    {
+        string typ = c?["type"]?.ToString() ?? "";
+        bool B(string key) => c[key]?.GetValue<bool>() ?? false;
+        string S(string key) => c[key]?.ToString() ?? "";
+        double N(string key) => c[key] is JsonValue v && v.TryGetValue(out double x) ? x : 0;
+        if (typ != "wpapi") Console.WriteLine("[panel] <- " + (typ.StartsWith("wplogin") ? "wplogin" : c.ToJsonString()));
+        switch (typ)
+        {
+            case "pair":
+            {
+                string rodzaj = S("kind");
+                await Wyslij(k, BtLista(new JsonObject { ["deviceId"] = "", ["deviceName"] = "Szukam urządzeń…" }));
+                var l = Skan.Where(u => u.Rodzaj == rodzaj).Select(u => (JsonNode)new JsonObject { ["deviceId"] = u.Id, ["deviceName"] = u.Nazwa }).ToArray();
+                if (l.Length > 0) _ = Task.Delay(1500).ContinueWith(_ => Wyslij(k, BtLista(l)));
+                break;
+            }
+            case "btselect":
+            {
+                var u = Skan.FirstOrDefault(x => x.Id == S("deviceId"));
+                if (u == null) break;
+                stan[u.Rodzaj] = "connecting";
+                await Wszystkim(Urzadzenia());
+                _ = Task.Delay(1000).ContinueWith(_ =>
+                {
+                    stan[u.Rodzaj] = "connected";
+                    wybrane[u.Rodzaj] = u;
+                    if (u.Rodzaj == "trainer" || u.Rodzaj == "run") sim = false;
+                    return Wszystkim(Urzadzenia());
+                });
+                break;
+            }
+            case "sim":
+                sim = B("on");
+                stan["trainer"] = sim || wybrane.ContainsKey("trainer") ? "connected" : "disconnected";
+                stan["run"] = sim || wybrane.ContainsKey("run") ? "connected" : "disconnected";
+                await Wszystkim(Urzadzenia());
+                break;
+            case "ctrlmode": ctrlMode = S("mode"); await Wszystkim(Urzadzenia()); break;
+            case "runcal": runCal = S("data"); await Wszystkim(Urzadzenia()); break;
+            case "shutdown": life.StopApplication(); break;
+            case "configure": cfg = c; break;
+            case "start":
+                jazda = new Jazda(cfg, B("event"));
+                Console.WriteLine($"[panel] ride started on {jazda.Str("routeId")} ({jazda.Str("sport")}, event={jazda.Etap})");
+                break;
+            case "abort": await Koniec(false); break;
+            case "pause": if (jazda != null) jazda.Pauza = B("on"); break;
+            case "gear":
+                if (jazda != null) jazda.Gear = Math.Clamp((int)N("gear"), 1, 24);
+                await Wszystkim(new JsonObject { ["type"] = "gear", ["gear"] = jazda?.Gear ?? (int)N("gear") });
+                break;
+            case "go":
+                if (jazda != null && jazda.Hold) { jazda.Hold = false; jazda.RaceStartMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - (long)N("lateMs"); }
+                await Wyslij(k, new JsonObject { ["type"] = "gostate", ["released"] = jazda != null && !jazda.Hold ? 1 : 0 });
+                break;
+            case "erg":
+                if (jazda != null) lock (lk) { jazda.ErgOn = B("on"); jazda.ErgW = N("watts"); }
+                await Wszystkim(new JsonObject { ["type"] = "ergstate", ["on"] = B("on"), ["watts"] = N("watts") });
+                break;
+            case "ftpmark": if (jazda != null) jazda.FtpMark = (int)N("ftpW"); break;
+            case "save":
+                if (ostatnia != null && ostatniWynik != null)
+                {
+                    var odp = store.ZapiszJazde(ostatnia, ostatniWynik, B("save"), B("export"), S("feedback"), S("title"), S("fitPath"));
+                    if (odp != null) await Wyslij(k, odp);
+                    ostatnia = null; ostatniWynik = null;
+                }
+                break;
+            case "update":
+                await Wyslij(k, new JsonObject { ["type"] = "update", ["phase"] = "checking" });
+                await Wyslij(k, new JsonObject { ["type"] = "update", ["phase"] = "uptodate" });
+                break;
+            case "updateapply":
+                await Wyslij(k, new JsonObject { ["type"] = "update", ["phase"] = "error", ["message"] = "zastępczy panel nie ma instalatora" });
+                break;
+            case "wpapi":
+            {
+                var (status, body) = store.Api(S("method"), S("path"), c["body"]?.ToString());
+                await Wyslij(k, new JsonObject { ["type"] = "wpapi", ["reqId"] = (int)N("reqId"), ["status"] = status, ["body"] = body });
+                break;
+            }
+            case "showpanel": case "awake": case "segarm": case "wpidle": break;
+            default:
+            {
+                var odp = store.Wp(typ, c);
+                if (odp != null) await Wyslij(k, odp);
+                break;
+            }
+        }
+    }
+
+    static JsonObject BtLista(params JsonNode[] l) => new() { ["type"] = "btlist", ["devices"] = new JsonArray(l) };
+}

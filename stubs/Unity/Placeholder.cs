@@ -1,2 +1,0 @@
-// Stand-in for the Unity engine: see README.
-namespace UnityEngine { }
