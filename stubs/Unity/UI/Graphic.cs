@@ -179,12 +179,14 @@ namespace UnityEngine.UI
     }
 
     // Clips raycasts (and so taps) to its rect, shrunk by padding (left, bottom, right, top).
+    [RequireComponent(typeof(RectTransform))]
     public class RectMask2D : UIBehaviour
     {
         public Vector4 padding { get; set; }
         public Vector2Int softness { get; set; }
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class Mask : UIBehaviour
     {
         public bool showMaskGraphic { get; set; } = true;

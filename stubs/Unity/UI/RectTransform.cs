@@ -105,6 +105,7 @@ namespace UnityEngine
 
     public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1 }
 
+    [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
     {
         public static event Action preWillRenderCanvases;

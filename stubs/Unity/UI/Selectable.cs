@@ -136,6 +136,7 @@ namespace UnityEngine.UI
     }
 
     // Scrolls its content inside the viewport with the wheel and drags, kept inside the viewport unless Unrestricted.
+    [RequireComponent(typeof(RectTransform))]
     public class ScrollRect : UIBehaviour, IInitializePotentialDragHandler, IBeginDragHandler, IDragHandler, IEndDragHandler, IScrollHandler
     {
         public enum MovementType { Unrestricted, Elastic, Clamped }
