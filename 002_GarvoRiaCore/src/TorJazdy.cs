@@ -95,13 +95,23 @@ namespace GarvoRia.Core
             {
                 bool w = s <= total - 8 && Math.Abs(Roznica(Kier(s + 8), Kier(s - 8))) > ProgNawrotu;
                 if (w && start < 0) start = s;
-                if (!w && start >= 0) { sz.Add((start + s - h) / 2); start = -1; }
+                if (!w && start >= 0) { sz.Add(start); sz.Add(s - h); start = -1; }
             }
-            foreach (double sA in sz)
+            for (int j = 0; j + 1 < sz.Count; j += 2)
             {
+                double sA = (sz[j] + sz[j + 1]) / 2;
                 double rho = Math.Max(0.6, Math.Abs(pas(sA))), b = biegLin != null ? biegLin(sA) : double.NaN;
                 double rhoB = double.IsNaN(b) ? rho : Math.Max(0.6, Math.Abs(b));
                 double hw = Math.Max(3.5, rho / nt), hwB = Math.Max(3.5, rhoB / nt), hmax = Math.Max(hw, hwB);
+                // Wierzchołek: tam, gdzie oś przed i za nawrotem schodzi się najbliżej.
+                double best = double.MaxValue;
+                for (double c = sz[j]; c <= sz[j + 1]; c += h / 4)
+                {
+                    Os(c - hw, out double x0, out _, out double z0);
+                    Os(c + hw, out double x1, out _, out double z1);
+                    double dd = (x1 - x0) * (x1 - x0) + (z1 - z0) * (z1 - z0);
+                    if (dd < best) { best = dd; sA = c; }
+                }
                 if (!loop && (sA - hmax - Ramp < 0 || sA + hmax + Ramp > total)) continue;
                 if (nawroty.Count > 0 && nawroty[nawroty.Count - 1].sA + 2 * (hmax + Ramp) > sA) continue;
                 var w = new Nawrot { sA = sA, hw = hw, hwB = hwB };
@@ -167,11 +177,8 @@ namespace GarvoRia.Core
             // Tempo: długość toru na metr osi (na końcu trasy oś jest krótsza niż 2e).
             double ds = Wrap(dist + e) - Wrap(dist - e);
             q.tempo = Math.Min(3, Math.Max(0.05, Math.Sqrt(dx * dx + dz * dz) / (ds > 1e-6 ? ds : 2 * e)));
-            q.krzywizna = Krzywizna(x0, z0, q.x, q.z, x2, z2);
-            Punkt(dist + wyprzM - e, lane, biegacz, rozpq, out x0, out _, out z0);
-            Punkt(dist + wyprzM, lane, biegacz, rozpq, out double x1, out _, out double z1);
-            Punkt(dist + wyprzM + e, lane, biegacz, rozpq, out x2, out _, out z2);
-            q.krzywiznaPrzed = Krzywizna(x0, z0, x1, z1, x2, z2);
+            q.krzywizna = Krzywizna(dist, lane, biegacz, rozpq);
+            q.krzywiznaPrzed = Krzywizna(dist + wyprzM, lane, biegacz, rozpq);
             Os(dist - 2, out _, out double ya, out _);
             Os(dist + 2, out _, out double yb, out _);
             q.nachylenie = (yb - ya) / 4;
@@ -232,7 +239,8 @@ namespace GarvoRia.Core
         {
             if (double.IsNaN(s)) return 0;
             if (!loop) return Math.Min(Math.Max(0, s), total);
-            if (s < lead) return Math.Max(0, s);
+            // Dojazd jedzie się raz; bez dojazdu pętla zawija się także wstecz.
+            if (lead > 0 && s < lead) return Math.Max(0, s);
             double p = total - lead, r = (s - lead) % p;
             return lead + (r < 0 ? r + p : r);
         }
@@ -263,9 +271,12 @@ namespace GarvoRia.Core
 
         static double Roznica(double a, double b) => Math.IEEERemainder(a - b, 2 * Math.PI);
 
-        // Krzywizna [rad/m] przez trzy punkty: zmiana kursu na długości, > 0 skręt w prawo.
-        static double Krzywizna(double x0, double z0, double x1, double z1, double x2, double z2)
+        // Krzywizna [rad/m] przez trzy punkty toru co 1,5 m (gładko mimo załamań łamanej), > 0 skręt w prawo.
+        double Krzywizna(double s, double lane, bool bieg, double rozpq)
         {
+            Punkt(s - 1.5, lane, bieg, rozpq, out double x0, out _, out double z0);
+            Punkt(s, lane, bieg, rozpq, out double x1, out _, out double z1);
+            Punkt(s + 1.5, lane, bieg, rozpq, out double x2, out _, out double z2);
             double l = Math.Sqrt((x1 - x0) * (x1 - x0) + (z1 - z0) * (z1 - z0)) + Math.Sqrt((x2 - x1) * (x2 - x1) + (z2 - z1) * (z2 - z1));
             if (l < 1e-6) return 0;
             return 2 * Roznica(Math.Atan2(x2 - x1, z2 - z1), Math.Atan2(x1 - x0, z1 - z0)) / l;

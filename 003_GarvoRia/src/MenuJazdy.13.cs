@@ -231,7 +231,7 @@ namespace GarvoRia
             }
         }
 
-        public void DebugStan(int nrStrony, string czescAlboOkno, bool mapaKraju = false)
+        public void DebugStan(int nrStrony, string czescAlboOkno = null, bool mapaKraju = false)
         {
             // Running forces the second tab whatever tab is asked for.
             strona = bieg ? 1 : nrStrony;

@@ -217,7 +217,7 @@ namespace GarvoRia
                 case 1: mj.DebugStan(RideOptionsScreen.Tryb.Okno, "man"); break;
                 case 2: mj.DebugStan(RideOptionsScreen.Tryb.Okno, "opor"); break;
                 case 3: mj.DebugStan(RideOptionsScreen.Tryb.Okno, "poz"); break;
-                case 4: mj.DebugStan(RideOptionsScreen.Tryb.Lista, "", dol: true); break;
+                case 4: mj.DebugStan(RideOptionsScreen.Tryb.Lista, "", mapaKraju: true); break;
                 case 5: mj.DebugStan(RideOptionsScreen.Tryb.Lista); break;
                 case 6: mj.DebugStan(RideOptionsScreen.Tryb.Lista, "start"); break;
                 case 7: mj.DebugStan(RideOptionsScreen.Tryb.Lista, "segs"); break;

@@ -245,7 +245,7 @@ namespace GarvoRia.Grafika
         public static TextMeshProUGUI TekstB(
             Transform rodzic, string s, TMP_FontAsset f, float rozmiar, Color32 c,
             float x, float yb, float w, Kotwica k = Kotwica.Lewo,
-            float odstep = 0f, bool wersaliki = false, bool dopasuj = false, float min = 8f)
+            float odstep = 0f, bool wersaliki = false, bool szukajRozmiaru = false, float min = 8f)
         {
             // The box is made 2.6 times the font size tall and centred on the baseline, so
             // baseline alignment puts the glyphs on yb with room above and below.
@@ -256,7 +256,7 @@ namespace GarvoRia.Grafika
             var wyr = k == Kotwica.Lewo ? TextAlignmentOptions.BaselineLeft
                     : k == Kotwica.Prawo ? TextAlignmentOptions.BaselineRight
                     : TextAlignmentOptions.Baseline;
-            return Tekst(rodzic, s, f, rozmiar, c, lx, yb - bbox * 0.5f, w, bbox, wyr, odstep, wersaliki, dopasuj, min);
+            return Tekst(rodzic, s, f, rozmiar, c, lx, yb - bbox * 0.5f, w, bbox, wyr, odstep, wersaliki, szukajRozmiaru, min);
         }
 
         public static float Szer(TextMeshProUGUI t)

@@ -21,11 +21,13 @@ namespace UnityEngine
         public static string streamingAssetsPath => Path.Combine(data, "StreamingAssets");
         public static string temporaryCachePath => Path.Combine(persistent, "cache");
         public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
-        public static string version { get; set; } = typeof(Application).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
-        public static string identifier { get; set; } = "com.garvoria.app";
+        // The game's own assembly (Assembly-CSharp) carries the version and name of the build.
+        static System.Reflection.Assembly Game => Array.Find(AppDomain.CurrentDomain.GetAssemblies(), a => a.GetName().Name == "Assembly-CSharp") ?? System.Reflection.Assembly.GetEntryAssembly() ?? typeof(Application).Assembly;
+        public static string version => Game.GetName().Version?.ToString(3) ?? "0.0.0";
+        public static string identifier => Game.GetName().Name;
         public static bool isEditor => false;
         public static bool isPlaying => true;
-        public static bool isBatchMode { get; set; }
+        public static bool isBatchMode => Array.IndexOf(Environment.GetCommandLineArgs(), "-batchmode") >= 0;
         public static bool isFocused { get; set; } = true;
         public static bool isMobilePlatform => platform == RuntimePlatform.Android || platform == RuntimePlatform.IPhonePlayer;
         public static int targetFrameRate { get; set; } = -1;

@@ -9,7 +9,7 @@ namespace UnityEngine
     public class Component : Object
     {
         internal GameObject gameObject_;
-        public GameObject gameObject => IsNull(this) && gameObject_ == null ? throw new MissingReferenceException() : gameObject_;
+        public GameObject gameObject => gameObject_;
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
         public string tag { get => gameObject.tag; set => gameObject.tag = value; }

@@ -24,7 +24,7 @@ namespace UnityEngine.Networking
         internal byte[] body;
         public bool isDone { get; internal set; }
         public virtual byte[] data => body;
-        public virtual string text => body == null ? null : Encoding.UTF8.GetString(body);
+        public virtual string text => body == null ? "" : Encoding.UTF8.GetString(body);
         // Called on the worker thread with the whole body; subclasses keep it their own way.
         internal virtual void Receive(byte[] b, UnityWebRequest req) => body = b;
         internal virtual void Aborted() { }

@@ -20,7 +20,7 @@ namespace UnityEngine
         public HideFlags hideFlags { get; set; }
 
         public int GetInstanceID() => id;
-        public int GetEntityId() => id;
+        public EntityId GetEntityId() => new EntityId(id);
         public override int GetHashCode() => id;
         public override bool Equals(object other) => other is Object o ? this == o : other == null && IsNull(this);
         public override string ToString() => IsNull(this) ? "null" : $"{_name} ({GetType().FullName})";
@@ -88,6 +88,18 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
             => (T)Cloner.Clone(original, parent, false, t => { t.position = position; t.rotation = rotation; });
         public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null);
+    }
+
+    public readonly struct EntityId : IEquatable<EntityId>
+    {
+        readonly int value;
+        internal EntityId(int value) { this.value = value; }
+        public bool Equals(EntityId o) => value == o.value;
+        public override bool Equals(object o) => o is EntityId e && Equals(e);
+        public override int GetHashCode() => value;
+        public static bool operator ==(EntityId a, EntityId b) => a.value == b.value;
+        public static bool operator !=(EntityId a, EntityId b) => a.value != b.value;
+        public override string ToString() => value.ToString();
     }
 
     public class MissingReferenceException : Exception

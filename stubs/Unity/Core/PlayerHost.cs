@@ -39,6 +39,8 @@ namespace UnityEngine
 
         // One frame: time step, Start, Update, Invoke, coroutines, LateUpdate, end of frame, Destroy.
         internal static FrameTiming lastTiming;
+        // Hooks for the other parts of the stand-in: after the time step (input), and after LateUpdate (canvases, rendering).
+        internal static event Action EarlyFrame, LateFrame;
         static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
         public static void Frame(float dt)
         {
@@ -48,9 +50,11 @@ namespace UnityEngine
             LowLevel.PlayerLoop.Run(typeof(PlayerLoop.Initialization));
             LowLevel.PlayerLoop.Run(typeof(PlayerLoop.EarlyUpdate));
             while (posted.TryDequeue(out var a)) Run(a);
+            if (EarlyFrame != null) Run(EarlyFrame);
             LowLevel.PlayerLoop.Run(typeof(PlayerLoop.FixedUpdate));
             LowLevel.PlayerLoop.Run(typeof(PlayerLoop.PreUpdate));
-            if (sortNeeded) { behaviours.RemoveAll(b => b.destroyed); var s = behaviours.OrderBy(b => b.order).ThenBy(b => b.seq).ToList(); behaviours.Clear(); behaviours.AddRange(s); sortNeeded = false; }
+            behaviours.RemoveAll(b => b.destroyed);
+            if (sortNeeded) { var s = behaviours.OrderBy(b => b.order).ThenBy(b => b.seq).ToList(); behaviours.Clear(); behaviours.AddRange(s); sortNeeded = false; }
             var list = behaviours.ToArray();
             foreach (var b in list)
                 if (!b.started && !b.destroyed && b.isActiveAndEnabled)
@@ -70,6 +74,7 @@ namespace UnityEngine
             RunCoroutines(false);
             LowLevel.PlayerLoop.Run(typeof(PlayerLoop.PreLateUpdate));
             foreach (var b in list) if (b.started && !b.destroyed && b.isActiveAndEnabled && b.Has("LateUpdate")) b.Call("LateUpdate");
+            if (LateFrame != null) Run(LateFrame);
             LowLevel.PlayerLoop.Run(typeof(PlayerLoop.PostLateUpdate));
             RunCoroutines(true);
             FlushDestroy();

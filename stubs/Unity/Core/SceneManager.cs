@@ -56,6 +56,12 @@ namespace UnityEngine.SceneManagement
         }
         // The host tells that a scene it built is ready.
         public static void RaiseSceneLoaded(Scene s, LoadSceneMode mode) => sceneLoaded?.Invoke(s, mode);
+        // Only scenes the host builds exist: there are no scene files to load.
+        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
+        {
+            Debug.LogError("Scene '" + sceneName + "' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.");
+            return null;
+        }
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
         {
             if (!scene.IsValid() || go.transform.parent_ != null) throw new ArgumentException("Invalid scene or not a root GameObject.");

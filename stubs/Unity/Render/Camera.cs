@@ -79,21 +79,20 @@ namespace UnityEngine
             if (hh == 0f) hh = 1e-6f;
             return new Vector3(0.5f + 0.5f * v.x / (hh * aspect), 0.5f + 0.5f * v.y / hh, d);
         }
-        public Vector3 ViewportToWorldPoint(Vector3 vp)
+        // For canvases drawn by a camera (RectTransformUtility): screen pixels, z the distance in front.
+        public Vector3 WorldToScreenPoint(Vector3 p) { var v = WorldToViewportPoint(p); return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z); }
+        public Vector3 ScreenToWorldPoint(Vector3 s)
         {
-            float hh = orthographic ? orthographicSize : vp.z * Mathf.Tan(fieldOfView * Mathf.Deg2Rad * 0.5f);
-            var v = new Vector3((vp.x - 0.5f) * 2f * hh * aspect, (vp.y - 0.5f) * 2f * hh, -vp.z);
+            float hh = orthographic ? orthographicSize : s.z * Mathf.Tan(fieldOfView * Mathf.Deg2Rad * 0.5f);
+            var v = new Vector3((s.x / pixelWidth - 0.5f) * 2f * hh * aspect, (s.y / pixelHeight - 0.5f) * 2f * hh, -s.z);
             return worldToCameraMatrix.inverse.MultiplyPoint3x4(v);
         }
-        public Vector3 WorldToScreenPoint(Vector3 p) { var v = WorldToViewportPoint(p); return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z); }
-        public Vector3 ScreenToWorldPoint(Vector3 s) => ViewportToWorldPoint(new Vector3(s.x / pixelWidth, s.y / pixelHeight, s.z));
     }
 
     public struct Plane
     {
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Plane(Vector3 inNormal, float d) { normal = inNormal.normalized; distance = d; }
         public float GetDistanceToPoint(Vector3 p) => Vector3.Dot(normal, p) + distance;
     }
 

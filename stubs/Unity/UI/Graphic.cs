@@ -57,6 +57,7 @@ namespace UnityEngine.UI
         protected override void OnDisable() { CanvasUpdateRegistry.dirty.Remove(this); base.OnDisable(); }
         protected override void OnDestroy() { CanvasUpdateRegistry.dirty.Remove(this); base.OnDestroy(); }
         protected override void OnRectTransformDimensionsChange() { base.OnRectTransformDimensionsChange(); SetVerticesDirty(); }
+        void OnTransformParentChanged() => SetVerticesDirty();
 
         internal void Rebuild()
         {
@@ -64,7 +65,7 @@ namespace UnityEngine.UI
             try { UpdateGeometry(); } catch (Exception e) { Debug.LogException(e, this); }
         }
         // The mesh as last built; a dirty graphic is rebuilt first.
-        internal List<UIVertex> Mesh() { if (dirtyVerts && IsActive()) { CanvasUpdateRegistry.dirty.Remove(this); Rebuild(); } return vertices; }
+        internal List<UIVertex> Built() { if (dirtyVerts && IsActive()) { CanvasUpdateRegistry.dirty.Remove(this); Rebuild(); } return vertices; }
 
         protected virtual void UpdateGeometry()
         {

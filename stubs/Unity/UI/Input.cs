@@ -159,7 +159,7 @@ namespace UnityEngine.InputSystem
     public class Mouse : Pointer
     {
         internal Mouse() : base("Mouse", "Mouse") { leftButton = Own(new ButtonControl()); rightButton = Own(new ButtonControl()); scroll = Own(new Vector2Control(true)); }
-        public static Mouse current => InputSystem.Current<Mouse>();
+        public static new Mouse current => InputSystem.Current<Mouse>();
         public ButtonControl leftButton { get; }
         public ButtonControl rightButton { get; }
         public Vector2Control scroll { get; }
@@ -169,14 +169,14 @@ namespace UnityEngine.InputSystem
     public class Pen : Pointer
     {
         internal Pen() : base("Pen", "Pen") { tip = Own(new ButtonControl()); }
-        public static Pen current => InputSystem.Current<Pen>();
+        public static new Pen current => InputSystem.Current<Pen>();
         public ButtonControl tip { get; }
     }
 
     public class Touchscreen : Pointer
     {
         internal Touchscreen() : base("Touchscreen", "Touchscreen") { primaryTouch = Own(new TouchControl()); }
-        public static Touchscreen current => InputSystem.Current<Touchscreen>();
+        public static new Touchscreen current => InputSystem.Current<Touchscreen>();
         public TouchControl primaryTouch { get; }
     }
 

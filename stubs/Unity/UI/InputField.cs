@@ -10,7 +10,7 @@ namespace TMPro
 {
     public class TMP_InputField : Selectable, ISelectHandler, IDeselectHandler
     {
-        public enum ContentType { Standard, IntegerNumber, Custom }
+        public enum ContentType { Standard, IntegerNumber, Custom, Password }
         public enum InputType { Standard }
         public enum CharacterValidation { None, Integer }
         public enum LineType { SingleLine, MultiLineNewline }

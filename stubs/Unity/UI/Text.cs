@@ -143,8 +143,8 @@ namespace TMPro
         public float alpha { get => color.a; set { var c = color; c.a = value; color = c; } }
         public ITextPreprocessor textPreprocessor { get; set; }
 
-        public TMP_TextInfo textInfo { get { Mesh(); return info; } }
-        public Bounds textBounds { get { Mesh(); return bounds; } }
+        public TMP_TextInfo textInfo { get { Built(); return info; } }
+        public Bounds textBounds { get { Built(); return bounds; } }
         public float preferredWidth => GetPreferredValues(Shown(), 0f, 0f).x;
 
         public Vector2 GetPreferredValues(string text) => GetPreferredValues(text, 0f, 0f);
@@ -243,8 +243,7 @@ namespace TMPro
                     verts.Add(new Vector3(x, y0)); verts.Add(new Vector3(x, y1)); verts.Add(new Vector3(x + cw, y1)); verts.Add(new Vector3(x + cw, y0));
                 }
             }
-            info.lineCount = lines.Count;
-            info.meshInfo = new[] { new TMP_MeshInfo { vertices = verts.ToArray(), vertexCount = verts.Count } };
+            info = new TMP_TextInfo { lineCount = lines.Count, meshInfo = new[] { new TMP_MeshInfo { vertices = verts.ToArray(), vertexCount = verts.Count } } };
             OnPreRenderText?.Invoke(info);
             Push();
             if (textChanged) { textChanged = false; TMPro_EventManager.TEXT_CHANGED_EVENT.Call(this); }
