@@ -162,6 +162,7 @@ namespace GarvoRia
             // Stamped at send time, not on reply, so the 10 s, 30 s and 60 s windows count from
             // the request.
             lastFetch = Time.unscaledTime;
+            long sent = ServerClock.LocalNowMs();
             bridge.SendWpApi("GET", "/ride/events?platform=" + Platform, null, (status, body) =>
             {
                 // Cleared before any other check so a reply that arrives after DebugInject still
@@ -181,7 +182,7 @@ namespace GarvoRia
                 {
                     var data = EvJson.Parse<EvListResp>(body);
                     if (data == null || !data.ok) { LastError = "bad_json"; Fail(); }
-                    else { LastError = ""; Apply(data, body, true); }
+                    else { LastError = ""; ServerClock.AddRest((long)data.server_ms, sent, ServerClock.LocalNowMs()); Apply(data, body, true); }
                 }
                 // A refresh requested while this one was in flight runs now, after Loading was
                 // cleared, so Refresh does not refuse it.

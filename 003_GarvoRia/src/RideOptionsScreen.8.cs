@@ -68,7 +68,12 @@ namespace GarvoRia
             if (canvas == null) return;
             // Niewidoczna kategoria (np. TRENING w teście FTP) ustępuje pierwszej widocznej.
             if (!KatVisible(kat)) foreach (var id in KatIds) if (KatVisible(id)) { kat = id; break; }
-            if (chip != null) EventUi.SetChip(chip, ModeChip(), HudSkin.Blue, HudSkin.TextHi);
+            // Chip trybu zmienia szerokość z napisem, więc zostaje dosunięty do prawej krawędzi.
+            if (chip != null && chipT != null && chipT.text != ModeChip())
+            {
+                EventUi.SetChip(chip, ModeChip(), HudSkin.Blue, HudSkin.TextHi);
+                chip.anchoredPosition = new Vector2(S(bw) - chip.sizeDelta.x, chip.anchoredPosition.y);
+            }
             LayoutKats();
             string sv0 = VarSig();
             if (sv0 != sigVar) { sigVar = sv0; BuildVariants(); }

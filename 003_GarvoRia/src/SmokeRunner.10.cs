@@ -23,7 +23,7 @@ namespace GarvoRia
         /// and each step is skipped when its object is missing, so one absent component only logs
         /// an error instead of aborting the run.
         /// </summary>
-        IEnumerator Start()
+        IEnumerator UiShotRoutine()
         {
             // Gives the scene time to finish its own startup before test windows and debug
             // overrides are applied on top of it.

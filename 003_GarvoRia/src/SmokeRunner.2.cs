@@ -12,10 +12,10 @@ public partial class SmokeRunner : MonoBehaviour {
     {
         return new WorkoutDef { id = "wb-demo-interwaly", name = "Moje interwały na stadionie", sport = "run",
             blocks = new[] {
-                new WorkoutBlock { type = 0, segs = new[] { new WorkoutSeg { dur = 600, w = 65 * 6f } } },
-                new WorkoutBlock { type = 1, segs = new[] { new WorkoutSeg { dur = 300, w = 65 * 6f, w2 = 55 * 6f } } },
-                new WorkoutBlock { type = 2, reps = 6, segs = new[] { new WorkoutSeg { dur = 90, w = 47.5f * 6f }, new WorkoutSeg { dur = 90, w = 70 * 6f } } },
-                new WorkoutBlock { type = 0, segs = new[] { new WorkoutSeg { dur = 300, w = 67.5f * 6f } } },
+                new WorkoutBlock { type = 0, segs = new[] { new WorkoutSeg { dur = 600, w = 65 * 6 } } },
+                new WorkoutBlock { type = 1, segs = new[] { new WorkoutSeg { dur = 300, w = 65 * 6, w2 = 55 * 6 } } },
+                new WorkoutBlock { type = 2, reps = 6, segs = new[] { new WorkoutSeg { dur = 90, w = (int)(47.5f * 6f) }, new WorkoutSeg { dur = 90, w = 70 * 6 } } },
+                new WorkoutBlock { type = 0, segs = new[] { new WorkoutSeg { dur = 300, w = (int)(67.5f * 6f) } } },
             } };
     }
 
@@ -24,9 +24,9 @@ public partial class SmokeRunner : MonoBehaviour {
         // bieg 2 — tempo ciągle, 3 bloki rozbudowane
         return new WorkoutDef { id = "wb-demo-tempo", name = "Niedzielne tempo 3 × 2 km", sport = "run",
             blocks = new[] {
-                new WorkoutBlock { type = 0, segs = new[] { new WorkoutSeg { dur = 720, w = 380f } } },
-                new WorkoutBlock { type = 2, reps = 3, segs = new[] { new WorkoutSeg { dur = 630, w = 52.5f * 6f }, new WorkoutSeg { dur = 180, w = 70 * 6f } } },
-                new WorkoutBlock { type = 1, segs = new[] { new WorkoutSeg { dur = 420, w = 60 * 6f, w2 = 70 * 6f } } },
+                new WorkoutBlock { type = 0, segs = new[] { new WorkoutSeg { dur = 720, w = 380 } } },
+                new WorkoutBlock { type = 2, reps = 3, segs = new[] { new WorkoutSeg { dur = 630, w = (int)(52.5f * 6f) }, new WorkoutSeg { dur = 180, w = 70 * 6 } } },
+                new WorkoutBlock { type = 1, segs = new[] { new WorkoutSeg { dur = 420, w = 60 * 6, w2 = 70 * 6 } } },
             } };
     }
 
@@ -35,10 +35,10 @@ public partial class SmokeRunner : MonoBehaviour {
         return new WorkoutDef {
             id = "demo-ss", name = "Sweet Spot 3×10",
             blocks = new[] {
-                new WorkoutBlock { type = 1, segs = new[] { new WorkoutSeg { dur = 600, w = 100f, w2 = 180f } } },
+                new WorkoutBlock { type = 1, segs = new[] { new WorkoutSeg { dur = 600, w = 100, w2 = 180 } } },
                 new WorkoutBlock { type = 2, reps = 3, segs = new[] {
-                    new WorkoutSeg { dur = 600, w = 230f }, new WorkoutSeg { dur = 300, w = 140f } } },
-                new WorkoutBlock { type = 1, segs = new[] { new WorkoutSeg { dur = 300, w = 160f, w2 = 100f } } },
+                    new WorkoutSeg { dur = 600, w = 230 }, new WorkoutSeg { dur = 300, w = 140 } } },
+                new WorkoutBlock { type = 1, segs = new[] { new WorkoutSeg { dur = 300, w = 160, w2 = 100 } } },
             },
         };
     }
@@ -82,9 +82,9 @@ public partial class SmokeRunner : MonoBehaviour {
         yield return SelectWait(rm, idx, 60f);
         // This plan runs 30 + 30 + 30 s, so TotalSec should come to 90 s.
         var wd = new WorkoutDef { id = "wt-erg", name = "Test ERG", blocks = new[] {
-            new WorkoutBlock { type = 0, segs = new[] { new WorkoutSeg { dur = 30, w = 150f } } },
-            new WorkoutBlock { type = 1, segs = new[] { new WorkoutSeg { dur = 30, w = 150f, w2 = 250f } } },
-            new WorkoutBlock { type = 0, segs = new[] { new WorkoutSeg { dur = 30, w = 120f } } },
+            new WorkoutBlock { type = 0, segs = new[] { new WorkoutSeg { dur = 30, w = 150 } } },
+            new WorkoutBlock { type = 1, segs = new[] { new WorkoutSeg { dur = 30, w = 150, w2 = 250 } } },
+            new WorkoutBlock { type = 0, segs = new[] { new WorkoutSeg { dur = 30, w = 120 } } },
         } };
         WorkoutRun.Arm(wd);
         int ergStates = 0; var targets = new HashSet<int>(); bool gotResult = false, completed = false;

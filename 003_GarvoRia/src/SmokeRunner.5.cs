@@ -87,7 +87,7 @@ namespace GarvoRia
 
             rider.enabled = true;
             rider.SetDevDrive(true);
-            float fpsThr = 20f;
+            int fpsThr = 20;
             rider.SetDevThrottle(fpsThr);
             yield return new WaitForSeconds(0.3f);
 

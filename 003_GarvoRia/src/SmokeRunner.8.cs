@@ -13,7 +13,7 @@ namespace GarvoRia
 {
     public partial class SmokeRunner : MonoBehaviour
     {
-        IEnumerator Run()
+        IEnumerator LookShotRoutine()
         {
             yield return new WaitForSeconds(3f);
             var rides = UnityEngine.Object.FindFirstObjectByType<RouteManager>();

@@ -14,12 +14,9 @@ namespace GarvoRia
     /// Nagrywanie klatek przejazdu trasy i pomiar płynności (tryb reel).
     public partial class SmokeRunner : MonoBehaviour
     {
-        /// Klatki na sekundę nagrania (captureFramerate, przeliczanie sekund na klatki).
-        const float TimeoutSec = 30f;
-
         /// Wybór trasy, symulowane urządzenia przez mostek, potem dla każdego
         /// odcinka zrzuty klatek do plików albo pomiar czasów klatek.
-        IEnumerator Start()
+        IEnumerator ReelRoutine()
         {
             Screen.SetResolution(reelW, reelH, FullScreenMode.Windowed);
             QualitySettings.vSyncCount = 0;
@@ -131,6 +128,8 @@ namespace GarvoRia
             PrzygotujTrase();
             var ic = CultureInfo.InvariantCulture;
             float len = path.TotalLength;
+            // nachylenie: różnica wysokości na ±6 m wokół dd, przycięte do trasy
+            float NachylenieNa(float dd) { float d1 = Mathf.Clamp(dd - 6f, 0f, len), d2 = Mathf.Clamp(dd + 6f, 0f, len); return d2 > d1 + 0.5f ? (path.SamplePos(d2).y - path.SamplePos(d1).y) / (d2 - d1) : 0f; }
             string reelRoot = Path.Combine(Application.persistentDataPath, "reel");
 
             foreach (var seg in reelSegs)
@@ -217,6 +216,7 @@ namespace GarvoRia
                             // metres ahead and celH metres up from the rider.
                             camD0.transform.position = rider.transform.position - f * Mathf.Lerp(pA, pB, dronProg)
                                                      + u * Mathf.Lerp(hA, hB, dronProg) + r * Mathf.Lerp(bA, bB, dronProg);
+                            camD0.transform.position = NadTerenem(camD0.transform.position, 1.2f);
                             camD0.transform.rotation = Quaternion.LookRotation(
                                 (rider.transform.position + f * celP + u * celH) - camD0.transform.position,
                                 Vector3.Cross(f, u));

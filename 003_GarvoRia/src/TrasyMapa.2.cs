@@ -411,7 +411,7 @@ namespace GarvoRia
                     float dx = 0f, dy = 0f;
                     TrasyMapaLogika.MiejscePodpisu(sX[sel], sY[sel], dymW, dymH,
                         R.pin, R.pin * 1.65f + 5f, 2f, rect.width - 2f, rect.height - 2f,
-                        sX, sY, etWid, sel, ref dx, ref dy, zajBufor);
+                        sX, sY, etWid, sel, out dx, out dy, zajBufor);
                     dymek.anchoredPosition = new Vector2(dx, -dy);
                     // The callout is placed before the labels and recorded as occupied, so labels
                     // avoid it.

@@ -55,7 +55,7 @@ namespace GarvoRia
             // overflows the bar.
             float ch = Mathf.Min(h - 2f * e, dotyk || krotki ? 72f : 56f);
             pasekCta = new Cta();
-            NowyCta(pasekCta, pasekRt, fSize: dotyk || krotki ? 21f : 18f);
+            NowyCta(pasekCta, pasekRt, fontSize: dotyk || krotki ? 21f : 18f);
             EventUi.Place(pasekCta.btn.transform as RectTransform, new Vector2(1f, 1f), new Vector2(1f, 1f), new Vector2(-pad, -(h - ch) * 0.5f), new Vector2(jedzW, ch));
             float textX = pad + fotoW + 16f;
             // The text column takes whatever is left between the photo and the button, with 16 of
@@ -109,7 +109,7 @@ namespace GarvoRia
             // On the tile panel, a tall layout uses a fixed 36 inset instead of the normal
             // padding.
             float tileInset = (rodzic == frame && !krotki) ? 36f : pad;
-            karta = NowyBlok(arkuszRt, "Karta", w - 2f * tileInset, szeroki, timeRow: true);
+            karta = NowyBlok(arkuszRt, "Karta", w - 2f * tileInset, szeroki, zwijany: true);
             karta.fotoW = fotoW;
             arkuszX = x;
             arkuszW = w;

@@ -6,7 +6,7 @@ using GarvoRia;
 
 namespace Panel;
 
-sealed class Store
+sealed partial class Store
 {
     public readonly string Dir;
     readonly object lk = new();
@@ -276,6 +276,7 @@ sealed class Store
     {
         string p = (path ?? "").Split('?')[0].Trim('/'), q = path != null && path.Contains('?') ? path[(path.IndexOf('?') + 1)..] : "";
         if (p.Contains("..") || q.Contains("..") || q.Contains('/')) return (400, "{\"code\":\"bad_path\"}");
+        if (Wydarzenie(method, p, q, body) is (int, string) wyd) return wyd;
         string klucz = q == "" ? p : p + "@" + q;
         if (method == "GET")
         {

@@ -108,6 +108,7 @@ namespace UnityEngine
     [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
     {
+        static Canvas() { PlayerHost.LateFrame += ForceUpdateCanvases; } // canvases are brought up to date at the end of each frame
         public static event Action preWillRenderCanvases;
         public static event Action willRenderCanvases;
         float _scaleFactor = 1f;

@@ -1,0 +1,181 @@
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Text;
+using UnityEngine;
+
+namespace GarvoRia
+{
+    /// Wspólne kroki automatu: wybór trasy z czekaniem, klip podjazdu, pomocnicze reel/fps/lookshot.
+    public partial class SmokeRunner : MonoBehaviour
+    {
+        class ReelRival { public int id; public string name, suit; public float dd, dv, wkg; public bool run, kobieta;
+            /// <summary>Wygląd rywala: "-" = świadomie puste → "".</summary>
+            public System.Collections.Generic.Dictionary<string, string> wyg;
+            /// <summary>
+            /// A missing or empty entry falls back to def. The value "-" means deliberately blank
+            /// and returns "".
+            /// </summary>
+            public string W(string k, string def) { string v; return wyg != null && wyg.TryGetValue(k, out v) && v != "" ? (v == "-" ? "" : v) : def; } }
+
+        /// Wybór trasy i czekanie (do limit s), aż trasa stoi, a rider jest na jej osi — jak w teście dymnym.
+        IEnumerator SelectWait(RouteManager rm, int i, float limit)
+        {
+            float t0 = Time.realtimeSinceStartup;
+            bool wydany = false;
+            while (Time.realtimeSinceStartup - t0 < limit)
+            {
+                // w trakcie zmiany trasy wybór jest tłumiony: ponawiamy, aż zostanie przyjęty
+                if (!wydany && !rm.Switching) { rm.Select(i); wydany = rm.Switching || rm.Selected == i; }
+                RoadPath p = rm.rider != null ? rm.rider.path : null;
+                if (rm.Ready && rm.Selected == i && p != null && p == rm.CurrentPath && p.TotalLength > 1f) yield break;
+                yield return null;
+            }
+            Debug.LogWarning($"[smoke] trasa #{i} nie wczytała się w {limit:F0} s");
+        }
+
+        /// Klip 24 kl./s najtrudniejszego podjazdu trasy clipRoute: klatki PNG w persistentDataPath/clip.
+        IEnumerator ClipRoutine()
+        {
+            const float ClipFps = 24f;
+            Screen.SetResolution(1920, 1080, FullScreenMode.Windowed);
+            yield return new WaitForSeconds(3f);
+            var rm = FindFirstObjectByType<RouteManager>();
+            if (rm == null) { Debug.LogError("[klip] brak RouteManagera"); Application.Quit(1); yield break; }
+            var menuC = FindFirstObjectByType<MainMenuController>(FindObjectsInactive.Include);
+            if (menuC != null) menuC.UiFreeRide();
+            var hud = GameObject.Find("HudCanvas"); if (hud != null) hud.SetActive(false);
+            yield return new WaitForSeconds(1.5f);
+            int routeIndex = Mathf.Clamp(clipRoute, 0, (rm.routeIds?.Length ?? 1) - 1);
+            yield return SelectWait(rm, routeIndex, 60f);
+            var rider = rm.rider; var path = rm.CurrentPath;
+            if (rider == null || path == null) { Debug.LogError("[klip] brak ridera/trasy"); Application.Quit(1); yield break; }
+            // rowerzystę przesuwa tylko Ustaw
+            path.Build(); rider.enabled = false;
+            var bs = rider.GetComponent<BikeSync>();
+            float len = path.TotalLength;
+            // Najtrudniejszy fragment: okno o największym przewyższeniu (próbka co 20 m, okno 50 próbek = 1 km).
+            int nS = Mathf.Max(2, Mathf.FloorToInt(len / 20f)), okno = 50, najIdx = 0; float[] hS = new float[nS];
+            for (int p = 0; p < nS; p++) hS[p] = path.SamplePos(p * 20f).y;
+            float najTrudna = float.NegativeInfinity;
+            for (int p = 0; p + okno < nS; p++) { float dh = hS[p + okno] - hS[p]; if (dh > najTrudna) { najTrudna = dh; najIdx = p; } }
+            // 120 m przed i za podjazdem; 0,375 m na klatkę przy 24 kl./s = 9 m/s (jak overrideSpeed)
+            float startDist = Mathf.Max(0f, najIdx * 20f - 120f), km2 = Mathf.Min(len, (najIdx + okno) * 20f + 120f), step = 0.375f;
+            int frameCount = Mathf.CeilToInt((km2 - startDist) / step);
+            string folder = Path.Combine(Application.persistentDataPath, "clip");
+            Directory.CreateDirectory(folder);
+            Debug.Log($"[klip] trasa #{routeIndex} {len / 1000f:F2} km · podjazd km {startDist / 1000f:F2}–{km2 / 1000f:F2} " +
+                      $"(+{najTrudna:F0} m) · {frameCount} klatek @ {ClipFps:F0} fps = {frameCount / ClipFps:F0} s · {folder}");
+            if (bs != null) bs.overrideSpeed = 9f;
+            void Ustaw(float d) { path.Sample(d, out Vector3 pos, out Quaternion rot); rider.transform.position = pos + Vector3.up * rider.rideHeight; rider.transform.rotation = rot; }
+            Ustaw(startDist);
+            yield return new WaitForSeconds(2.5f);
+            // stała liczba klatek: czas gry rośnie o 1/24 s na klatkę, niezależnie od zapisu na dysk
+            Time.captureFramerate = Mathf.RoundToInt(ClipFps);
+            for (int frame = 0; frame < frameCount; frame++)
+            {
+                Ustaw(startDist + frame * step);
+                yield return new WaitForEndOfFrame();
+                var sv = ScreenCapture.CaptureScreenshotAsTexture();
+                File.WriteAllBytes(Path.Combine(folder, $"f_{frame:D5}.png"), sv.EncodeToPNG());
+                Destroy(sv);
+                if (frame % 240 == 0) Debug.Log($"[klip] klatka {frame}/{frameCount}");
+            }
+            Time.captureFramerate = 0;
+            Debug.Log("[klip] gotowe: " + frameCount + " klatek w " + folder);
+            yield return new WaitForSeconds(1f);
+            Application.Quit(0);
+        }
+
+        /// Średnie czasy jednej grupy klatek pomiaru fps (0 zwykłe, 1 długie, 2 pośrednie).
+        static string SkArg(int i, ref int[] skN, ref double[] skCpu, ref double[] skMain, ref double[] skWait, ref double[] skRend, ref double[] skGpu)
+        {
+            if (skN[i] <= 0) return "0 kl.";
+            return $"{skN[i]} kl. po {skCpu[i] / skN[i]:F1} ms (główny {skMain[i] / skN[i]:F1}, czekanie na obraz {skWait[i] / skN[i]:F1}, rysowanie {skRend[i] / skN[i]:F1}, karta {skGpu[i] / skN[i]:F1})";
+        }
+
+        /// Zasięg szczegółów na nagranie reel (reelZasieg: lodBias, trawa, drzewa, teren); 0 nic nie zmienia.
+        void PrzygotujTrase()
+        {
+            if (reelZasieg <= 0f) return;
+            RemoteRiders.FilmDoOsi = true; QualitySettings.lodBias = reelZasieg;
+            QualitySettings.maximumLODLevel = 0;
+            int n = 0;
+            foreach (var tt in Terrain.activeTerrains)
+            {
+                if (tt == null) continue;
+                tt.detailObjectDistance = 250f; tt.treeDistance = 5000f; tt.treeBillboardDistance = 600f;
+                tt.treeCrossFadeLength = 80f; tt.treeMaximumFullLODCount = 5000; tt.treeLODBiasMultiplier = 4f;
+                tt.basemapDistance = 5000f;
+                n++;
+            }
+            Debug.Log($"[reel] ZASIĘG: lodBias {QualitySettings.lodBias:F2}, trawa 250 m, drzewa 3D 600 m, terenów {n}");
+        }
+
+        /// Sumy czasów z n klatek (cpu, główny, czekanie, render, karta) jako średnie na klatkę.
+        static string OpisCzasow(double[] t, int n)
+        {
+            var ic = CultureInfo.InvariantCulture;
+            return n <= 0 ? "-" : "cpu " + (t[0] / n).ToString("F1", ic) + " ms (glowny " + (t[1] / n).ToString("F1", ic) + ", czekanie na ekran " + (t[2] / n).ToString("F1", ic) + ", render " + (t[3] / n).ToString("F1", ic) + "), karta " + (t[4] / n).ToString("F1", ic) + " ms";
+        }
+
+        /// Kamera nie przebija powierzchni: co najmniej zapas m nad terenem, pod którym stoi.
+        static Vector3 NadTerenem(Vector3 p, float zapas)
+        {
+            foreach (var tt in Terrain.activeTerrains)
+            {
+                if (tt == null || tt.terrainData == null) continue;
+                var to = tt.transform.position; var ts = tt.terrainData.size;
+                if (p.x < to.x || p.z < to.z || p.x > to.x + ts.x || p.z > to.z + ts.z) continue;
+                float g = tt.SampleHeight(p) + to.y + zapas;
+                if (p.y < g) p.y = g;
+            }
+            return p;
+        }
+
+        /// Serie raportu z syntetycznej jazdy: s = sekunda próbki (1 Hz), tętno, moc.
+        static void SyntheticRide(out double[] s, out double[] hr, out double[] w)
+        {
+            SyntheticRide(out BridgeMsg _, out float[] fw, out float[] fh);
+            s = Sekundy(fw.Length); hr = System.Array.ConvertAll(fh, x => (double)x); w = System.Array.ConvertAll(fw, x => (double)x);
+        }
+
+        /// Serie raportu z syntetycznego biegu: s = sekunda próbki, tętno, moc (0), prędkość m/s.
+        static void SyntheticRun(out double[] s, out double[] hr, out double[] w, out double[] v)
+        {
+            SyntheticRun(out BridgeMsg _, out float[] fw, out float[] fh, out float[] fv);
+            s = Sekundy(fw.Length); hr = System.Array.ConvertAll(fh, x => (double)x);
+            w = System.Array.ConvertAll(fw, x => (double)x); v = System.Array.ConvertAll(fv, x => (double)x);
+        }
+
+        static double[] Sekundy(int n) { var s = new double[n]; for (int i = 0; i < n; i++) s[i] = i; return s; }
+
+        /// Rywal do wiadomości "world": dz metrów przed poprzednim (z przesuwa się dalej), stoi w miejscu.
+        static string Arc(int id, string name, float dz, ref float z)
+        {
+            z += dz;
+            return "{\"id\":" + id + ",\"userId\":0,\"name\":\"" + name + "\",\"d\":" + z.ToString("F1", CultureInfo.InvariantCulture)
+                 + ",\"v\":0,\"power\":0,\"wkg\":0,\"cadence\":0}";
+        }
+
+        /// Stan wyglądu rywali w scenie (RemoteRider_*): tekstury na ich materiałach.
+        static void LookShotReport(string kiedy)
+        {
+            var sb = new StringBuilder("[lookshot] ").Append(kiedy).Append(':');
+            int n = 0;
+            foreach (var tr in FindObjectsByType<Transform>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
+            {
+                if (!tr.name.StartsWith("RemoteRider_")) continue;
+                var tex = new SortedSet<string>();
+                foreach (var rd in tr.GetComponentsInChildren<Renderer>())
+                    foreach (var m in rd.sharedMaterials)
+                        if (m != null && m.mainTexture != null)
+                            tex.Add(m.mainTexture.name != "" ? m.mainTexture.name : m.mainTexture.width + "x" + m.mainTexture.height);
+                sb.Append(' ').Append(tr.name.Substring(12)).Append('=').Append(tex.Count > 0 ? string.Join("/", tex) : "bez tekstur");
+                n++;
+            }
+            Debug.Log(sb.Append(n == 0 ? " brak rywali w scenie" : "").ToString());
+        }
+    }
+}

@@ -1,0 +1,191 @@
+// Stand-in for Unity's player: the game's first scene, built in code (there is no scene file), for the Player and the tests.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem.UI;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+namespace GarvoRia.Player
+{
+    public static class PlayerScene
+    {
+        // The game's components are taken by name: a part still missing from the build is left out of the scene.
+        public static readonly Assembly Game = Assembly.Load("Assembly-CSharp");
+        static readonly List<GameObject> roots = new List<GameObject>();
+        static readonly List<Component> parts = new List<Component>();
+
+        // Builds the roots inactive, sets their inspector fields, then activates them (Awake, OnEnable) as a scene load does.
+        public static Scene Build()
+        {
+            roots.Clear(); parts.Clear();
+            var scene = SceneManager.GetActiveScene();
+
+            var cam = Root("Main Camera");
+            cam.tag = "MainCamera";
+            cam.AddComponent<Camera>();
+            cam.AddComponent<AudioListener>();
+            var rig = Add(cam, "CameraRig");
+
+            var es = Root("EventSystem");
+            es.AddComponent<EventSystem>();
+            es.AddComponent<InputSystemUIInputModule>();
+
+            var bridge = Root("Bridge");
+            Add(bridge, "BridgeClient");
+            Add(bridge, "MostekLauncher");
+
+            var rider = Root("Rider");
+            Add(rider, "RiderController");
+            Set(Add(Root("NpcRiders"), "NpcRiders"), "template", rider);
+            Set(Add(Root("RemoteRiders"), "RemoteRiders"), "template", rider);
+            Set(rig, "target", rider.transform);
+
+            var routes = Root("Routes");
+            Add(routes, "RouteCatalog");
+            var rm = Add(routes, "RouteManager");
+            Add(routes, "RouteGate");
+
+            // HUD of the ride: off in the menu, MainMenuController turns it on for a ride.
+            var hud = Canvas(Root("HudCanvas"), 10);
+            foreach (var n in new[] { "HudV3Controller", "WorkoutHud", "RideReport" }) Add(hud, n);
+            foreach (var n in new[] { "FreeRidePanelHud", "RidersList", "MinimapHud", "LiveGraph", "FtpResultPanel" }) Add(Ui(n, hud.transform), n);
+            hud.SetActive(false);
+
+            // The menu: MenuRoot/Content with the old menu's cards (the new menu draws over them and clicks their buttons) and the panels.
+            var menuCanvas = Canvas(Root("MenuCanvas"), 0);
+            var menuRoot = Ui("MenuRoot", menuCanvas.transform);
+            var menu = Add(menuRoot, "MainMenuController");
+            var content = Ui("Content", menuRoot.transform);
+            GameObject Panel(string name, string screen) { var p = Ui(name, menuRoot.transform); Add(p, screen); p.SetActive(false); return p; }
+            var sensors = Panel("SensorsPanel", "SensorsScreen");
+            var profile = Panel("ProfilePanel", "ProfileScreen");
+            var options = Panel("OptionsPanel", null);
+            var workouts = Panel("WorkoutsPanel", "WorkoutsScreen");
+            var garagePanel = Panel("GaragePanel", null);
+            var routesPanel = Panel("RoutesPanel", "RouteBrowser");
+            var garage = Add(Root("Garage"), "GarageController");
+            Set(garage, "panel", garagePanel); Set(garage, "playerRider", rider);
+            Set(menu, "menuRoot", menuRoot); Set(menu, "hudCanvas", hud);
+            Set(menu, "sensorsPanel", sensors); Set(menu, "profilePanel", profile); Set(menu, "optionsPanel", options);
+            Set(menu, "workoutsPanel", workouts); Set(menu, "garagePanel", garagePanel);
+            Set(rm, "panel", menuRoot);
+            Card(content, "CardCzujniki", "CZUJNIKI", Call(menu, "UiToggleSensors"));
+            Card(content, "CardProfil", "PROFIL", Call(menu, "UiToggleProfile"));
+            Card(content, "CardWydarzenia", "WYDARZENIA", null);
+            Card(content, "CardTreningi", "TRENINGI", Call(menu, "UiToggleWorkouts"));
+            Card(content, "CardUstawienia", "USTAWIENIA", Call(menu, "UiToggleOptions"));
+            Card(content, "CardGaraz", "GARAŻ", Call(garage, "UiToggle"));
+            Card(content, "BtnJedzTeraz", "JEDŹ TERAZ", Call(menu, "UiFreeRide"));
+            Card(content, "BtnWybierzTrase", "WYBIERZ TRASĘ", () => routesPanel.SetActive(true));
+
+            Add(Root("LoginGate"), "LoginGate");
+            var music = Root("MenuMusic"); music.AddComponent<AudioSource>(); Add(music, "MenuMusic");
+            var radio = Root("RideRadio"); radio.AddComponent<AudioSource>(); Add(radio, "RideRadio");
+            Add(Root("RideAudio"), "RideAudio");
+            Add(Root("UiEscapeRouter"), "UiEscapeRouter");
+
+            foreach (var c in parts) Wire(c);
+            foreach (var r in roots) r.SetActive(true);
+            return scene;
+        }
+
+        static GameObject Root(string name)
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            roots.Add(go);
+            return go;
+        }
+
+        static GameObject Ui(string name, Transform parent)
+        {
+            var go = new GameObject(name, typeof(RectTransform));
+            var rt = (RectTransform)go.transform;
+            rt.SetParent(parent, false);
+            rt.anchorMin = Vector2.zero; rt.anchorMax = Vector2.one; rt.offsetMin = rt.offsetMax = Vector2.zero;
+            return go;
+        }
+
+        static GameObject Canvas(GameObject go, int order)
+        {
+            go.AddComponent<RectTransform>();
+            var c = go.AddComponent<Canvas>();
+            c.renderMode = RenderMode.ScreenSpaceOverlay;
+            c.sortingOrder = order;
+            var s = go.AddComponent<CanvasScaler>();
+            s.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
+            s.referenceResolution = new Vector2(1920f, 1080f);
+            s.matchWidthOrHeight = 0.5f;
+            go.AddComponent<GraphicRaycaster>();
+            return go;
+        }
+
+        // A card of the old menu: an image with a button and a Label.
+        static void Card(GameObject content, string name, string label, Action click)
+        {
+            var go = Ui(name, content.transform);
+            var rt = (RectTransform)go.transform;
+            rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 0.5f);
+            rt.sizeDelta = new Vector2(320f, 120f);
+            int i = content.transform.childCount - 1;
+            rt.anchoredPosition = new Vector2(-700f + 350f * (i % 5), 300f - 150f * (i / 5));
+            var bt = go.AddComponent<Button>();
+            bt.targetGraphic = go.AddComponent<Image>();
+            if (click != null) bt.onClick.AddListener(() => click());
+            var t = Ui("Label", go.transform).AddComponent<TextMeshProUGUI>();
+            t.text = label;
+            t.raycastTarget = false;
+        }
+
+        static Component Add(GameObject go, string type)
+        {
+            if (type == null) return null;
+            var t = Game.GetType("GarvoRia." + type);
+            if (t == null) { Debug.LogWarning("[player] " + type + " is not in the build: left out of the scene"); return null; }
+            var c = go.AddComponent(t);
+            parts.Add(c);
+            return c;
+        }
+
+        static Action Call(Component c, string method)
+        {
+            var m = c?.GetType().GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null);
+            if (m == null) return null;
+            return () => m.Invoke(c, null);
+        }
+
+        static IEnumerable<FieldInfo> Fields(Type t)
+        {
+            for (; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly))
+                    if (f.IsPublic ? !f.IsNotSerialized : f.IsDefined(typeof(SerializeField)))
+                        yield return f;
+        }
+
+        static void Set(Component c, string field, object value)
+        {
+            var f = c == null ? null : Fields(c.GetType()).FirstOrDefault(x => x.Name == field);
+            if (f != null && f.FieldType.IsInstanceOfType(value)) f.SetValue(c, value);
+            else if (c != null) Debug.LogWarning("[player] " + c.GetType().Name + "." + field + ": no such inspector field");
+        }
+
+        // Inspector references between the scene's parts: an empty field of a game type that the scene holds once,
+        // or an AudioSource on the same object.
+        static void Wire(Component c)
+        {
+            foreach (var f in Fields(c.GetType()))
+            {
+                if (!typeof(Component).IsAssignableFrom(f.FieldType) || f.GetValue(c) as Component != null) continue;
+                if (f.FieldType == typeof(AudioSource)) { f.SetValue(c, c.GetComponent<AudioSource>()); continue; }
+                if (f.FieldType.Assembly != Game) continue;
+                var found = parts.Where(p => f.FieldType.IsInstanceOfType(p)).ToList();
+                if (found.Count == 1) f.SetValue(c, found[0]);
+            }
+        }
+    }
+}
