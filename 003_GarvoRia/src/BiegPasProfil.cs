@@ -65,8 +65,8 @@ namespace GarvoRia
                 Debug.LogWarning(string.Format(
                     "[biegacz] pas {0}: profil z paczki mapy na inną długość trasy ({1:F0} m ≠ {2:F0} m), biorę plik z gry",
                     routeId, wpięta.dl, p.TotalLength));
-            float krok;
-            float dlPliku;
+            float krok = 0f;
+            float dlPliku = 0f;
             float[] wynik = string.IsNullOrEmpty(routeId)
                 ? null : Wczytaj(routeId, p.TotalLength, out krok, out dlPliku);
             if (wynik == null)

@@ -197,7 +197,7 @@ namespace GarvoRia
                 el.Add(new El { rt = (RectTransform)c.transform, w = w, h = h, nadBaza = nadBaza, odstep = odstep });
                 return this;
             }
-            public void ZmienZnak(int nr, float w, float h, float nadBaza, float odstep)
+            public void ZmienZnak(int nr, float w, float h, float nadBaza, float odstep = 0f)
             {
                 if (nr < 0 || nr >= el.Count) return;
                 El a = el[nr]; a.w = w; a.h = h; a.nadBaza = nadBaza; a.odstep = odstep; el[nr] = a;

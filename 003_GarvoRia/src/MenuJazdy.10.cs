@@ -168,7 +168,7 @@ namespace GarvoRia
             MenuNowe.Znak(b.transform, "pobierz", gx, (h - znakP) * 0.5f, znakP, MenuNowe.Lim, 2.6f);
             tekst.rectTransform.anchoredPosition = new Vector2(gx + znakP + PionOdstep, 0f);
             if (rozm != null) rozm.rectTransform.anchoredPosition = new Vector2(gx + znakP + PionOdstep + tekstW + 8f, 0f);
-            MenuNowe.Klik(b, () => { if (pelnaWyb != null) { Debug.Log("[menu2] menu jazdy: POBIERZ CZĘŚCI " + pelnaWyb.Id + " (bez trenażera)"); PobierzCzesci(pelnaWyb, nadpisz: false); } Odswiez(); }).jasnosc = 1.30f;
+            MenuNowe.Klik(b, () => { if (pelnaWyb != null) { Debug.Log("[menu2] menu jazdy: POBIERZ CZĘŚCI " + pelnaWyb.Id + " (bez trenażera)"); PobierzCzesci(pelnaWyb, aktualizuj: false); } Odswiez(); }).jasnosc = 1.30f;
             y += h;
             if (opis || blad || brak)
             {

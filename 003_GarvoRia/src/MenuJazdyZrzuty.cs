@@ -100,13 +100,13 @@ namespace GarvoRia
             {
                 var f = new SegRouteResp
                 {
-                    route = "wulkan", name = "POLSKAVENTURA", lead_in_m = 0f, loop_m = 21200f, logged = true,
+                    route = "wulkan", name = "POLSKAVENTURA", lead_in_m = 0, loop_m = 21200, logged = true,
                     segments = new[]
                     {
-                        new SegDto { id = "s1", type = "odcinek", name = "Kanion",       start_m = 1800f,  end_m = 5000f,  length_m = 3200f },
-                        new SegDto { id = "s2", type = "odcinek", name = "Serpentyny",   start_m = 11300f, end_m = 14200f, length_m = 2900f },
-                        new SegDto { id = "s3", type = "sprint",  name = "Sprint",       start_m = 11300f, end_m = 11800f, length_m = 500f },
-                        new SegDto { id = "s4", type = "odcinek", name = "Stoki wulkanu",start_m = 14200f, end_m = 17500f, length_m = 3300f },
+                        new SegDto { id = "s1", type = "odcinek", name = "Kanion",       start_m = 1800,  end_m = 5000,  length_m = 3200 },
+                        new SegDto { id = "s2", type = "odcinek", name = "Serpentyny",   start_m = 11300, end_m = 14200, length_m = 2900 },
+                        new SegDto { id = "s3", type = "sprint",  name = "Sprint",       start_m = 11300, end_m = 11800, length_m = 500 },
+                        new SegDto { id = "s4", type = "odcinek", name = "Stoki wulkanu",start_m = 14200, end_m = 17500, length_m = 3300 },
                     },
                 };
                 // The fake must be set before MenuJazdy.Open, so the route segment list is already

@@ -203,7 +203,7 @@ namespace GarvoRia
         }
 
         /// <summary>Nachylenie [%] odcinka [d−backM, d+fwdM] wokół awatara.</summary>
-        public float GradeAheadPct(float backM, float fwdM)
+        public float GradeAheadPct(float backM = 10f, float fwdM = 10f)
         {
             if (path == null || path.TotalLength <= 0f) return 0f;
             float L = path.TotalLength;
@@ -341,6 +341,8 @@ namespace GarvoRia
                 transform.rotation = r;
             }
         }
+
+        public void WhenFixedUpdate() => Update();
 
         void Update()
         {

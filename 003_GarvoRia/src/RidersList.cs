@@ -274,7 +274,7 @@ namespace GarvoRia
             if (cdaCol || rowTemplate == null) return;
             cdaCol = true;
             var row = (RectTransform)rowTemplate.transform;
-            var wkg = row.Find("Wkg") as RectTransform, gapRt = row.Find("Gap") as RectTransform,
+            RectTransform wkg = row.Find("Wkg") as RectTransform, gapRt = row.Find("Gap") as RectTransform,
                 dist = row.Find("Dist") as RectTransform;
             if (wkg == null || gapRt == null || dist == null || row.Find("Cda") != null) return;
             // Positions are right edges: the row's anchors are assumed to be on the right, so x
@@ -324,7 +324,7 @@ namespace GarvoRia
             float cx = (panelRt.sizeDelta.x - row.sizeDelta.x) * 0.5f;
             var head = panelRt.Find("Head"); var headTxt = head != null ? head.GetComponent<TMP_Text>() : null;
             if (headTxt != null) headTxt.text = "W POBLIŻU";
-            var hWkg = panelRt.Find("HeadWkg") as RectTransform, hKm = panelRt.Find("HeadKm") as RectTransform;
+            RectTransform hWkg = panelRt.Find("HeadWkg") as RectTransform, hKm = panelRt.Find("HeadKm") as RectTransform;
             if (hWkg != null) { hWkg.anchoredPosition = new Vector2(wkgRight - cx, hWkg.anchoredPosition.y); headWkgTxt = hWkg.GetComponent<TMP_Text>(); }
             if (hKm != null && panelRt.Find("HeadCda") == null)
             {

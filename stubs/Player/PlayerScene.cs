@@ -28,7 +28,6 @@ namespace GarvoRia.Player
             var cam = Root("Main Camera");
             cam.tag = "MainCamera";
             cam.AddComponent<Camera>();
-            cam.AddComponent<AudioListener>();
             var rig = Add(cam, "CameraRig");
 
             var es = Root("EventSystem");

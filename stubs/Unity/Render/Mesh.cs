@@ -77,6 +77,7 @@ namespace UnityEngine
         public void SetUVs(int channel, IEnumerable<Vector3> u) => SetUVs(channel, u.Select(v => (Vector4)v));
         public void SetUVs(int channel, IEnumerable<Vector4> u) => uvs[channel] = u.ToArray();
         public void SetTriangles(IEnumerable<int> triangles, int submesh, bool calculateBounds = true) => SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds);
+        public void SetIndices(ushort[] indices, MeshTopology topology, int submesh, bool calculateBounds = true) => SetIndices(indices.Select(i => (int)i), topology, submesh, calculateBounds);
         public void SetIndices(IEnumerable<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true)
         {
             var a = indices.ToArray();

@@ -62,6 +62,7 @@ namespace TMPro
             if (_placeholder != null) _placeholder.enabled = _text.Length == 0;
         }
 
+        public void MoveTextEnd(bool shift) { }
         public void ActivateInputField() { if (IsActive() && IsInteractable()) isFocused = true; }
         public void DeactivateInputField(bool clearSelection = false)
         {
