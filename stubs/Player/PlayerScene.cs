@@ -19,6 +19,18 @@ namespace GarvoRia.Player
         static readonly List<GameObject> roots = new List<GameObject>();
         static readonly List<Component> parts = new List<Component>();
 
+        // As Unity loads the first scene: the runtime-init methods before it, the scene, sceneLoaded, the AfterSceneLoad methods.
+        public static Scene Load()
+        {
+            foreach (var t in new[] { RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded,
+                                      RuntimeInitializeLoadType.BeforeSplashScreen, RuntimeInitializeLoadType.BeforeSceneLoad })
+                PlayerHost.RunRuntimeInit(t, Game);
+            var scene = Build();
+            SceneManager.RaiseSceneLoaded(scene, LoadSceneMode.Single);
+            PlayerHost.RunRuntimeInit(RuntimeInitializeLoadType.AfterSceneLoad, Game);
+            return scene;
+        }
+
         // Builds the roots inactive, sets their inspector fields, then activates them (Awake, OnEnable) as a scene load does.
         public static Scene Build()
         {
@@ -53,7 +65,7 @@ namespace GarvoRia.Player
             var hud = Canvas(Root("HudCanvas"), 10);
             foreach (var n in new[] { "HudV3Controller", "WorkoutHud", "RideReport" }) Add(hud, n);
             foreach (var n in new[] { "FreeRidePanelHud", "RidersList", "MinimapHud", "LiveGraph", "FtpResultPanel" }) Add(Ui(n, hud.transform), n);
-            hud.SetActive(false);
+            roots.Remove(hud);  // stays inactive
 
             // The menu: MenuRoot/Content with the old menu's cards (the new menu draws over them and clicks their buttons) and the panels.
             var menuCanvas = Canvas(Root("MenuCanvas"), 0);

@@ -10,7 +10,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
-using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 namespace GarvoRia.Player
@@ -24,12 +23,7 @@ namespace GarvoRia.Player
             // The game reads its own -garvoria-... flags from Environment.GetCommandLineArgs.
             string data = Environment.GetEnvironmentVariable("PLAYER_DATA");
             Application.SetPaths(string.IsNullOrEmpty(data) ? Path.Combine(Path.GetTempPath(), "GarvoRia-player") : Path.GetFullPath(data), AppContext.BaseDirectory);
-            foreach (var t in new[] { RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded,
-                                      RuntimeInitializeLoadType.BeforeSplashScreen, RuntimeInitializeLoadType.BeforeSceneLoad })
-                PlayerHost.RunRuntimeInit(t, PlayerScene.Game);
-            var scene = PlayerScene.Build();
-            SceneManager.RaiseSceneLoaded(scene, LoadSceneMode.Single);
-            PlayerHost.RunRuntimeInit(RuntimeInitializeLoadType.AfterSceneLoad, PlayerScene.Game);
+            PlayerScene.Load();
             new Thread(ReadCommands) { IsBackground = true }.Start();
             var clock = Stopwatch.StartNew();
             long frame = 0;
@@ -63,7 +57,7 @@ namespace GarvoRia.Player
             }
         }
 
-        static void Execute(string line)
+        public static void Execute(string line)
         {
             int sp = line.IndexOf(' ');
             string cmd = sp < 0 ? line : line.Substring(0, sp), arg = sp < 0 ? "" : line.Substring(sp + 1).Trim();
@@ -73,8 +67,10 @@ namespace GarvoRia.Player
                 case "tap":
                     var go = FindTarget(arg);
                     if (go == null) { Console.WriteLine("! nothing on the screen matches: " + arg); break; }
-                    Console.WriteLine("tap " + PathOf(go));
-                    UiHost.Click(UiHost.ScreenCenter((RectTransform)go.transform));
+                    var at = UiHost.ScreenCenter((RectTransform)go.transform);
+                    var hit = UiHost.Raycast(at);
+                    Console.WriteLine("tap " + PathOf(go) + (Reaches(go) ? "" : " (covered by " + (hit != null ? PathOf(hit) : "nothing") + ")"));
+                    UiHost.Click(at);
                     break;
                 case "type":
                     int s2 = arg.IndexOf(' ');

@@ -1,0 +1,89 @@
+using System.Net.Sockets;
+using GarvoRia.Player;
+using UnityEngine;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace GarvoRia.Tests
+{
+    // The game as the Player runs it: the Panel stand-in in-process on a copy of its data, the Player's scene,
+    // frames stepped by the stand-in's loop, and the Player's own input lines (screen, tap, type, key).
+    public static class Gra
+    {
+        public const int Port = 7391;
+        public static string PanelData { get; private set; }
+        static bool panel;
+
+        public static void Start()
+        {
+            if (!panel) StartPanel();
+            Environment.SetEnvironmentVariable("WEB_HOST_REDIRECT", "http://127.0.0.1:" + Port);
+            PlayerHost.Reset();
+            var dir = Directory.CreateTempSubdirectory("garvoria-test-").FullName;
+            Application.SetPaths(dir, AppContext.BaseDirectory);
+            PlayerScene.Load();
+            UnityEngine.Object.FindFirstObjectByType<BridgeClient>().url = $"ws://127.0.0.1:{Port}/mostek";
+        }
+
+        static void StartPanel()
+        {
+            panel = true;
+            var src = Repo("stubs/Panel/data");
+            PanelData = Directory.CreateTempSubdirectory("garvoria-panel-").FullName;
+            foreach (var f in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
+            {
+                var to = Path.Combine(PanelData, Path.GetRelativePath(src, f));
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                File.Copy(f, to);
+            }
+            var main = System.Reflection.Assembly.Load("Panel").EntryPoint;
+            new Thread(() => main.Invoke(null, new object[] { new[] { "--port", Port.ToString(), "--data", PanelData } })) { IsBackground = true }.Start();
+            for (int i = 0; i < 200; i++)
+            {
+                try { using (new TcpClient("127.0.0.1", Port)) return; } catch (SocketException) { Thread.Sleep(50); }
+            }
+            throw new InvalidOperationException("the Panel stand-in did not start");
+        }
+
+        public static string Repo(string rel)
+        {
+            for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
+                if (File.Exists(Path.Combine(d.FullName, "GarvoRia.sln"))) return Path.Combine(d.FullName, rel);
+            throw new DirectoryNotFoundException(rel);
+        }
+
+        public static void Frames(int n) { for (int i = 0; i < n; i++) PlayerHost.Frame(1f / 30f); }
+
+        // Frames until the condition holds, or the time (real seconds) runs out; replies from the Panel come in real time.
+        public static bool Until(Func<bool> cond, float seconds = 15f)
+        {
+            var sw = System.Diagnostics.Stopwatch.StartNew();
+            while (sw.Elapsed.TotalSeconds < seconds)
+            {
+                if (cond()) return true;
+                PlayerHost.Frame(1f / 30f);
+                Thread.Sleep(3);
+            }
+            return cond();
+        }
+
+        // One of the Player's input lines, and what it printed.
+        public static string Do(string line)
+        {
+            var w = new StringWriter();
+            var old = Console.Out;
+            Console.SetOut(w);
+            try { GarvoRia.Player.Program.Execute(line); } finally { Console.SetOut(old); }
+            Frames(2);
+            return w.ToString();
+        }
+
+        public static bool Shows(string text, float seconds = 15f) => Until(() => Do("screen").Contains(text), seconds);
+
+        // Through the sign-in gate with the Panel's demo account, to the main menu.
+        public static void SignIn()
+        {
+            if (!Shows("ZALOGUJ") && !Shows("WEJDŹ", 1f)) throw new Xunit.Sdk.XunitException("no sign-in gate:\n" + Do("screen"));
+        }
+    }
+}
