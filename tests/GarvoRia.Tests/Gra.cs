@@ -10,7 +10,7 @@ namespace GarvoRia.Tests
     // frames stepped by the stand-in's loop, and the Player's own input lines (screen, tap, type, key).
     public static class Gra
     {
-        public const int Port = 7391;
+        public static readonly int Port = int.Parse(Environment.GetEnvironmentVariable("GARVORIA_TEST_PORT") ?? "7391");
         public static string PanelData { get; private set; }
         static bool panel;
 
