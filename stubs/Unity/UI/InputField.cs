@@ -58,7 +58,7 @@ namespace TMPro
         }
         void Show()
         {
-            if (_textComponent != null) _textComponent.text = _text;
+            if (_textComponent != null) _textComponent.text = _contentType == ContentType.Password ? new string('*', _text.Length) : _text;
             if (_placeholder != null) _placeholder.enabled = _text.Length == 0;
         }
 
