@@ -79,6 +79,7 @@ namespace GarvoRia.Player
             var workouts = Panel("WorkoutsPanel", "WorkoutsScreen");
             var garagePanel = Panel("GaragePanel", null);
             var routesPanel = Panel("RoutesPanel", "RouteBrowser");
+            SensorParts(sensors, menu as GarvoRia.MainMenuController, menuRoot);
             var garage = Add(Root("Garage"), "GarageController");
             Set(garage, "panel", garagePanel); Set(garage, "playerRider", rider);
             Set(menu, "menuRoot", menuRoot); Set(menu, "hudCanvas", hud);
@@ -103,6 +104,40 @@ namespace GarvoRia.Player
             foreach (var c in parts) Wire(c);
             foreach (var r in roots) r.SetActive(true);
             return scene;
+        }
+
+        // The sensors prefab (GarvoRia/CZUJNIKI): a card per sensor, the SIM chip, the Click v2 unlock, the hint; the menu's Bluetooth list.
+        static void SensorParts(GameObject panel, GarvoRia.MainMenuController menu, GameObject menuRoot)
+        {
+            var ss = panel.GetComponent<GarvoRia.SensorsScreen>();
+            if (ss == null || menu == null) return;
+            TMP_Text T(GameObject go, string name, string text) { var t = Ui(name, go.transform).AddComponent<TextMeshProUGUI>(); t.text = text; t.raycastTarget = false; return t; }
+            GameObject B(GameObject parent, string name, string label, Action click)
+            {
+                var go = Ui(name, parent.transform);
+                var bt = go.AddComponent<Button>();
+                bt.targetGraphic = go.AddComponent<Image>();
+                if (click != null) bt.onClick.AddListener(() => click());
+                T(go, "Label", label);
+                return go;
+            }
+            var slots = new (GarvoRia.SensorsScreen.Slot, string, Action)[] { (GarvoRia.SensorsScreen.Slot.Trainer, "TRENAŻER", ss.UiPairTrainer),
+                (GarvoRia.SensorsScreen.Slot.Hr, "PULS", ss.UiPairHr), (GarvoRia.SensorsScreen.Slot.Cadence, "KADENCJA", ss.UiPairCadence), (GarvoRia.SensorsScreen.Slot.Pilot, "PILOT BIEGÓW", ss.UiPairPilot) };
+            foreach (var (slot, title, click) in slots)
+            {
+                var root = B(panel, "Card" + slot, "", click);
+                T(root, "Title", title);
+                ss.cards.Add(new GarvoRia.SensorsScreen.Card { slot = slot, root = root, bgTop = root.GetComponent<Image>(), value = T(root, "Value", ""), unit = T(root, "Unit", ""), device = T(root, "Device", ""), footerLabel = T(root, "Footer", "") });
+            }
+            ss.simChip = B(panel, "SimChip", "SYMULATOR", ss.UiToggleSim).GetComponent<Image>();
+            B(panel, "BtnUnlockV2", "ODBLOKUJ ZWIFT CLICK V2", ss.UiUnlockClickV2);
+            ss.hint = T(panel, "Hint", "");
+            menu.btListPanel = Ui("BtListPanel", menuRoot.transform);
+            menu.btListRoot = (RectTransform)Ui("Content", menu.btListPanel.transform).transform;
+            menu.btRowTemplate = B(menu.btListRoot.gameObject, "Row", "", null);
+            T(menu.btRowTemplate, "Act", "POŁĄCZ");
+            menu.btRowTemplate.SetActive(false);
+            menu.btListPanel.SetActive(false);
         }
 
         static GameObject Root(string name)
