@@ -67,6 +67,8 @@ namespace GarvoRia
             Uzgodnij();
             LayoutGrid();
             RoutePresence.Ensure(this);
+            // Konfiguracja menu_tras: panel tras otwiera się jako pełny ekran tras na mapie.
+            if (RideConfig.MenuTrasMapa) TrasyMapa.Open(this);
         }
 
         RouteEntry Wpis(int i)
