@@ -1022,7 +1022,7 @@ namespace GarvoRia
                 string s = t.text ?? "";
                 // The connected state is read from the card's visible texts, so it depends on this
                 // wording staying the same.
-                if (s.StartsWith("połączono") || s.StartsWith("POŁĄCZONO") || s.Contains("połączone konto")
+                if (s.StartsWith("połączono") || s.StartsWith("Połączono") || s.StartsWith("POŁĄCZONO") || s.Contains("połączone konto")
                     || s.StartsWith("połączone"))
                     return true;
             }

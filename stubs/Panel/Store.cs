@@ -290,6 +290,7 @@ sealed partial class Store
         if (odp != null) lock (lk) return (200, File.ReadAllText(P(odp)));
         var b = JsonNode.Parse(string.IsNullOrEmpty(body) ? "{}" : body) as JsonObject ?? new JsonObject();
         b["ok"] = true;
+        if (p == "ride/prefs") b["tg"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds();   // konto ma odtąd zapisany garaż
         Zapisz(U($"api/{klucz}.json"), b);
         return (200, "{\"ok\":true}");
     }

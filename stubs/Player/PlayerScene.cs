@@ -75,6 +75,13 @@ namespace GarvoRia.Player
             GameObject Panel(string name, string screen) { var p = Ui(name, menuRoot.transform); Add(p, screen); p.SetActive(false); return p; }
             var sensors = Panel("SensorsPanel", "SensorsScreen");
             var profile = Panel("ProfilePanel", "ProfileScreen");
+            // The old profile page's scene cards: activity with its first row (T, S, W), and the gear card the connector tiles copy.
+            TMP_Text Txt(string n, Transform p) { var t = Ui(n, p.transform).AddComponent<TextMeshProUGUI>(); t.raycastTarget = false; return t; }
+            var ps = profile.GetComponent(Game.GetType("GarvoRia.ProfileScreen"));
+            var row = Ui("Row0", Ui("CardActivity", profile.transform).transform);
+            Set(ps, "actRows", new[] { row }); Set(ps, "actTitle", new[] { Txt("T", row.transform) });
+            Set(ps, "actSub", new[] { Txt("S", row.transform) }); Set(ps, "actWhen", new[] { Txt("W", row.transform) });
+            var gear = Ui("CardGear", profile.transform); Ui("Bg", gear.transform).AddComponent<Image>(); Txt("Head", gear.transform);
             var options = Panel("OptionsPanel", null);
             var workouts = Panel("WorkoutsPanel", "WorkoutsScreen");
             var garagePanel = Panel("GaragePanel", null);

@@ -81,9 +81,14 @@ namespace GarvoRia.Tests
         public static bool Shows(string text, float seconds = 15f) => Until(() => Do("screen").Contains(text), seconds);
 
         // Through the sign-in gate with the Panel's demo account, to the main menu.
-        public static void SignIn()
+        public static void SignIn(string login = "jan", string pass = "rower123")
         {
             if (!Shows("ZALOGUJ") && !Shows("WEJDŹ", 1f)) throw new Xunit.Sdk.XunitException("no sign-in gate:\n" + Do("screen"));
+            if (Shows("TO NIE JA", 2f)) Do("tap BtnNotMe");   // the Panel remembers the last account
+            Do("type EmailInput " + login); Do("type PassInput " + pass); Do("tap BtnEnter");
+            if (!Until(() => LoginGate.Current.Unlocked) || !Shows("JADĘ")) throw new Xunit.Sdk.XunitException("not signed in:\n" + Do("screen"));
+            Do("tap JADĘ");
+            if (Shows("GOTOWE", 2f)) Do("tap GOTOWE");
         }
     }
 }

@@ -1,14 +1,143 @@
+using UnityEngine;
 using Xunit;
 
 namespace GarvoRia.Tests
 {
     public class JobsAccountTests
     {
+        static string Data(string rel) => Path.Combine(Gra.PanelData, rel);
+
         [Fact]
         public void A2_TheGameStartsBehindTheSignInGate()
         {
             Gra.Start();
             Assert.True(Gra.Shows("LoginGate/LoginCanvas"), Gra.Do("screen"));
+        }
+
+        [Fact]
+        public void A2_SignInUnlocksTheMenuWithTheAccountsStats()
+        {
+            Gra.Start();
+            Gra.SignIn();
+            Assert.True(Gra.Shows("243 / 1000 XP"), Gra.Do("screen"));
+            Assert.Equal(101, PlayerPrefs.GetInt("bramevel.userId", 0));
+        }
+
+        [Fact]
+        public void A2_AWrongPasswordIsRefusedAndTheGateStays()
+        {
+            Gra.Start();
+            Assert.True(Gra.Shows("ZALOGUJ"));
+            if (Gra.Shows("TO NIE JA", 2f)) Gra.Do("tap BtnNotMe");
+            Gra.Do("type EmailInput jan"); Gra.Do("type PassInput zle"); Gra.Do("tap BtnEnter");
+            Assert.True(Gra.Shows("Nieprawidłowy login lub hasło"), Gra.Do("screen"));
+            Assert.False(LoginGate.Current.Unlocked);
+        }
+
+        // One login per account: the server's "taken over" answer locks the game again behind the gate.
+        [Fact]
+        public void A2_ALoginFromAnotherDeviceLocksTheGame()
+        {
+            Gra.Start();
+            Gra.SignIn();
+            UnityEngine.Object.FindFirstObjectByType<BridgeClient>().InjectLocal(
+                "{\"type\":\"wpauth\",\"logged\":false,\"lost\":true,\"przejeta\":true,\"przejetaGdzie\":\"telefon\"}");
+            Assert.True(Gra.Shows("ZALOGOWANO Z INNEGO URZĄDZENIA"), Gra.Do("screen"));
+            Gra.Do("tap WYLOGUJ");
+            Assert.True(Gra.Until(() => !LoginGate.Current.Unlocked), Gra.Do("screen"));
+        }
+
+        // The account's saved garage replaces the device's; the device's garage goes to an account without one.
+        [Fact]
+        public void A3_TheGarageFollowsTheAccount()
+        {
+            File.Delete(Data("users/101/api/ride/prefs.json"));
+            Gra.Start();
+            PlayerPrefs.SetString("bramevel.garage.skora", "tint:2");
+            Gra.SignIn();
+            var posted = Data("users/101/api/ride/prefs.json");
+            Assert.True(Gra.Until(() => File.Exists(posted) && File.ReadAllText(posted).Contains("tint:2")));
+
+            Gra.Start();   // another device
+            Gra.SignIn();
+            Assert.True(Gra.Until(() => PlayerPrefs.GetString("bramevel.garage.skora", "") == "tint:2"));
+        }
+
+        // An older game than the config's min_version is blocked: soft on PC can be skipped, hard only quits.
+        [Theory]
+        [InlineData(false, "POMIŃ")]
+        [InlineData(true, "WYJDŹ Z GRY")]
+        public void A4_AnOldVersionMeetsTheUpdateGate(bool hard, string second)
+        {
+            var cfg = Data("web/rides.example/wp-json/league/v1/ride/config.json");
+            var was = File.ReadAllText(cfg);
+            StartWithConfig(cfg, was.Replace("\"min_version\": \"1.0.0\"", "\"min_version\": \"9.1.0\"")
+                                    .Replace("\"update_hard\": false", "\"update_hard\": " + (hard ? "true" : "false")));
+            try
+            {
+                Assert.True(Gra.Shows(second), Gra.Do("screen"));
+                Assert.Equal(!hard, Gra.Do("screen").Contains("POMIŃ"));
+                if (!hard)
+                {
+                    Gra.Do("tap POMIŃ");
+                    Assert.True(Gra.Shows("ZALOGUJ"));
+                    Assert.DoesNotContain("POMIŃ", Gra.Do("screen"));
+                }
+            }
+            finally { StartWithConfig(cfg, was); Assert.True(Gra.Until(() => RideConfig.MinVersion == "1.0.0")); }
+        }
+
+        // A fresh start reads the config at once (the game's statics outlive Gra.Start in one test process).
+        static void StartWithConfig(string cfg, string json)
+        {
+            File.WriteAllText(cfg, json);
+            typeof(RideConfig).GetField("lastFetch", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, -999f);
+            Gra.Start();
+        }
+
+        [Fact]
+        public void B1_ProfileEditGoesToTheAccount()
+        {
+            Gra.Start();
+            Gra.SignIn();
+            Gra.Do("tap Kafel_CardProfil");
+            Assert.True(Gra.Shows("Jan Kowalski"), Gra.Do("screen"));
+            Gra.Do("tap Plus386");
+            Gra.Do("tap BlokL/Gotowe");
+            Assert.True(Gra.Until(() => File.ReadAllText(Data("users/101/profile.json")).Contains("\"profileFtp\": 235")));
+        }
+
+        [Theory]
+        [InlineData("Pol0/G", "strava")]
+        [InlineData("Pol1/G", "intervals")]
+        public void B3_B4_ConnectAServiceAndSeeItLinked(string button, string service)
+        {
+            Gra.Start();
+            Gra.SignIn();
+            Gra.Do("tap Kafel_CardProfil");
+            Gra.Do("tap POŁĄCZENIA");
+            Assert.True(Gra.Shows("0 z 2 połączone"), Gra.Do("screen"));
+            Gra.Do("tap " + button);
+            Assert.True(Gra.Shows("CZEKAM"), Gra.Do("screen"));   // the link page passed the prefix check and is open
+            // The service confirms on its page; the account's status says so and the card follows it.
+            var st = Data($"users/101/api/ride/{service}/status.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(st));
+            File.WriteAllText(st, "{\"ok\":true,\"allowed\":1,\"ready\":1,\"connected\":1,\"athlete\":\"Jan K\"}");
+            try { Assert.True(Gra.Shows("1 z 2 połączone", 10f), Gra.Do("screen")); }
+            finally { File.Delete(st); }
+        }
+
+        [Fact]
+        public void B5_APastRidesFitIsSaved()
+        {
+            Gra.Start();
+            Gra.SignIn();
+            Gra.Do("tap Kafel_CardProfil");
+            Gra.Do("tap AKTYWNOŚCI");
+            Assert.True(Gra.Shows("POBIERZ .FIT"), Gra.Do("screen"));
+            Gra.Do("tap Aktywnosci/Lista/Tresc/J/Fit");
+            Assert.True(Gra.Shows("ZAPISANO"), Gra.Do("screen"));
+            Assert.True(File.Exists(Data("fit/20250410170000.fit")));
         }
     }
 }
