@@ -81,6 +81,7 @@ namespace GarvoRia.Player
             var routesPanel = Panel("RoutesPanel", "RouteBrowser");
             var garage = Add(Root("Garage"), "GarageController");
             Set(garage, "panel", garagePanel); Set(garage, "playerRider", rider);
+            GaragePanel(garage, garagePanel);
             Set(menu, "menuRoot", menuRoot); Set(menu, "hudCanvas", hud);
             Set(menu, "sensorsPanel", sensors); Set(menu, "profilePanel", profile); Set(menu, "optionsPanel", options);
             Set(menu, "workoutsPanel", workouts); Set(menu, "garagePanel", garagePanel);
@@ -103,6 +104,33 @@ namespace GarvoRia.Player
             foreach (var c in parts) Wire(c);
             foreach (var r in roots) r.SetActive(true);
             return scene;
+        }
+
+        // The old garage panel the new page reads: tab chips (T, S) calling the tab methods, the list head, the rows and their template.
+        static void GaragePanel(Component garage, GameObject panel)
+        {
+            string[] tabs = { "Stroj", "Kask", "Skora", "Rower", "Kola" }, names = { "STRÓJ", "KASK", "SKÓRA", "ROWER", "KOŁA" };
+            string[] imgs = { "tabZawodnikImg", "tabKaskImg", "tabSkoraImg", "tabRowerImg", "tabKolaImg" };
+            for (int i = 0; i < 5; i++)
+            {
+                var chip = Ui("Tab" + tabs[i], panel.transform);
+                var bt = chip.AddComponent<Button>();
+                Set(garage, imgs[i], bt.targetGraphic = chip.AddComponent<Image>());
+                bt.onClick.AddPersistentListener(garage, "UiTab" + tabs[i]);
+                Ui("T", chip.transform).AddComponent<TextMeshProUGUI>().text = names[i];
+                Ui("S", chip.transform).AddComponent<TextMeshProUGUI>();
+            }
+            Set(garage, "listHead", Ui("ListHead", panel.transform).AddComponent<TextMeshProUGUI>());
+            var content = (RectTransform)Ui("Content", panel.transform).transform;
+            content.anchorMin = content.anchorMax = new Vector2(0.5f, 1f); content.sizeDelta = new Vector2(500f, 0f);
+            Set(garage, "contentRoot", content);
+            var row = Ui("Row", content);
+            var rt = (RectTransform)row.transform;
+            rt.anchorMin = rt.anchorMax = rt.pivot = new Vector2(0.5f, 1f); rt.sizeDelta = new Vector2(500f, 44f);
+            row.AddComponent<Button>().targetGraphic = row.AddComponent<Image>();
+            Ui("Label", row.transform).AddComponent<TextMeshProUGUI>();
+            row.SetActive(false);
+            Set(garage, "rowTemplate", row);
         }
 
         static GameObject Root(string name)

@@ -24,6 +24,10 @@ namespace GarvoRia.Player
             string data = Environment.GetEnvironmentVariable("PLAYER_DATA");
             Application.SetPaths(string.IsNullOrEmpty(data) ? Path.Combine(Path.GetTempPath(), "GarvoRia-player") : Path.GetFullPath(data), AppContext.BaseDirectory);
             PlayerScene.Load();
+            // The bridge's loopback address goes to the Panel named by WEB_HOST_REDIRECT, as the tests do.
+            var panel = Environment.GetEnvironmentVariable("WEB_HOST_REDIRECT");
+            var bridge = UnityEngine.Object.FindFirstObjectByType<GarvoRia.BridgeClient>();
+            if (!string.IsNullOrEmpty(panel) && bridge != null) bridge.url = new UriBuilder(panel) { Scheme = "ws", Path = "/mostek" }.Uri.ToString();
             new Thread(ReadCommands) { IsBackground = true }.Start();
             var clock = Stopwatch.StartNew();
             long frame = 0;

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: UnityEvent and UnityAction (runtime listeners; no persistent listeners exist without the editor).
+// Stand-in for the Unity engine: UnityEvent and UnityAction (runtime listeners, and the persistent calls a scene holds: a method by name on a target).
 using System;
 using System.Collections.Generic;
 
@@ -13,10 +13,20 @@ namespace UnityEngine.Events
     [Serializable]
     public abstract class UnityEventBase
     {
-        public int GetPersistentEventCount() => 0;
-        public UnityEventCallState GetPersistentListenerState(int index) => throw new ArgumentOutOfRangeException(nameof(index));
-        public string GetPersistentMethodName(int index) => throw new ArgumentOutOfRangeException(nameof(index));
-        public void SetPersistentListenerState(int index, UnityEventCallState state) => throw new ArgumentOutOfRangeException(nameof(index));
+        [NonSerialized] readonly List<(Object target, string method, UnityEventCallState state)> persistent = new List<(Object, string, UnityEventCallState)>();
+        public int GetPersistentEventCount() => persistent.Count;
+        public UnityEventCallState GetPersistentListenerState(int index) => persistent[index].state;
+        public string GetPersistentMethodName(int index) => persistent[index].method;
+        public void SetPersistentListenerState(int index, UnityEventCallState state) => persistent[index] = (persistent[index].target, persistent[index].method, state);
+        // What a scene file sets in the inspector: a parameterless method of the target, called before the runtime listeners.
+        public void AddPersistentListener(Object target, string method) => persistent.Add((target, method, UnityEventCallState.RuntimeOnly));
+        protected void InvokePersistent()
+        {
+            foreach (var p in persistent.ToArray())
+                if (p.state != UnityEventCallState.Off && p.target != null)
+                    try { p.target.GetType().GetMethod(p.method, Type.EmptyTypes).Invoke(p.target, null); }
+                    catch (System.Reflection.TargetInvocationException e) { Debug.LogException(e.InnerException); }
+        }
         public abstract void RemoveAllListeners();
     }
 
@@ -30,6 +40,7 @@ namespace UnityEngine.Events
         // Listeners run in order; one that throws is logged and the rest still run.
         protected void Each(Action<TD> run)
         {
+            InvokePersistent();
             foreach (var c in calls.ToArray())
                 try { run(c); } catch (Exception e) { Debug.LogException(e); }
         }
