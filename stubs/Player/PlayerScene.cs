@@ -94,11 +94,16 @@ namespace GarvoRia.Player
             Card(content, "CardGaraz", "GARAŻ", Call(garage, "UiToggle"));
             Card(content, "BtnJedzTeraz", "JEDŹ TERAZ", Call(menu, "UiFreeRide"));
             Card(content, "BtnWybierzTrase", "WYBIERZ TRASĘ", () => routesPanel.SetActive(true));
+            var bar = Add(Ui("BottomBar", content.transform), "MenuBottomBar");  // the old status bar, which the new home page reads
+            foreach (var f in new[] { "onlineText", "eventLabel", "eventText", "weatherLabel", "weatherText" })
+                Set(bar, f, Ui(f, bar.transform).AddComponent<TextMeshProUGUI>());
 
             Add(Root("LoginGate"), "LoginGate");
-            var music = Root("MenuMusic"); music.AddComponent<AudioSource>(); Add(music, "MenuMusic");
-            var radio = Root("RideRadio"); radio.AddComponent<AudioSource>(); Add(radio, "RideRadio");
-            Add(Root("RideAudio"), "RideAudio");
+            var music = Root("MenuMusic"); music.AddComponent<AudioSource>();
+            var radio = Root("RideRadio"); radio.AddComponent<AudioSource>();
+            // The volume sliders of the old options panel, which the new settings page moves.
+            foreach (var c in new[] { Add(music, "MenuMusic"), Add(radio, "RideRadio"), Add(Root("RideAudio"), "RideAudio") })
+                Set(c, "slider", Ui(c.GetType().Name + "Slider", options.transform).AddComponent<Slider>());
             Add(Root("UiEscapeRouter"), "UiEscapeRouter");
 
             foreach (var c in parts) Wire(c);
