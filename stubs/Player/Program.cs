@@ -116,7 +116,9 @@ namespace GarvoRia.Player
         static string TextOf(GameObject go)
         {
             var t = go.GetComponent<TMP_Text>();
-            return t != null && t.enabled && t.color.a > 0.01f ? Regex.Replace(t.text ?? "", "<[^>]*>", "").Replace("\n", " ").Trim() : "";
+            // As drawn: through the text's preprocessor (the game's language switch renders through it).
+            string s = t == null ? null : t.textPreprocessor != null ? t.textPreprocessor.PreprocessText(t.text ?? "") : t.text;
+            return t != null && t.enabled && t.color.a > 0.01f ? Regex.Replace(s ?? "", "<[^>]*>", "").Replace("\n", " ").Trim() : "";
         }
 
         static string PathOf(GameObject go)
