@@ -117,6 +117,8 @@ namespace UnityEngine
             PlayerPrefs.ResetCache();
             LowLevel.PlayerLoop.Reset();
             SceneManagement.SceneManager.Reset();
+            var input = UnityEngine.InputSystem.InputSystem.list;  // fresh devices: no key state from the last run
+            input.Clear(); input.Add(new UnityEngine.InputSystem.Keyboard()); input.Add(new UnityEngine.InputSystem.Mouse());
         }
 
         public static IEnumerable<GameObject> AllObjects() => GameObject.all.Where(g => !g.destroyed).ToArray();
