@@ -89,6 +89,7 @@ namespace GarvoRia.Player
             SensorParts(sensors, menu as GarvoRia.MainMenuController, menuRoot);
             var garage = Add(Root("Garage"), "GarageController");
             Set(garage, "panel", garagePanel); Set(garage, "playerRider", rider);
+            GaragePanel(garage, garagePanel);
             Set(menu, "menuRoot", menuRoot); Set(menu, "hudCanvas", hud);
             Set(menu, "sensorsPanel", sensors); Set(menu, "profilePanel", profile); Set(menu, "optionsPanel", options);
             Set(menu, "workoutsPanel", workouts); Set(menu, "garagePanel", garagePanel);
@@ -101,11 +102,16 @@ namespace GarvoRia.Player
             Card(content, "CardGaraz", "GARAŻ", Call(garage, "UiToggle"));
             Card(content, "BtnJedzTeraz", "JEDŹ TERAZ", Call(menu, "UiFreeRide"));
             Card(content, "BtnWybierzTrase", "WYBIERZ TRASĘ", () => routesPanel.SetActive(true));
+            var bar = Add(Ui("BottomBar", content.transform), "MenuBottomBar");  // the old status bar, which the new home page reads
+            foreach (var f in new[] { "onlineText", "eventLabel", "eventText", "weatherLabel", "weatherText" })
+                Set(bar, f, Ui(f, bar.transform).AddComponent<TextMeshProUGUI>());
 
             Add(Root("LoginGate"), "LoginGate");
-            var music = Root("MenuMusic"); music.AddComponent<AudioSource>(); Add(music, "MenuMusic");
-            var radio = Root("RideRadio"); radio.AddComponent<AudioSource>(); Add(radio, "RideRadio");
-            Add(Root("RideAudio"), "RideAudio");
+            var music = Root("MenuMusic"); music.AddComponent<AudioSource>();
+            var radio = Root("RideRadio"); radio.AddComponent<AudioSource>();
+            // The volume sliders of the old options panel, which the new settings page moves.
+            foreach (var c in new[] { Add(music, "MenuMusic"), Add(radio, "RideRadio"), Add(Root("RideAudio"), "RideAudio") })
+                Set(c, "slider", Ui(c.GetType().Name + "Slider", options.transform).AddComponent<Slider>());
             Add(Root("UiEscapeRouter"), "UiEscapeRouter");
 
             foreach (var c in parts) Wire(c);
@@ -145,6 +151,33 @@ namespace GarvoRia.Player
             T(menu.btRowTemplate, "Act", "POŁĄCZ");
             menu.btRowTemplate.SetActive(false);
             menu.btListPanel.SetActive(false);
+        }
+
+        // The old garage panel the new page reads: tab chips (T, S) calling the tab methods, the list head, the rows and their template.
+        static void GaragePanel(Component garage, GameObject panel)
+        {
+            string[] tabs = { "Stroj", "Kask", "Skora", "Rower", "Kola" }, names = { "STRÓJ", "KASK", "SKÓRA", "ROWER", "KOŁA" };
+            string[] imgs = { "tabZawodnikImg", "tabKaskImg", "tabSkoraImg", "tabRowerImg", "tabKolaImg" };
+            for (int i = 0; i < 5; i++)
+            {
+                var chip = Ui("Tab" + tabs[i], panel.transform);
+                var bt = chip.AddComponent<Button>();
+                Set(garage, imgs[i], bt.targetGraphic = chip.AddComponent<Image>());
+                bt.onClick.AddPersistentListener(garage, "UiTab" + tabs[i]);
+                Ui("T", chip.transform).AddComponent<TextMeshProUGUI>().text = names[i];
+                Ui("S", chip.transform).AddComponent<TextMeshProUGUI>();
+            }
+            Set(garage, "listHead", Ui("ListHead", panel.transform).AddComponent<TextMeshProUGUI>());
+            var content = (RectTransform)Ui("Content", panel.transform).transform;
+            content.anchorMin = content.anchorMax = new Vector2(0.5f, 1f); content.sizeDelta = new Vector2(500f, 0f);
+            Set(garage, "contentRoot", content);
+            var row = Ui("Row", content);
+            var rt = (RectTransform)row.transform;
+            rt.anchorMin = rt.anchorMax = rt.pivot = new Vector2(0.5f, 1f); rt.sizeDelta = new Vector2(500f, 44f);
+            row.AddComponent<Button>().targetGraphic = row.AddComponent<Image>();
+            Ui("Label", row.transform).AddComponent<TextMeshProUGUI>();
+            row.SetActive(false);
+            Set(garage, "rowTemplate", row);
         }
 
         static GameObject Root(string name)
