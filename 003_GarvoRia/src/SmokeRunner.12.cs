@@ -7,18 +7,9 @@ using UnityEngine;
 
 namespace GarvoRia
 {
-    /// Wspólne kroki automatu: wybór trasy z czekaniem, klip podjazdu, pomocnicze reel/fps/lookshot.
+    /// Wspólne kroki automatu: wybór trasy z czekaniem, pomocnicze reel/fps/lookshot.
     public partial class SmokeRunner : MonoBehaviour
     {
-        class ReelRival { public int id; public string name, suit; public float dd, dv, wkg; public bool run, kobieta;
-            /// <summary>Wygląd rywala: "-" = świadomie puste → "".</summary>
-            public System.Collections.Generic.Dictionary<string, string> wyg;
-            /// <summary>
-            /// A missing or empty entry falls back to def. The value "-" means deliberately blank
-            /// and returns "".
-            /// </summary>
-            public string W(string k, string def) { string v; return wyg != null && wyg.TryGetValue(k, out v) && v != "" ? (v == "-" ? "" : v) : def; } }
-
         /// Wybór trasy i czekanie (do limit s), aż trasa stoi, a rider jest na jej osi — jak w teście dymnym.
         IEnumerator SelectWait(RouteManager rm, int i, float limit)
         {
@@ -33,66 +24,6 @@ namespace GarvoRia
                 yield return null;
             }
             Debug.LogWarning($"[smoke] trasa #{i} nie wczytała się w {limit:F0} s");
-        }
-
-        /// Klip 24 kl./s najtrudniejszego podjazdu trasy clipRoute: klatki PNG w persistentDataPath/clip.
-        IEnumerator ClipRoutine()
-        {
-            const float ClipFps = 24f;
-            Screen.SetResolution(1920, 1080, FullScreenMode.Windowed);
-            yield return new WaitForSeconds(3f);
-            var rm = FindFirstObjectByType<RouteManager>();
-            if (rm == null) { Debug.LogError("[klip] brak RouteManagera"); Application.Quit(1); yield break; }
-            var menuC = FindFirstObjectByType<MainMenuController>(FindObjectsInactive.Include);
-            if (menuC != null) menuC.UiFreeRide();
-            var hud = GameObject.Find("HudCanvas"); if (hud != null) hud.SetActive(false);
-            yield return new WaitForSeconds(1.5f);
-            int routeIndex = Mathf.Clamp(clipRoute, 0, (rm.routeIds?.Length ?? 1) - 1);
-            yield return SelectWait(rm, routeIndex, 60f);
-            var rider = rm.rider; var path = rm.CurrentPath;
-            if (rider == null || path == null) { Debug.LogError("[klip] brak ridera/trasy"); Application.Quit(1); yield break; }
-            // rowerzystę przesuwa tylko Ustaw
-            path.Build(); rider.enabled = false;
-            var bs = rider.GetComponent<BikeSync>();
-            float len = path.TotalLength;
-            // Najtrudniejszy fragment: okno o największym przewyższeniu (próbka co 20 m, okno 50 próbek = 1 km).
-            int nS = Mathf.Max(2, Mathf.FloorToInt(len / 20f)), okno = 50, najIdx = 0; float[] hS = new float[nS];
-            for (int p = 0; p < nS; p++) hS[p] = path.SamplePos(p * 20f).y;
-            float najTrudna = float.NegativeInfinity;
-            for (int p = 0; p + okno < nS; p++) { float dh = hS[p + okno] - hS[p]; if (dh > najTrudna) { najTrudna = dh; najIdx = p; } }
-            // 120 m przed i za podjazdem; 0,375 m na klatkę przy 24 kl./s = 9 m/s (jak overrideSpeed)
-            float startDist = Mathf.Max(0f, najIdx * 20f - 120f), km2 = Mathf.Min(len, (najIdx + okno) * 20f + 120f), step = 0.375f;
-            int frameCount = Mathf.CeilToInt((km2 - startDist) / step);
-            string folder = Path.Combine(Application.persistentDataPath, "clip");
-            Directory.CreateDirectory(folder);
-            Debug.Log($"[klip] trasa #{routeIndex} {len / 1000f:F2} km · podjazd km {startDist / 1000f:F2}–{km2 / 1000f:F2} " +
-                      $"(+{najTrudna:F0} m) · {frameCount} klatek @ {ClipFps:F0} fps = {frameCount / ClipFps:F0} s · {folder}");
-            if (bs != null) bs.overrideSpeed = 9f;
-            void Ustaw(float d) { path.Sample(d, out Vector3 pos, out Quaternion rot); rider.transform.position = pos + Vector3.up * rider.rideHeight; rider.transform.rotation = rot; }
-            Ustaw(startDist);
-            yield return new WaitForSeconds(2.5f);
-            // stała liczba klatek: czas gry rośnie o 1/24 s na klatkę, niezależnie od zapisu na dysk
-            Time.captureFramerate = Mathf.RoundToInt(ClipFps);
-            for (int frame = 0; frame < frameCount; frame++)
-            {
-                Ustaw(startDist + frame * step);
-                yield return new WaitForEndOfFrame();
-                var sv = ScreenCapture.CaptureScreenshotAsTexture();
-                File.WriteAllBytes(Path.Combine(folder, $"f_{frame:D5}.png"), sv.EncodeToPNG());
-                Destroy(sv);
-                if (frame % 240 == 0) Debug.Log($"[klip] klatka {frame}/{frameCount}");
-            }
-            Time.captureFramerate = 0;
-            Debug.Log("[klip] gotowe: " + frameCount + " klatek w " + folder);
-            yield return new WaitForSeconds(1f);
-            Application.Quit(0);
-        }
-
-        /// Średnie czasy jednej grupy klatek pomiaru fps (0 zwykłe, 1 długie, 2 pośrednie).
-        static string SkArg(int i, ref int[] skN, ref double[] skCpu, ref double[] skMain, ref double[] skWait, ref double[] skRend, ref double[] skGpu)
-        {
-            if (skN[i] <= 0) return "0 kl.";
-            return $"{skN[i]} kl. po {skCpu[i] / skN[i]:F1} ms (główny {skMain[i] / skN[i]:F1}, czekanie na obraz {skWait[i] / skN[i]:F1}, rysowanie {skRend[i] / skN[i]:F1}, karta {skGpu[i] / skN[i]:F1})";
         }
 
         /// Zasięg szczegółów na nagranie reel (reelZasieg: lodBias, trawa, drzewa, teren); 0 nic nie zmienia.
