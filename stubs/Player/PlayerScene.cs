@@ -107,6 +107,7 @@ namespace GarvoRia.Player
             var radio = Root("RideRadio"); radio.AddComponent<AudioSource>(); Add(radio, "RideRadio");
             Add(Root("RideAudio"), "RideAudio");
             Add(Root("UiEscapeRouter"), "UiEscapeRouter");
+            RiderParts(hud);
 
             foreach (var c in parts) Wire(c);
             foreach (var r in roots) r.SetActive(true);
@@ -145,6 +146,26 @@ namespace GarvoRia.Player
             T(menu.btRowTemplate, "Act", "POŁĄCZ");
             menu.btRowTemplate.SetActive(false);
             menu.btListPanel.SetActive(false);
+        }
+
+        // The riders list's row template and the rider card (GarvoRia/RIDER POPUP) on the HUD: avatar, name, meta, rank, four stats, live line, note.
+        static void RiderParts(GameObject hud)
+        {
+            var list = parts.OfType<GarvoRia.RidersList>().FirstOrDefault();
+            var pop = Add(hud, "RiderProfilePopup") as GarvoRia.RiderProfilePopup;
+            if (list == null || pop == null) return;
+            TMP_Text T(GameObject go, string name, string text = "") { var t = Ui(name, go.transform).AddComponent<TextMeshProUGUI>(); t.text = text; t.raycastTarget = false; return t; }
+            list.listRoot = (RectTransform)list.transform;
+            list.rowTemplate = Ui("Row", list.transform); list.rowTemplate.AddComponent<Button>(); list.rowTemplate.SetActive(false);
+            pop.root = Ui("RiderPopup", hud.transform);
+            pop.root.AddComponent<Button>().targetGraphic = pop.root.AddComponent<Image>();  // a tap on the backdrop closes it
+            var card = Ui("Card", pop.root.transform); card.AddComponent<Image>();
+            pop.avatarImg = Ui("Avatar", card.transform).AddComponent<RawImage>(); pop.avatarImg.raycastTarget = false;
+            pop.initials = T(card, "Initials"); pop.nameText = T(card, "Name"); pop.metaText = T(card, "Meta"); pop.rankText = T(card, "Rank");
+            pop.statVals = new[] { "FTP", "WAGA", "WZROST", "W/KG" }.Select((l, i) => { var st = Ui("Stat" + i, card.transform); T(st, "L", l); return T(st, "V"); }).ToArray();
+            var live = Ui("Live", card.transform); T(live, "LiveL", "TERAZ"); pop.liveText = T(live, "V");
+            pop.noteText = T(card, "Note");
+            pop.root.SetActive(false);
         }
 
         static GameObject Root(string name)

@@ -139,5 +139,101 @@ namespace GarvoRia.Tests
             Assert.True(Gra.Shows("ZAPISANO"), Gra.Do("screen"));
             Assert.True(File.Exists(Data("fit/20250410170000.fit")));
         }
+            // The Panel is already connected: the launcher's wait ends without starting another one.
+        [Fact]
+        public void A1_NoPanelIsStartedWhileOneIsConnected()
+        {
+            Gra.Start();
+            var bridge = UnityEngine.Object.FindFirstObjectByType<BridgeClient>();
+            Assert.True(Gra.Until(() => bridge.Connected));
+            Gra.Frames(160);   // past the launcher's 4 s
+            var tried = typeof(MostekLauncher).GetField("spawnAttempted", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            Assert.False((bool)tried.GetValue(UnityEngine.Object.FindFirstObjectByType<MostekLauncher>()));
+        }
+
+        // The ride start from the menu; the sensor gate comes first (the Panel may keep the trainer from an earlier test).
+        static void Jedz()
+        {
+            Gra.Do("tap Menu2/Rama/BlokLewy/Jedz");
+            Assert.True(Gra.Shows("StronaRower/Jedz"), Gra.Do("screen"));
+            Gra.Do("tap StronaRower/Jedz");
+            if (!Gra.Shows("Kafel_Trainer", 2f)) return;
+            Assert.DoesNotContain("WzrostGate", Gra.Do("screen"));
+            Gra.Do("tap Kafel_Trainer");
+            Assert.True(Gra.Shows("GARVORIA TRAINER (STAND-IN)"), Gra.Do("screen"));
+            Gra.Do("tap GARVORIA TRAINER (STAND-IN)");
+            Assert.True(Gra.Shows("GARVORIA TRAINER (STAND-IN) · FTMS"), Gra.Do("screen"));
+            Gra.Do("tap GOTOWE");
+            Gra.Do("tap Menu2/Rama/BlokLewy/Jedz");
+            Assert.True(Gra.Shows("StronaRower/Jedz"), Gra.Do("screen"));
+            Gra.Do("tap StronaRower/Jedz");
+        }
+
+        // An account without a height (ola): the start asks for it, the account keeps it, the ride goes on.
+        [Fact]
+        public void B2_TheHeightIsAskedOnceAndTheRideStarts()
+        {
+            Gra.Start();
+            var prof = Data("users/102/profile.json");
+            var was = File.ReadAllText(prof);
+            try
+            {
+                Gra.SignIn("ola", "bieg456");
+                Jedz();
+                Assert.True(Gra.Shows("PODAJ WZROST"), Gra.Do("screen"));
+                Gra.Do("type WzrostGate/WzrostCanvas/Card/Input 176");
+                Gra.Do("tap BtnOk");
+                Assert.True(Gra.Shows("TAK, 176 CM"), Gra.Do("screen"));
+                Gra.Do("tap BtnOk");
+                Assert.True(Gra.Shows("HudCanvas/hnHud"), Gra.Do("screen"));
+                Assert.Equal(176f, PlayerPrefs.GetFloat("bramevel.heightCm", 0f));
+                Assert.Contains("\"profileHeight\": 176", File.ReadAllText(prof));
+            }
+            finally { File.WriteAllText(prof, was); }
+        }
+
+        // The gate's branches: a height out of range stays in step 1; an account that already holds a height keeps it.
+        [Theory]
+        [InlineData("120", 0, "Wpisz wzrost w centymetrach, od 140 do 215.", 0f)]
+        [InlineData("176", 170, "WZROST JEST JUŻ NA KONCIE", 170f)]
+        public void B2_TheHeightGatesRules(string typed, int onAccount, string shows, float kept)
+        {
+            Gra.Start();
+            var prof = Data("users/102/profile.json");
+            var was = File.ReadAllText(prof);
+            File.WriteAllText(prof, was.Replace("\"profileHeight\": 0, \"heightLocked\": 0", $"\"profileHeight\": {onAccount}, \"heightLocked\": 1"));
+            try
+            {
+                Gra.SignIn("ola", "bieg456");
+                PlayerPrefs.DeleteKey("bramevel.heightCm");
+                bool done = false;
+                WzrostGate.Show(UnityEngine.Object.FindFirstObjectByType<BridgeClient>(), () => done = true);
+                Gra.Do("type WzrostGate/WzrostCanvas/Card/Input " + typed);
+                Gra.Do("tap BtnOk");
+                if (Gra.Shows("TAK, " + typed + " CM", 1f)) Gra.Do("tap BtnOk");
+                Assert.True(Gra.Shows(shows), Gra.Do("screen"));
+                Assert.Equal(kept, PlayerPrefs.GetFloat("bramevel.heightCm", 0f));
+                Assert.False(done);   // the start resumes only after the info is read
+            }
+            finally { File.WriteAllText(prof, was); }
+        }
+
+        // A rider of the ride, as the Panel sends the world: a tap on the row opens the card with the account's data.
+        [Fact]
+        public void B6_AnotherRidersCardDuringARide()
+        {
+            Gra.Start();
+            Gra.SignIn();
+            Jedz();
+            Assert.True(Gra.Shows("hnLista"), Gra.Do("screen"));
+            var bridge = UnityEngine.Object.FindFirstObjectByType<BridgeClient>();
+            const string world = "{\"type\":\"world\",\"total\":2,\"riders\":[{\"id\":7,\"userId\":102,\"name\":\"Ola N.\",\"d\":30,\"v\":8,\"power\":180,\"wkg\":3.1,\"sport\":\"bike\"}]}";
+            Assert.True(Gra.Until(() => { bridge.InjectLocal(world); return Gra.Do("screen").Contains("OLA N."); }), Gra.Do("screen"));
+            Gra.Do("tap OLA N.");
+            Assert.True(Gra.Shows("RiderPopup/Card/Name | text | OLA NOWAK"), Gra.Do("screen"));
+            var card = Gra.Do("screen");
+            Assert.Contains("KOBIETA   ·   GDAŃSK", card);
+            Assert.Contains("180 W", card);
+        }
     }
 }
