@@ -113,6 +113,7 @@ namespace GarvoRia.Player
             foreach (var c in new[] { Add(music, "MenuMusic"), Add(radio, "RideRadio"), Add(Root("RideAudio"), "RideAudio") })
                 Set(c, "slider", Ui(c.GetType().Name + "Slider", options.transform).AddComponent<Slider>());
             Add(Root("UiEscapeRouter"), "UiEscapeRouter");
+            RiderParts(hud);
 
             foreach (var c in parts) Wire(c);
             foreach (var r in roots) r.SetActive(true);
@@ -178,6 +179,26 @@ namespace GarvoRia.Player
             Ui("Label", row.transform).AddComponent<TextMeshProUGUI>();
             row.SetActive(false);
             Set(garage, "rowTemplate", row);
+        }
+
+        // The riders list's row template and the rider card (GarvoRia/RIDER POPUP) on the HUD: avatar, name, meta, rank, four stats, live line, note.
+        static void RiderParts(GameObject hud)
+        {
+            var list = parts.OfType<GarvoRia.RidersList>().FirstOrDefault();
+            var pop = Add(hud, "RiderProfilePopup") as GarvoRia.RiderProfilePopup;
+            if (list == null || pop == null) return;
+            TMP_Text T(GameObject go, string name, string text = "") { var t = Ui(name, go.transform).AddComponent<TextMeshProUGUI>(); t.text = text; t.raycastTarget = false; return t; }
+            list.listRoot = (RectTransform)list.transform;
+            list.rowTemplate = Ui("Row", list.transform); list.rowTemplate.AddComponent<Button>(); list.rowTemplate.SetActive(false);
+            pop.root = Ui("RiderPopup", hud.transform);
+            pop.root.AddComponent<Button>().targetGraphic = pop.root.AddComponent<Image>();  // a tap on the backdrop closes it
+            var card = Ui("Card", pop.root.transform); card.AddComponent<Image>();
+            pop.avatarImg = Ui("Avatar", card.transform).AddComponent<RawImage>(); pop.avatarImg.raycastTarget = false;
+            pop.initials = T(card, "Initials"); pop.nameText = T(card, "Name"); pop.metaText = T(card, "Meta"); pop.rankText = T(card, "Rank");
+            pop.statVals = new[] { "FTP", "WAGA", "WZROST", "W/KG" }.Select((l, i) => { var st = Ui("Stat" + i, card.transform); T(st, "L", l); return T(st, "V"); }).ToArray();
+            var live = Ui("Live", card.transform); T(live, "LiveL", "TERAZ"); pop.liveText = T(live, "V");
+            pop.noteText = T(card, "Note");
+            pop.root.SetActive(false);
         }
 
         static GameObject Root(string name)
