@@ -71,7 +71,7 @@ sealed class Jazda
         if (Grade > 0) Grade *= diff;
         if (stoi) { V = 0; P = 0; Cad = 0; }
         else if (Bieg) { V = 10 / 3.6; P = 0; Cad = 164; }
-        else if (ErgOn && ErgW > 0) { P = ErgW; Cad = KadencjaErg; V = Rownowaga(P, Grade); }
+        else if (ErgOn && ErgW > 0) { P = Math.Min(ErgW, 3.5 * kg); Cad = P < ErgW ? 50 : KadencjaErg; V = Rownowaga(P, Grade); }   // ponad 3,5 W/kg zawodnik nie utrzyma celu
         else
         {
             // Symulowany zawodnik kręci 88/min na wybranym biegu; opór trenażera (nachylenie) daje moc.

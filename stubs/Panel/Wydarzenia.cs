@@ -128,8 +128,8 @@ partial class Store
             foreach (var w in (e["waves"] as JsonArray)?.OfType<JsonObject>() ?? Enumerable.Empty<JsonObject>())
             {
                 long st = StartFali(w);
-                w.Remove("start_in_min"); w.Remove("limit");
                 w["label"] = Etykieta(w);
+                w.Remove("start_in_min"); w.Remove("limit");
                 w["start_ms"] = st;
                 string s = now < st - grid ? "upcoming" : now < st ? "grid" : now < st + cut ? "racing" : "closed";
                 stany.Add(s);

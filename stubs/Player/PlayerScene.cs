@@ -63,7 +63,7 @@ namespace GarvoRia.Player
 
             // HUD of the ride: off in the menu, MainMenuController turns it on for a ride.
             var hud = Canvas(Root("HudCanvas"), 10);
-            foreach (var n in new[] { "HudV3Controller", "WorkoutHud", "RideReport" }) Add(hud, n);
+            foreach (var n in new[] { "HudV3Controller", "WorkoutHud", "FtpTestHud", "RideReport" }) Add(hud, n);
             foreach (var n in new[] { "FreeRidePanelHud", "RidersList", "MinimapHud", "LiveGraph", "FtpResultPanel" }) Add(Ui(n, hud.transform), n);
             roots.Remove(hud);  // stays inactive
 
@@ -145,9 +145,9 @@ namespace GarvoRia.Player
             rt.sizeDelta = new Vector2(320f, 120f);
             int i = content.transform.childCount - 1;
             rt.anchoredPosition = new Vector2(-700f + 350f * (i % 5), 300f - 150f * (i / 5));
-            var bt = go.AddComponent<Button>();
-            bt.targetGraphic = go.AddComponent<Image>();
-            if (click != null) bt.onClick.AddListener(() => click());
+            var img = go.AddComponent<Image>();
+            // A card without a click (WYDARZENIA) gets its button from the game (EventsMenuCard).
+            if (click != null) { var bt = go.AddComponent<Button>(); bt.targetGraphic = img; bt.onClick.AddListener(() => click()); }
             var t = Ui("Label", go.transform).AddComponent<TextMeshProUGUI>();
             t.text = label;
             t.raycastTarget = false;
