@@ -65,6 +65,7 @@ namespace GarvoRia
         void Awake()
         {
             Current = this;
+            if (MenuNowe.Aktywne && GetComponent<RaportNowy>() == null) gameObject.AddComponent<RaportNowy>();
             if (panel == null) Zbuduj();
             panel.SetActive(false);
         }

@@ -65,6 +65,8 @@ namespace GarvoRia.Player
             var hud = Canvas(Root("HudCanvas"), 10);
             foreach (var n in new[] { "HudV3Controller", "WorkoutHud", "RideReport" }) Add(hud, n);
             foreach (var n in new[] { "FreeRidePanelHud", "RidersList", "MinimapHud", "LiveGraph", "FtpResultPanel" }) Add(Ui(n, hud.transform), n);
+            var pauza = Ui("MenuPanel", hud.transform); pauza.SetActive(false);  // the pause menu (PauzaNowa draws its look over it)
+            Set(hud.GetComponent(Game.GetType("GarvoRia.HudV3Controller")), "menuPanel", pauza);
             roots.Remove(hud);  // stays inactive
 
             // The menu: MenuRoot/Content with the old menu's cards (the new menu draws over them and clicks their buttons) and the panels.

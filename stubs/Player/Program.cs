@@ -24,6 +24,9 @@ namespace GarvoRia.Player
             string data = Environment.GetEnvironmentVariable("PLAYER_DATA");
             Application.SetPaths(string.IsNullOrEmpty(data) ? Path.Combine(Path.GetTempPath(), "GarvoRia-player") : Path.GetFullPath(data), AppContext.BaseDirectory);
             PlayerScene.Load();
+            // The bridge follows WEB_HOST_REDIRECT to the Panel stand-in (its WebSocket on the same port).
+            string redirect = Environment.GetEnvironmentVariable("WEB_HOST_REDIRECT");
+            if (!string.IsNullOrEmpty(redirect)) UnityEngine.Object.FindFirstObjectByType<GarvoRia.BridgeClient>().url = "ws" + redirect.TrimEnd('/').Substring(4) + "/mostek";
             new Thread(ReadCommands) { IsBackground = true }.Start();
             var clock = Stopwatch.StartNew();
             long frame = 0;
