@@ -225,7 +225,8 @@ namespace GarvoRia
             Wlacz(closeBtn, !meta && decyzja);
             Wlacz(exportBtn, !meta && NowyProbki.Count > 1);
             bool opinia = !meta && !FeedbackDone;
-            if (feedbackInput != null && feedbackInput.gameObject.activeSelf != opinia) feedbackInput.gameObject.SetActive(opinia);
+            // Pole zostaje po wysłaniu (RaportNowy pokazuje pod nim stan opinii); gaśnie tylko przycisk.
+            if (feedbackInput != null && feedbackInput.gameObject.activeSelf != !meta) feedbackInput.gameObject.SetActive(!meta);
             Wlacz(feedbackSendBtn, opinia && !FeedbackBusy);
             if (feedbackHint != null) feedbackHint.text = FeedbackStatus.Length > 0 ? FeedbackStatus : "Do " + OpiniaMaks + " znaków — co byś zmienił?";
             var t = feedbackSendBtn != null ? feedbackSendBtn.GetComponentInChildren<TMP_Text>(true) : null;

@@ -120,6 +120,7 @@ sealed class Mostek
                     JsonObject tel;
                     lock (lk) tel = j.Krok(zrodlo, St("hr") == "connected");
                     await Wszystkim(tel);
+                    await Wszystkim(store.Swiat(j));
                     if (j.Finished) await Koniec(true);
                 }
                 if (n % 2 == 0) await Wszystkim(Urzadzenia());

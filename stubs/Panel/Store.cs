@@ -223,6 +223,7 @@ sealed partial class Store
         r.Remove("type");
         r["rideId"] = id; r["name"] = string.IsNullOrEmpty(tytul) ? j.Str("routeName") : tytul; r["routeId"] = j.Str("routeId");
         r["date"] = j.Start.ToLocalTime().ToString("yyyy-MM-dd HH:mm"); r["startUtc"] = j.Start.ToString("o");
+        r["startM"] = j.Num("startM", 0); r["kg"] = j.Kg;
         r["sport"] = j.Bieg ? "run" : "bike"; r["kcal"] = Math.Round(N(wynik, "avgW") * N(wynik, "timeSec") / 1000);
         if (j.FtpMark > 0) r["ftpW"] = j.FtpMark;
         r["samples"] = new JsonArray(j.Probki.Select(s => (JsonNode)new JsonArray(s.t, s.power, s.hr, s.cadence, Math.Round(s.speed, 3), Math.Round(s.dist, 1), Math.Round(s.alt, 1))).ToArray());
@@ -277,6 +278,7 @@ sealed partial class Store
         string p = (path ?? "").Split('?')[0].Trim('/'), q = path != null && path.Contains('?') ? path[(path.IndexOf('?') + 1)..] : "";
         if (p.Contains("..") || q.Contains("..") || q.Contains('/')) return (400, "{\"code\":\"bad_path\"}");
         if (Wydarzenie(method, p, q, body) is (int, string) wyd) return wyd;
+        if (method == "GET" && Duch(p, q) is (int, string) duch) return duch;
         string klucz = q == "" ? p : p + "@" + q;
         if (method == "GET")
         {

@@ -65,6 +65,8 @@ namespace GarvoRia.Player
             var hud = Canvas(Root("HudCanvas"), 10);
             foreach (var n in new[] { "HudV3Controller", "WorkoutHud", "RideReport" }) Add(hud, n);
             foreach (var n in new[] { "FreeRidePanelHud", "RidersList", "MinimapHud", "LiveGraph", "FtpResultPanel" }) Add(Ui(n, hud.transform), n);
+            var lista = hud.transform.Find("RidersList").GetComponent(Game.GetType("GarvoRia.RidersList"));  // the riders list: its rows and their template
+            Set(lista, "listRoot", lista.transform); Set(lista, "rowTemplate", Ui("Row", lista.transform)); lista.transform.Find("Row").gameObject.SetActive(false);
             var pauza = Ui("MenuPanel", hud.transform); pauza.SetActive(false);  // the pause menu (PauzaNowa draws its look over it)
             Set(hud.GetComponent(Game.GetType("GarvoRia.HudV3Controller")), "menuPanel", pauza);
             roots.Remove(hud);  // stays inactive
