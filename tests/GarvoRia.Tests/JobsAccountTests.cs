@@ -155,8 +155,8 @@ namespace GarvoRia.Tests
         static void Jedz()
         {
             Gra.Do("tap Menu2/Rama/BlokLewy/Jedz");
-            Assert.True(Gra.Shows("StronaRower/Jedz"), Gra.Do("screen"));
-            Gra.Do("tap StronaRower/Jedz");
+            Assert.True(Gra.Shows("StronaRower/BlokPrawy/Jedz"), Gra.Do("screen"));
+            Gra.Do("tap StronaRower/BlokPrawy/Jedz");
             if (!Gra.Shows("Kafel_Trainer", 2f)) return;
             Assert.DoesNotContain("WzrostGate", Gra.Do("screen"));
             Gra.Do("tap Kafel_Trainer");
@@ -165,8 +165,8 @@ namespace GarvoRia.Tests
             Assert.True(Gra.Shows("GARVORIA TRAINER (STAND-IN) · FTMS"), Gra.Do("screen"));
             Gra.Do("tap GOTOWE");
             Gra.Do("tap Menu2/Rama/BlokLewy/Jedz");
-            Assert.True(Gra.Shows("StronaRower/Jedz"), Gra.Do("screen"));
-            Gra.Do("tap StronaRower/Jedz");
+            Assert.True(Gra.Shows("StronaRower/BlokPrawy/Jedz"), Gra.Do("screen"));
+            Gra.Do("tap StronaRower/BlokPrawy/Jedz");
         }
 
         // An account without a height (ola): the start asks for it, the account keeps it, the ride goes on.

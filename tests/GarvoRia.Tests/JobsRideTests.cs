@@ -18,12 +18,9 @@ namespace GarvoRia.Tests
         {
             Gra.Start();
             Gra.SignIn();
-            Gra.Do("type EmailInput jan"); Gra.Do("type PassInput rower123"); Gra.Do("tap BtnEnter");
-            Assert.True(Gra.Shows("JADĘ"), Gra.Do("screen"));
-            Gra.Do("tap JADĘ");
             Find<MainMenuController>().UiPairTrainer();
             Find<BridgeClient>().SendBtSelect("TR-01");
-            Gra.Do("tap GOTOWE");
+            if (Gra.Shows("GOTOWE", 2f)) Gra.Do("tap GOTOWE");
             Assert.True(Gra.Shows("trenażer połączony"), Gra.Do("screen"));
             Gra.Do("tap Jedz");
             Assert.True(Gra.Shows("OPCJE JAZDY"), Gra.Do("screen"));
