@@ -2,20 +2,23 @@
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json.Nodes;
+using GarvoRia.Core;
 
 namespace Panel;
 
 sealed class Mostek
 {
     public const string Wersja = "1.1.6";
-    sealed record Urz(string Id, string Rodzaj, string Nazwa, string Typ);
+    sealed record Urz(string Id, string Rodzaj, string Nazwa, string Typ, int Poziomy = 0);
     // Urządzenia zastępcze widoczne w skanowaniu; symulator panelu zgłasza się osobno jako SIM.
     static readonly Urz[] Skan =
     {
         new("TR-01", "trainer", "GARVORIA TRAINER (STAND-IN)", "FTMS"),
         new("HR-01", "hr", "HR STRAP (STAND-IN)", "BLE"),
         new("CAD-01", "cadence", "CADENCE SENSOR (STAND-IN)", "BLE"),
+        new("TR-02", "trainer", "ICONSOLE BIKE (STAND-IN)", "FTMS", 16),
         new("TM-01", "run", "TREADMILL (STAND-IN)", "TREADMILL"),
+        new("RSC-01", "run", "FOOT POD (STAND-IN)", "RSC"),
     };
 
     readonly Store store;
@@ -25,6 +28,9 @@ sealed class Mostek
     readonly Dictionary<string, Urz> wybrane = new();
     bool sim;
     string ctrlMode = "", runCal = "";
+    // Bieżnia, na której biegnie zastępczy biegacz (linia „treadmill KMH” na wejściu panelu); czujnik na but zaniża o 6 %.
+    public double BiezniaKmh;
+    const double PodWsp = 0.94;
     JsonObject cfg;
     Jazda jazda, ostatnia;
     JsonObject ostatniWynik;
@@ -89,23 +95,36 @@ sealed class Mostek
         Urz tr = wybrane.GetValueOrDefault("trainer"), hr = wybrane.GetValueOrDefault("hr"), cad = wybrane.GetValueOrDefault("cadence"), run = wybrane.GetValueOrDefault("run");
         bool trOk = St("trainer") == "connected";
         var j = jazda ?? ostatnia;
+        int poziomy = sim ? 0 : tr?.Poziomy ?? 0;
+        string tryb = ctrlMode != "" ? ctrlMode : poziomy > 0 ? "level" : "sim";
+        double bieg = j != null && j.Bieg ? j.V * 3.6 : BiezniaKmh, surowa = run?.Typ == "RSC" || sim ? bieg * PodWsp : -1;
         return new JsonObject
         {
             ["type"] = "devices", ["panelVersion"] = Wersja, ["rideOpts"] = 1, ["kilka"] = 1, ["woSkip"] = 1, ["pauseBtn"] = 1, ["run"] = 1, ["kroki"] = 1,
             ["trainerStatus"] = St("trainer"), ["trainerName"] = sim ? "SYMULATOR" : tr?.Nazwa ?? "", ["trainerKind"] = sim ? "SIM" : tr?.Typ ?? "",
-            ["trainerCtrl"] = trOk ? "ok" : "", ["trainerErg"] = trOk ? "yes" : "", ["trainerCtrlMode"] = trOk ? (ctrlMode == "" ? "sim" : ctrlMode) : "",
-            ["trainerCtrlPref"] = ctrlMode, ["trainerCadence"] = trOk,
+            ["trainerCtrl"] = trOk ? "ok" : "", ["trainerErg"] = trOk ? "yes" : "", ["trainerCtrlMode"] = trOk ? tryb : "",
+            ["trainerCtrlPref"] = ctrlMode, ["trainerCadence"] = trOk, ["trainerLevelBike"] = trOk && poziomy > 0, ["trainerLevelMax"] = poziomy,
+            ["trainerLevel"] = trOk && tryb == "level" ? Math.Clamp(Math.Round((j?.Gear ?? 12) * poziomy / 24.0 + (j?.Grade ?? 0) * 50), 1, poziomy) : -1,
             ["hrStatus"] = St("hr"), ["hrName"] = hr?.Nazwa ?? "", ["hrKind"] = hr?.Typ ?? "",
             ["cadenceStatus"] = St("cadence"), ["cadenceName"] = cad?.Nazwa ?? "", ["cadenceKind"] = cad?.Typ ?? "",
             ["runStatus"] = St("run"), ["runName"] = sim ? "SYMULATOR BIEŻNI" : run?.Nazwa ?? "", ["runKind"] = sim ? "SIM" : run?.Typ ?? "",
-            ["runCal"] = runCal, ["runCalOk"] = runCal != "" ? 1 : 0,
+            ["runCal"] = runCal, ["runCalOk"] = 1, ["runRawKmh"] = St("run") == "connected" ? Math.Round(surowa, 2) : -1,
             ["krokiStatus"] = St("kroki"), ["controllerStatus"] = St("controller"),
             ["hasLive"] = true, ["powerW"] = Math.Round(j?.P ?? 0), ["cadenceRpm"] = Math.Round(j?.Cad ?? 0), ["hrBpm"] = j?.Hr ?? -1,
-            ["runSpeedKmh"] = j != null && j.Bieg ? Math.Round(j.V * 3.6, 1) : 0, ["runSpm"] = j != null && j.Bieg ? j.Cad : 0,
+            ["runSpeedKmh"] = Math.Round(surowa >= 0 ? KalibracjaBiegu.Zastosuj(surowa / 3.6, KalibracjaBiegu.Wczytaj(runCal)) * 3.6 : bieg, 1), ["runSpm"] = j != null && j.Bieg ? j.Cad : 0,
         };
     }
 
     // Co sekundę: krok jazdy i telemetria; co 2 s stan urządzeń.
+    // Linia na wejściu panelu: „treadmill KMH” ustawia bieżnię (i od razu wysyła stan urządzeń).
+    public Task Linia(string l)
+    {
+        var p = l.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (p.Length == 2 && p[0] == "treadmill" && double.TryParse(p[1], System.Globalization.CultureInfo.InvariantCulture, out double v)) BiezniaKmh = Math.Max(0, v);
+        else Console.WriteLine("[panel] input: treadmill KMH");
+        return Wszystkim(Urzadzenia());
+    }
+
     async Task Tik()
     {
         for (long n = 0; ; n++)

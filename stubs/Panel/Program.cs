@@ -22,4 +22,5 @@ app.Run(async ctx =>
     else await store.Http(ctx);
 });
 Console.WriteLine($"[panel] stand-in panel on ws://127.0.0.1:{port}/mostek and http://127.0.0.1:{port}, data {store.Dir}");
+_ = Task.Run(async () => { for (string l; (l = Console.ReadLine()) != null;) await mostek.Linia(l); });
 app.Run();
