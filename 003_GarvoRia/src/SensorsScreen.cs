@@ -614,6 +614,7 @@ namespace GarvoRia
         static void MinimizeGameWindow()
         {
             // Zwiń okno gry, żeby było widać okno czujników.
+            if (Application.platform != RuntimePlatform.WindowsPlayer) return; // user32 jest tylko na Windows
             ShowWindow(GetActiveWindow(), 6); // SW_MINIMIZE
         }
 

@@ -13,6 +13,10 @@ namespace GarvoRia.Tests
         public static readonly int Port = int.Parse(Environment.GetEnvironmentVariable("GARVORIA_TEST_PORT") ?? "7391");
         public static string PanelData { get; private set; }
         static bool panel;
+        static StreamWriter panelIn;
+
+        // A line on the Panel's standard input (e.g. "treadmill 8").
+        public static void Panel(string line) => panelIn.WriteLine(line);
 
         public static void Start()
         {
@@ -36,6 +40,9 @@ namespace GarvoRia.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(to));
                 File.Copy(f, to);
             }
+            var pipe = new System.IO.Pipes.AnonymousPipeServerStream(System.IO.Pipes.PipeDirection.Out);
+            Console.SetIn(new StreamReader(new System.IO.Pipes.AnonymousPipeClientStream(System.IO.Pipes.PipeDirection.In, pipe.ClientSafePipeHandle)));
+            panelIn = new StreamWriter(pipe) { AutoFlush = true };
             var main = System.Reflection.Assembly.Load("Panel").EntryPoint;
             new Thread(() => main.Invoke(null, new object[] { new[] { "--port", Port.ToString(), "--data", PanelData } })) { IsBackground = true }.Start();
             for (int i = 0; i < 200; i++)

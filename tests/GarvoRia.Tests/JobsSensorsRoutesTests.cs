@@ -20,7 +20,23 @@ namespace GarvoRia.Tests
             Assert.True(Gra.Shows(dyscyplina), Gra.Do("screen"));
             Gra.Do("tap " + dyscyplina);
             Assert.True(Gra.Shows("Kafel_Trainer"), Gra.Do("screen"));
+            Gra.Frames(100);  // a device the Panel still holds: the game drops a pair click in its first 3 s
             return UnityEngine.Object.FindFirstObjectByType<BridgeClient>();
+        }
+
+        static void Sekundy(int n) { for (int i = 0; i < n; i++) PlayerHost.Frame(1f); }
+
+        // The tile's list, the device's row, until the tile shows it connected; the list closed.
+        static void Paruj(string kafel)
+        {
+            string nazwa = kafel.Split(" · ")[0];
+            Gra.Do("tap Kafel_Trainer");
+            Assert.True(Gra.Until(() =>
+            {
+                string s = Gra.Do("screen");
+                if (s.Contains("N | text | " + nazwa + "\n")) Gra.Do("tap " + nazwa);
+                return s.Contains("Urz | text | " + kafel) && !s.Contains("ZAMKNIJ LISTĘ");
+            }), Gra.Do("screen"));
         }
 
         static void TrasyJazdy()
@@ -76,6 +92,53 @@ namespace GarvoRia.Tests
                 Gra.Until(() => bridge.TrainerKind != "SIM", 5f);
             }
             finally { File.WriteAllText(Config, cfg); }
+        }
+
+        // A bike with resistance levels: AUTO picks the level, TRYB OPORU cycles to the grade and back; ODBLOKUJ asks the panel for its window.
+        [Fact]
+        public void C2_ResistanceModeAndClickV2Unlock()
+        {
+            Wejdz();
+            Paruj("ICONSOLE BIKE (STAND-IN) · FTMS");
+            Assert.True(Gra.Shows("TRYB OPORU: POZIOM OPORU (AUTO) · TERAZ 8/16"), Gra.Do("screen"));
+            Gra.Do("tap Dodatki/D1");
+            Assert.True(Gra.Shows("TRYB OPORU: NACHYLENIE (RĘCZNIE)"), Gra.Do("screen"));
+            Gra.Do("tap Dodatki/D1");
+            Assert.True(Gra.Shows("TRYB OPORU: POZIOM OPORU (AUTO)"), Gra.Do("screen"));
+            string o = Gra.Do("tap ODBLOKUJ ZWIFT CLICK V2");
+            Assert.DoesNotContain("[exception]", o);
+            Assert.DoesNotContain("Okno czujników nie działa", Gra.Do("screen"));
+        }
+
+        // The player sets the treadmill as the game asks (or leaves it at the first speed): three 40 s segments against the foot pod.
+        [Theory]
+        [InlineData(true, "KALIBRACJA ZAPISANA")]
+        [InlineData(false, "KALIBRACJA PRZERWANA")]
+        public void C3_CalibrateTheFootPod(bool ustawia, string wynik)
+        {
+            Wejdz("BIEGNĘ");
+            Paruj("FOOT POD (STAND-IN) · czujnik biegowy");
+            Assert.True(Gra.Shows("KALIBRUJ BIEŻNIĘ"), Gra.Do("screen"));
+            Gra.Do("tap Dodatki/D2");
+            Assert.True(Gra.Shows("KALIBRACJA BIEŻNI"), Gra.Do("screen"));
+            Gra.Do("tap START");
+            Assert.True(Gra.Shows("KALIBRACJA 1/3"), Gra.Do("screen"));
+            string kmh = "6";
+            for (int i = 0; i < 3 && Gra.Do("screen").Contains("KALIBRACJA " + (i + 1) + "/3"); i++)
+            {
+                if (ustawia) kmh = System.Text.RegularExpressions.Regex.Match(Gra.Do("screen"), @"Ustaw bieżnię na (\d+) km/h").Groups[1].Value;
+                Sekundy(13);
+                for (int n = 0; n < 9; n++) { Gra.Panel("treadmill " + kmh); Gra.Until(() => false, 0.15f); }
+                Sekundy(28);
+            }
+            Assert.True(Gra.Shows(wynik, 3f), Gra.Do("screen"));
+            Gra.Panel("treadmill 0");
+            if (!ustawia) { Assert.DoesNotContain("skalibrowany", Gra.Do("screen")); return; }
+            Assert.True(Gra.Shows("czujnik biegowy · skalibrowany", 3f), Gra.Do("screen"));
+            Gra.Do("tap GOTOWE");
+            Gra.Do("tap Dodatki/D2");
+            Gra.Do("tap USUŃ KALIBRACJĘ");
+            Assert.True(Gra.Until(() => !Gra.Do("screen").Contains("skalibrowany"), 5f));
         }
 
         [Theory]
