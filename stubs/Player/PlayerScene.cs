@@ -63,8 +63,12 @@ namespace GarvoRia.Player
 
             // HUD of the ride: off in the menu, MainMenuController turns it on for a ride.
             var hud = Canvas(Root("HudCanvas"), 10);
-            foreach (var n in new[] { "HudV3Controller", "WorkoutHud", "RideReport" }) Add(hud, n);
-            foreach (var n in new[] { "FreeRidePanelHud", "RidersList", "MinimapHud", "LiveGraph", "FtpResultPanel" }) Add(Ui(n, hud.transform), n);
+            foreach (var n in new[] { "HudV3Controller", "WorkoutHud", "RideReport", "FtpTestHud", "FtpResultPanel" }) Add(hud, n);
+            foreach (var n in new[] { "FreeRidePanelHud", "RidersList", "MinimapHud", "LiveGraph" }) Add(Ui(n, hud.transform), n);
+            // The FTP result card FtpResultPanel shows: the number, the line under it, USTAW JAKO NOWE FTP.
+            var fr = hud.GetComponent(Game.GetType("GarvoRia.FtpResultPanel")); var wynik = Ui("FtpWynik", hud.transform); wynik.SetActive(false);
+            Set(fr, "panel", wynik); Set(fr, "ftpBig", Ui("FtpBig", wynik.transform).AddComponent<TextMeshProUGUI>());
+            Set(fr, "subText", Ui("Sub", wynik.transform).AddComponent<TextMeshProUGUI>()); Card(wynik, "Apply", "USTAW JAKO NOWE FTP", Call(fr, "UiApply"));
             roots.Remove(hud);  // stays inactive
 
             // The menu: MenuRoot/Content with the old menu's cards (the new menu draws over them and clicks their buttons) and the panels.
