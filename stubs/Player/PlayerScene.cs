@@ -63,12 +63,15 @@ namespace GarvoRia.Player
 
             // HUD of the ride: off in the menu, MainMenuController turns it on for a ride.
             var hud = Canvas(Root("HudCanvas"), 10);
-            foreach (var n in new[] { "HudV3Controller", "WorkoutHud", "RideReport", "FtpTestHud", "FtpResultPanel" }) Add(hud, n);
+            foreach (var n in new[] { "HudV3Controller", "WorkoutHud", "RideReport", "FtpTestHud", "FtpResultPanel", "RiderProfilePopup" }) Add(hud, n);
             foreach (var n in new[] { "FreeRidePanelHud", "RidersList", "MinimapHud", "LiveGraph" }) Add(Ui(n, hud.transform), n);
             // The FTP result card FtpResultPanel shows: the number, the line under it, USTAW JAKO NOWE FTP.
             var fr = hud.GetComponent(Game.GetType("GarvoRia.FtpResultPanel")); var wynik = Ui("FtpWynik", hud.transform); wynik.SetActive(false);
             Set(fr, "panel", wynik); Set(fr, "ftpBig", Ui("FtpBig", wynik.transform).AddComponent<TextMeshProUGUI>());
             Set(fr, "subText", Ui("Sub", wynik.transform).AddComponent<TextMeshProUGUI>()); Card(wynik, "Apply", "USTAW JAKO NOWE FTP", Call(fr, "UiApply"));
+            // The rider card RidersList and Esc open: its root and the name on it.
+            var karta = Ui("KartaZawodnika", hud.transform); karta.SetActive(false); var rp = hud.GetComponent(Game.GetType("GarvoRia.RiderProfilePopup"));
+            Set(rp, "root", karta); Set(rp, "nameText", Ui("Nazwa", karta.transform).AddComponent<TextMeshProUGUI>());
             roots.Remove(hud);  // stays inactive
 
             // The menu: MenuRoot/Content with the old menu's cards (the new menu draws over them and clicks their buttons) and the panels.
