@@ -66,6 +66,12 @@ namespace GarvoRia.Player
             foreach (var n in new[] { "HudV3Controller", "WorkoutHud", "FtpTestHud", "RideReport" }) Add(hud, n);
             foreach (var n in new[] { "FreeRidePanelHud", "RidersList", "MinimapHud", "LiveGraph", "FtpResultPanel" }) Add(Ui(n, hud.transform), n);
             roots.Remove(hud);  // stays inactive
+            // The FTP test's result card (FtpResultPanel's inspector fields): the card, the big number, the apply button.
+            var fr = hud.GetComponentInChildren<GarvoRia.FtpResultPanel>(true);
+            var frCard = Ui("Karta", fr.transform); frCard.SetActive(false); Set(fr, "panel", frCard);
+            Set(fr, "ftpBig", Ui("FtpBig", frCard.transform).AddComponent<TextMeshProUGUI>());
+            var frBtn = Ui("BtnApply", frCard.transform).AddComponent<Button>(); frBtn.targetGraphic = frBtn.gameObject.AddComponent<Image>(); frBtn.onClick.AddListener(fr.UiApply);
+            Set(fr, "applyBtn", frBtn); Set(fr, "applyLabel", Ui("Label", frBtn.transform).AddComponent<TextMeshProUGUI>());
 
             // The menu: MenuRoot/Content with the old menu's cards (the new menu draws over them and clicks their buttons) and the panels.
             var menuCanvas = Canvas(Root("MenuCanvas"), 0);

@@ -50,6 +50,45 @@ namespace GarvoRia.Tests
             Gra.Do("tap WYPISZ SIĘ");
             Assert.True(Gra.Shows("ZAPISZ SIĘ"));
         }
+
+        [Fact]
+        public void H1_UnlockWithACode_WrongRefused_RightShowsTheHiddenEvent()
+        {
+            Menu();
+            Gra.Do("tap Kafel_CardWydarzenia");
+            Assert.True(Gra.Shows("TRENING GRUPOWY LIGI"), Gra.Do("screen"));
+            Gra.Do("tap Wiersz_Wiersz2");   // WYDARZENIE NA KOD
+            Gra.Do("type PoleKodu ZLYKOD1"); Gra.Do("tap Sprawdz");
+            Assert.True(Gra.Shows("Nie ma etapu z takim kodem", 5f), Gra.Do("screen"));
+            Gra.Do("type PoleKodu K7RM3X"); Gra.Do("tap Sprawdz");
+            Assert.True(Gra.Shows("ETAP NA KOD"), Gra.Do("screen"));
+        }
+
+        [Fact]
+        public void I2_SegmentBoardListsItsTimes()
+        {
+            Menu();
+            SegmentsBootstrap.Screen.Open("petla_parkowa", "Pętla Parkowa");
+            Assert.True(Gra.Shows("7:41,2"), Gra.Do("screen"));
+        }
+
+        [Fact]
+        public void G4_FtpResultShownAndApplied_StoredLocallyAndOnTheAccount()
+        {
+            var bridge = Menu();
+            var sent = new System.Collections.Generic.List<string>();
+            bridge.OnSend += s => { if (s.Contains("wpsetprofile")) sent.Add(s); };
+            var panel = UnityEngine.Object.FindFirstObjectByType<FtpResultPanel>(FindObjectsInactive.Include);
+            panel.transform.root.gameObject.SetActive(true);   // the ride's HUD
+            FtpTestRun.Begin(FtpProtocol.Ftp20);
+            for (int s = 0; s < 2460; s++) FtpTestRun.Sample(s, 260f);
+            panel.ShowOutcome(FtpTestRun.Finish(2460, null));
+            FtpTestRun.End();
+            Assert.True(Gra.Shows("247 W"), Gra.Do("screen"));
+            Gra.Do("tap BtnApply");
+            Assert.Equal(247f, PlayerPrefs.GetFloat("bramevel.ftp", 0f));
+            Assert.True(Gra.Until(() => sent.Exists(s => s.Contains("247"))), string.Join("\n", sent));
+        }
     }
 
     public class FtpRulesTests
