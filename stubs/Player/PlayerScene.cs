@@ -90,6 +90,7 @@ namespace GarvoRia.Player
             var gear = Ui("CardGear", profile.transform); Ui("Bg", gear.transform).AddComponent<Image>(); Txt("Head", gear.transform);
             var options = Panel("OptionsPanel", null);
             var workouts = Panel("WorkoutsPanel", "WorkoutsScreen");
+            Add(Ui("ViewEditor", workouts.transform), "WorkoutEditor");   // the workout editor behind the KREATOR page
             var garagePanel = Panel("GaragePanel", null);
             var routesPanel = Panel("RoutesPanel", "RouteBrowser");
             SensorParts(sensors, menu as GarvoRia.MainMenuController, menuRoot);

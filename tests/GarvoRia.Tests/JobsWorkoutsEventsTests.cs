@@ -40,6 +40,28 @@ namespace GarvoRia.Tests
         }
 
         [Fact]
+        public void G2_WorkoutCreatedEditedDeleted()
+        {
+            var saves = new System.Collections.Generic.List<string>();
+            Menu().OnSend += s => { if (s.Contains("wpworkoutssave")) saves.Add(s); };
+            Gra.Do("tap Kafel_CardTreningi");
+            Assert.True(Gra.Shows("SWEET SPOT 2×8"));
+            Gra.Do("tap Nowy");
+            Assert.True(Gra.Shows("NOWY TRENING"), Gra.Do("screen"));
+            Gra.Do("tap Pal0"); Gra.Do("tap Zapisz");
+            Assert.True(Gra.Shows("MOJE  2"), Gra.Do("screen"));
+            Gra.Do("tap W_" + System.Linq.Enumerable.First(WorkoutLog.All(), w => w.name == "Trening").id);
+            Assert.True(Gra.Shows("1 blok"), Gra.Do("screen"));
+            Gra.Do("tap Edytuj"); Gra.Do("tap Pal3"); Gra.Do("tap Zapisz");
+            Assert.True(Gra.Shows("2 bloki"), Gra.Do("screen"));
+            Gra.Do("tap Usun");
+            Assert.True(Gra.Shows("USUNĄĆ TRENING?"), Gra.Do("screen"));
+            Gra.Do("tap InfoModalCanvas/SafeArea/Card/BtnOk");
+            Assert.True(Gra.Shows("MOJE  1"), Gra.Do("screen"));
+            Assert.Equal(3, saves.Count);   // created, edited, deleted: each time the list goes to the account
+        }
+
+        [Fact]
         public void H1_EventsListAndSignUp()
         {
             Menu();
