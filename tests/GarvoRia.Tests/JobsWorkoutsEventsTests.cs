@@ -62,6 +62,33 @@ namespace GarvoRia.Tests
         }
 
         [Fact]
+        public void H2_JoinAWaveAndRaceIt()
+        {
+            var bridge = Menu();
+            var plik = System.IO.Path.Combine(Gra.PanelData, "events.json");
+            var dane = System.IO.File.ReadAllText(plik);
+            long start = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 5000;   // a wave 5 s away: the grid is open
+            System.IO.File.WriteAllText(plik, dane.Replace("{ \"id\": \"f1\", \"start_in_min\": 20 }", "{ \"id\": \"f1\", \"start_ms\": " + start + " }").Replace("\"require_hr\": 1, \"allow_sim\": 1", "\"require_hr\": 0, \"allow_sim\": 1"));
+            try
+            {
+                bridge.SendBtSelect("TR-01");
+                Gra.Do("tap Kafel_CardWydarzenia");
+                Assert.True(Gra.Shows("TRENING GRUPOWY LIGI"), Gra.Do("screen"));
+                Gra.Do("tap Duzy");   // ZAPISZ SIĘ
+                Assert.True(Gra.Shows("WEJDŹ NA TRENING"), Gra.Do("screen"));
+                Gra.Do("tap Duzy");   // join: the wave's race, timed from its start gun
+                Assert.True(Gra.Shows("CZAS OD STRZAŁU"), Gra.Do("screen"));
+                Assert.True(Gra.Shows("WYŚCIG"));
+                UnityEngine.Object.FindFirstObjectByType<HudV3Controller>().UiAbort();   // off the route: DNF
+                Assert.True(Gra.Shows("ZEJŚĆ Z TRASY?"), Gra.Do("screen"));
+                Gra.Do("tap InfoModalCanvas/SafeArea/Card/BtnOk");
+                var dnf = System.IO.Path.Combine(Gra.PanelData, "events", "trening-panel", "dnf.json");
+                Assert.True(Gra.Until(() => System.IO.File.Exists(dnf) && System.IO.File.ReadAllText(dnf).Contains("zejscie")), Gra.Do("screen"));
+            }
+            finally { System.IO.File.WriteAllText(plik, dane); }
+        }
+
+        [Fact]
         public void H1_EventsListAndSignUp()
         {
             Menu();
@@ -109,7 +136,9 @@ namespace GarvoRia.Tests
             Assert.True(Gra.Shows("247 W"), Gra.Do("screen"));
             Gra.Do("tap BtnApply");
             Assert.Equal(247f, PlayerPrefs.GetFloat("bramevel.ftp", 0f));
-            Assert.True(Gra.Until(() => sent.Exists(s => s.Contains("247"))), string.Join("\n", sent));
+            var konto = System.IO.Path.Combine(Gra.PanelData, "users", "101", "profile.json");
+            try { Assert.True(Gra.Until(() => System.IO.File.ReadAllText(konto).Contains("\"profileFtp\": 247")), string.Join("\n", sent)); }
+            finally { bridge.SendWpSetProfile(PlayerPrefs.GetFloat("bramevel.weightKg", 0f), 230f); Gra.Until(() => System.IO.File.ReadAllText(konto).Contains("\"profileFtp\": 230")); }   // the account as other tests find it
         }
     }
 
