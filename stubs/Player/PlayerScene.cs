@@ -72,6 +72,12 @@ namespace GarvoRia.Player
             Set(fr, "panel", wynik); Set(fr, "ftpBig", Ui("FtpBig", wynik.transform).AddComponent<TextMeshProUGUI>());
             Set(fr, "subText", Ui("Sub", wynik.transform).AddComponent<TextMeshProUGUI>()); Card(wynik, "Apply", "USTAW JAKO NOWE FTP", Call(fr, "UiApply"));
             roots.Remove(hud);  // stays inactive
+            // The FTP test's result card (FtpResultPanel's inspector fields): the card, the big number, the apply button.
+            var fr = hud.GetComponentInChildren<GarvoRia.FtpResultPanel>(true);
+            var frCard = Ui("Karta", fr.transform); frCard.SetActive(false); Set(fr, "panel", frCard);
+            Set(fr, "ftpBig", Ui("FtpBig", frCard.transform).AddComponent<TextMeshProUGUI>());
+            var frBtn = Ui("BtnApply", frCard.transform).AddComponent<Button>(); frBtn.targetGraphic = frBtn.gameObject.AddComponent<Image>(); frBtn.onClick.AddListener(fr.UiApply);
+            Set(fr, "applyBtn", frBtn); Set(fr, "applyLabel", Ui("Label", frBtn.transform).AddComponent<TextMeshProUGUI>());
 
             // The menu: MenuRoot/Content with the old menu's cards (the new menu draws over them and clicks their buttons) and the panels.
             var menuCanvas = Canvas(Root("MenuCanvas"), 0);
@@ -90,6 +96,7 @@ namespace GarvoRia.Player
             var gear = Ui("CardGear", profile.transform); Ui("Bg", gear.transform).AddComponent<Image>(); Txt("Head", gear.transform);
             var options = Panel("OptionsPanel", null);
             var workouts = Panel("WorkoutsPanel", "WorkoutsScreen");
+            Add(Ui("ViewEditor", workouts.transform), "WorkoutEditor");   // the workout editor behind the KREATOR page
             var garagePanel = Panel("GaragePanel", null);
             var routesPanel = Panel("RoutesPanel", "RouteBrowser");
             SensorParts(sensors, menu as GarvoRia.MainMenuController, menuRoot);

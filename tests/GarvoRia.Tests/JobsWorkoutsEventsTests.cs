@@ -40,6 +40,55 @@ namespace GarvoRia.Tests
         }
 
         [Fact]
+        public void G2_WorkoutCreatedEditedDeleted()
+        {
+            var saves = new System.Collections.Generic.List<string>();
+            Menu().OnSend += s => { if (s.Contains("wpworkoutssave")) saves.Add(s); };
+            Gra.Do("tap Kafel_CardTreningi");
+            Assert.True(Gra.Shows("SWEET SPOT 2×8"));
+            Gra.Do("tap Nowy");
+            Assert.True(Gra.Shows("NOWY TRENING"), Gra.Do("screen"));
+            Gra.Do("tap Pal0"); Gra.Do("tap Zapisz");
+            Assert.True(Gra.Shows("MOJE  2"), Gra.Do("screen"));
+            Gra.Do("tap W_" + System.Linq.Enumerable.First(WorkoutLog.All(), w => w.name == "Trening").id);
+            Assert.True(Gra.Shows("1 blok"), Gra.Do("screen"));
+            Gra.Do("tap Edytuj"); Gra.Do("tap Pal3"); Gra.Do("tap Zapisz");
+            Assert.True(Gra.Shows("2 bloki"), Gra.Do("screen"));
+            Gra.Do("tap Usun");
+            Assert.True(Gra.Shows("USUNĄĆ TRENING?"), Gra.Do("screen"));
+            Gra.Do("tap InfoModalCanvas/SafeArea/Card/BtnOk");
+            Assert.True(Gra.Shows("MOJE  1"), Gra.Do("screen"));
+            Assert.Equal(3, saves.Count);   // created, edited, deleted: each time the list goes to the account
+        }
+
+        [Fact]
+        public void H2_JoinAWaveAndRaceIt()
+        {
+            var bridge = Menu();
+            var plik = System.IO.Path.Combine(Gra.PanelData, "events.json");
+            var dane = System.IO.File.ReadAllText(plik);
+            long start = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 5000;   // a wave 5 s away: the grid is open
+            System.IO.File.WriteAllText(plik, dane.Replace("{ \"id\": \"f1\", \"start_in_min\": 20 }", "{ \"id\": \"f1\", \"start_ms\": " + start + " }").Replace("\"require_hr\": 1, \"allow_sim\": 1", "\"require_hr\": 0, \"allow_sim\": 1"));
+            try
+            {
+                bridge.SendBtSelect("TR-01");
+                Gra.Do("tap Kafel_CardWydarzenia");
+                Assert.True(Gra.Shows("TRENING GRUPOWY LIGI"), Gra.Do("screen"));
+                Gra.Do("tap Duzy");   // ZAPISZ SIĘ
+                Assert.True(Gra.Shows("WEJDŹ NA TRENING"), Gra.Do("screen"));
+                Gra.Do("tap Duzy");   // join: the wave's race, timed from its start gun
+                Assert.True(Gra.Shows("CZAS OD STRZAŁU"), Gra.Do("screen"));
+                Assert.True(Gra.Shows("WYŚCIG"));
+                UnityEngine.Object.FindFirstObjectByType<HudV3Controller>().UiAbort();   // off the route: DNF
+                Assert.True(Gra.Shows("ZEJŚĆ Z TRASY?"), Gra.Do("screen"));
+                Gra.Do("tap InfoModalCanvas/SafeArea/Card/BtnOk");
+                var dnf = System.IO.Path.Combine(Gra.PanelData, "events", "trening-panel", "dnf.json");
+                Assert.True(Gra.Until(() => System.IO.File.Exists(dnf) && System.IO.File.ReadAllText(dnf).Contains("zejscie")), Gra.Do("screen"));
+            }
+            finally { System.IO.File.WriteAllText(plik, dane); }
+        }
+
+        [Fact]
         public void H1_EventsListAndSignUp()
         {
             Menu();
@@ -49,6 +98,47 @@ namespace GarvoRia.Tests
             Assert.True(Gra.Shows("jesteś na liście"), Gra.Do("screen"));
             Gra.Do("tap WYPISZ SIĘ");
             Assert.True(Gra.Shows("ZAPISZ SIĘ"));
+        }
+
+        [Fact]
+        public void H1_UnlockWithACode_WrongRefused_RightShowsTheHiddenEvent()
+        {
+            Menu();
+            Gra.Do("tap Kafel_CardWydarzenia");
+            Assert.True(Gra.Shows("TRENING GRUPOWY LIGI"), Gra.Do("screen"));
+            Gra.Do("tap Wiersz_Wiersz2");   // WYDARZENIE NA KOD
+            Gra.Do("type PoleKodu ZLYKOD1"); Gra.Do("tap Sprawdz");
+            Assert.True(Gra.Shows("Nie ma etapu z takim kodem", 5f), Gra.Do("screen"));
+            Gra.Do("type PoleKodu K7RM3X"); Gra.Do("tap Sprawdz");
+            Assert.True(Gra.Shows("ETAP NA KOD"), Gra.Do("screen"));
+        }
+
+        [Fact]
+        public void I2_SegmentBoardListsItsTimes()
+        {
+            Menu();
+            SegmentsBootstrap.Screen.Open("petla_parkowa", "Pętla Parkowa");
+            Assert.True(Gra.Shows("7:41,2"), Gra.Do("screen"));
+        }
+
+        [Fact]
+        public void G4_FtpResultShownAndApplied_StoredLocallyAndOnTheAccount()
+        {
+            var bridge = Menu();
+            var sent = new System.Collections.Generic.List<string>();
+            bridge.OnSend += s => { if (s.Contains("wpsetprofile")) sent.Add(s); };
+            var panel = UnityEngine.Object.FindFirstObjectByType<FtpResultPanel>(FindObjectsInactive.Include);
+            panel.transform.root.gameObject.SetActive(true);   // the ride's HUD
+            FtpTestRun.Begin(FtpProtocol.Ftp20);
+            for (int s = 0; s < 2460; s++) FtpTestRun.Sample(s, 260f);
+            panel.ShowOutcome(FtpTestRun.Finish(2460, null));
+            FtpTestRun.End();
+            Assert.True(Gra.Shows("247 W"), Gra.Do("screen"));
+            Gra.Do("tap BtnApply");
+            Assert.Equal(247f, PlayerPrefs.GetFloat("bramevel.ftp", 0f));
+            var konto = System.IO.Path.Combine(Gra.PanelData, "users", "101", "profile.json");
+            try { Assert.True(Gra.Until(() => System.IO.File.ReadAllText(konto).Contains("\"profileFtp\": 247")), string.Join("\n", sent)); }
+            finally { bridge.SendWpSetProfile(PlayerPrefs.GetFloat("bramevel.weightKg", 0f), 230f); Gra.Until(() => System.IO.File.ReadAllText(konto).Contains("\"profileFtp\": 230")); }   // the account as other tests find it
         }
     }
 
