@@ -67,15 +67,11 @@ namespace GarvoRia.Player
             foreach (var n in new[] { "FreeRidePanelHud", "RidersList", "MinimapHud", "LiveGraph" }) Add(Ui(n, hud.transform), n);
             var pauza = Ui("MenuPanel", hud.transform); pauza.SetActive(false);  // the pause menu (PauzaNowa draws its look over it)
             Set(hud.GetComponent(Game.GetType("GarvoRia.HudV3Controller")), "menuPanel", pauza);
-            // The FTP result card FtpResultPanel shows: the number, the line under it, USTAW JAKO NOWE FTP.
-            var fr = hud.GetComponent(Game.GetType("GarvoRia.FtpResultPanel")); var wynik = Ui("FtpWynik", hud.transform); wynik.SetActive(false);
-            Set(fr, "panel", wynik); Set(fr, "ftpBig", Ui("FtpBig", wynik.transform).AddComponent<TextMeshProUGUI>());
-            Set(fr, "subText", Ui("Sub", wynik.transform).AddComponent<TextMeshProUGUI>()); Card(wynik, "Apply", "USTAW JAKO NOWE FTP", Call(fr, "UiApply"));
             roots.Remove(hud);  // stays inactive
             // The FTP test's result card (FtpResultPanel's inspector fields): the card, the big number, the apply button.
             var fr = hud.GetComponentInChildren<GarvoRia.FtpResultPanel>(true);
             var frCard = Ui("Karta", fr.transform); frCard.SetActive(false); Set(fr, "panel", frCard);
-            Set(fr, "ftpBig", Ui("FtpBig", frCard.transform).AddComponent<TextMeshProUGUI>());
+            Set(fr, "ftpBig", Ui("FtpBig", frCard.transform).AddComponent<TextMeshProUGUI>()); Set(fr, "subText", Ui("Sub", frCard.transform).AddComponent<TextMeshProUGUI>());
             var frBtn = Ui("BtnApply", frCard.transform).AddComponent<Button>(); frBtn.targetGraphic = frBtn.gameObject.AddComponent<Image>(); frBtn.onClick.AddListener(fr.UiApply);
             Set(fr, "applyBtn", frBtn); Set(fr, "applyLabel", Ui("Label", frBtn.transform).AddComponent<TextMeshProUGUI>());
 
