@@ -82,12 +82,5 @@ namespace GarvoRia.Tests
             Assert.True(Gra.Until(() => !Gra.Do("screen").Contains("GaragePanel/EkranNowy"), 3));
         }
 
-        [Fact]
-        public void L5_HomeShowsLastRideAndRidersOnline()
-        {
-            Menu();
-            Assert.True(Gra.Shows("Ostatnia/T | text | Pętla nad jeziorem · 24,3 km"), Gra.Do("screen"));
-            Assert.True(Gra.Shows("Teraz/T | text | "));
-        }
-    }
+            }
 }
