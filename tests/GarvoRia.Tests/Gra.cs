@@ -61,6 +61,17 @@ namespace GarvoRia.Tests
 
         public static void Frames(int n) { for (int i = 0; i < n; i++) PlayerHost.Frame(1f / 30f); }
 
+        // A frame paced to real time, as the Player paces them: the game's clock keeps up with the Panel's.
+        static readonly System.Diagnostics.Stopwatch zegar = System.Diagnostics.Stopwatch.StartNew();
+        static double gra;
+        static void Klatka()
+        {
+            double teraz = zegar.Elapsed.TotalSeconds;
+            gra = Math.Max(gra + 1.0 / 30, teraz - 0.1);
+            if (gra > teraz) Thread.Sleep(TimeSpan.FromSeconds(gra - teraz));
+            PlayerHost.Frame(1f / 30f);
+        }
+
         // Frames until the condition holds, or the time (real seconds) runs out; replies from the Panel come in real time.
         public static bool Until(Func<bool> cond, float seconds = 15f)
         {
@@ -68,7 +79,7 @@ namespace GarvoRia.Tests
             while (sw.Elapsed.TotalSeconds < seconds)
             {
                 if (cond()) return true;
-                PlayerHost.Frame(1f / 30f);
+                Klatka();
                 Thread.Sleep(3);
             }
             return cond();
@@ -81,7 +92,7 @@ namespace GarvoRia.Tests
             var old = Console.Out;
             Console.SetOut(w);
             try { GarvoRia.Player.Program.Execute(line); } finally { Console.SetOut(old); }
-            Frames(2);
+            Klatka(); Klatka();
             return w.ToString();
         }
 

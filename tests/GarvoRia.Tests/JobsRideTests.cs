@@ -89,7 +89,7 @@ namespace GarvoRia.Tests
         {
             RideMenu();
             Go(1);
-            Assert.True(Gra.Shows("OLA NOWAK", 5), Gra.Do("screen"));
+            Assert.True(Gra.Shows("OLA NOWAK", 20), Gra.Do("screen"));
         }
 
         [Fact]
