@@ -266,7 +266,9 @@ namespace GarvoRia
             if (op.Length > 0) { FeedbackDone = true; FeedbackStatus = "Opinia wysłana razem z decyzją — dziękujemy!"; }
             if (zapis)
             {
+                var przed = KomunikatyJazdy.StanPrzed(Bieg);
                 RideLog.Record(Tytul(), NowyWynik.distanceM, NowyWynik.timeSec, NowyWynik.avgW, Bieg, PlayerPrefs.GetFloat("bramevel.weightKg", 0f));
+                KomunikatyJazdy.PoZapisie(przed, bridge != null ? bridge.routeId : "", Tytul(), NowyWynik, Bieg);
                 if (uploadText != null) uploadText.text = "• Zapisuję jazdę na koncie Ligi…";
             }
             else if (uploadText != null) uploadText.text = "• Jazda nie została zapisana.";

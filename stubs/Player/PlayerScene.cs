@@ -78,7 +78,7 @@ namespace GarvoRia.Player
             // The menu: MenuRoot/Content with the old menu's cards (the new menu draws over them and clicks their buttons) and the panels.
             var menuCanvas = Canvas(Root("MenuCanvas"), 0);
             var menuRoot = Ui("MenuRoot", menuCanvas.transform);
-            var menu = Add(menuRoot, "MainMenuController");
+            var menu = Add(menuCanvas, "MainMenuController");   // beside MenuRoot: it hides MenuRoot for a ride and hosts the after-ride checks
             var content = Ui("Content", menuRoot.transform);
             GameObject Panel(string name, string screen) { var p = Ui(name, menuRoot.transform); Add(p, screen); p.SetActive(false); return p; }
             var sensors = Panel("SensorsPanel", "SensorsScreen");
