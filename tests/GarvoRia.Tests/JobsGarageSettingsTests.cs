@@ -82,5 +82,108 @@ namespace GarvoRia.Tests
             Assert.True(Gra.Until(() => !Gra.Do("screen").Contains("GaragePanel/EkranNowy"), 3));
         }
 
+        // K1 owned items: the Panel's items index has kola_tecza and kola_zlote, jan's wardrobe grants only the first.
+        [Fact]
+        public void K1_OwnedItemIsListedWornAndSavedTheOtherStaysLocked()
+        {
+            Menu();
+            Gra.Do("tap Kafel_CardGaraz");
+            Assert.True(Gra.Shows("Panel/Naglowek | text | STRÓJ"), Gra.Do("screen"));
+            Gra.Do("tap Wiersz_Kat4");
+            Assert.True(Gra.Shows("KOŁA TĘCZA"), Gra.Do("screen"));
+            Assert.DoesNotContain("KOŁA ZŁOTE", Gra.Do("screen"));
+            Gra.Do("tap KOŁA TĘCZA");
+            Assert.Equal("p:kola_tecza", PlayerPrefs.GetString("bramevel.garage.kolam", ""));
+            Assert.True(Gra.Until(() => File.ReadAllText(Path.Combine(Gra.PanelData, "users/101/posted/ride/prefs.json")).Contains("p:kola_tecza")));
+        }
+
+        // The owned-items rule (the -garvoria-przedmioty-wszystkie dev switch stays off): wearable = in the index and owned.
+        [Theory]
+        [InlineData("kola_tecza", true)]    // indexed and owned
+        [InlineData("kola_zlote", false)]   // indexed, not owned
+        [InlineData("kola_brak", false)]    // owned, not in the index
+        public void K1_OnlyIndexedOwnedItemsAreWearable(string id, bool wearable)
+        {
+            Assert.DoesNotContain("-garvoria-przedmioty-wszystkie", Environment.GetCommandLineArgs());
+            Gra.Start();
+            PrzedmiotyZdalne.UstawPosiadane(new[] { "kola_tecza", "kola_brak" });
+            Assert.True(Gra.Until(() => PrzedmiotyZdalne.WpisDla("p:kola_zlote") != null), "no items index from the Panel");
+            Assert.Equal(wearable, PrzedmiotyZdalne.Dostepny("p:" + id));
+            Assert.Equal(wearable, PrzedmiotyZdalne.Lista(SlotPrzedmiotu.Kola, false).Exists(w => w.id == id));
+        }
+
+        // J1 save notice (KomunikatyZdarzen) and K1 new-wardrobe notice after the ride (WardrobeNews), marked seen on the account.
+        [Fact]
+        public void L6_K1_SaveStripThenNewItemNoticeLeadsToTheGarage()
+        {
+            JobsRideTests.RideToReport(1);
+            Gra.Do("tap ZAPISZ W LIDZE");
+            Assert.True(Gra.Shows("JAZDA ZAPISANA NA KONCIE LIGI"), Gra.Do("screen"));
+            Gra.Do("tap MENU GŁÓWNE");
+            Assert.True(Gra.Shows("NOWY PRZEDMIOT", 25), Gra.Do("screen"));
+            Assert.Contains("Masz nowy przedmiot: Koła tęcza.", Gra.Do("screen"));
+            Gra.Do("tap PRZEJDŹ DO GARAŻU");
+            Assert.True(Gra.Shows("Panel/Naglowek | text | KOŁA"), Gra.Do("screen"));
+            Assert.Contains("p:kola_tecza", PlayerPrefs.GetString("bramevel.u101.suitsSeen", ""));
+            Assert.True(Gra.Until(() => File.Exists(Path.Combine(Gra.PanelData, "users/101/posted/ride/wardrobe/seen.json"))
+                && File.ReadAllText(Path.Combine(Gra.PanelData, "users/101/posted/ride/wardrobe/seen.json")).Contains("p:kola_tecza")));
+        }
+
+        // Only fresh (is_new) items not seen on this device are announced; item ids get the "p:" prefix.
+        [Theory]
+        [InlineData(1, "", 1)]
+        [InlineData(0, "", 0)]
+        [InlineData(1, "p:kola_tecza", 0)]
+        public void K1_WardrobeNewsAnnouncesOnlyFreshUnseenItems(int isNew, string seen, int count)
+        {
+            var found = WardrobeNews.Parse("{\"ok\":true,\"items\":[{\"id\":\"kola_tecza\",\"label\":\"Koła tęcza\",\"is_new\":" + isNew + "}]}",
+                new HashSet<string> { seen });
+            Assert.Equal(count, found.Count);
+            Assert.All(found, f => Assert.Equal("p:kola_tecza", f.id));
+        }
+
+        // L6 in the menu: a new showcase card (the last visit saw none) and a lost crown, one card after the other.
+        [Fact]
+        public void L6_ShowcaseCardAndLostCrownShowInTheMenu()
+        {
+            Gra.Start();
+            PlayerPrefs.SetString("bramevel.u101.komGablota", "");   // the showcase as seen on the last visit: empty
+            Gra.SignIn();
+            Assert.True(Gra.Shows("NOWA KARTA W GABLOCIE", 30), Gra.Do("screen"));
+            Assert.Contains("PIERWSZA SETKA", Gra.Do("screen"));
+            Assert.True(Gra.Shows("ODEBRANO CI ZŁOTĄ KORONĘ", 30), Gra.Do("screen"));
+            Assert.Contains("PODJAZD W PARKU · KTOŚ POBIŁ TWÓJ CZAS · WSZECH CZASÓW", Gra.Do("screen"));
+        }
+
+        // L6 post-save: a saved 80 km ride takes jan's game counter past 100 km (PoZapisie); a new FTP is announced (NoweFtp).
+        [Fact]
+        public void L6_AfterSaveKmMilestoneAndNewFtp()
+        {
+            Gra.Start();
+            Gra.SignIn();
+            Assert.True(Gra.Until(() => RideLog.Xp > 0), "no stats from the account");
+            var raport = UnityEngine.Object.FindFirstObjectByType<RideReport>(FindObjectsInactive.Include);
+            raport.transform.root.gameObject.SetActive(true);   // the ride's HUD
+            raport.DebugWynik(new BridgeMsg { distanceM = 80000f, timeSec = 9000f, avgW = 180, completed = true }, new[] { 180f, 180f }, null, null);
+            Gra.Do("tap ZAPISZ W LIDZE");
+            Assert.True(Gra.Shows("PRZEJECHAŁEŚ 100 KM W GRZE"), Gra.Do("screen"));
+            KomunikatyJazdy.NoweFtp(250, 230f);
+            Assert.True(Gra.Shows("NOWE FTP USTAWIONE", 20), Gra.Do("screen"));
+        }
+
+        // The notices' queue: one card at the top at a time, first come first shown; the bottom strip plays alongside.
+        [Fact]
+        public void L6_TopNoticesQueueTheStripPlaysAlongside()
+        {
+            Gra.Start();
+            Komunikaty.Pokaz(new Komunikat { tytul = "PIERWSZA KARTA", jazda = false });
+            Komunikaty.Pokaz(new Komunikat { tytul = "DRUGA KARTA", jazda = false });
+            Komunikaty.Pokaz(new Komunikat { rodzaj = KomRodzaj.Pasek, tytul = "PASEK OBOK", jazda = false });
+            Assert.True(Gra.Until(() => { var s = Gra.Do("screen"); return s.Contains("PIERWSZA KARTA") && s.Contains("PASEK OBOK"); }, 5), Gra.Do("screen"));
+            Assert.DoesNotContain("DRUGA KARTA", Gra.Do("screen"));
+            Assert.True(Gra.Shows("DRUGA KARTA", 10), Gra.Do("screen"));
+            Assert.DoesNotContain("PIERWSZA KARTA", Gra.Do("screen"));
+        }
+
             }
 }
