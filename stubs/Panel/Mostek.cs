@@ -116,12 +116,13 @@ sealed class Mostek
     }
 
     // Co sekundę: krok jazdy i telemetria; co 2 s stan urządzeń.
-    // Linia na wejściu panelu: „treadmill KMH” ustawia bieżnię (i od razu wysyła stan urządzeń).
+    // Linia na wejściu panelu: „treadmill KMH” ustawia bieżnię (i od razu wysyła stan urządzeń); „reset” – urządzenia i jazda jak po starcie panelu.
     public Task Linia(string l)
     {
         var p = l.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (p.Length == 2 && p[0] == "treadmill" && double.TryParse(p[1], System.Globalization.CultureInfo.InvariantCulture, out double v)) BiezniaKmh = Math.Max(0, v);
-        else Console.WriteLine("[panel] input: treadmill KMH");
+        else if (l == "reset") lock (lk) { jazda = ostatnia = null; ostatniWynik = cfg = null; stan.Clear(); wybrane.Clear(); sim = false; ctrlMode = runCal = ""; BiezniaKmh = 0; }
+        else Console.WriteLine("[panel] input: treadmill KMH | reset");
         return Wszystkim(Urzadzenia());
     }
 

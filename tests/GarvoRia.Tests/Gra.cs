@@ -20,10 +20,16 @@ namespace GarvoRia.Tests
 
         public static void Start()
         {
-            if (!panel) StartPanel();
-            Environment.SetEnvironmentVariable("WEB_HOST_REDIRECT", "http://127.0.0.1:" + Port);
-            PlayerHost.Reset();
             var dir = Directory.CreateTempSubdirectory("garvoria-test-").FullName;
+            if (!panel)
+            {
+                StartPanel();
+                Application.SetPaths(dir, AppContext.BaseDirectory);   // the statics' first values read an empty PlayerPrefs
+                PlayerHost.Statics(PlayerScene.Game, typeof(GarvoRia.Core.Gears).Assembly, typeof(GarvoRia.Events.StartGrid).Assembly);
+            }
+            Panel("reset");   // no ride or device left on the Panel by the last game
+            Environment.SetEnvironmentVariable("WEB_HOST_REDIRECT", "http://127.0.0.1:" + Port);
+            PlayerHost.Reset();   // a fresh game, as a new Player process
             Application.SetPaths(dir, AppContext.BaseDirectory);
             PlayerScene.Load();
             UnityEngine.Object.FindFirstObjectByType<BridgeClient>().url = $"ws://127.0.0.1:{Port}/mostek";

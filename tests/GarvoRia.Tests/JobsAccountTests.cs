@@ -87,11 +87,10 @@ namespace GarvoRia.Tests
             finally { StartWithConfig(cfg, was); Assert.True(Gra.Until(() => RideConfig.MinVersion == "1.0.0")); }
         }
 
-        // A fresh start reads the config at once (the game's statics outlive Gra.Start in one test process).
+        // A fresh start reads the config at once.
         static void StartWithConfig(string cfg, string json)
         {
             File.WriteAllText(cfg, json);
-            typeof(RideConfig).GetField("lastFetch", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, -999f);
             Gra.Start();
         }
 

@@ -105,11 +105,30 @@ namespace UnityEngine
             foreach (var b in behaviours.ToArray()) if (!b.destroyed && b.awoken && b.Has(message)) b.Call(message, arg);
         }
 
+        // The statics of the game and the engine as a new process finds them: Statics takes their values once, before the
+        // first run, Reset puts them back. A collection keeps its object (the JIT folds static readonly fields into code) and
+        // gets its first contents back; PlayerHost's own state is Reset's.
+        static List<(FieldInfo f, object v, object items)> firstStatics;
+        public static void Statics(params Assembly[] game)
+        {
+            var types = game.Append(typeof(PlayerHost).Assembly).SelectMany(a => a.GetTypes()).Where(t => !t.ContainsGenericParameters && t != typeof(PlayerHost)).ToList();
+            foreach (var t in types) System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(t.TypeHandle);
+            firstStatics = types.SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                .Where(f => !f.IsLiteral).Select(f => f.GetValue(null) is var v && v is Array a ? (f, v, a.Clone()) : (f, v, Collection(v) != null ? ((IEnumerable)v).Cast<object>().ToArray() : null)).ToList();
+        }
+        static Type Collection(object v) { var c = v?.GetType().GetInterface("ICollection`1"); return c != null && !(bool)c.GetProperty("IsReadOnly").GetValue(v) ? c : null; }
+
         public static void Reset()
         {
             foreach (var go in GameObject.all.ToArray()) if (go.transform.parent_ == null) Object.DestroyImmediate(go);
             foreach (var go in GameObject.all.ToArray()) Object.DestroyImmediate(go);
             foreach (var so in ScriptableObject.all.ToArray()) Object.DestroyImmediate(so);
+            foreach (var (f, v, items) in firstStatics ?? new List<(FieldInfo, object, object)>())
+            {
+                if (!f.IsInitOnly) f.SetValue(null, v);
+                if (v is Array a) Array.Copy((Array)items, a, a.Length);
+                else if (items != null) { var c = Collection(v); c.GetMethod("Clear").Invoke(v, null); foreach (var x in (object[])items) c.GetMethod("Add").Invoke(v, new[] { x }); }
+            }
             behaviours.Clear(); coroutines.Clear(); invokes.Clear(); pendingDestroy.Clear();
             while (posted.TryDequeue(out _)) { }
             QuitRequested = false; ExitCode = 0; quitSent = false;
