@@ -82,5 +82,17 @@ namespace GarvoRia.Tests
             Assert.True(Gra.Until(() => !Gra.Do("screen").Contains("GaragePanel/EkranNowy"), 3));
         }
 
-            }
+        // The account's newest ride (the suite's rides are saved on the same Panel data), and the riders on the routes.
+        [Fact]
+        public void L5_HomeShowsLastRideAndRidersOnline()
+        {
+            Menu();
+            var jazdy = Directory.GetFiles(Path.Combine(Gra.PanelData, "users/101/rides"), "*.json").Select(f => System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(f))).ToList();
+            string data = jazdy.Max(j => (string)j["date"]);
+            var wiersze = jazdy.Where(j => (string)j["date"] == data)
+                .Select(j => $"Ostatnia/T | text | {j["name"]} · {Math.Round((double)j["distanceM"] / 1000, 2).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture).Replace('.', ',')} km").ToList();
+            Assert.True(Gra.Until(() => wiersze.Any(Gra.Do("screen").Contains)), Gra.Do("screen"));
+            Assert.True(Gra.Shows("Teraz/T | text | "));
+        }
+    }
 }

@@ -69,8 +69,6 @@ namespace GarvoRia.Tests
             Gra.Start();  // the Panel's data
             string cfg = File.ReadAllText(Config);
             File.WriteAllText(Config, cfg.Replace("\"sim_users\": []", allowed ? "\"sim_users\": [101]" : "\"sim_users\": []"));
-            // A new start of the game fetches the config again (its 60 s throttle is a static of the earlier run here).
-            typeof(RideConfig).GetField("lastFetch", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, -999f);
             try
             {
                 var bridge = Wejdz();
@@ -95,7 +93,22 @@ namespace GarvoRia.Tests
         }
 
         // A bike with resistance levels: AUTO picks the level, TRYB OPORU cycles to the grade and back; ODBLOKUJ asks the panel for its window.
-                // The player sets the treadmill as the game asks (or leaves it at the first speed): three 40 s segments against the foot pod.
+        [Fact]
+        public void C2_ResistanceModeAndClickV2Unlock()
+        {
+            Wejdz();
+            Paruj("ICONSOLE BIKE (STAND-IN) · FTMS");
+            Assert.True(Gra.Shows("TRYB OPORU: POZIOM OPORU (AUTO) · TERAZ 8/16"), Gra.Do("screen"));
+            Gra.Do("tap Dodatki/D1");
+            Assert.True(Gra.Shows("TRYB OPORU: NACHYLENIE (RĘCZNIE)"), Gra.Do("screen"));
+            Gra.Do("tap Dodatki/D1");
+            Assert.True(Gra.Shows("TRYB OPORU: POZIOM OPORU (AUTO)"), Gra.Do("screen"));
+            string o = Gra.Do("tap ODBLOKUJ ZWIFT CLICK V2");
+            Assert.DoesNotContain("[exception]", o);
+            Assert.DoesNotContain("Okno czujników nie działa", Gra.Do("screen"));
+        }
+
+        // The player sets the treadmill as the game asks (or leaves it at the first speed): three 40 s segments against the foot pod.
         [Theory]
         [InlineData(true, "KALIBRACJA ZAPISANA")]
         [InlineData(false, "KALIBRACJA PRZERWANA")]
