@@ -93,6 +93,8 @@ namespace GarvoRia.Player
             var options = Panel("OptionsPanel", null);
             var workouts = Panel("WorkoutsPanel", "WorkoutsScreen");
             Add(Ui("ViewEditor", workouts.transform), "WorkoutEditor");   // the workout editor behind the KREATOR page
+            var wsList = Ui("ViewList", workouts.transform);   // the list view under the new page: the import button and the status line it mirrors
+            var wsc = workouts.GetComponent<GarvoRia.WorkoutsScreen>(); wsc.viewList = wsList; wsc.statusText = Txt("Status", wsList.transform);
             var garagePanel = Panel("GaragePanel", null);
             var routesPanel = Panel("RoutesPanel", "RouteBrowser");
             SensorParts(sensors, menu as GarvoRia.MainMenuController, menuRoot);

@@ -61,6 +61,64 @@ namespace GarvoRia.Tests
             Assert.Equal(3, saves.Count);   // created, edited, deleted: each time the list goes to the account
         }
 
+        // The league's config rolls the plan import out to testers (jan is 101); the page's link as the Panel answers it; read anew at this start.
+        static void PlanImport(string testerzy, string link, Action dalej)
+        {
+            Gra.Start();
+            string cfg = System.IO.Path.Combine(Gra.PanelData, "web/rides.example/wp-json/league/v1/ride/config.json"), lnk = System.IO.Path.Combine(Gra.PanelData, "api/ride/plan/link.post.json");
+            string c0 = System.IO.File.ReadAllText(cfg), l0 = System.IO.File.ReadAllText(lnk);
+            var lastFetch = typeof(RideConfig).GetField("lastFetch", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            System.IO.File.WriteAllText(cfg, c0.Replace("\"plan_import\": 0, \"plan_import_testers\": []", "\"plan_import\": 1, \"plan_import_testers\": " + testerzy));
+            System.IO.File.WriteAllText(lnk, "{ \"ok\": true, \"url\": \"" + link + "\" }");
+            lastFetch.SetValue(null, -999f);
+            try
+            {
+                Menu();
+                Assert.True(Gra.Until(() => RideConfig.PlanImportMode == 1));
+                Gra.Do("tap Kafel_CardTreningi");
+                Assert.True(Gra.Shows("SWEET SPOT 2×8"), Gra.Do("screen"));
+                dalej();
+            }
+            finally { System.IO.File.WriteAllText(cfg, c0); System.IO.File.WriteAllText(lnk, l0); lastFetch.SetValue(null, -999f); }
+        }
+
+        // IMPORT ZE ZDJĘCIA opens the league's page; the workout the page adds to the account shows in the list while the game waits
+        // for it (polls every 10 s for 180 s): the game's clock moves on N seconds while the player is on the page.
+        [Theory]
+        [InlineData(175f, true)]
+        [InlineData(185f, false)]
+        public void G3_ImportAPlanFromAPhoto(float poSekundach, bool pojawiSie)
+        {
+            PlanImport("[101]", "https://ride-portal.example/plan/?code=STANDIN", () =>
+            {
+                string plik = System.IO.Path.Combine(Gra.PanelData, "users/101/workouts.json"), stare = System.IO.File.ReadAllText(plik);
+                Gra.Do("tap Import");
+                Assert.True(Gra.Shows("wgraj zrzut albo plik treningu na stronie"), Gra.Do("screen"));
+                try
+                {
+                    System.IO.File.WriteAllText(plik, stare.Replace("{ \"items\": [", "{ \"items\": [ { \"id\": \"wk-progi\", \"name\": \"Progi 4×4\", \"sport\": \"\", \"blocks\": [ { \"type\": 2, \"reps\": 4, \"segs\": [ { \"dur\": 240, \"w\": 250 }, { \"dur\": 180, \"w\": 120 } ] } ] },"));
+                    PlayerHost.Frame(poSekundach);
+                    Assert.Equal(pojawiSie, Gra.Shows("PROGI 4×4", pojawiSie ? 10f : 3f));
+                    Assert.Equal(pojawiSie, Gra.Do("screen").Contains("nowy trening jest na liście"));
+                }
+                finally { System.IO.File.WriteAllText(plik, stare); }
+            });
+        }
+
+        // Not a tester: no import button. A link off the league's page: not opened, the player is told.
+        [Theory]
+        [InlineData("[102]", "https://ride-portal.example/plan/?code=STANDIN", null)]
+        [InlineData("[101]", "https://other.example/plan/", "nie udało się otworzyć strony importu")]
+        public void G3_ImportOnlyForTheRollOutAndTheLeaguesPage(string testerzy, string link, string komunikat)
+        {
+            PlanImport(testerzy, link, () =>
+            {
+                if (komunikat == null) { Assert.False(Gra.Shows("IMPORT ZE ZDJĘCIA", 2f)); return; }
+                Gra.Do("tap Import");
+                Assert.True(Gra.Shows(komunikat), Gra.Do("screen"));
+            });
+        }
+
         [Fact]
         public void H2_JoinAWaveAndRaceIt()
         {
