@@ -314,7 +314,13 @@ sealed partial class Store
             if (f == null) { ctx.Response.StatusCode = 404; return; }
             string ext = Path.GetExtension(f);
             ctx.Response.ContentType = ext == ".json" ? "application/json; charset=utf-8" : ext == ".png" ? "image/png" : ext == ".jpg" ? "image/jpeg" : ext == ".mp3" ? "audio/mpeg" : "application/octet-stream";
-            await ctx.Response.SendFileAsync(P(f));
+            if (!f.StartsWith("downloads/")) { await ctx.Response.SendFileAsync(P(f)); return; }
+            // Paczki idą w tempie łącza domowego (ok. 3 MB/s): pobieranie trwa, da się je przerwać.
+            using var fs = File.OpenRead(P(f));
+            ctx.Response.ContentLength = fs.Length;
+            var buf = new byte[65536];
+            try { for (int n; (n = await fs.ReadAsync(buf)) > 0; await Task.Delay(20)) await ctx.Response.Body.WriteAsync(buf.AsMemory(0, n), ctx.RequestAborted); }
+            catch (Exception e) when (e is OperationCanceledException || e is IOException) { }
             return;
         }
         using var rd = new StreamReader(ctx.Request.Body);

@@ -156,6 +156,7 @@ namespace GarvoRia.Tests
         [InlineData(true)]
         public void E2_DownloadTheRoutePackage(bool zepsuta)
         {
+            Gra.Start();   // the Panel and its data
             string paczka = Path.Combine(Gra.PanelData, "downloads/maps2/win64/world_nawrot_dolina.bundle");
             var bajty = File.ReadAllBytes(paczka);
             if (zepsuta) File.WriteAllBytes(paczka, bajty.Select(b => (byte)(b ^ 1)).ToArray());
@@ -168,6 +169,105 @@ namespace GarvoRia.Tests
                 Assert.Equal(!zepsuta, Gra.Until(() => File.Exists(plik), zepsuta ? 4f : 15f));
             }
             finally { File.WriteAllBytes(paczka, bajty); }
+        }
+
+        static string Serwer => Path.Combine(Gra.PanelData, "downloads/maps2/win64");
+
+        // The map server gets another version of the nawrot_dolina package (its bytes, sha256 and size in index.json); the action undoes it.
+        static Action NowaWersja(byte[] bajty)
+        {
+            string paczka = Path.Combine(Serwer, "world_nawrot_dolina.bundle"), indeks = Path.Combine(Serwer, "index.json");
+            byte[] stare = File.ReadAllBytes(paczka);
+            string stary = File.ReadAllText(indeks);
+            var idx = System.Text.Json.Nodes.JsonNode.Parse(stary);
+            var m = idx["maps"].AsArray().First(x => (string)x["id"] == "nawrot_dolina");
+            m["sha256"] = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bajty)).ToLowerInvariant();
+            m["size"] = bajty.Length;
+            File.WriteAllBytes(paczka, bajty);
+            File.WriteAllText(indeks, idx.ToJsonString());
+            return () => { File.WriteAllBytes(paczka, stare); File.WriteAllText(indeks, stary); };
+        }
+
+        // ANULUJ while the package comes (8 MB, about 3 s from the Panel): the badge is back at POBIERZ TRASĘ, no package nor part of one stays.
+        [Fact]
+        public void E2_CancelARunningDownload()
+        {
+            Gra.Start();
+            var cofnij = NowaWersja(new byte[8 << 20]);
+            try
+            {
+                TrasyJazdy();
+                Gra.Do("tap Trasa_nawrot_dolina");
+                Gra.Do("tap Prawa/Pobierz");
+                Assert.True(Gra.Shows("ANULUJ", 3f), Gra.Do("screen"));
+                Gra.Do("tap ANULUJ");
+                Assert.True(Gra.Shows("POBIERZ TRASĘ", 3f), Gra.Do("screen"));
+                Gra.Until(() => false, 4f);   // past the time the whole package takes
+                Assert.Empty(Directory.GetFiles(WorldBundleManager.MapsDir));
+                Assert.Contains("POBIERZ TRASĘ", Gra.Do("screen"));
+            }
+            finally { cofnij(); }
+        }
+
+        // CoCheckUpdate: the package on the disk against the server's sha256; a verified .new waiting for the swap counts as the local one.
+        [Theory]
+        [InlineData(false, false, false)]
+        [InlineData(true, false, true)]
+        [InlineData(true, true, false)]
+        public void E2_UpdateCheckComparesTheLocalPackageWithTheServers(bool inna, bool czekaNowa, bool aktualizacja)
+        {
+            Gra.Start();
+            byte[] serwer = File.ReadAllBytes(Path.Combine(Serwer, "world_nawrot_dolina.bundle"));
+            string plik = WorldBundleManager.BundlePath("nawrot_dolina");
+            Directory.CreateDirectory(WorldBundleManager.MapsDir);
+            File.WriteAllBytes(plik, inna ? serwer.Reverse().ToArray() : serwer);
+            if (czekaNowa)
+            {
+                File.WriteAllBytes(plik + ".new", serwer);
+                File.WriteAllText(plik + ".new.sha", Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(serwer)).ToLowerInvariant());
+            }
+            MapDownloader.MapEntry e = null;
+            bool koniec = false;
+            UnityEngine.Object.FindFirstObjectByType<RouteManager>().StartCoroutine(MapDownloader.CoCheckUpdate("nawrot_dolina", r => { e = r; koniec = true; }));
+            Assert.True(Gra.Until(() => koniec));
+            Assert.Equal(aktualizacja, e != null);
+        }
+
+        // The package of the last ridden route came on an earlier day; the server has a new one: JEDŹ asks first.
+        // POBIERZ takes the new package and rides, JEDŹ NA STAREJ rides the old one.
+        [Theory]
+        [InlineData("POBIERZ", true)]
+        [InlineData("JEDŹ NA STAREJ", false)]
+        public void E2_UpdateTheRoutePackageBeforeTheRide(string wybor, bool nowa)
+        {
+            Gra.Start();
+            string dane = Application.persistentDataPath, plik = WorldBundleManager.BundlePath("nawrot_dolina");
+            Directory.CreateDirectory(WorldBundleManager.MapsDir);
+            File.Copy(Path.Combine(Serwer, "world_nawrot_dolina.bundle"), plik);
+            PlayerPrefs.SetString("bramevel.trasa", "nawrot_dolina");
+            PlayerPrefs.Save();
+            byte[] v2 = System.Text.Encoding.UTF8.GetBytes("GarvoRia world package nawrot_dolina, version 2");
+            var cofnij = NowaWersja(v2);
+            try
+            {
+                // The game starts again on the same data folder.
+                PlayerHost.Reset();
+                Application.SetPaths(dane, AppContext.BaseDirectory);
+                GarvoRia.Player.PlayerScene.Load();
+                UnityEngine.Object.FindFirstObjectByType<BridgeClient>().url = $"ws://127.0.0.1:{Gra.Port}/mostek";
+                Gra.SignIn();
+                UnityEngine.Object.FindFirstObjectByType<MainMenuController>().UiPairTrainer();
+                UnityEngine.Object.FindFirstObjectByType<BridgeClient>().SendBtSelect("TR-01");
+                if (Gra.Shows("GOTOWE", 2f)) Gra.Do("tap GOTOWE");
+                Assert.True(Gra.Shows("trenażer połączony"), Gra.Do("screen"));
+                Gra.Do("tap Jedz");
+                Assert.True(Gra.Shows("OPCJE JAZDY"), Gra.Do("screen"));
+                Assert.True(Gra.Until(() => Gra.Do("tap BlokPrawy/Jedz") != null && Gra.Shows("MAPA MA AKTUALIZACJĘ", 3), 12), Gra.Do("screen"));
+                Gra.Do("tap " + wybor);
+                Assert.True(Gra.Shows("CZAS JAZDY"), Gra.Do("screen"));
+                Assert.Equal(nowa, File.ReadAllBytes(plik).SequenceEqual(v2));
+            }
+            finally { cofnij(); }
         }
     }
 }
