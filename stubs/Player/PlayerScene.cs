@@ -80,9 +80,10 @@ namespace GarvoRia.Player
             var menuRoot = Ui("MenuRoot", menuCanvas.transform);
             var menu = Add(menuRoot, "MainMenuController");
             var content = Ui("Content", menuRoot.transform);
-            GameObject Panel(string name, string screen) { var p = Ui(name, menuRoot.transform); Add(p, screen); p.SetActive(false); return p; }
-            var sensors = Panel("SensorsPanel", "SensorsScreen");
-            var profile = Panel("ProfilePanel", "ProfileScreen");
+            GameObject Panel(string name, string screen, GameObject under = null) { var p = Ui(name, (under ?? menuRoot).transform); Add(p, screen); p.SetActive(false); return p; }
+            // The pages the ride's pause opens (sensors, profile, options) lie beside MenuRoot: they show while it is hidden.
+            var sensors = Panel("SensorsPanel", "SensorsScreen", menuCanvas);
+            var profile = Panel("ProfilePanel", "ProfileScreen", menuCanvas);
             // The old profile page's scene cards: activity with its first row (T, S, W), and the gear card the connector tiles copy.
             TMP_Text Txt(string n, Transform p) { var t = Ui(n, p.transform).AddComponent<TextMeshProUGUI>(); t.raycastTarget = false; return t; }
             var ps = profile.GetComponent(Game.GetType("GarvoRia.ProfileScreen"));
@@ -90,7 +91,7 @@ namespace GarvoRia.Player
             Set(ps, "actRows", new[] { row }); Set(ps, "actTitle", new[] { Txt("T", row.transform) });
             Set(ps, "actSub", new[] { Txt("S", row.transform) }); Set(ps, "actWhen", new[] { Txt("W", row.transform) });
             var gear = Ui("CardGear", profile.transform); Ui("Bg", gear.transform).AddComponent<Image>(); Txt("Head", gear.transform);
-            var options = Panel("OptionsPanel", null);
+            var options = Panel("OptionsPanel", null, menuCanvas);
             var workouts = Panel("WorkoutsPanel", "WorkoutsScreen");
             Add(Ui("ViewEditor", workouts.transform), "WorkoutEditor");   // the workout editor behind the KREATOR page
             var garagePanel = Panel("GaragePanel", null);

@@ -84,12 +84,27 @@ namespace GarvoRia.Player
                     UiHost.Type(field, s2 < 0 ? "" : arg.Substring(s2 + 1), false);
                     break;
                 case "key":
-                    if (Enum.TryParse<Key>(arg, true, out var k)) InputHost.Tap(k);
+                    var pad = PadButton(arg);
+                    if (pad != null) { InputHost.Press(pad); InputHost.Release(pad); }
+                    else if (Enum.TryParse<Key>(arg, true, out var k) || Enum.TryParse(arg + "Arrow", true, out k)) InputHost.Tap(k);
                     else Console.WriteLine("! no such key: " + arg);
                     break;
                 case "quit": Application.Quit(); break;
                 default: Console.WriteLine("! commands: screen, tap TEXT-OR-PATH, type PATH TEXT, key NAME, wait SECONDS, quit"); break;
             }
+        }
+
+        // A gamepad's D-pad (PadUp, PadDown, PadLeft, PadRight) or button (PadSouth, PadEast, PadWest, PadNorth, PadStart,
+        // PadSelect); the pad is plugged in at its first press.
+        static UnityEngine.InputSystem.Controls.ButtonControl PadButton(string name)
+        {
+            var pick = new Dictionary<string, Func<Gamepad, UnityEngine.InputSystem.Controls.ButtonControl>>(StringComparer.OrdinalIgnoreCase)
+            {
+                ["PadUp"] = g => g.dpad.up, ["PadDown"] = g => g.dpad.down, ["PadLeft"] = g => g.dpad.left, ["PadRight"] = g => g.dpad.right,
+                ["PadSouth"] = g => g.buttonSouth, ["PadEast"] = g => g.buttonEast, ["PadWest"] = g => g.buttonWest,
+                ["PadNorth"] = g => g.buttonNorth, ["PadStart"] = g => g.startButton, ["PadSelect"] = g => g.selectButton,
+            };
+            return pick.TryGetValue(name, out var f) ? f(Gamepad.current ?? InputHost.AddGamepad("Gamepad")) : null;
         }
 
         // Visible objects in drawing order: canvases by sorting order, then the hierarchy.

@@ -237,5 +237,16 @@ namespace UnityEngine.InputSystem.UI
         public InputActionReference scrollWheel { get; set; }
         public bool deselectOnBackgroundClick { get; set; } = true;
         public float scrollDeltaPerTick { get; set; } = 6f;
+
+        // Submit (Enter, keypad Enter, a gamepad's south button) goes to the selected object.
+        void Update()
+        {
+            var kb = Keyboard.current;
+            bool submit = kb != null && (kb.enterKey.wasPressedThisFrame || kb.numpadEnterKey.wasPressedThisFrame);
+            foreach (var g in Gamepad.all) submit |= g.buttonSouth.wasPressedThisFrame;
+            var es = GetComponent<EventSystem>();
+            if (submit && es != null && es.currentSelectedGameObject != null)
+                ExecuteEvents.Execute<ISubmitHandler>(es.currentSelectedGameObject, new BaseEventData(es), (h, d) => h.OnSubmit(d));
+        }
     }
 }
