@@ -95,7 +95,7 @@ namespace GarvoRia.Tests
         [Fact]
         public void J2_J3_J4_FitExportGraphicAndFeedbackFromTheReport()
         {
-            RideToReport(2);
+            RideToReport(4);
             Gra.Do("type Feedback Za mało podjazdów"); Gra.Do("tap WYŚLIJ");
             Assert.True(Gra.Shows("Opinia wysłana"), Gra.Do("screen"));
             Gra.Do("tap EKSPORTUJ TRENING .FIT");
