@@ -10,6 +10,7 @@ sealed class Jazda
     public readonly JsonObject Cfg;
     public readonly bool Etap;
     public readonly List<FitWriter.Sample> Probki = new();
+    public readonly HashSet<(string seg, int pass)> Odcinki = new();   // odcinki uzbrojone przez grę (segarm)
     public readonly DateTime Start = DateTime.UtcNow;
     public double T, D, Rd, V, P, Cad, Hr = -1, Ascent, Grade, ErgW, P3;
     public int Gear = 12, FtpMark;

@@ -251,7 +251,8 @@ sealed class Mostek
                 await Wyslij(k, new JsonObject { ["type"] = "wpapi", ["reqId"] = (int)N("reqId"), ["status"] = status, ["body"] = body });
                 break;
             }
-            case "showpanel": case "awake": case "segarm": case "wpidle": break;
+            case "segarm": jazda?.Odcinki.Add((S("segId"), (int)N("pass"))); break;
+            case "showpanel": case "awake": case "wpidle": break;
             default:
             {
                 var odp = store.Wp(typ, c);

@@ -228,8 +228,49 @@ sealed partial class Store
         if (j.FtpMark > 0) r["ftpW"] = j.FtpMark;
         r["samples"] = new JsonArray(j.Probki.Select(s => (JsonNode)new JsonArray(s.t, s.power, s.hr, s.cadence, Math.Round(s.speed, 3), Math.Round(s.dist, 1), Math.Round(s.alt, 1))).ToArray());
         Zapisz(U($"rides/{id}.json"), r);
-        o["ok"] = true; o["dedup"] = byla; o["rideId"] = id;
+        o["ok"] = true; o["dedup"] = byla; o["rideId"] = id; o["segJson"] = Odcinki(j);
         return o;
+    }
+
+    /// <summary>Czasy odcinków uzbrojonych przez grę, z przejazdu (metr trasy = startM + dystans jazdy), wobec tablic Ligi.</summary>
+    string Odcinki(Jazda j)
+    {
+        var items = new JsonArray();
+        var (st, json) = Api("GET", "ride/segments?route=" + Uri.EscapeDataString(j.Str("routeId")), null);
+        var trasa = st == 200 ? JsonNode.Parse(json) as JsonObject : null;
+        double petla = N(trasa ?? new JsonObject(), "loop_m"), s0 = j.Num("startM", 0);
+        var slad = new List<(double t, double d)> { (0, s0) };
+        slad.AddRange(j.Probki.Select(p => ((double)p.t, s0 + p.dist)));
+        // Chwila przejazdu przez metr x trasy (interpolacja między sekundami); -1 = nie dojechał.
+        double Chwila(double x)
+        {
+            for (int i = 1; i < slad.Count; i++)
+                if (slad[i].d >= x && slad[i].d > slad[i - 1].d)
+                    return slad[i - 1].t + Math.Max(0, x - slad[i - 1].d) / (slad[i].d - slad[i - 1].d) * (slad[i].t - slad[i - 1].t);
+            return -1;
+        }
+        foreach (var (segId, pass) in j.Odcinki.OrderBy(o => o.pass))
+        {
+            var s = (trasa?["segments"] as JsonArray)?.OfType<JsonObject>().FirstOrDefault(x => x["id"]?.ToString() == segId);
+            if (s == null || petla <= 0) continue;
+            double a = N(s, "start_m") + pass * petla, b = N(s, "end_m") + pass * petla, ta = Chwila(a), tb = Chwila(b);
+            if (a < s0 - 0.5 || ta < 0 || tb <= ta) continue;
+            int ms = (int)Math.Round((tb - ta) * 1000);
+            var (bs, bj) = Api("GET", $"ride/segments/{segId}/board", null);
+            var lista = (bs == 200 ? JsonNode.Parse(bj)?["list"] as JsonArray : null)?.OfType<JsonObject>().ToList() ?? new();
+            int moj = (int)(lista.FirstOrDefault(x => x["me"]?.GetValue<bool>() == true) is JsonObject m ? N(m, "time_ms") : N(s["me"] as JsonObject ?? new JsonObject(), "time_ms"));
+            var inni = lista.Where(x => x["me"]?.GetValue<bool>() != true).Select(x => N(x, "time_ms")).ToList();
+            int naj = moj > 0 ? Math.Min(moj, ms) : ms;
+            var moc = j.Probki.Where(p => p.t > ta && p.t <= tb + 0.5).Select(p => (double)p.power).DefaultIfEmpty(0).Average();
+            items.Add(new JsonObject
+            {
+                ["seg_id"] = segId, ["name"] = s["name"]?.ToString(), ["type"] = s["type"]?.ToString(), ["pass"] = pass, ["time_ms"] = ms,
+                ["rank"] = 1 + inni.Count(t => t < naj), ["riders"] = inni.Count + 1, ["prev_best_ms"] = moj,
+                ["kom_ms"] = lista.Count > 0 ? (int)lista.Min(x => N(x, "time_ms")) : 0, ["w"] = (int)Math.Round(moc), ["wkg"] = Math.Round(moc / j.Kg, 1),
+                ["kmh"] = Math.Round((b - a) / (ms / 1000.0) * 3.6, 1), ["pb"] = moj > 0 && ms < moj, ["first"] = moj <= 0,
+            });
+        }
+        return new JsonObject { ["items"] = items }.ToJsonString(Zwarty);
     }
 
     /// <summary>Meta etapu wysłana do Ligi: wynik trafia na listę etapu, miejsce z czasów tej listy.</summary>

@@ -122,6 +122,37 @@ namespace GarvoRia.Tests
         }
 
         [Fact]
+        public void I1_SegmentsTimedInTheRide_NoticesLiveAndTheLeaguesPlaceInTheReport()
+        {
+            JobsRideTests.RideMenu();
+            // Three short stretches from the start line (on a copy of the route's segments): slower than my record,
+            // a new record, a place on the podium; the League's board of the first one has Ola ahead of me.
+            var plik = System.IO.Path.Combine(Gra.PanelData, "api", "ride", "segments@route=petla_parkowa.json");
+            var tablica = System.IO.Path.Combine(Gra.PanelData, "api", "ride", "segments", "t-wolny", "board.json");
+            var dane = System.IO.File.ReadAllText(plik);
+            System.IO.File.WriteAllText(plik, "{ \"route\": \"petla_parkowa\", \"name\": \"Pętla Parkowa\", \"lead_in_m\": 0, \"loop_m\": 4361, \"logged\": true, \"segments\": ["
+                + "{ \"id\": \"t-wolny\", \"type\": \"sprint\", \"name\": \"Wolny odcinek\", \"start_m\": 10, \"end_m\": 40, \"length_m\": 30, \"kom\": { \"time_ms\": 2000, \"name\": \"Ola Nowak\" }, \"me\": { \"time_ms\": 3000, \"rank\": 2 } },"
+                + "{ \"id\": \"t-rekord\", \"type\": \"sprint\", \"name\": \"Odcinek rekordu\", \"start_m\": 40, \"end_m\": 70, \"length_m\": 30, \"kom\": { \"time_ms\": 1000, \"name\": \"Ola Nowak\" }, \"me\": { \"time_ms\": 60000, \"rank\": 2 } },"
+                + "{ \"id\": \"t-korona\", \"type\": \"sprint\", \"name\": \"Odcinek korony\", \"start_m\": 70, \"end_m\": 100, \"length_m\": 30, \"kom\": { \"time_ms\": 1000, \"name\": \"Ola Nowak\" }, \"podium\": { \"ok\": true, \"all\": [ { \"ms\": 1000 }, { \"ms\": 60000 } ] } } ] }");
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(tablica));
+            System.IO.File.WriteAllText(tablica, "{ \"ok\": true, \"list\": [ { \"rank\": 1, \"time_ms\": 2000, \"name\": \"Ola Nowak\" }, { \"rank\": 2, \"time_ms\": 3000, \"me\": true } ] }");
+            try
+            {
+                JobsRideTests.Go(1);
+                Assert.True(Gra.Shows("DO TWOJEGO REKORDU", 30), Gra.Do("screen"));
+                Assert.True(Gra.Shows("NOWY REKORD OSOBISTY", 30), Gra.Do("screen"));
+                Assert.True(Gra.Shows("SREBRNĄ KORONĘ", 30), Gra.Do("screen"));
+                Gra.Do("key P");
+                Assert.True(Gra.Shows("Jazda stoi"), Gra.Do("screen"));
+                Gra.Do("tap ZAKOŃCZ JAZDĘ");
+                Assert.True(Gra.Shows("miejsce po zapisie"), Gra.Do("screen"));
+                Gra.Do("tap ZAPISZ W LIDZE");
+                Assert.True(Gra.Shows("2. miejsce"), Gra.Do("screen"));   // the Panel timed the armed stretch against the board
+            }
+            finally { System.IO.File.WriteAllText(plik, dane); System.IO.File.Delete(tablica); }
+        }
+
+        [Fact]
         public void G4_FtpResultShownAndApplied_StoredLocallyAndOnTheAccount()
         {
             var bridge = Menu();
