@@ -186,6 +186,7 @@ namespace GarvoRia
             NowyWersja++;
             panel.SetActive(true);
             panel.transform.SetAsLastSibling();
+            if (meta && EventsBootstrap.Board != null) EventsBootstrap.Board.ShowFinish();   // meta etapu: tablica fali nad raportem
             Debug.Log($"[raport] {r.distanceM:0} m, {r.timeSec:0} s, śr. {r.avgW} W, {probki.Count} próbek" + (meta ? " (meta)" : ""));
         }
 

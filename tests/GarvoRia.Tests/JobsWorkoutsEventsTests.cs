@@ -61,14 +61,14 @@ namespace GarvoRia.Tests
             Assert.Equal(3, saves.Count);   // created, edited, deleted: each time the list goes to the account
         }
 
-        [Fact]
-        public void H2_JoinAWaveAndRaceIt()
+        // Signed up and joined to a wave 5 s away (the grid open, on a copy of the events data), the race under way.
+        static void Wave(string finishM, System.Action race)
         {
             var bridge = Menu();
             var plik = System.IO.Path.Combine(Gra.PanelData, "events.json");
             var dane = System.IO.File.ReadAllText(plik);
             long start = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 5000;   // a wave 5 s away: the grid is open
-            System.IO.File.WriteAllText(plik, dane.Replace("{ \"id\": \"f1\", \"start_in_min\": 20 }", "{ \"id\": \"f1\", \"start_ms\": " + start + " }").Replace("\"require_hr\": 1, \"allow_sim\": 1", "\"require_hr\": 0, \"allow_sim\": 1"));
+            System.IO.File.WriteAllText(plik, dane.Replace("{ \"id\": \"f1\", \"start_in_min\": 20 }", "{ \"id\": \"f1\", \"start_ms\": " + start + " }").Replace("\"require_hr\": 1, \"allow_sim\": 1", "\"require_hr\": 0, \"allow_sim\": 1").Replace("\"finish_m\": 10000", "\"finish_m\": " + finishM));
             try
             {
                 bridge.SendBtSelect("TR-01");
@@ -79,13 +79,38 @@ namespace GarvoRia.Tests
                 Gra.Do("tap Duzy");   // join: the wave's race, timed from its start gun
                 Assert.True(Gra.Shows("CZAS OD STRZAŁU"), Gra.Do("screen"));
                 Assert.True(Gra.Shows("WYŚCIG"));
+                race();
+            }
+            finally { System.IO.File.WriteAllText(plik, dane); }
+        }
+
+        [Fact]
+        public void H2_JoinAWaveAndRaceIt()
+        {
+            Wave("10000", () =>
+            {
                 UnityEngine.Object.FindFirstObjectByType<HudV3Controller>().UiAbort();   // off the route: DNF
                 Assert.True(Gra.Shows("ZEJŚĆ Z TRASY?"), Gra.Do("screen"));
                 Gra.Do("tap InfoModalCanvas/SafeArea/Card/BtnOk");
                 var dnf = System.IO.Path.Combine(Gra.PanelData, "events", "trening-panel", "dnf.json");
                 Assert.True(Gra.Until(() => System.IO.File.Exists(dnf) && System.IO.File.ReadAllText(dnf).Contains("zejscie")), Gra.Do("screen"));
-            }
-            finally { System.IO.File.WriteAllText(plik, dane); }
+            });
+        }
+
+        [Fact]
+        public void H2_RaceToTheFinish_PlaceAndTimeOnTheCard_TheBoard_RideSaved()
+        {
+            Wave("60", () =>
+            {
+                // The card: place in the wave and the time from the gun (the Panel's ~10 s over 60 m); the wave's board over the report.
+                Assert.True(Gra.Until(() => System.Text.RegularExpressions.Regex.IsMatch(Gra.Do("screen"), @"MIEJSCE \d+ Z \d+ W FALI.*\n.*CZAS 0:(0[5-9]|1\d) · GENERALNIE"), 60), Gra.Do("screen"));
+                Assert.True(Gra.Shows("EventBoardCanvas/Card/Rows/Scroll/Content/Row0/C1 | text | Jan Kowalski"), Gra.Do("screen"));
+                Gra.Do("tap BtnClose");
+                Gra.Do("tap ZAKOŃCZ JAZDĘ");
+                Gra.Do("tap ZAPISZ W LIDZE");
+                Assert.True(Gra.Shows("Jazda zapisana na koncie Ligi"), Gra.Do("screen"));
+                Assert.Equal(EventRun.Stage.None, EventRun.Phase);
+            });
         }
 
         [Fact]
