@@ -520,7 +520,7 @@ namespace GarvoRia
         bool InRideUi()
         {
             if (menu == null) return false;
-            return menu.hudCanvas != null && menu.hudCanvas.activeInHierarchy;
+            return !(menu.hudCanvas != null && menu.hudCanvas.activeInHierarchy);
         }
 
         /// <summary>Dopasowanie plakietki, chowanie komunikatu, wygaszanie głośności i przejście do kolejnego utworu.</summary>

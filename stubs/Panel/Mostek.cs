@@ -116,12 +116,19 @@ sealed class Mostek
     }
 
     // Co sekundę: krok jazdy i telemetria; co 2 s stan urządzeń.
-    // Linia na wejściu panelu: „treadmill KMH” ustawia bieżnię (i od razu wysyła stan urządzeń).
+    // Linia na wejściu panelu: „treadmill KMH” ustawia bieżnię (i od razu wysyła stan urządzeń);
+    // „lost [GDZIE]” — serwer odrzucił token: sesja wygasła albo konto zalogowano na innym urządzeniu (GDZIE).
     public Task Linia(string l)
     {
         var p = l.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (p.Length == 2 && p[0] == "treadmill" && double.TryParse(p[1], System.Globalization.CultureInfo.InvariantCulture, out double v)) BiezniaKmh = Math.Max(0, v);
-        else Console.WriteLine("[panel] input: treadmill KMH");
+        else if (p.Length > 0 && p[0] == "lost")
+        {
+            var o = store.Wp("wplogout", null);
+            o["lost"] = true; o["przejeta"] = p.Length > 1; o["przejetaGdzie"] = string.Join(' ', p.Skip(1));
+            return Wszystkim(o);
+        }
+        else Console.WriteLine("[panel] input: treadmill KMH | lost [WHERE]");
         return Wszystkim(Urzadzenia());
     }
 
