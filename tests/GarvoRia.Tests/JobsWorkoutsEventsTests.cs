@@ -61,27 +61,50 @@ namespace GarvoRia.Tests
             Assert.Equal(3, saves.Count);   // created, edited, deleted: each time the list goes to the account
         }
 
-        // Signed up and joined to a wave 5 s away (the grid open, on a copy of the events data), the race under way.
+        // Rides saved on jan's account by a test are taken off afterwards: other tests read the account's stats.
+        static void Rides(System.Action a)
+        {
+            var dir = System.IO.Path.Combine(Gra.PanelData, "users", "101", "rides");
+            var were = System.IO.Directory.GetFiles(dir);
+            try { a(); }
+            finally { foreach (var f in System.IO.Directory.GetFiles(dir)) if (System.Array.IndexOf(were, f) < 0) System.IO.File.Delete(f); }
+        }
+
+        // Signed up and joined to a wave 15 s away (the grid open, on a copy of the events data), the race under way.
         static void Wave(string finishM, System.Action race)
         {
-            var bridge = Menu();
+            // A fresh game and Panel: no race, and no ride whose telemetry could reach the grid, carried over from another test.
+            Gra.Start();
+            EventRun.Disarm();
+            var stary = UnityEngine.Object.FindFirstObjectByType<BridgeClient>();
+            Gra.Until(() => stary.Connected, 5);
+            stary.SendAbort();
+            Gra.Until(() => false, 1);
             var plik = System.IO.Path.Combine(Gra.PanelData, "events.json");
             var dane = System.IO.File.ReadAllText(plik);
-            long start = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 5000;   // a wave 5 s away: the grid is open
+            // The account's sign-up and the event's starts and results as other tests find them.
+            var stan = new System.Collections.Generic.Dictionary<string, string>();
+            foreach (var f in new[] { "users/101/events-state.json", "events/trening-panel/starts.json", "events/trening-panel/results.json", "events/trening-panel/dnf.json" })
+                stan[System.IO.Path.Combine(Gra.PanelData, f)] = System.IO.File.Exists(System.IO.Path.Combine(Gra.PanelData, f)) ? System.IO.File.ReadAllText(System.IO.Path.Combine(Gra.PanelData, f)) : null;
+            long start = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 15000;   // a wave 15 s away: the grid is open
             System.IO.File.WriteAllText(plik, dane.Replace("{ \"id\": \"f1\", \"start_in_min\": 20 }", "{ \"id\": \"f1\", \"start_ms\": " + start + " }").Replace("\"require_hr\": 1, \"allow_sim\": 1", "\"require_hr\": 0, \"allow_sim\": 1").Replace("\"finish_m\": 10000", "\"finish_m\": " + finishM));
             try
             {
-                bridge.SendBtSelect("TR-01");
+                Menu().SendBtSelect("TR-01");
                 Gra.Do("tap Kafel_CardWydarzenia");
                 Assert.True(Gra.Shows("TRENING GRUPOWY LIGI"), Gra.Do("screen"));
-                Gra.Do("tap Duzy");   // ZAPISZ SIĘ
+                if (Gra.Shows("Duzy/Napis | text | ZAPISZ SIĘ", 3)) Gra.Do("tap Duzy");   // signed up already when another test did
                 Assert.True(Gra.Shows("WEJDŹ NA TRENING"), Gra.Do("screen"));
                 Gra.Do("tap Duzy");   // join: the wave's race, timed from its start gun
                 Assert.True(Gra.Shows("CZAS OD STRZAŁU"), Gra.Do("screen"));
                 Assert.True(Gra.Shows("WYŚCIG"));
-                race();
+                Rides(race);
             }
-            finally { System.IO.File.WriteAllText(plik, dane); }
+            finally
+            {
+                System.IO.File.WriteAllText(plik, dane);
+                foreach (var f in stan) if (f.Value != null) System.IO.File.WriteAllText(f.Key, f.Value); else System.IO.File.Delete(f.Key);
+            }
         }
 
         [Fact]
@@ -163,16 +186,19 @@ namespace GarvoRia.Tests
             System.IO.File.WriteAllText(tablica, "{ \"ok\": true, \"list\": [ { \"rank\": 1, \"time_ms\": 2000, \"name\": \"Ola Nowak\" }, { \"rank\": 2, \"time_ms\": 3000, \"me\": true } ] }");
             try
             {
-                JobsRideTests.Go(1);
-                Assert.True(Gra.Shows("DO TWOJEGO REKORDU", 30), Gra.Do("screen"));
-                Assert.True(Gra.Shows("NOWY REKORD OSOBISTY", 30), Gra.Do("screen"));
-                Assert.True(Gra.Shows("SREBRNĄ KORONĘ", 30), Gra.Do("screen"));
-                Gra.Do("key P");
-                Assert.True(Gra.Shows("Jazda stoi"), Gra.Do("screen"));
-                Gra.Do("tap ZAKOŃCZ JAZDĘ");
-                Assert.True(Gra.Shows("miejsce po zapisie"), Gra.Do("screen"));
-                Gra.Do("tap ZAPISZ W LIDZE");
-                Assert.True(Gra.Shows("2. miejsce"), Gra.Do("screen"));   // the Panel timed the armed stretch against the board
+                Rides(() =>
+                {
+                    JobsRideTests.Go(1);
+                    Assert.True(Gra.Shows("DO TWOJEGO REKORDU", 30), Gra.Do("screen"));
+                    Assert.True(Gra.Shows("NOWY REKORD OSOBISTY", 30), Gra.Do("screen"));
+                    Assert.True(Gra.Shows("SREBRNĄ KORONĘ", 30), Gra.Do("screen"));
+                    Gra.Do("key P");
+                    Assert.True(Gra.Shows("Jazda stoi"), Gra.Do("screen"));
+                    Gra.Do("tap ZAKOŃCZ JAZDĘ");
+                    Assert.True(Gra.Shows("miejsce po zapisie"), Gra.Do("screen"));
+                    Gra.Do("tap ZAPISZ W LIDZE");
+                    Assert.True(Gra.Shows("2. miejsce"), Gra.Do("screen"));   // the Panel timed the armed stretch against the board
+                });
             }
             finally { System.IO.File.WriteAllText(plik, dane); System.IO.File.Delete(tablica); }
         }
