@@ -130,6 +130,7 @@ namespace GarvoRia.Tests
                 Assert.True(Gra.Shows("EventBoardCanvas/Card/Rows/Scroll/Content/Row0/C1 | text | Jan Kowalski"), Gra.Do("screen"));
                 Gra.Do("tap BtnClose");
                 Gra.Do("tap ZAKOŃCZ JAZDĘ");
+                Assert.True(Gra.Shows("Zapisz/Napis | text | ZAPISZ W LIDZE"), Gra.Do("screen"));
                 Gra.Do("tap ZAPISZ W LIDZE");
                 Assert.True(Gra.Shows("Jazda zapisana na koncie Ligi"), Gra.Do("screen"));
                 Assert.Equal(EventRun.Stage.None, EventRun.Phase);
