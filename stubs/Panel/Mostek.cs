@@ -116,13 +116,20 @@ sealed class Mostek
     }
 
     // Co sekundę: krok jazdy i telemetria; co 2 s stan urządzeń.
-    // Linia na wejściu panelu: „treadmill KMH” ustawia bieżnię (i od razu wysyła stan urządzeń); „reset” – urządzenia i jazda jak po starcie panelu.
+    // Linia na wejściu panelu: „treadmill KMH” ustawia bieżnię (i od razu wysyła stan urządzeń); „reset” – urządzenia i jazda jak po starcie panelu;
+    // „lost [GDZIE]” — serwer odrzucił token: sesja wygasła albo konto zalogowano na innym urządzeniu (GDZIE).
     public Task Linia(string l)
     {
         var p = l.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (p.Length == 2 && p[0] == "treadmill" && double.TryParse(p[1], System.Globalization.CultureInfo.InvariantCulture, out double v)) BiezniaKmh = Math.Max(0, v);
         else if (l == "reset") lock (lk) { jazda = ostatnia = null; ostatniWynik = cfg = null; stan.Clear(); wybrane.Clear(); sim = false; ctrlMode = runCal = ""; BiezniaKmh = 0; }
-        else Console.WriteLine("[panel] input: treadmill KMH | reset");
+        else if (p.Length > 0 && p[0] == "lost")
+        {
+            var o = store.Wp("wplogout", null);
+            o["lost"] = true; o["przejeta"] = p.Length > 1; o["przejetaGdzie"] = string.Join(' ', p.Skip(1));
+            return Wszystkim(o);
+        }
+        else Console.WriteLine("[panel] input: treadmill KMH | reset | lost [WHERE]");
         return Wszystkim(Urzadzenia());
     }
 
@@ -252,7 +259,8 @@ sealed class Mostek
                 await Wyslij(k, new JsonObject { ["type"] = "wpapi", ["reqId"] = (int)N("reqId"), ["status"] = status, ["body"] = body });
                 break;
             }
-            case "showpanel": case "awake": case "segarm": case "wpidle": break;
+            case "segarm": jazda?.Odcinki.Add((S("segId"), (int)N("pass"))); break;
+            case "showpanel": case "awake": case "wpidle": break;
             default:
             {
                 var odp = store.Wp(typ, c);

@@ -119,31 +119,80 @@ namespace GarvoRia.Tests
             });
         }
 
-        [Fact]
-        public void H2_JoinAWaveAndRaceIt()
+        // Rides saved on jan's account by a test are taken off afterwards: other tests read the account's stats.
+        static void Rides(System.Action a)
         {
-            var bridge = Menu();
+            var dir = System.IO.Path.Combine(Gra.PanelData, "users", "101", "rides");
+            var were = System.IO.Directory.GetFiles(dir);
+            try { a(); }
+            finally { foreach (var f in System.IO.Directory.GetFiles(dir)) if (System.Array.IndexOf(were, f) < 0) System.IO.File.Delete(f); }
+        }
+
+        // Signed up and joined to a wave 15 s away (the grid open, on a copy of the events data), the race under way.
+        static void Wave(string finishM, System.Action race)
+        {
+            // A fresh game and Panel: no race, and no ride whose telemetry could reach the grid, carried over from another test.
+            Gra.Start();
+            EventRun.Disarm();
+            var stary = UnityEngine.Object.FindFirstObjectByType<BridgeClient>();
+            Gra.Until(() => stary.Connected, 5);
+            stary.SendAbort();
+            Gra.Until(() => false, 1);
             var plik = System.IO.Path.Combine(Gra.PanelData, "events.json");
             var dane = System.IO.File.ReadAllText(plik);
-            long start = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 5000;   // a wave 5 s away: the grid is open
-            System.IO.File.WriteAllText(plik, dane.Replace("{ \"id\": \"f1\", \"start_in_min\": 20 }", "{ \"id\": \"f1\", \"start_ms\": " + start + " }").Replace("\"require_hr\": 1, \"allow_sim\": 1", "\"require_hr\": 0, \"allow_sim\": 1"));
+            // The account's sign-up and the event's starts and results as other tests find them.
+            var stan = new System.Collections.Generic.Dictionary<string, string>();
+            foreach (var f in new[] { "users/101/events-state.json", "events/trening-panel/starts.json", "events/trening-panel/results.json", "events/trening-panel/dnf.json" })
+                stan[System.IO.Path.Combine(Gra.PanelData, f)] = System.IO.File.Exists(System.IO.Path.Combine(Gra.PanelData, f)) ? System.IO.File.ReadAllText(System.IO.Path.Combine(Gra.PanelData, f)) : null;
+            long start = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 15000;   // a wave 15 s away: the grid is open
+            System.IO.File.WriteAllText(plik, dane.Replace("{ \"id\": \"f1\", \"start_in_min\": 20 }", "{ \"id\": \"f1\", \"start_ms\": " + start + " }").Replace("\"require_hr\": 1, \"allow_sim\": 1", "\"require_hr\": 0, \"allow_sim\": 1").Replace("\"finish_m\": 10000", "\"finish_m\": " + finishM));
             try
             {
-                bridge.SendBtSelect("TR-01");
+                Menu().SendBtSelect("TR-01");
                 Gra.Do("tap Kafel_CardWydarzenia");
                 Assert.True(Gra.Shows("TRENING GRUPOWY LIGI"), Gra.Do("screen"));
-                Gra.Do("tap Duzy");   // ZAPISZ SIĘ
+                if (Gra.Shows("Duzy/Napis | text | ZAPISZ SIĘ", 3)) Gra.Do("tap Duzy");   // signed up already when another test did
                 Assert.True(Gra.Shows("WEJDŹ NA TRENING"), Gra.Do("screen"));
                 Gra.Do("tap Duzy");   // join: the wave's race, timed from its start gun
                 Assert.True(Gra.Shows("CZAS OD STRZAŁU"), Gra.Do("screen"));
                 Assert.True(Gra.Shows("WYŚCIG"));
+                Rides(race);
+            }
+            finally
+            {
+                System.IO.File.WriteAllText(plik, dane);
+                foreach (var f in stan) if (f.Value != null) System.IO.File.WriteAllText(f.Key, f.Value); else System.IO.File.Delete(f.Key);
+            }
+        }
+
+        [Fact]
+        public void H2_JoinAWaveAndRaceIt()
+        {
+            Wave("10000", () =>
+            {
                 UnityEngine.Object.FindFirstObjectByType<HudV3Controller>().UiAbort();   // off the route: DNF
                 Assert.True(Gra.Shows("ZEJŚĆ Z TRASY?"), Gra.Do("screen"));
                 Gra.Do("tap InfoModalCanvas/SafeArea/Card/BtnOk");
                 var dnf = System.IO.Path.Combine(Gra.PanelData, "events", "trening-panel", "dnf.json");
                 Assert.True(Gra.Until(() => System.IO.File.Exists(dnf) && System.IO.File.ReadAllText(dnf).Contains("zejscie")), Gra.Do("screen"));
-            }
-            finally { System.IO.File.WriteAllText(plik, dane); }
+            });
+        }
+
+        [Fact]
+        public void H2_RaceToTheFinish_PlaceAndTimeOnTheCard_TheBoard_RideSaved()
+        {
+            Wave("60", () =>
+            {
+                // The card: place in the wave and the time from the gun (the Panel's ~10 s over 60 m); the wave's board over the report.
+                Assert.True(Gra.Until(() => System.Text.RegularExpressions.Regex.IsMatch(Gra.Do("screen"), @"MIEJSCE \d+ Z \d+ W FALI.*\n.*CZAS 0:(0[5-9]|1\d) · GENERALNIE"), 60), Gra.Do("screen"));
+                Assert.True(Gra.Shows("EventBoardCanvas/Card/Rows/Scroll/Content/Row0/C1 | text | Jan Kowalski"), Gra.Do("screen"));
+                Gra.Do("tap BtnClose");
+                Gra.Do("tap ZAKOŃCZ JAZDĘ");
+                Assert.True(Gra.Shows("Zapisz/Napis | text | ZAPISZ W LIDZE"), Gra.Do("screen"));
+                Gra.Do("tap ZAPISZ W LIDZE");
+                Assert.True(Gra.Shows("Jazda zapisana na koncie Ligi"), Gra.Do("screen"));
+                Assert.Equal(EventRun.Stage.None, EventRun.Phase);
+            });
         }
 
         [Fact]
@@ -177,6 +226,40 @@ namespace GarvoRia.Tests
             Menu();
             SegmentsBootstrap.Screen.Open("petla_parkowa", "Pętla Parkowa");
             Assert.True(Gra.Shows("7:41,2"), Gra.Do("screen"));
+        }
+
+        [Fact]
+        public void I1_SegmentsTimedInTheRide_NoticesLiveAndTheLeaguesPlaceInTheReport()
+        {
+            JobsRideTests.RideMenu();
+            // Three short stretches from the start line (on a copy of the route's segments): slower than my record,
+            // a new record, a place on the podium; the League's board of the first one has Ola ahead of me.
+            var plik = System.IO.Path.Combine(Gra.PanelData, "api", "ride", "segments@route=petla_parkowa.json");
+            var tablica = System.IO.Path.Combine(Gra.PanelData, "api", "ride", "segments", "t-wolny", "board.json");
+            var dane = System.IO.File.ReadAllText(plik);
+            System.IO.File.WriteAllText(plik, "{ \"route\": \"petla_parkowa\", \"name\": \"Pętla Parkowa\", \"lead_in_m\": 0, \"loop_m\": 4361, \"logged\": true, \"segments\": ["
+                + "{ \"id\": \"t-wolny\", \"type\": \"sprint\", \"name\": \"Wolny odcinek\", \"start_m\": 10, \"end_m\": 40, \"length_m\": 30, \"kom\": { \"time_ms\": 2000, \"name\": \"Ola Nowak\" }, \"me\": { \"time_ms\": 3000, \"rank\": 2 } },"
+                + "{ \"id\": \"t-rekord\", \"type\": \"sprint\", \"name\": \"Odcinek rekordu\", \"start_m\": 40, \"end_m\": 70, \"length_m\": 30, \"kom\": { \"time_ms\": 1000, \"name\": \"Ola Nowak\" }, \"me\": { \"time_ms\": 60000, \"rank\": 2 } },"
+                + "{ \"id\": \"t-korona\", \"type\": \"sprint\", \"name\": \"Odcinek korony\", \"start_m\": 70, \"end_m\": 100, \"length_m\": 30, \"kom\": { \"time_ms\": 1000, \"name\": \"Ola Nowak\" }, \"podium\": { \"ok\": true, \"all\": [ { \"ms\": 1000 }, { \"ms\": 60000 } ] } } ] }");
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(tablica));
+            System.IO.File.WriteAllText(tablica, "{ \"ok\": true, \"list\": [ { \"rank\": 1, \"time_ms\": 2000, \"name\": \"Ola Nowak\" }, { \"rank\": 2, \"time_ms\": 3000, \"me\": true } ] }");
+            try
+            {
+                Rides(() =>
+                {
+                    JobsRideTests.Go(1);
+                    Assert.True(Gra.Shows("DO TWOJEGO REKORDU", 30), Gra.Do("screen"));
+                    Assert.True(Gra.Shows("NOWY REKORD OSOBISTY", 30), Gra.Do("screen"));
+                    Assert.True(Gra.Shows("SREBRNĄ KORONĘ", 30), Gra.Do("screen"));
+                    Gra.Do("key P");
+                    Assert.True(Gra.Shows("Jazda stoi"), Gra.Do("screen"));
+                    Gra.Do("tap ZAKOŃCZ JAZDĘ");
+                    Assert.True(Gra.Shows("miejsce po zapisie"), Gra.Do("screen"));
+                    Gra.Do("tap ZAPISZ W LIDZE");
+                    Assert.True(Gra.Shows("2. miejsce"), Gra.Do("screen"));   // the Panel timed the armed stretch against the board
+                });
+            }
+            finally { System.IO.File.WriteAllText(plik, dane); System.IO.File.Delete(tablica); }
         }
 
         [Fact]
