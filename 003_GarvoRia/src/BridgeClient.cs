@@ -332,7 +332,7 @@ namespace GarvoRia
             RideOptsState ro = RideOptions.Active;
             float kg = EventRun.Armed && EventRun.KgLocked > 0f ? EventRun.KgLocked : PlayerPrefs.GetFloat(MainMenuController.KeyWeight, 75f);
             Send("configure", "routeId", routeId, "routeName", routeName, "lengthM", dl, "leadInM", p != null ? p.LeadIn : 0f,
-                "loop", p != null && p.loop, "profileStep", krok, "profile", new Surowy(prof.ToString()),
+                "loop", p != null && p.loop && !KilkaTrasJazda.MaNastepna, "profileStep", krok, "profile", new Surowy(prof.ToString()),
                 "sport", DyscyplinaGry.Json, "kg", kg > 0f ? kg : 75f, "cda", (float)RideOptions.TejJazdyCda,
                 "diff", EventRun.Armed ? 100 : ro.DiffPct, "erg", ro.Erg, "startM", EventRun.Armed ? 0f : (float)ro.StartM,
                 "gearFast", ro.GearFast, "gearStep", ro.GearStep, "finishM", MetaMJazdy,
