@@ -1,0 +1,111 @@
+using System.Reflection;
+using GarvoRia;
+using UnityEngine;
+using Xunit;
+
+namespace GarvoRia.Tests
+{
+    // SmokeRunner's automation modes as their flags set them (SmokeRunner.Boot), run in the Player's scene to their verdict: exit code and files.
+    public class JobsAutomationTests
+    {
+        static string Uruchom(Action<SmokeRunner> tryb, float sekund, Action przed = null)
+        {
+            Gra.Start();
+            przed?.Invoke();
+            tryb(new GameObject("GarvoRiaSmoke").AddComponent<SmokeRunner>());
+            Assert.True(Gra.Until(() => PlayerHost.QuitRequested, sekund), "the routine did not end");
+            return Application.persistentDataPath;
+        }
+
+        // The stand-in trainer picked, as the sensors page picks it: the free ride starts.
+        static void Trenazer()
+        {
+            var bridge = UnityEngine.Object.FindFirstObjectByType<BridgeClient>();
+            Assert.True(Gra.Until(() => bridge.Connected));
+            bridge.SendBtSelect("TR-01");
+        }
+
+        // -garvoria-dev, as GarvoRiaDev reads it once per process; put back after the test.
+        static void Dev(bool? on)
+        {
+            var t = typeof(GarvoRiaDev);
+            t.GetField("resolved", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, on.HasValue);
+            t.GetField("isDev", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, on == true);
+        }
+
+        // Route packages on disk, as the route panel's POBIERZ leaves them.
+        static void Paczki(params string[] ids)
+        {
+            Directory.CreateDirectory(WorldBundleManager.MapsDir);
+            foreach (var id in ids)
+                File.Copy(Path.Combine(Gra.PanelData, "downloads/maps2/win64/world_" + id + ".bundle"), WorldBundleManager.BundlePath(id));
+        }
+
+        // -garvoria-showroutes: the route panel, its cycles and a cycle's routes, two screenshots.
+        [Fact]
+        public void ShowRoutesShootsTheRoutePanel()
+        {
+            var dir = Uruchom(s => s.shotMode = true, 30f);
+            Assert.Equal(0, PlayerHost.ExitCode);
+            Assert.True(File.Exists(Path.Combine(dir, "shot-cykle.png")) && File.Exists(Path.Combine(dir, "shot-szczegoly.png")));
+        }
+
+        // -garvoria-devtest 0 [-garvoria-dev]: the dev drive's checkbox under the gear box, throttle 60 drives, 0 stops; without dev mode there is no dev drive.
+        [Theory]
+        [InlineData(true, 0)]
+        [InlineData(false, 1)]
+        public void DevTestDrivesAndStopsOnlyInDevMode(bool dev, int kod)
+        {
+            Dev(dev);
+            try
+            {
+                var dir = Uruchom(s => s.devTest = true, 45f, Trenazer);
+                Assert.Equal(kod, PlayerHost.ExitCode);
+                Assert.Equal(dev, Directory.GetFiles(dir, "devtest-0-*.png").Length > 0);
+            }
+            finally { Dev(null); }
+        }
+
+        // -garvoria-kilkatest -garvoria-dev: a series of the two routes on disk; the first part ends at its end and the ride switches to part 2,
+        // both results come and the report counts 2 TRASY. With one route on disk there is no series to test.
+        [Theory]
+        [InlineData(2, 0)]
+        [InlineData(1, 1)]
+        public void KilkaTestSwitchesToTheSecondRoute(int naDysku, int kod)
+        {
+            Dev(true);
+            try
+            {
+                var dir = Uruchom(s => s.kilkaTest = true, 90f, () => Paczki(new[] { "petla_parkowa", "nawrot_dolina" }.Take(naDysku).ToArray()));
+                Assert.Equal(kod, PlayerHost.ExitCode);
+                Assert.Equal(naDysku == 2, File.Exists(Path.Combine(dir, "kilkatest-trasa2.png")));
+                if (naDysku == 2) Assert.Equal("nawrot_dolina", UnityEngine.Object.FindFirstObjectByType<RouteManager>().SelectedId);
+            }
+            finally { Dev(null); KilkaTrasJazda.Koniec(); }
+        }
+
+        // -garvoria-corner ROUTE KM0 KM1 THROTTLE: the rider driven through the stretch, the frame table in the CSV.
+        [Fact]
+        public void CornerWritesTheStretchTable()
+        {
+            var dir = Uruchom(s => { s.cornerMode = true; s.cornerRouteId = "petla_parkowa"; s.cornerKm0 = 0.1f; s.cornerKm1 = 0.3f; s.cornerThrottle = 80; }, 30f);
+            Assert.Equal(0, PlayerHost.ExitCode);
+            var csv = File.ReadAllLines(Path.Combine(dir, "corner-petla_parkowa-0.10-0.30.csv"));
+            Assert.True(csv.Length > 2, string.Join("\n", csv));
+        }
+
+        // -garvoria-svshots ROUTE FILE: a shot per point of the file (bad lines skipped); no file, no shots and exit 1.
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void SvShotsShootEachPointOfTheFile(bool plik)
+        {
+            string punkty = Path.Combine(Path.GetTempPath(), "tryby-sv-" + Guid.NewGuid().ToString("N") + ".txt");
+            if (plik) File.WriteAllText(punkty, "Start,0.05,2,0,5,60\n# komentarz\nzla,linia\nSzczyt,0.4,3,90,0,70\n");
+            var dir = Uruchom(s => { s.svShotsMode = true; s.svRouteId = "petla_parkowa"; s.svFile = punkty; }, 30f, Trenazer);
+            Assert.Equal(plik ? 0 : 1, PlayerHost.ExitCode);
+            Assert.Equal(plik ? new[] { "sv-petla_parkowa-Start.png", "sv-petla_parkowa-Szczyt.png" } : new string[0],
+                Directory.GetFiles(dir, "sv-*.png").Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal).ToArray());
+        }
+    }
+}
