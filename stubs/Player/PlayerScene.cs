@@ -67,8 +67,8 @@ namespace GarvoRia.Player
             foreach (var n in new[] { "FreeRidePanelHud", "RidersList", "MinimapHud", "LiveGraph" }) Add(Ui(n, hud.transform), n);
             var pauza = Ui("MenuPanel", hud.transform); pauza.SetActive(false);  // the pause menu (PauzaNowa draws its look over it)
             Set(hud.GetComponent(Game.GetType("GarvoRia.HudV3Controller")), "menuPanel", pauza);
-            var bieg = Ui("GearPanel", hud.transform); Ui("Head", bieg.transform).AddComponent<TextMeshProUGUI>().text = "BIEG";  // the gear box: its head and number (the dev drive's checkbox goes under it)
-            Set(hud.GetComponent(Game.GetType("GarvoRia.HudV3Controller")), "gearText", Ui("Gear", bieg.transform).AddComponent<TextMeshProUGUI>());
+            var bieg = Ui("GearPanel", hud.transform); Txt("Head", bieg.transform).text = "BIEG";  // the gear box: its head and number (the dev drive's checkbox goes under it)
+            Set(hud.GetComponent(Game.GetType("GarvoRia.HudV3Controller")), "gearText", Txt("Gear", bieg.transform));
             roots.Remove(hud);  // stays inactive
             // The FTP test's result card (FtpResultPanel's inspector fields): the card, the big number, the apply button.
             var fr = hud.GetComponentInChildren<GarvoRia.FtpResultPanel>(true);

@@ -6,8 +6,11 @@ using Xunit;
 namespace GarvoRia.Tests
 {
     // SmokeRunner's automation modes as their flags set them (SmokeRunner.Boot), run in the Player's scene to their verdict: exit code and files.
-    public class JobsAutomationTests
+    public class JobsAutomationTests : IDisposable
     {
+        // A runner marks the process as automated for good (the ride menu is bypassed): a fresh process again for the other tests.
+        public void Dispose() => typeof(SmokeRunner).GetProperty("Automating").SetValue(null, false);
+
         static string Uruchom(Action<SmokeRunner> tryb, float sekund, Action przed = null)
         {
             Gra.Start();
@@ -76,12 +79,20 @@ namespace GarvoRia.Tests
             Dev(true);
             try
             {
-                var dir = Uruchom(s => s.kilkaTest = true, 90f, () => Paczki(new[] { "petla_parkowa", "nawrot_dolina" }.Take(naDysku).ToArray()));
+                // A fresh game: no workout or event left armed by an earlier test (a series refuses to start in them).
+                var dir = Uruchom(s => s.kilkaTest = true, 90f, () => { WorkoutRun.Disarm(); EventRun.Disarm(); Paczki(new[] { "petla_parkowa", "nawrot_dolina" }.Take(naDysku).ToArray()); });
                 Assert.Equal(kod, PlayerHost.ExitCode);
                 Assert.Equal(naDysku == 2, File.Exists(Path.Combine(dir, "kilkatest-trasa2.png")));
                 if (naDysku == 2) Assert.Equal("nawrot_dolina", UnityEngine.Object.FindFirstObjectByType<RouteManager>().SelectedId);
             }
-            finally { Dev(null); KilkaTrasJazda.Koniec(); }
+            finally
+            {
+                // The routine leaves the Panel's simulator on: off again for the other tests.
+                var bridge = UnityEngine.Object.FindFirstObjectByType<BridgeClient>();
+                bridge.SendSimMode(false);
+                Gra.Until(() => bridge.TrainerKind != "SIM", 5f);
+                Dev(null); KilkaTrasJazda.Koniec(); RideOptions.ResetActive();
+            }
         }
 
         // -garvoria-corner ROUTE KM0 KM1 THROTTLE: the rider driven through the stretch, the frame table in the CSV.
