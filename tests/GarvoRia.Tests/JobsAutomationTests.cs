@@ -28,7 +28,7 @@ namespace GarvoRia.Tests
             bridge.SendBtSelect("TR-01");
         }
 
-        // -garvoria-dev, as GarvoRiaDev reads it once per process; put back after the test.
+        // -garvoria-dev, as GarvoRiaDev reads it once per process (after Gra.Start, which puts the statics back); put back after the test.
         static void Dev(bool? on)
         {
             var t = typeof(GarvoRiaDev);
@@ -59,10 +59,9 @@ namespace GarvoRia.Tests
         [InlineData(false, 1)]
         public void DevTestDrivesAndStopsOnlyInDevMode(bool dev, int kod)
         {
-            Dev(dev);
             try
             {
-                var dir = Uruchom(s => s.devTest = true, 45f, Trenazer);
+                var dir = Uruchom(s => s.devTest = true, 45f, () => { Dev(dev); Trenazer(); });
                 Assert.Equal(kod, PlayerHost.ExitCode);
                 Assert.Equal(dev, Directory.GetFiles(dir, "devtest-0-*.png").Length > 0);
             }
@@ -76,11 +75,10 @@ namespace GarvoRia.Tests
         [InlineData(1, 1)]
         public void KilkaTestSwitchesToTheSecondRoute(int naDysku, int kod)
         {
-            Dev(true);
             try
             {
                 // A fresh game: no workout or event left armed by an earlier test (a series refuses to start in them).
-                var dir = Uruchom(s => s.kilkaTest = true, 90f, () => { WorkoutRun.Disarm(); EventRun.Disarm(); Paczki(new[] { "petla_parkowa", "nawrot_dolina" }.Take(naDysku).ToArray()); });
+                var dir = Uruchom(s => s.kilkaTest = true, 90f, () => { Dev(true); WorkoutRun.Disarm(); EventRun.Disarm(); Paczki(new[] { "petla_parkowa", "nawrot_dolina" }.Take(naDysku).ToArray()); });
                 Assert.Equal(kod, PlayerHost.ExitCode);
                 Assert.Equal(naDysku == 2, File.Exists(Path.Combine(dir, "kilkatest-trasa2.png")));
                 if (naDysku == 2) Assert.Equal("nawrot_dolina", UnityEngine.Object.FindFirstObjectByType<RouteManager>().SelectedId);
