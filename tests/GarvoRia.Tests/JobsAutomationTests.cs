@@ -6,11 +6,8 @@ using Xunit;
 namespace GarvoRia.Tests
 {
     // SmokeRunner's automation modes as their flags set them (SmokeRunner.Boot), run in the Player's scene to their verdict: exit code and files.
-    public class JobsAutomationTests : IDisposable
+    public class JobsAutomationTests
     {
-        // A runner marks the process as automated for good (the ride menu is bypassed): a fresh process again for the other tests.
-        public void Dispose() => typeof(SmokeRunner).GetProperty("Automating").SetValue(null, false);
-
         static string Uruchom(Action<SmokeRunner> tryb, float sekund, Action przed = null)
         {
             Gra.Start();
@@ -28,12 +25,12 @@ namespace GarvoRia.Tests
             bridge.SendBtSelect("TR-01");
         }
 
-        // -garvoria-dev, as GarvoRiaDev reads it once per process (after Gra.Start, which puts the statics back); put back after the test.
-        static void Dev(bool? on)
+        // -garvoria-dev, as GarvoRiaDev reads it once per process (set after Gra.Start, which puts the statics back for the next test).
+        static void Dev(bool on)
         {
             var t = typeof(GarvoRiaDev);
-            t.GetField("resolved", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, on.HasValue);
-            t.GetField("isDev", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, on == true);
+            t.GetField("resolved", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
+            t.GetField("isDev", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, on);
         }
 
         // Route packages on disk, as the route panel's POBIERZ leaves them.
@@ -59,13 +56,9 @@ namespace GarvoRia.Tests
         [InlineData(false, 1)]
         public void DevTestDrivesAndStopsOnlyInDevMode(bool dev, int kod)
         {
-            try
-            {
-                var dir = Uruchom(s => s.devTest = true, 45f, () => { Dev(dev); Trenazer(); });
-                Assert.Equal(kod, PlayerHost.ExitCode);
-                Assert.Equal(dev, Directory.GetFiles(dir, "devtest-0-*.png").Length > 0);
-            }
-            finally { Dev(null); }
+            var dir = Uruchom(s => s.devTest = true, 45f, () => { Dev(dev); Trenazer(); });
+            Assert.Equal(kod, PlayerHost.ExitCode);
+            Assert.Equal(dev, Directory.GetFiles(dir, "devtest-0-*.png").Length > 0);
         }
 
         // -garvoria-kilkatest -garvoria-dev: a series of the two routes on disk; the first part ends at its end and the ride switches to part 2,
@@ -75,22 +68,10 @@ namespace GarvoRia.Tests
         [InlineData(1, 1)]
         public void KilkaTestSwitchesToTheSecondRoute(int naDysku, int kod)
         {
-            try
-            {
-                // A fresh game: no workout or event left armed by an earlier test (a series refuses to start in them).
-                var dir = Uruchom(s => s.kilkaTest = true, 90f, () => { Dev(true); WorkoutRun.Disarm(); EventRun.Disarm(); Paczki(new[] { "petla_parkowa", "nawrot_dolina" }.Take(naDysku).ToArray()); });
-                Assert.Equal(kod, PlayerHost.ExitCode);
-                Assert.Equal(naDysku == 2, File.Exists(Path.Combine(dir, "kilkatest-trasa2.png")));
-                if (naDysku == 2) Assert.Equal("nawrot_dolina", UnityEngine.Object.FindFirstObjectByType<RouteManager>().SelectedId);
-            }
-            finally
-            {
-                // The routine leaves the Panel's simulator on: off again for the other tests.
-                var bridge = UnityEngine.Object.FindFirstObjectByType<BridgeClient>();
-                bridge.SendSimMode(false);
-                Gra.Until(() => bridge.TrainerKind != "SIM", 5f);
-                Dev(null); KilkaTrasJazda.Koniec(); RideOptions.ResetActive();
-            }
+            var dir = Uruchom(s => s.kilkaTest = true, 90f, () => { Dev(true); Paczki(new[] { "petla_parkowa", "nawrot_dolina" }.Take(naDysku).ToArray()); });
+            Assert.Equal(kod, PlayerHost.ExitCode);
+            Assert.Equal(naDysku == 2, File.Exists(Path.Combine(dir, "kilkatest-trasa2.png")));
+            if (naDysku == 2) Assert.Equal("nawrot_dolina", UnityEngine.Object.FindFirstObjectByType<RouteManager>().SelectedId);
         }
 
         // -garvoria-corner ROUTE KM0 KM1 THROTTLE: the rider driven through the stretch, the frame table in the CSV.

@@ -5,7 +5,7 @@ using Xunit;
 namespace GarvoRia.Tests
 {
     // C1-C3, D1, E1-E2: sensors, discipline, routes and map packages, from the Player's input lines.
-    public class JobsSensorsRoutesTests : IDisposable
+    public class JobsSensorsRoutesTests
     {
         static string Config => Path.Combine(Gra.PanelData, "web/rides.example/wp-json/league/v1/ride/config.json");
 
@@ -183,9 +183,6 @@ namespace GarvoRia.Tests
             }
             finally { File.WriteAllBytes(paczka, bajty); }
         }
-
-        // A route picked in the list and not ridden stays the ride menu's candidate (a static of this run): a new start of the game has none.
-        public void Dispose() => typeof(MenuJazdy).GetField("kandydat", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, "");
 
         static string Serwer => Path.Combine(Gra.PanelData, "downloads/maps2/win64");
 
