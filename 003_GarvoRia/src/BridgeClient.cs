@@ -314,7 +314,7 @@ namespace GarvoRia
 
         /// <summary>
         /// Ustawienia jazdy zebrane przez mostek: trasa z profilem wysokości (co krok m), sport, waga,
-        /// opcje jazdy (trudność, ERG, CdA, start), meta i dane etapu, trening.
+        /// opcje jazdy (trudność, ERG, Skupienie, CdA, start), meta i dane etapu, trening.
         /// </summary>
         public void SendConfigure()
         {
@@ -334,7 +334,7 @@ namespace GarvoRia
             Send("configure", "routeId", routeId, "routeName", routeName, "lengthM", dl, "leadInM", p != null ? p.LeadIn : 0f,
                 "loop", p != null && p.loop && !KilkaTrasJazda.MaNastepna, "profileStep", krok, "profile", new Surowy(prof.ToString()),
                 "sport", DyscyplinaGry.Json, "kg", kg > 0f ? kg : 75f, "cda", (float)RideOptions.TejJazdyCda,
-                "diff", EventRun.Armed ? 100 : ro.DiffPct, "erg", ro.Erg, "startM", EventRun.Armed ? 0f : (float)ro.StartM,
+                "diff", EventRun.Armed ? 100 : ro.DiffPct, "erg", ro.Erg, "solo", ro.Solo, "startM", EventRun.Armed ? 0f : (float)ro.StartM,
                 "gearFast", ro.GearFast, "gearStep", ro.GearStep, "finishM", MetaMJazdy,
                 "eventId", EventRun.Armed ? EventRun.EventId : "", "waveId", EventRun.Armed ? EventRun.WaveId : "",
                 "startId", EventRun.Armed ? EventRun.StartId : 0, "room", EventRun.Armed ? EventRun.Room : "",

@@ -41,6 +41,9 @@ sealed class Jazda
     public double Num(string k, double def) => Cfg[k] is JsonValue v && v.TryGetValue(out double x) ? x : def;
     public string Str(string k) => Cfg[k]?.ToString() ?? "";
     public bool Bieg => Str("sport") == "run";
+    public bool Solo => Cfg["solo"]?.GetValue<bool>() ?? false;
+    // Kroki/min biegacza przy danej prędkości (10 km/h: 164).
+    public static double Kroki(double kmh) => kmh > 0 ? Math.Round(140 + 2.4 * kmh) : 0;
     public double Kg => kg;
 
     double Wys(double x)
@@ -62,16 +65,17 @@ sealed class Jazda
         return (lo + hi) / 2;
     }
 
-    /// <summary>Jedna sekunda jazdy. zrodlo: trenażer (albo bieżnia) podaje dane; hrOn: pas HR połączony.</summary>
-    public JsonObject Krok(bool zrodlo, bool hrOn)
+    /// <summary>Jedna sekunda jazdy. zrodlo: trenażer (albo bieżnia) podaje dane; hrOn: pas HR połączony; biegKmh: prędkość z czujnika biegu.</summary>
+    public JsonObject Krok(bool zrodlo, bool hrOn, double biegKmh)
     {
-        string powod = Hold ? "start" : !zrodlo ? "signal" : Pauza ? "manual" : "";
-        bool stoi = Hold || !zrodlo || Pauza || Finished;
+        // Bieg stoi, póki czujnik podaje 0 km/h: przed startem „start”, potem pauza do ruszenia.
+        string powod = Hold ? "start" : !zrodlo ? "signal" : Pauza ? "manual" : Bieg && biegKmh <= 0 ? (T > 0 ? "low_power" : "start") : "";
+        bool stoi = powod != "" || Finished;
         // Trudność podjazdów (diff %) skaluje tylko wzniesienia; zjazdy zostają.
         Grade = (Wys(D + krok) - Wys(D)) / krok;
         if (Grade > 0) Grade *= diff;
         if (stoi) { V = 0; P = 0; Cad = 0; }
-        else if (Bieg) { V = 10 / 3.6; P = 0; Cad = 164; }
+        else if (Bieg) { V = biegKmh / 3.6; P = 0; Cad = Kroki(biegKmh); }
         else if (ErgOn && ErgW > 0) { P = Math.Min(ErgW, 3.5 * kg); Cad = P < ErgW ? 50 : KadencjaErg; V = Rownowaga(P, Grade); }   // ponad 3,5 W/kg zawodnik nie utrzyma celu
         else
         {

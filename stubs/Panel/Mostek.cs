@@ -9,16 +9,18 @@ namespace Panel;
 sealed class Mostek
 {
     public const string Wersja = "1.1.6";
-    sealed record Urz(string Id, string Rodzaj, string Nazwa, string Typ, int Poziomy = 0);
+    sealed record Urz(string Id, string Rodzaj, string Nazwa, string Typ, int Poziomy = 0, bool Erg = false);
     // Urządzenia zastępcze widoczne w skanowaniu; symulator panelu zgłasza się osobno jako SIM.
     static readonly Urz[] Skan =
     {
-        new("TR-01", "trainer", "GARVORIA TRAINER (STAND-IN)", "FTMS"),
+        new("TR-01", "trainer", "GARVORIA TRAINER (STAND-IN)", "FTMS", Erg: true),
         new("HR-01", "hr", "HR STRAP (STAND-IN)", "BLE"),
         new("CAD-01", "cadence", "CADENCE SENSOR (STAND-IN)", "BLE"),
         new("TR-02", "trainer", "ICONSOLE BIKE (STAND-IN)", "FTMS", 16),
         new("TM-01", "run", "TREADMILL (STAND-IN)", "TREADMILL"),
         new("RSC-01", "run", "FOOT POD (STAND-IN)", "RSC"),
+        new("ZC-01", "controller", "ZWIFT CLICK (STAND-IN)", "BLE"),
+        new("ST-01", "kroki", "STEP SENSOR (STAND-IN)", "BLE"),
     };
 
     readonly Store store;
@@ -31,6 +33,10 @@ sealed class Mostek
     // Bieżnia, na której biegnie zastępczy biegacz (linia „treadmill KMH” na wejściu panelu); czujnik na but zaniża o 6 %.
     public double BiezniaKmh;
     const double PodWsp = 0.94;
+    // Pilot biegów: jego ramki (linia „shift up|down” na wejściu panelu) czyta PilotLink.
+    PilotLink pilot;
+    // Jazdy z decyzją „zapisz” bez zalogowanego konta (sesja utracona): idą na konto po ponownym zalogowaniu.
+    readonly List<(Jazda j, JsonObject wynik, string tytul)> czekajace = new();
     JsonObject cfg;
     Jazda jazda, ostatnia;
     JsonObject ostatniWynik;
@@ -45,6 +51,10 @@ sealed class Mostek
     }
 
     string St(string rodzaj) => stan.TryGetValue(rodzaj, out var s) ? s : "disconnected";
+
+    // Odczyt czujnika na but (i symulatora) z bieżni, -1 dla bieżni; prędkość biegu: taśma albo ten odczyt przez zapisaną kalibrację.
+    double Surowa => wybrane.GetValueOrDefault("run")?.Typ == "RSC" || sim ? BiezniaKmh * PodWsp : -1;
+    double BiegKmh => Surowa >= 0 ? KalibracjaBiegu.Zastosuj(Surowa / 3.6, KalibracjaBiegu.Wczytaj(runCal)) * 3.6 : BiezniaKmh;
 
     public async Task Obsluz(WebSocket ws)
     {
@@ -92,45 +102,62 @@ sealed class Mostek
 
     JsonObject Urzadzenia()
     {
-        Urz tr = wybrane.GetValueOrDefault("trainer"), hr = wybrane.GetValueOrDefault("hr"), cad = wybrane.GetValueOrDefault("cadence"), run = wybrane.GetValueOrDefault("run");
+        Urz tr = wybrane.GetValueOrDefault("trainer"), hr = wybrane.GetValueOrDefault("hr"), cad = wybrane.GetValueOrDefault("cadence"), run = wybrane.GetValueOrDefault("run"),
+            ster = wybrane.GetValueOrDefault("controller"), kroki = wybrane.GetValueOrDefault("kroki");
         bool trOk = St("trainer") == "connected";
         var j = jazda ?? ostatnia;
         int poziomy = sim ? 0 : tr?.Poziomy ?? 0;
         string tryb = ctrlMode != "" ? ctrlMode : poziomy > 0 ? "level" : "sim";
-        double bieg = j != null && j.Bieg ? j.V * 3.6 : BiezniaKmh, surowa = run?.Typ == "RSC" || sim ? bieg * PodWsp : -1;
+        double surowa = Surowa;
         return new JsonObject
         {
             ["type"] = "devices", ["panelVersion"] = Wersja, ["rideOpts"] = 1, ["kilka"] = 1, ["woSkip"] = 1, ["pauseBtn"] = 1, ["run"] = 1, ["kroki"] = 1,
             ["trainerStatus"] = St("trainer"), ["trainerName"] = sim ? "SYMULATOR" : tr?.Nazwa ?? "", ["trainerKind"] = sim ? "SIM" : tr?.Typ ?? "",
-            ["trainerCtrl"] = trOk ? "ok" : "", ["trainerErg"] = trOk ? "yes" : "", ["trainerCtrlMode"] = trOk ? tryb : "",
+            ["trainerCtrl"] = trOk ? "ok" : "", ["trainerErg"] = trOk ? (sim || tr?.Erg == true ? "yes" : "no") : "", ["trainerCtrlMode"] = trOk ? tryb : "",
             ["trainerCtrlPref"] = ctrlMode, ["trainerCadence"] = trOk, ["trainerLevelBike"] = trOk && poziomy > 0, ["trainerLevelMax"] = poziomy,
             ["trainerLevel"] = trOk && tryb == "level" ? Math.Clamp(Math.Round((j?.Gear ?? 12) * poziomy / 24.0 + (j?.Grade ?? 0) * 50), 1, poziomy) : -1,
             ["hrStatus"] = St("hr"), ["hrName"] = hr?.Nazwa ?? "", ["hrKind"] = hr?.Typ ?? "",
             ["cadenceStatus"] = St("cadence"), ["cadenceName"] = cad?.Nazwa ?? "", ["cadenceKind"] = cad?.Typ ?? "",
             ["runStatus"] = St("run"), ["runName"] = sim ? "SYMULATOR BIEŻNI" : run?.Nazwa ?? "", ["runKind"] = sim ? "SIM" : run?.Typ ?? "",
             ["runCal"] = runCal, ["runCalOk"] = 1, ["runRawKmh"] = St("run") == "connected" ? Math.Round(surowa, 2) : -1,
-            ["krokiStatus"] = St("kroki"), ["controllerStatus"] = St("controller"),
+            ["krokiStatus"] = St("kroki"), ["krokiName"] = kroki?.Nazwa ?? "", ["controllerStatus"] = St("controller"), ["controllerName"] = ster?.Nazwa ?? "",
+            ["controllerModel"] = pilot?.Model ?? "", ["controllerBattery"] = pilot?.Battery ?? -1, ["controllerButtons"] = pilot?.Shifts ?? 0, ["controllerMute"] = pilot?.Mute ?? false,
             ["hasLive"] = true, ["powerW"] = Math.Round(j?.P ?? 0), ["cadenceRpm"] = Math.Round(j?.Cad ?? 0), ["hrBpm"] = j?.Hr ?? -1,
-            ["runSpeedKmh"] = Math.Round(surowa >= 0 ? KalibracjaBiegu.Zastosuj(surowa / 3.6, KalibracjaBiegu.Wczytaj(runCal)) * 3.6 : bieg, 1), ["runSpm"] = j != null && j.Bieg ? j.Cad : 0,
+            ["runSpeedKmh"] = Math.Round(BiegKmh, 1), ["runSpm"] = Jazda.Kroki(BiegKmh),
         };
     }
 
     // Co sekundę: krok jazdy i telemetria; co 2 s stan urządzeń.
     // Linia na wejściu panelu: „treadmill KMH” ustawia bieżnię (i od razu wysyła stan urządzeń); „reset” – urządzenia i jazda jak po starcie panelu;
-    // „lost [GDZIE]” — serwer odrzucił token: sesja wygasła albo konto zalogowano na innym urządzeniu (GDZIE).
+    // „lost [GDZIE]” — serwer odrzucił token: sesja wygasła albo konto zalogowano na innym urządzeniu (GDZIE); „shift up|down” — manetka pilota biegów.
     public Task Linia(string l)
     {
         var p = l.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (p.Length == 2 && p[0] == "treadmill" && double.TryParse(p[1], System.Globalization.CultureInfo.InvariantCulture, out double v)) BiezniaKmh = Math.Max(0, v);
-        else if (l == "reset") lock (lk) { jazda = ostatnia = null; ostatniWynik = cfg = null; stan.Clear(); wybrane.Clear(); sim = false; ctrlMode = runCal = ""; BiezniaKmh = 0; }
+        else if (l == "reset") lock (lk) { jazda = ostatnia = null; ostatniWynik = cfg = null; stan.Clear(); wybrane.Clear(); sim = false; ctrlMode = runCal = ""; BiezniaKmh = 0; pilot = null; czekajace.Clear(); }
+        else if (p.Length == 2 && p[0] == "shift" && (p[1] == "up" || p[1] == "down")) return Manetka(p[1] == "up");
         else if (p.Length > 0 && p[0] == "lost")
         {
             var o = store.Wp("wplogout", null);
             o["lost"] = true; o["przejeta"] = p.Length > 1; o["przejetaGdzie"] = string.Join(' ', p.Skip(1));
             return Wszystkim(o);
         }
-        else Console.WriteLine("[panel] input: treadmill KMH | reset | lost [WHERE]");
+        else Console.WriteLine("[panel] input: treadmill KMH | reset | lost [WHERE] | shift up|down");
         return Wszystkim(Urzadzenia());
+    }
+
+    // Wciśnięcie i puszczenie manetki: ramki Zwift Click (pole 1 góra, 2 dół, 0 = wciśnięty) przez PilotLink; zmiana biegu idzie do jazdy i do gry.
+    async Task Manetka(bool gora)
+    {
+        if (pilot == null || St("controller") != "connected") { Console.WriteLine("[panel] no shifter paired"); return; }
+        int zmiana = pilot.FeedAsync(new byte[] { ZwiftProtocol.Przyciski, 0x08, (byte)(gora ? 0 : 1), 0x10, (byte)(gora ? 1 : 0) }).Shift;
+        pilot.FeedAsync(new byte[] { ZwiftProtocol.Przyciski, 0x08, 1, 0x10, 1 });
+        if (jazda != null && zmiana != 0)
+        {
+            jazda.Gear = Math.Clamp(jazda.Gear + zmiana, 1, 24);
+            await Wszystkim(new JsonObject { ["type"] = "gear", ["gear"] = jazda.Gear });
+        }
+        await Wszystkim(Urzadzenia());
     }
 
     async Task Tik()
@@ -145,9 +172,11 @@ sealed class Mostek
                 {
                     bool zrodlo = j.Bieg ? St("run") == "connected" : St("trainer") == "connected";
                     JsonObject tel;
-                    lock (lk) tel = j.Krok(zrodlo, St("hr") == "connected");
+                    lock (lk) tel = j.Krok(zrodlo, St("hr") == "connected", BiegKmh);
                     await Wszystkim(tel);
-                    await Wszystkim(store.Swiat(j));
+                    var swiat = store.Swiat(j);
+                    if (j.Solo) swiat["riders"] = new JsonArray();   // Skupienie: bez innych zawodników
+                    await Wszystkim(swiat);
                     if (j.Finished) await Koniec(true);
                 }
                 if (n % 2 == 0) await Wszystkim(Urzadzenia());
@@ -205,6 +234,13 @@ sealed class Mostek
                     stan[u.Rodzaj] = "connected";
                     wybrane[u.Rodzaj] = u;
                     if (u.Rodzaj == "trainer" || u.Rodzaj == "run") sim = false;
+                    if (u.Rodzaj == "controller")
+                    {
+                        // Pilot odpowiada na handshake (RideOn) i podaje baterię.
+                        pilot = new PilotLink(false);
+                        pilot.FeedAsync(Encoding.ASCII.GetBytes("RideOn"));
+                        pilot.FeedAsync(new byte[] { ZwiftProtocol.Bateria, 0x08, 85 });
+                    }
                     return Wszystkim(Urzadzenia());
                 });
                 break;
@@ -234,14 +270,18 @@ sealed class Mostek
                 await Wyslij(k, new JsonObject { ["type"] = "gostate", ["released"] = jazda != null && !jazda.Hold ? 1 : 0 });
                 break;
             case "erg":
-                if (jazda != null) lock (lk) { jazda.ErgOn = B("on"); jazda.ErgW = N("watts"); }
-                await Wszystkim(new JsonObject { ["type"] = "ergstate", ["on"] = B("on"), ["watts"] = N("watts") });
+            {
+                bool on = B("on") && (sim || wybrane.GetValueOrDefault("trainer")?.Erg == true);   // trenażer bez ERG nie trzyma mocy
+                if (jazda != null) lock (lk) { jazda.ErgOn = on; jazda.ErgW = N("watts"); }
+                await Wszystkim(new JsonObject { ["type"] = "ergstate", ["on"] = on, ["watts"] = N("watts") });
                 break;
+            }
             case "ftpmark": if (jazda != null) jazda.FtpMark = (int)N("ftpW"); break;
             case "save":
                 if (ostatnia != null && ostatniWynik != null)
                 {
                     var odp = store.ZapiszJazde(ostatnia, ostatniWynik, B("save"), B("export"), S("feedback"), S("title"), S("fitPath"));
+                    if (odp?["reason"]?.ToString() == "not_logged") czekajace.Add((ostatnia, ostatniWynik, S("title")));
                     if (odp != null) await Wyslij(k, odp);
                     ostatnia = null; ostatniWynik = null;
                 }
@@ -265,6 +305,12 @@ sealed class Mostek
             {
                 var odp = store.Wp(typ, c);
                 if (odp != null) await Wyslij(k, odp);
+                if (typ == "wplogin" && odp?["logged"]?.GetValue<bool>() == true)
+                {
+                    foreach (var (j, wynik, tytul) in czekajace)
+                        Console.WriteLine("[panel] kept ride saved to the account: " + store.ZapiszJazde(j, wynik, true, false, "", tytul, "")?.ToJsonString());
+                    czekajace.Clear();
+                }
                 break;
             }
         }

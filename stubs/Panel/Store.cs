@@ -224,7 +224,7 @@ sealed partial class Store
         r["rideId"] = id; r["name"] = string.IsNullOrEmpty(tytul) ? j.Str("routeName") : tytul; r["routeId"] = j.Str("routeId");
         r["date"] = j.Start.ToLocalTime().ToString("yyyy-MM-dd HH:mm"); r["startUtc"] = j.Start.ToString("o");
         r["startM"] = j.Num("startM", 0); r["kg"] = j.Kg;
-        r["sport"] = j.Bieg ? "run" : "bike"; r["kcal"] = Math.Round(N(wynik, "avgW") * N(wynik, "timeSec") / 1000);
+        r["sport"] = j.Bieg ? "run" : "bike"; r["kcal"] = Math.Round((int)wynik["avgW"] * N(wynik, "timeSec") / 1000);
         if (j.FtpMark > 0) r["ftpW"] = j.FtpMark;
         r["samples"] = new JsonArray(j.Probki.Select(s => (JsonNode)new JsonArray(s.t, s.power, s.hr, s.cadence, Math.Round(s.speed, 3), Math.Round(s.dist, 1), Math.Round(s.alt, 1))).ToArray());
         Zapisz(U($"rides/{id}.json"), r);
