@@ -84,6 +84,48 @@ namespace GarvoRia.Tests
             Assert.All(boty.Take(3), b => Assert.True(b.grupa));
         }
 
+        // SKUPIENIE: the world sends no other riders (Ola rides this route).
+        [Fact]
+        public void F2_SoloRidesWithoutOtherRiders()
+        {
+            RideMenu();
+            Gra.Do("tap ZakTrasa"); Assert.True(Gra.Shows("SKUPIENIE"));
+            Gra.Do("tap Opcja_solo"); Assert.True(Gra.Shows("boty i duszek zostają"));
+            Gra.Do("tap WŁĄCZONE"); Gra.Do("tap Okno/Zamknij");
+            var swiat = new List<BridgeMsg>();
+            Find<BridgeClient>().OnWorld += m => swiat.Add(m);
+            Go(3, "BlokRama/Jedz");
+            Assert.NotEmpty(swiat);
+            Assert.All(swiat, m => Assert.Empty(m.riders));
+        }
+
+        // The session lost in the ride's report: the ride saved from it waits on the Panel and goes to the account at the next
+        // sign-in, with its kcal from the average power.
+        [Fact]
+        public void J1_RideSavedWithTheSessionLostGoesToTheAccountAtTheNextSignIn()
+        {
+            RideToReport();
+            string dir = Path.Combine(Gra.PanelData, "users/101/rides");
+            var were = Directory.GetFiles(dir);
+            try
+            {
+                Gra.Panel("lost");
+                Assert.True(Gra.Shows("wynik zapisze się na tym urządzeniu"), Gra.Do("screen"));
+                Gra.Do("tap ZAPISZ W LIDZE");
+                Assert.True(Gra.Shows("Jazda zapisana lokalnie"), Gra.Do("screen"));
+                Gra.Do("tap MENU GŁÓWNE");
+                Assert.True(Gra.Until(() => !LoginGate.Current.Unlocked, 10), Gra.Do("screen"));
+                Assert.Equal(were, Directory.GetFiles(dir));
+                if (Gra.Shows("NOWY PRZEDMIOT", 2)) Gra.Do("tap ZAMKNIJ");
+                Gra.Do("type EmailInput jan"); Gra.Do("type PassInput rower123"); Gra.Do("tap BtnEnter");
+                Assert.True(Gra.Until(() => Directory.GetFiles(dir).Length > were.Length), Gra.Do("screen"));
+                var r = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Directory.GetFiles(dir).Except(were).Single()));
+                Assert.True((double)r["kcal"] > 0);
+                Assert.Equal(Math.Round((int)r["avgW"] * (double)r["timeSec"] / 1000), (double)r["kcal"]);
+            }
+            finally { foreach (var f in Directory.GetFiles(dir).Except(were)) File.Delete(f); }
+        }
+
         [Fact]
         public void F6_OtherRidersOnTheRouteShowInTheList()
         {

@@ -27,10 +27,10 @@ namespace GarvoRia.Tests
         static void Sekundy(int n) { for (int i = 0; i < n; i++) PlayerHost.Frame(1f); }
 
         // The tile's list, the device's row, until the tile shows it connected; the list closed.
-        static void Paruj(string kafel)
+        static void Paruj(string kafel, string tile = "Kafel_Trainer")
         {
             string nazwa = kafel.Split(" · ")[0];
-            Gra.Do("tap Kafel_Trainer");
+            Gra.Do("tap " + tile);
             Assert.True(Gra.Until(() =>
             {
                 string s = Gra.Do("screen");
@@ -90,6 +90,44 @@ namespace GarvoRia.Tests
                 Gra.Until(() => bridge.TrainerKind != "SIM", 5f);
             }
             finally { File.WriteAllText(Config, cfg); }
+        }
+
+        // The shifter (PILOT BIEGÓW) from its tile; its lever presses (the Panel's "shift" line) reach the game.
+        [Fact]
+        public void C1_PairTheShifterAndPressItsLever()
+        {
+            Wejdz();
+            Paruj("ZWIFT CLICK (STAND-IN) · 85% - połączony, naciśnij manetkę", "Kafel_Pilot");
+            Gra.Panel("shift up"); Gra.Panel("shift down");
+            Assert.True(Gra.Shows("Click · 85% - działa (2× bieg)"), Gra.Do("screen"));
+        }
+
+        // The run goes at the paired treadmill's speed, its steps from that speed.
+        [Fact]
+        public void F1_TheRunGoesAtTheTreadmillsSpeed()
+        {
+            var bridge = Wejdz("BIEGNĘ");
+            Paruj("TREADMILL (STAND-IN) · bieżnia FTMS");
+            Gra.Panel("treadmill 12");
+            Gra.Do("tap GOTOWE");
+            Gra.Do("tap Menu2/Rama/BlokLewy/Jedz");
+            var tele = new List<BridgeMsg>();
+            bridge.OnTelemetry += m => { if (!m.paused) tele.Add(m); };
+            Assert.True(Gra.Until(() => Gra.Do("tap BlokRama/Jedz") != null && tele.Count >= 2, 20), Gra.Do("screen"));
+            Assert.Equal(12 / 3.6f, tele[^1].v, 2);
+            Assert.Equal(169f, tele[^1].spm);
+        }
+
+        // The ramp test needs ERG: the bike with resistance levels has none, so JEDŹ stays off.
+        [Fact]
+        public void G4_NoRampTestOnABikeWithoutErg()
+        {
+            Wejdz();
+            Paruj("ICONSOLE BIKE (STAND-IN) · FTMS");
+            Gra.Do("tap GOTOWE");
+            Gra.Do("tap Kafel_CardTreningi");
+            Gra.Do("tap W_test-ftp-pelny");
+            Assert.True(Gra.Shows("Twój trenażer nie obsługuje trybu ERG"), Gra.Do("screen"));
         }
 
         // A bike with resistance levels: AUTO picks the level, TRYB OPORU cycles to the grade and back; ODBLOKUJ asks the panel for its window.
