@@ -281,7 +281,11 @@ sealed class Mostek
                 if (ostatnia != null && ostatniWynik != null)
                 {
                     var odp = store.ZapiszJazde(ostatnia, ostatniWynik, B("save"), B("export"), S("feedback"), S("title"), S("fitPath"));
-                    if (odp?["reason"]?.ToString() == "not_logged") czekajace.Add((ostatnia, ostatniWynik, S("title")));
+                    if (odp?["reason"]?.ToString() == "not_logged")
+                    {
+                        czekajace.Add((ostatnia, ostatniWynik, S("title")));
+                        Console.WriteLine("[panel] no account signed in: the ride waits for the next sign-in");
+                    }
                     if (odp != null) await Wyslij(k, odp);
                     ostatnia = null; ostatniWynik = null;
                 }
