@@ -221,6 +221,9 @@ namespace GarvoRia
             }
             if (latki != null)
             {
+                // A word of three letters or more, outside rich-text tags, that no phrase took leaves
+                // the whole text as it is, so a text is either English or Polish, never half.
+                if (rxSlowo.IsMatch(rxZnacznik.Replace(s2, ""))) return s;
                 sb!.Length = 0;
                 for (int j = 0; j < s2.Length; j++)
                 {
@@ -253,6 +256,8 @@ namespace GarvoRia
             return s;
         }
 
+        static readonly Regex rxZnacznik = new Regex("<[^>]*>");
+        static readonly Regex rxSlowo = new Regex("\\p{L}{3}");
         static readonly Regex rxZ = new Regex("(?<=\\d) z (?=\\d)");
         static readonly Regex rxZd = new Regex("(?<=\\d) Z (?=\\d)");
         static readonly Regex rxZa = new Regex("\\bza (?=\\d)");
