@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using GarvoRia;
 using UnityEngine;
 using Xunit;
@@ -7,13 +8,16 @@ namespace GarvoRia.Tests
     // K1, L1-L6: garage, settings, language, Esc, home status, notices, through the Player's input lines.
     public class JobsGarageSettingsTests
     {
-        // Through the sign-in gate, the discipline prompt and the sensors page to the home page.
-        static void Menu()
+        // Through the sign-in gate, the discipline prompt and the sensors page to the home page; with strony, in English
+        // (the sign-in card's flag) and each screen on the way kept there.
+        static void Menu(System.Text.StringBuilder strony = null)
         {
             Gra.Start();
+            if (strony != null && Gra.Shows("FlagaEN")) Gra.Do("tap FlagaEN");
             Assert.True(Gra.Until(() =>
             {
                 var s = Gra.Do("screen");
+                strony?.Append(s);
                 if (s.Contains("Card/BtnEnter")) { Gra.Do("type EmailInput jan"); Gra.Do("type PassInput rower123"); Gra.Do("tap BtnEnter"); }
                 else if (s.Contains("Karta_Jazda/Guzik")) Gra.Do("tap Karta_Jazda/Guzik");
                 else if (s.Contains("SensorsPanel/EkranNowy")) Gra.Do("tap BlokP/Gotowe");
@@ -70,6 +74,38 @@ namespace GarvoRia.Tests
             }
             finally { Gra.Do("tap FlagaPL"); }
             Assert.True(Gra.Shows("WYJDŹ Z GRY", 2));
+        }
+
+        // Issue 22: in English, the sign-in card, the discipline prompt and the sensors page keep no Polish letter and no
+        // word of the dictionary's Polish side (none of "SIGN IN SIĘ", "NIE CONNECTED", "DYSCYPLINA: CYCLING").
+        [Fact]
+        public void L3_EnglishPagesShowWholeTextsNeverHalf()
+        {
+            static IEnumerable<string> Slowa(string s) => Regex.Matches(s, @"\p{L}{3,}").Select(m => m.Value.ToUpperInvariant());
+            var polskie = JezykSlownikEn.Pary.Where((_, i) => i % 2 == 0).SelectMany(Slowa).ToHashSet();
+            polskie.ExceptWith(JezykSlownikEn.Pary.Where((_, i) => i % 2 == 1).SelectMany(Slowa));
+            var strony = new System.Text.StringBuilder();
+            try { Menu(strony); } finally { Gra.Do("tap FlagaPL"); }
+            var teksty = strony.ToString().Split('\n').Where(l => l.Contains(" | text | ")
+                && !l.StartsWith("MenuCanvas/MenuRoot") && !l.StartsWith("Komunikaty")).ToList();   // home and notices carry the league's names
+            foreach (var l in teksty)
+            {
+                string t = l.Substring(l.IndexOf(" | text | ") + 10);
+                Assert.False(Regex.IsMatch(t, "[ąćęłńóśźżĄĆĘŁŃÓŚŹŻ]") || Slowa(t).Any(polskie.Contains), l);
+            }
+        }
+
+        // Issue 22: the PL flag brings back every Polish text of the sign-in card.
+        [Fact]
+        public void L3_PolishFlagRestoresTheSignInCard()
+        {
+            Gra.Start();
+            if (Gra.Shows("TO NIE JA", 3f)) Gra.Do("tap BtnNotMe");
+            string pl = Gra.Do("screen");
+            Gra.Do("tap FlagaEN");
+            Assert.True(Gra.Shows("Card/Title | text | SIGN IN"), Gra.Do("screen"));
+            Gra.Do("tap FlagaPL");
+            Assert.True(Gra.Until(() => Gra.Do("screen") == pl, 3), Gra.Do("screen"));
         }
 
         [Fact]
