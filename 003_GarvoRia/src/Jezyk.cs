@@ -392,7 +392,7 @@ namespace GarvoRia
             nastepny = Time.unscaledTime + 1f;
             Podepnij(Jezyk.En);
             JezykFlagi.Dopilnuj();
-            // Route names are re-protected about every 15 scans.
+            // Route names and the last rides' names are re-protected about every 15 scans.
             if (--doNazw <= 0)
             {
                 doNazw = 15;
@@ -402,6 +402,8 @@ namespace GarvoRia
 
         static void NazwyTras()
         {
+            // The names of the last rides are kept too, since the home page shows one beside the distance and the day.
+            foreach (var e in RideLog.Recent()) if (e != null) Jezyk.Chron(e.name);
             var kt = UnityEngine.Object.FindFirstObjectByType<RouteCatalog>(FindObjectsInactive.Include);
             if (kt == null || kt.entries == null) return;
             for (int i = 0; i < kt.entries.Length; i++)
