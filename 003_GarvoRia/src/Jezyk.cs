@@ -221,6 +221,9 @@ namespace GarvoRia
             }
             if (latki != null)
             {
+                // A word of three letters or more, outside rich-text tags, that no phrase took leaves
+                // the whole text as it is, so a text is either English or Polish, never half.
+                if (rxSlowo.IsMatch(rxZnacznik.Replace(s2, ""))) return s;
                 sb!.Length = 0;
                 for (int j = 0; j < s2.Length; j++)
                 {
@@ -253,6 +256,8 @@ namespace GarvoRia
             return s;
         }
 
+        static readonly Regex rxZnacznik = new Regex("<[^>]*>");
+        static readonly Regex rxSlowo = new Regex("\\p{L}{3}");
         static readonly Regex rxZ = new Regex("(?<=\\d) z (?=\\d)");
         static readonly Regex rxZd = new Regex("(?<=\\d) Z (?=\\d)");
         static readonly Regex rxZa = new Regex("\\bza (?=\\d)");
@@ -387,7 +392,7 @@ namespace GarvoRia
             nastepny = Time.unscaledTime + 1f;
             Podepnij(Jezyk.En);
             JezykFlagi.Dopilnuj();
-            // Route names are re-protected about every 15 scans.
+            // Route names and the last rides' names are re-protected about every 15 scans.
             if (--doNazw <= 0)
             {
                 doNazw = 15;
@@ -397,6 +402,8 @@ namespace GarvoRia
 
         static void NazwyTras()
         {
+            // The names of the last rides are kept too, since the home page shows one beside the distance and the day.
+            foreach (var e in RideLog.Recent()) if (e != null) Jezyk.Chron(e.name);
             var kt = UnityEngine.Object.FindFirstObjectByType<RouteCatalog>(FindObjectsInactive.Include);
             if (kt == null || kt.entries == null) return;
             for (int i = 0; i < kt.entries.Length; i++)
