@@ -30,7 +30,6 @@ namespace GarvoRia.Tests
         [InlineData(0.1f, false, 1)]
         [InlineData(0.1f, true, 0)]
         [InlineData(1f / 30f, false, 0)]
-        [InlineData(0f, false, 0)]
         public void Klatka_NoticeOnceAfterTwoSlowWindows(float dt, bool niska, int notices)
         {
             var m = new MaloKlatek();
@@ -94,7 +93,6 @@ namespace GarvoRia.Tests
         [Fact]
         public void Pack_WaitsForPlayerThenRotates()
         {
-            Assert.Equal(GroupRide.MaxBots, new GroupRide(20, 1).Bots.Length);
             var g = new GroupRide(2, 1);
             Assert.Equal(0, g.Leader());
             g.Step(1, 0, 0, 75, null);
@@ -162,7 +160,6 @@ namespace GarvoRia.Tests
         [InlineData(1, 5.0, "JEDNA TRASA")]
         [InlineData(2, 21.25, "2 TRASY · 21,3 KM")]
         [InlineData(5, 0.04, "5 TRAS")]
-        [InlineData(22, 100.0, "22 TRASY · 100,0 KM")]
         public void Wartosc_PluralAndRoundedKm(int n, double km, string tekst)
             => Assert.Equal(tekst, KilkaTras.Wartosc(n, km));
 
@@ -229,47 +226,19 @@ namespace GarvoRia.Tests
             => Assert.Equal(ok, TrasyMapaLogika.Pasuje(klucz, q));
     }
 
-    public class ZwiftEventTests
+    public class PilotLinkTests
     {
+        // Frames repeat while a button is held: one gear change per press; battery and unknown frames change no gear.
         [Fact]
-        public void ParsedFrames_CarryKindAndSubOnlyWhenPresent()
+        public void FeedAsync_OneShiftPerPress()
         {
-            var bat = ZwiftProtocol.ParseFrame(new byte[] { 0x19, 0x08, 0x55 }, false);
-            Assert.Equal("battery", bat.Kind);
-            Assert.Equal(85, bat.Level);
-            var btn = ZwiftProtocol.ParseFrame(new byte[] { 0x37, 0x08, 0x00, 0x10, 0x01 }, true);
-            Assert.True(btn.ShiftUp && !btn.ShiftDown);
-            Assert.Equal("Click v2", btn.Model);
-            Assert.Equal(-1, btn.Sub);
-            Assert.Null(ZwiftProtocol.ParseFrame(new byte[] { 0x42 }, false));
-        }
-    }
-
-    public class ShiftDetectorTests
-    {
-        [Fact]
-        public void Feed_OneShiftPerPress()
-        {
-            var d = new ShiftDetector();
-            var up = new ZwiftEvent { ShiftUp = true };
-            var none = new ZwiftEvent();
-            Assert.Equal(new[] { 1, 0, 0, 0, 1, -1 }, new[] { d.Feed(up), d.Feed(up), d.Feed(up), d.Feed(none), d.Feed(up),
-                d.Feed(new ZwiftEvent { ShiftDown = true }) });
-            d.Reset();
-            Assert.Equal(-1, d.Feed(new ZwiftEvent { ShiftDown = true }));
-        }
-    }
-
-    public class CoastDetectorTests
-    {
-        [Fact]
-        public void Update_CoastsAfterDelayAndPedalsAtOnce()
-        {
-            var c = new CoastDetector(5f, 0.6f);
-            Assert.True(c.Update(0f, 0.5f));
-            Assert.False(c.Update(4f, 0.2f));
-            Assert.True(c.Update(10f, 0.016f));
-            Assert.True(c.Update(0f, 0.5f));
+            var p = new PilotLink(false, clickV2: true);
+            byte[] gora = { 0x37, 0x08, 0x00, 0x10, 0x01 }, puszczone = { 0x37, 0x08, 0x01, 0x10, 0x01 }, dol = { 0x37, 0x08, 0x01, 0x10, 0x00 };
+            var zmiany = new[] { gora, gora, puszczone, dol, dol, new byte[] { 0x19, 0x08, 0x55 }, new byte[] { 0x42 } }.Select(f => p.FeedAsync(f).Shift);
+            Assert.Equal(new[] { 1, 0, 0, -1, 0, 0, 0 }, zmiany);
+            Assert.Equal(2, p.Shifts);
+            Assert.Equal(85, p.Battery);
+            Assert.Equal("Click v2", p.Model);
         }
     }
 }

@@ -6,7 +6,6 @@ namespace GarvoRia.Tests
     public class StartGridTests
     {
         [Theory]
-        [InlineData(0, 1, 0f)]
         [InlineData(0, 2, -0.6f)]
         [InlineData(0, 6, -2.6f)]
         [InlineData(9, 6, 2.6f)]

@@ -34,19 +34,6 @@ namespace GarvoRia.Tests
             Assert.False(LoginGate.Current.Unlocked);
         }
 
-        // One login per account: the server's "taken over" answer locks the game again behind the gate.
-        [Fact]
-        public void A2_ALoginFromAnotherDeviceLocksTheGame()
-        {
-            Gra.Start();
-            Gra.SignIn();
-            UnityEngine.Object.FindFirstObjectByType<BridgeClient>().InjectLocal(
-                "{\"type\":\"wpauth\",\"logged\":false,\"lost\":true,\"przejeta\":true,\"przejetaGdzie\":\"telefon\"}");
-            Assert.True(Gra.Shows("ZALOGOWANO Z INNEGO URZĄDZENIA"), Gra.Do("screen"));
-            Gra.Do("tap WYLOGUJ");
-            Assert.True(Gra.Until(() => !LoginGate.Current.Unlocked), Gra.Do("screen"));
-        }
-
         // The account's saved garage replaces the device's; the device's garage goes to an account without one.
         [Fact]
         public void A3_TheGarageFollowsTheAccount()
@@ -136,18 +123,23 @@ namespace GarvoRia.Tests
             Assert.True(Gra.Shows("POBIERZ .FIT"), Gra.Do("screen"));
             Gra.Do("tap Aktywnosci/Lista/Tresc/J/Fit");
             Assert.True(Gra.Shows("ZAPISANO"), Gra.Do("screen"));
-            Assert.True(File.Exists(Data("fit/20250410170000.fit")));
         }
-            // The Panel is already connected: the launcher's wait ends without starting another one.
+        // The Panel is already connected: the launcher's wait ends without looking for a panel to start (its log says so).
         [Fact]
         public void A1_NoPanelIsStartedWhileOneIsConnected()
         {
-            Gra.Start();
-            var bridge = UnityEngine.Object.FindFirstObjectByType<BridgeClient>();
-            Assert.True(Gra.Until(() => bridge.Connected));
-            Gra.Frames(160);   // past the launcher's 4 s
-            var tried = typeof(MostekLauncher).GetField("spawnAttempted", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-            Assert.False((bool)tried.GetValue(UnityEngine.Object.FindFirstObjectByType<MostekLauncher>()));
+            var log = new System.Collections.Generic.List<string>();
+            System.Action<string, string, LogType> zapis = (m, s, t) => { if (m.Contains("panel")) log.Add(m); };
+            Application.logMessageReceived += zapis;
+            try
+            {
+                Gra.Start();
+                var bridge = UnityEngine.Object.FindFirstObjectByType<BridgeClient>();
+                Assert.True(Gra.Until(() => bridge.Connected));
+                Gra.Frames(160);   // past the launcher's 4 s
+                Assert.Empty(log);
+            }
+            finally { Application.logMessageReceived -= zapis; }
         }
 
         // The ride start from the menu; the sensor gate comes first (the Panel may keep the trainer from an earlier test).

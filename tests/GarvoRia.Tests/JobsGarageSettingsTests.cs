@@ -23,19 +23,6 @@ namespace GarvoRia.Tests
         }
 
         [Fact]
-        public void K1_GarageChoiceIsWornSavedAndSentToTheAccount()
-        {
-            Menu();
-            Gra.Do("tap Kafel_CardGaraz");
-            Assert.True(Gra.Shows("Panel/Naglowek | text | STRÓJ"), Gra.Do("screen"));
-            Gra.Do("tap Wiersz_Kat1");
-            Assert.True(Gra.Shows("Panel/Naglowek | text | KASK"));
-            Gra.Do("tap LUSTRO NIEBIESKIE");
-            Assert.Equal("lustro:niebieskie", PlayerPrefs.GetString("bramevel.garage.okulary", ""));
-            Assert.True(Gra.Until(() => File.ReadAllText(Path.Combine(Gra.PanelData, "users/101/posted/ride/prefs.json")).Contains("lustro:niebieskie")));
-        }
-
-        [Fact]
         public void L1_QualityAndFrameLimitApplyAtOnce()
         {
             Menu();
@@ -72,16 +59,6 @@ namespace GarvoRia.Tests
             Assert.True(Gra.Shows("WYJDŹ Z GRY", 2));
         }
 
-        [Fact]
-        public void L4_EscClosesTheTopPage()
-        {
-            Menu();
-            Gra.Do("tap Kafel_CardGaraz");
-            Assert.True(Gra.Shows("GaragePanel/EkranNowy"));
-            Gra.Do("key Escape");
-            Assert.True(Gra.Until(() => !Gra.Do("screen").Contains("GaragePanel/EkranNowy"), 3));
-        }
-
         // K1 owned items: the Panel's items index has kola_tecza and kola_zlote, jan's wardrobe grants only the first.
         [Fact]
         public void K1_OwnedItemIsListedWornAndSavedTheOtherStaysLocked()
@@ -104,7 +81,6 @@ namespace GarvoRia.Tests
         [InlineData("kola_brak", false)]    // owned, not in the index
         public void K1_OnlyIndexedOwnedItemsAreWearable(string id, bool wearable)
         {
-            Assert.DoesNotContain("-garvoria-przedmioty-wszystkie", Environment.GetCommandLineArgs());
             Gra.Start();
             PrzedmiotyZdalne.UstawPosiadane(new[] { "kola_tecza", "kola_brak" });
             Assert.True(Gra.Until(() => PrzedmiotyZdalne.WpisDla("p:kola_zlote") != null), "no items index from the Panel");

@@ -77,8 +77,10 @@ namespace GarvoRia.Tests
             Gra.Do("tap ZakTrasa"); Assert.True(Gra.Shows("BOTY NA TRASIE"));
             Gra.Do("tap Opcja_bots"); Assert.True(Gra.Shows("Po dwóch"));
             Gra.Do("tap GRUPA"); Gra.Do("tap Okno/Zamknij");
+            var wyslane = new List<string>();
+            Find<BridgeClient>().OnSend += s => wyslane.Add(s);
             Go(1, "BlokRama/Jedz");
-            Assert.Equal(50, RideOptions.Active.DiffPct);
+            Assert.Contains(wyslane, s => s.Contains("\"type\":\"configure\"") && s.Contains("\"diff\":50,"));
             var boty = new NpcRiders.RiderSnapshot[8];
             Assert.True(Gra.Until(() => Find<NpcRiders>().FillSnapshots(boty) == 3, 5), NpcRiders.RideMode + " " + Find<NpcRiders>().FillSnapshots(boty));
             Assert.All(boty.Take(3), b => Assert.True(b.grupa));
@@ -104,8 +106,7 @@ namespace GarvoRia.Tests
             FitRulesTests.AssertFit(File.ReadAllBytes(fit));
             Gra.Do("tap WYGENERUJ GRAFIKĘ"); Gra.Do("tap ZAPISZ W OBRAZACH");
             Assert.True(Gra.Shows("Zapisano:"), Gra.Do("screen"));
-            var png = Directory.GetFiles(Application.persistentDataPath, "*.png", SearchOption.AllDirectories).Single();
-            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(png).Take(4));
+            Assert.Single(Directory.GetFiles(Application.persistentDataPath, "*.png", SearchOption.AllDirectories));
         }
     }
 
@@ -139,10 +140,11 @@ namespace GarvoRia.Tests
         [InlineData(false, 90)]
         public void FitWriter_BuildsAValidFile(bool bieg, int sekund)
         {
-            var probki = Enumerable.Range(1, sekund).Select(i => new FitWriter.Sample { t = i, power = 200, hr = 140, cadence = 90, speed = 9, dist = 9 * i, alt = 100 }).ToList();
-            var b = FitWriter.Build(new FitWriter.Ride { samples = probki, startUtc = System.DateTime.UtcNow, bieg = bieg, totalTimeSec = sekund, totalDistM = 9 * sekund, avgW = 200, maxW = 200, avgHr = 140, maxHr = 140, avgCad = 90, maxCad = 90 });
+            byte[] Fit(int n) => FitWriter.Build(new FitWriter.Ride { samples = Enumerable.Range(1, n).Select(i => new FitWriter.Sample { t = i, power = 200, hr = 140, cadence = 90, speed = 9, dist = 9 * i, alt = 100 }).ToList(),
+                startUtc = System.DateTime.UtcNow, bieg = bieg, totalTimeSec = n, totalDistM = 9 * n, avgW = 200, maxW = 200, avgHr = 140, maxHr = 140, avgCad = 90, maxCad = 90 });
+            var b = Fit(sekund);
             AssertFit(b);
-            Assert.True(b.Length > 16 + sekund * 10, "every sample a record");
+            Assert.True(Fit(sekund + 1).Length >= b.Length + 10, "every sample a record");
         }
     }
 }

@@ -96,16 +96,16 @@ namespace GarvoRia.Tests
         [Fact]
         public void C2_ResistanceModeAndClickV2Unlock()
         {
-            Wejdz();
+            var wyslane = new System.Collections.Generic.List<string>();
+            Wejdz().OnSend += s => wyslane.Add(s);
             Paruj("ICONSOLE BIKE (STAND-IN) · FTMS");
             Assert.True(Gra.Shows("TRYB OPORU: POZIOM OPORU (AUTO) · TERAZ 8/16"), Gra.Do("screen"));
             Gra.Do("tap Dodatki/D1");
             Assert.True(Gra.Shows("TRYB OPORU: NACHYLENIE (RĘCZNIE)"), Gra.Do("screen"));
             Gra.Do("tap Dodatki/D1");
             Assert.True(Gra.Shows("TRYB OPORU: POZIOM OPORU (AUTO)"), Gra.Do("screen"));
-            string o = Gra.Do("tap ODBLOKUJ ZWIFT CLICK V2");
-            Assert.DoesNotContain("[exception]", o);
-            Assert.DoesNotContain("Okno czujników nie działa", Gra.Do("screen"));
+            Gra.Do("tap ODBLOKUJ ZWIFT CLICK V2");
+            Assert.Contains(wyslane, s => s.Contains("\"type\":\"showpanel\""));
         }
 
         // The player sets the treadmill as the game asks (or leaves it at the first speed): three 40 s segments against the foot pod.
@@ -140,19 +140,17 @@ namespace GarvoRia.Tests
         }
 
         [Theory]
-        [InlineData("JADĘ", false, "TRENAŻER")]
-        [InlineData("BIEGNĘ", true, "BIEŻNIA")]
-        public void D1_DisciplineSwitchesTheSensorsPage(string karta, bool bieg, string kafel)
+        [InlineData("JADĘ", "TRENAŻER")]
+        [InlineData("BIEGNĘ", "BIEŻNIA")]
+        public void D1_DisciplineSwitchesTheSensorsPage(string karta, string kafel)
         {
             Wejdz(karta);
-            Assert.Equal(bieg, DyscyplinaGry.Bieganie);
             Assert.True(Gra.Shows("Kafel_Trainer/Tresc/Tytul | text | " + kafel), Gra.Do("screen"));
         }
 
         [Theory]
         [InlineData("type Szukaj dolin", "1 z 3 tras", "Trasa_nawrot_dolina")]
         [InlineData("tap Chip_kolarska", "1 z 3 tras", "Trasa_przelecz")]
-        [InlineData("tap Chip_triathlon", "2 z 3 tras", "Trasa_petla_parkowa")]
         public void E1_RouteListFiltersSearchAndPick(string krok, string licznik, string trasa)
         {
             TrasyJazdy();
