@@ -207,6 +207,29 @@ namespace GarvoRia.Tests
             Assert.True(Gra.Shows("ZAPISZ SIĘ"));
         }
 
+        // The wave's line on the events page: it opens with the grid (15 min before the gun), a late joiner has 2 min after the gun, then no wave is left.
+        [Theory]
+        [InlineData(1200, "Zapis/I | text | wejście za ")]
+        [InlineData(-60, "Zapis/I | text | fala jedzie od ")]
+        [InlineData(-180, "Duzy/Napis | text | BRAK FAL")]
+        public void H1_TheWavesLineOpensWithTheGridAndClosesAfterTheLateJoin(int zaSekund, string stan)
+        {
+            Gra.Start();
+            string plik = System.IO.Path.Combine(Gra.PanelData, "events.json"), konto = System.IO.Path.Combine(Gra.PanelData, "users/101/events-state.json");
+            string dane = System.IO.File.ReadAllText(plik), zapis = System.IO.File.Exists(konto) ? System.IO.File.ReadAllText(konto) : null;
+            long start = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + zaSekund * 1000L;
+            System.IO.File.WriteAllText(plik, dane.Replace("{ \"id\": \"f1\", \"start_in_min\": 20 }, { \"id\": \"f2\", \"start_in_min\": 50, \"limit\": 30 }", "{ \"id\": \"f1\", \"start_ms\": " + start + " }"));
+            try
+            {
+                Menu();
+                Gra.Do("tap Kafel_CardWydarzenia");
+                Assert.True(Gra.Shows("TRENING GRUPOWY LIGI"), Gra.Do("screen"));
+                if (Gra.Shows("Duzy/Napis | text | ZAPISZ SIĘ", 3)) Gra.Do("tap Duzy");
+                Assert.True(Gra.Shows(stan), Gra.Do("screen"));
+            }
+            finally { System.IO.File.WriteAllText(plik, dane); if (zapis != null) System.IO.File.WriteAllText(konto, zapis); else System.IO.File.Delete(konto); }
+        }
+
         [Fact]
         public void H1_UnlockWithACode_WrongRefused_RightShowsTheHiddenEvent()
         {
