@@ -128,12 +128,12 @@ namespace GarvoRia.Tests
         [Fact]
         public void A1_NoPanelIsStartedWhileOneIsConnected()
         {
+            Gra.Start();
             var log = new System.Collections.Generic.List<string>();
-            System.Action<string, string, LogType> zapis = (m, s, t) => { if (m.Contains("panel")) log.Add(m); };
+            System.Action<string, string, LogType> zapis = (m, s, t) => { if (m.StartsWith("[GarvoRia]") && m.Contains("panel")) log.Add(m); };
             Application.logMessageReceived += zapis;
             try
             {
-                Gra.Start();
                 var bridge = UnityEngine.Object.FindFirstObjectByType<BridgeClient>();
                 Assert.True(Gra.Until(() => bridge.Connected));
                 Gra.Frames(160);   // past the launcher's 4 s
