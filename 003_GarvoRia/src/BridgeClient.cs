@@ -274,7 +274,7 @@ namespace GarvoRia
         public void SendLook(RiderLook look) => Send("look", "look", new Surowy(JsonUtility.ToJson(look ?? new RiderLook())));
         public void SendWeather(float lat, float lon) => Send("weather", "lat", lat, "lon", lon);
         public bool SendAwake(bool on) => Send("awake", "on", on);
-        public void SendUpdate() => Send("update");
+        public void SendUpdate() => Send("update", "version", Application.version);
         public void SendUpdateApply() => Send("updateapply");
         public void SendFtpMark(int ftpW) => Send("ftpmark", "ftpW", ftpW);
         public void SendWpLogin(string login, string pass) => Send("wplogin", "login", login ?? "", "pass", pass ?? "");

@@ -42,6 +42,8 @@ sealed class Jazda
     public string Str(string k) => Cfg[k]?.ToString() ?? "";
     public bool Bieg => Str("sport") == "run";
     public double Kg => kg;
+    // Metr trasy, na którym jest zawodnik (na pętli: w jej obrębie).
+    public double NaTrasie => loop && dl > leadIn + 1 && D >= dl ? leadIn + (D - leadIn) % (dl - leadIn) : D;
 
     double Wys(double x)
     {

@@ -33,7 +33,7 @@ sealed class Mostek
     const double PodWsp = 0.94;
     JsonObject cfg;
     Jazda jazda, ostatnia;
-    JsonObject ostatniWynik;
+    JsonObject ostatniWynik, pobrana;
     readonly object lk = new();
 
     public Mostek(Store s, IHostApplicationLifetime l)
@@ -49,10 +49,10 @@ sealed class Mostek
     public async Task Obsluz(WebSocket ws)
     {
         var k = (ws, new SemaphoreSlim(1));
-        lock (lk) klienci.Add(k);
+        lock (lk) { klienci.Add(k); store.Gry = klienci.Count; }
         Console.WriteLine("[panel] game connected");
         await Wyslij(k, Urzadzenia());
-        await Wyslij(k, new JsonObject { ["type"] = "worldstatus", ["ok"] = true, ["total"] = klienci.Count });
+        await Wszystkim(Obecni());
         var buf = new byte[64 * 1024];
         var ramka = new MemoryStream();
         try
@@ -70,7 +70,7 @@ sealed class Mostek
             }
         }
         catch (Exception) { }
-        lock (lk) klienci.Remove(k);
+        lock (lk) { klienci.Remove(k); store.Gry = klienci.Count; }
         Console.WriteLine("[panel] game disconnected");
     }
 
@@ -89,6 +89,9 @@ sealed class Mostek
         lock (lk) l = klienci.ToList();
         foreach (var k in l) await Wyslij(k, (JsonObject)o.DeepClone());
     }
+
+    // Zawodnicy online: gry połączone z panelem i zawodnicy świata.
+    JsonObject Obecni() => new() { ["type"] = "worldstatus", ["ok"] = true, ["total"] = store.Online() };
 
     JsonObject Urzadzenia()
     {
@@ -117,19 +120,21 @@ sealed class Mostek
 
     // Co sekundę: krok jazdy i telemetria; co 2 s stan urządzeń.
     // Linia na wejściu panelu: „treadmill KMH” ustawia bieżnię (i od razu wysyła stan urządzeń); „reset” – urządzenia i jazda jak po starcie panelu;
-    // „lost [GDZIE]” — serwer odrzucił token: sesja wygasła albo konto zalogowano na innym urządzeniu (GDZIE).
+    // „lost [GDZIE]” — serwer odrzucił token: sesja wygasła albo konto zalogowano na innym urządzeniu (GDZIE);
+    // „browser KOD [LOGIN HASŁO]” — strona w przeglądarce, którą otworzyła gra, kończy kod (logowanie urządzenia: LOGIN HASŁO).
     public Task Linia(string l)
     {
         var p = l.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (p.Length == 2 && p[0] == "treadmill" && double.TryParse(p[1], System.Globalization.CultureInfo.InvariantCulture, out double v)) BiezniaKmh = Math.Max(0, v);
-        else if (l == "reset") lock (lk) { jazda = ostatnia = null; ostatniWynik = cfg = null; stan.Clear(); wybrane.Clear(); sim = false; ctrlMode = runCal = ""; BiezniaKmh = 0; }
+        else if (l == "reset") lock (lk) { jazda = ostatnia = null; ostatniWynik = cfg = pobrana = null; stan.Clear(); wybrane.Clear(); sim = false; ctrlMode = runCal = ""; BiezniaKmh = 0; }
         else if (p.Length > 0 && p[0] == "lost")
         {
             var o = store.Wp("wplogout", null);
             o["lost"] = true; o["przejeta"] = p.Length > 1; o["przejetaGdzie"] = string.Join(' ', p.Skip(1));
             return Wszystkim(o);
         }
-        else Console.WriteLine("[panel] input: treadmill KMH | reset | lost [WHERE]");
+        else if (p.Length >= 2 && p[0] == "browser") { Console.WriteLine("[panel] browser: " + store.Przegladarka(p[1], p.ElementAtOrDefault(2), p.ElementAtOrDefault(3))); return Task.CompletedTask; }
+        else Console.WriteLine("[panel] input: treadmill KMH | reset | lost [WHERE] | browser CODE [LOGIN PASSWORD]");
         return Wszystkim(Urzadzenia());
     }
 
@@ -150,7 +155,7 @@ sealed class Mostek
                     await Wszystkim(store.Swiat(j));
                     if (j.Finished) await Koniec(true);
                 }
-                if (n % 2 == 0) await Wszystkim(Urzadzenia());
+                if (n % 2 == 0) { await Wszystkim(Urzadzenia()); await Wszystkim(Obecni()); }
             }
             catch (Exception e) { Console.WriteLine("[panel] tick: " + e); }
         }
@@ -160,7 +165,7 @@ sealed class Mostek
     {
         Jazda j = jazda;
         if (j == null) return;
-        jazda = null; ostatnia = j;
+        jazda = null; ostatnia = j; store.Trasa = "";
         ostatniWynik = j.Wynik(ukonczona);
         Console.WriteLine($"[panel] ride ended: {ostatniWynik.ToJsonString()}");
         await Wszystkim(ostatniWynik);
@@ -221,6 +226,7 @@ sealed class Mostek
             case "configure": cfg = c; break;
             case "start":
                 jazda = new Jazda(cfg, B("event"));
+                store.Trasa = jazda.Str("routeId");
                 Console.WriteLine($"[panel] ride started on {jazda.Str("routeId")} ({jazda.Str("sport")}, event={jazda.Etap})");
                 break;
             case "abort": await Koniec(false); break;
@@ -243,15 +249,15 @@ sealed class Mostek
                 {
                     var odp = store.ZapiszJazde(ostatnia, ostatniWynik, B("save"), B("export"), S("feedback"), S("title"), S("fitPath"));
                     if (odp != null) await Wyslij(k, odp);
+                    if (odp?["ok"]?.GetValue<bool>() == true) await Wyslij(k, store.Wp("wpstats", null));   // statystyki konta z nową jazdą, jak po zalogowaniu
                     ostatnia = null; ostatniWynik = null;
                 }
                 break;
-            case "update":
-                await Wyslij(k, new JsonObject { ["type"] = "update", ["phase"] = "checking" });
-                await Wyslij(k, new JsonObject { ["type"] = "update", ["phase"] = "uptodate" });
-                break;
+            case "update": _ = Aktualizacja(k, S("version")); break;
             case "updateapply":
-                await Wyslij(k, new JsonObject { ["type"] = "update", ["phase"] = "error", ["message"] = "zastępczy panel nie ma instalatora" });
+                // Zastępczy panel niczego nie instaluje: potwierdza instalację pobranej wersji, gra wychodzi, a po starcie ma tę samą wersję.
+                await Wyslij(k, pobrana != null ? new JsonObject { ["type"] = "update", ["phase"] = "applying", ["panelUpdate"] = pobrana["panelUpdate"]?.DeepClone() }
+                    : new JsonObject { ["type"] = "update", ["phase"] = "error", ["message"] = "nic nie pobrano" });
                 break;
             case "wpapi":
             {
@@ -268,6 +274,19 @@ sealed class Mostek
                 break;
             }
         }
+    }
+
+    /// <summary>Aktualizacja z danych panelu (update.json): wersja nowsza od tej, którą ma gra — sprawdzanie, pobieranie plików, gotowa; inaczej aktualna.</summary>
+    async Task Aktualizacja((WebSocket ws, SemaphoreSlim lk) k, string gra)
+    {
+        var u = store.Aktualizacja();
+        int pliki = (int)(u?["files"]?.GetValue<double>() ?? 0), mb = (int)(u?["mb"]?.GetValue<double>() ?? 0);
+        JsonObject F(string faza, int done, int zMb) => new() { ["type"] = "update", ["phase"] = faza, ["updDone"] = done, ["updTotal"] = pliki, ["updMb"] = zMb, ["updMbTotal"] = mb, ["panelUpdate"] = u?["panelUpdate"]?.DeepClone() };
+        await Wyslij(k, F("checking", 0, 0));
+        if (!Version.TryParse(u?["version"]?.ToString() ?? "", out var nowa) || !Version.TryParse(gra, out var ma) || nowa <= ma) { await Wyslij(k, F("uptodate", 0, 0)); return; }
+        for (int i = 0; i < pliki; i++) { await Task.Delay(400); await Wyslij(k, F("downloading", i, mb * (i + 1) / pliki)); }
+        pobrana = u;
+        await Wyslij(k, F("staged", pliki, mb));
     }
 
     static JsonObject BtLista(params JsonNode[] l) => new() { ["type"] = "btlist", ["devices"] = new JsonArray(l) };

@@ -55,7 +55,7 @@ sealed partial class Store
         return new JsonObject
         {
             ["type"] = "wpauth", ["logged"] = uid > 0, ["userId"] = uid, ["displayName"] = a?["displayName"]?.ToString() ?? "",
-            ["verified"] = uid > 0 ? "ok" : "", ["error"] = blad ?? "",
+            ["verified"] = a?["verified"]?.ToString() ?? "", ["error"] = blad ?? "",
         };
     }
 
@@ -223,7 +223,7 @@ sealed partial class Store
         r.Remove("type");
         r["rideId"] = id; r["name"] = string.IsNullOrEmpty(tytul) ? j.Str("routeName") : tytul; r["routeId"] = j.Str("routeId");
         r["date"] = j.Start.ToLocalTime().ToString("yyyy-MM-dd HH:mm"); r["startUtc"] = j.Start.ToString("o");
-        r["startM"] = j.Num("startM", 0); r["kg"] = j.Kg;
+        r["startM"] = j.Num("startM", 0); r["endM"] = Math.Round(j.NaTrasie, 1); r["kg"] = j.Kg;
         r["sport"] = j.Bieg ? "run" : "bike"; r["kcal"] = Math.Round(N(wynik, "avgW") * N(wynik, "timeSec") / 1000);
         if (j.FtpMark > 0) r["ftpW"] = j.FtpMark;
         r["samples"] = new JsonArray(j.Probki.Select(s => (JsonNode)new JsonArray(s.t, s.power, s.hr, s.cadence, Math.Round(s.speed, 3), Math.Round(s.dist, 1), Math.Round(s.alt, 1))).ToArray());
@@ -262,6 +262,7 @@ sealed partial class Store
             var inni = lista.Where(x => x["me"]?.GetValue<bool>() != true).Select(x => N(x, "time_ms")).ToList();
             int naj = moj > 0 ? Math.Min(moj, ms) : ms;
             var moc = j.Probki.Where(p => p.t > ta && p.t <= tb + 0.5).Select(p => (double)p.power).DefaultIfEmpty(0).Average();
+            NaTablice(segId, ms, (int)Math.Round(moc), Math.Round(moc / j.Kg, 1), Math.Round((b - a) / (ms / 1000.0) * 3.6, 1));
             items.Add(new JsonObject
             {
                 ["seg_id"] = segId, ["name"] = s["name"]?.ToString(), ["type"] = s["type"]?.ToString(), ["pass"] = pass, ["time_ms"] = ms,
@@ -323,13 +324,20 @@ sealed partial class Store
         string klucz = q == "" ? p : p + "@" + q;
         if (method == "GET")
         {
+            if (p.StartsWith("profile/")) return Karta(p[8..]) is JsonObject karta ? (200, karta.ToJsonString(Zwarty)) : (404, "{\"code\":\"rest_user_invalid_id\",\"message\":\"brak zawodnika\"}");
             var pliki = new[] { U($"api/{klucz}.json"), $"api/{klucz}.json" }.Concat(Warianty(p).SelectMany(w => new[] { U($"api/{w}.json"), $"api/{w}.json" }));
             string f = Znajdz(pliki);
-            lock (lk) return f != null ? (200, File.ReadAllText(P(f))) : (404, "{\"code\":\"rest_no_route\",\"message\":\"brak danych\"}");
+            if (f == null) return (404, "{\"code\":\"rest_no_route\",\"message\":\"brak danych\"}");
+            if (p == "ride/prefs") return (200, ZJazd(Czytaj(f).ToJsonString(Zwarty)));
+            if (p.StartsWith("ride/segments/") && p.EndsWith("/board")) return (200, TablicaOdcinka(f));
+            if (p == "ride/segments" && q.StartsWith("route=")) return (200, OdcinkiTrasy(f));
+            lock (lk) return (200, File.ReadAllText(P(f)));
         }
         if (uid == 0) return (401, "{\"code\":\"not_logged\",\"message\":\"zaloguj się\"}");
         Zapisz(U($"posted/{klucz}.json"), JsonNode.Parse(string.IsNullOrEmpty(body) ? "{}" : body));
         string odp = Znajdz(Warianty(p).Select(w => $"api/{w}.post.json"));
+        // Link do strony w przeglądarce (Strava, intervals.icu, plan): świeży kod dla konta, które pyta.
+        if (odp != null && p.EndsWith("/link") && Czytaj(odp) is JsonObject link) { string c = Kod(p[..^5]); link["code"] = c; link["url"] = link["url"]?.ToString() + c; return (200, link.ToJsonString(Zwarty)); }
         if (odp != null) lock (lk) return (200, File.ReadAllText(P(odp)));
         var b = JsonNode.Parse(string.IsNullOrEmpty(body) ? "{}" : body) as JsonObject ?? new JsonObject();
         b["ok"] = true;
@@ -350,6 +358,10 @@ sealed partial class Store
         if (p.Contains("..")) { ctx.Response.StatusCode = 400; return; }
         if (HttpMethods.IsGet(ctx.Request.Method) || HttpMethods.IsHead(ctx.Request.Method))
         {
+            // Serwer świata i trasy: zawodnicy, których panel ma; karta zawodnika z jego konta (nieznany: 404).
+            var karta = p.StartsWith("wp-json/bramevel/v1/profile/") ? Karta(p[28..]) : null;
+            if (p == "status" || karta != null) { ctx.Response.ContentType = "application/json; charset=utf-8"; await ctx.Response.WriteAsync(karta?.ToJsonString(Zwarty) ?? Status()); return; }
+            if (p.StartsWith("wp-json/bramevel/v1/profile/")) { ctx.Response.StatusCode = 404; return; }
             string f = p.StartsWith("download/") ? Znajdz(new[] { "downloads/" + p["download/".Length..] })
                 : Znajdz(Warianty(p).SelectMany(w => new[] { $"web/{host}/{w}", $"web/{host}/{w}.json" }));
             if (f == null) { ctx.Response.StatusCode = 404; return; }

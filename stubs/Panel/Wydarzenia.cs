@@ -31,7 +31,7 @@ partial class Store
         if (method == "POST" && p == "ride/auth/device")
         {
             // Kod urządzenia: strona logowania w przeglądarce loguje konto panelu, gra pyta o stan (wpstatus).
-            string c = $"GR{++kod:00}-{Random.Shared.Next(1000, 9999)}";
+            string c = Kod("device");
             return J(200, new JsonObject { ["ok"] = true, ["code"] = c, ["url"] = "https://account-portal.example/urzadzenie/?kod=" + c });
         }
         if (s.Length < 2 || s[0] != "ride" || s[1] != "events") return null;

@@ -7,6 +7,31 @@ namespace GarvoRia.Tests
     {
         static string Data(string rel) => Path.Combine(Gra.PanelData, rel);
 
+        // Riders online: this game and the Panel's world rider (Ola) besides the signed-in account's own.
+        [Fact]
+        public void L5_RidersOnlineComeFromThePanel()
+        {
+            Gra.Start();
+            Gra.SignIn();
+            Assert.True(Gra.Shows("2 zawodników"), Gra.Do("screen"));
+        }
+
+        // The account's last route and where its last ride there ended come back at sign-in, from the rides saved on it.
+        [Fact]
+        public void A3_TheLastRouteAndPlaceFollowTheAccount()
+        {
+            var ride = Data("users/101/rides/20990101120000.json");
+            File.WriteAllText(ride, "{ \"rideId\": \"20990101120000\", \"routeId\": \"przelecz\", \"startUtc\": \"2099-01-01T12:00:00Z\", \"date\": \"2099-01-01 13:00\", \"distanceM\": 3000, \"timeSec\": 600, \"endM\": 3200 }");
+            try
+            {
+                Gra.Start();
+                Gra.SignIn();
+                Assert.True(Gra.Until(() => UnityEngine.Object.FindFirstObjectByType<RouteManager>().SelectedId == "przelecz"));
+                Assert.True(RideStart.TryLast("przelecz", 0f, 0f, out float m, out _) && m == 3200f);
+            }
+            finally { File.Delete(ride); }
+        }
+
         [Fact]
         public void A2_TheGameStartsBehindTheSignInGate()
         {
@@ -32,6 +57,40 @@ namespace GarvoRia.Tests
             Gra.Do("type EmailInput jan"); Gra.Do("type PassInput zle"); Gra.Do("tap BtnEnter");
             Assert.True(Gra.Shows("Nieprawidłowy login lub hasło"), Gra.Do("screen"));
             Assert.False(LoginGate.Current.Unlocked);
+        }
+
+        // ZALOGUJ PRZEZ PRZEGLĄDARKĘ: the page the code opens (the Panel's "browser" line) signs the account in.
+        [Fact]
+        public void A2_BrowserSignInWithTheDeviceCode()
+        {
+            Gra.Start();
+            Assert.True(Gra.Shows("ZALOGUJ"));
+            if (Gra.Shows("TO NIE JA", 2f)) Gra.Do("tap BtnNotMe");
+            Gra.Do("tap ZALOGUJ PRZEZ PRZEGLĄDARKĘ");
+            Assert.True(Gra.Until(() => System.Text.RegularExpressions.Regex.IsMatch(Gra.Do("screen"), @"GR\d+-\d{4}")), Gra.Do("screen"));
+            Gra.Panel($"browser {System.Text.RegularExpressions.Regex.Match(Gra.Do("screen"), @"GR\d+-\d{4}").Value} jan rower123");
+            Assert.True(Gra.Until(() => LoginGate.Current.Unlocked), Gra.Do("screen"));
+        }
+
+        // An account whose e-mail is not confirmed stays behind the gate until the league has it confirmed.
+        [Fact]
+        public void A2_AnUnverifiedAccountWaitsForTheEmailCheck()
+        {
+            var konta = Data("accounts.json");
+            var was = File.ReadAllText(konta);
+            Gra.Start();
+            Assert.True(Gra.Shows("ZALOGUJ"));
+            if (Gra.Shows("TO NIE JA", 2f)) Gra.Do("tap BtnNotMe");
+            Gra.Do("type EmailInput ewa"); Gra.Do("type PassInput nowa789"); Gra.Do("tap BtnEnter");
+            try
+            {
+                Assert.True(Gra.Shows("Potwierdź adres e-mail"), Gra.Do("screen"));
+                Assert.False(LoginGate.Current.Unlocked);
+                File.WriteAllText(konta, was.Replace("\"verified\": \"\"", "\"verified\": \"ok\""));
+                Gra.Do("tap SPRAWDŹ");
+                Assert.True(Gra.Until(() => LoginGate.Current.Unlocked), Gra.Do("screen"));
+            }
+            finally { File.WriteAllText(konta, was); UnityEngine.Object.FindFirstObjectByType<BridgeClient>().SendWpLogout(); Gra.Until(() => !File.Exists(Data("session.json")), 5f); }
         }
 
         // One login per account: the server's "taken over" answer locks the game again behind the gate.
@@ -87,6 +146,24 @@ namespace GarvoRia.Tests
             finally { StartWithConfig(cfg, was); Assert.True(Gra.Until(() => RideConfig.MinVersion == "1.0.0")); }
         }
 
+        // The Panel offers a newer game: checked, downloaded, staged; installing quits the game (the stand-in installs nothing).
+        [Fact]
+        public void A4_TheUpdateDownloadsAndTheGameQuitsToInstall()
+        {
+            string cfg = Data("web/rides.example/wp-json/league/v1/ride/config.json"), upd = Data("update.json"), was = File.ReadAllText(cfg), u = File.ReadAllText(upd);
+            File.WriteAllText(upd, u.Replace("\"1.0.0\"", "\"9.1.0\""));
+            StartWithConfig(cfg, was.Replace("\"min_version\": \"1.0.0\"", "\"min_version\": \"9.1.0\""));
+            try
+            {
+                Assert.True(Gra.Shows("POBIERZ AKTUALIZACJĘ"), Gra.Do("screen"));
+                Gra.Do("tap POBIERZ AKTUALIZACJĘ");
+                Assert.True(Gra.Shows("ZAINSTALUJ I URUCHOM PONOWNIE"), Gra.Do("screen"));
+                Gra.Do("tap ZAINSTALUJ I URUCHOM PONOWNIE");
+                Assert.True(Gra.Until(() => PlayerHost.QuitRequested, 5f), Gra.Do("screen"));
+            }
+            finally { File.WriteAllText(upd, u); StartWithConfig(cfg, was); Assert.True(Gra.Until(() => RideConfig.MinVersion == "1.0.0")); }
+        }
+
         // A fresh start reads the config at once.
         static void StartWithConfig(string cfg, string json)
         {
@@ -116,14 +193,14 @@ namespace GarvoRia.Tests
             Gra.Do("tap Kafel_CardProfil");
             Gra.Do("tap POŁĄCZENIA");
             Assert.True(Gra.Shows("0 z 2 połączone"), Gra.Do("screen"));
+            string otwarte = "";
+            Application.logMessageReceived += (m, _, _) => { if (m.StartsWith("[Application.OpenURL]")) otwarte = m; };
             Gra.Do("tap " + button);
             Assert.True(Gra.Shows("CZEKAM"), Gra.Do("screen"));   // the link page passed the prefix check and is open
-            // The service confirms on its page; the account's status says so and the card follows it.
-            var st = Data($"users/101/api/ride/{service}/status.json");
-            Directory.CreateDirectory(Path.GetDirectoryName(st));
-            File.WriteAllText(st, "{\"ok\":true,\"allowed\":1,\"ready\":1,\"connected\":1,\"athlete\":\"Jan K\"}");
+            // The service confirms on its page (the Panel's "browser" line with the link's code); the card follows the account's status.
+            Gra.Panel("browser " + System.Text.RegularExpressions.Regex.Match(otwarte, @"code=(GR\d+-\d{4})").Groups[1].Value);
             try { Assert.True(Gra.Shows("1 z 2 połączone", 10f), Gra.Do("screen")); }
-            finally { File.Delete(st); }
+            finally { File.Delete(Data($"users/101/api/ride/{service}/status.json")); }
         }
 
         [Fact]
@@ -233,6 +310,11 @@ namespace GarvoRia.Tests
             var card = Gra.Do("screen");
             Assert.Contains("KOBIETA   ·   GDAŃSK", card);
             Assert.Contains("180 W", card);
+            // A rider the league has no account for: no one's card, the league answers 404.
+            Gra.Do("key Escape");
+            Assert.True(Gra.Until(() => { bridge.InjectLocal(world.Replace("\"userId\":102", "\"userId\":999")); return Gra.Do("screen").Contains("OLA N."); }), Gra.Do("screen"));
+            Gra.Do("tap OLA N.");
+            Assert.True(Gra.Shows("nie udało się pobrać profilu (404)"), Gra.Do("screen"));
         }
     }
 }

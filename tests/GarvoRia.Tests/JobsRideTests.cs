@@ -65,8 +65,10 @@ namespace GarvoRia.Tests
             Assert.Contains(MenuNowe.Czas(jazda[^1].t), ekran);
             Assert.Contains(Mathf.RoundToInt(jazda.Average(m => m.power)) + " W", ekran);
             Assert.Contains((jazda[^1].RideD / 1000f).ToString("0.00", Pl) + " km", ekran);
+            float tydzien = RideLog.WeekTimeSec;
             Gra.Do("tap ZAPISZ W LIDZE");
             Assert.True(Gra.Shows("Jazda zapisana na koncie Ligi"), Gra.Do("screen"));
+            Assert.True(Gra.Until(() => RideLog.WeekTimeSec > tydzien), "the account's stats did not follow the save");
         }
 
         [Fact]

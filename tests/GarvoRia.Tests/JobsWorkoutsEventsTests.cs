@@ -242,7 +242,7 @@ namespace GarvoRia.Tests
                 + "{ \"id\": \"t-rekord\", \"type\": \"sprint\", \"name\": \"Odcinek rekordu\", \"start_m\": 40, \"end_m\": 70, \"length_m\": 30, \"kom\": { \"time_ms\": 1000, \"name\": \"Ola Nowak\" }, \"me\": { \"time_ms\": 60000, \"rank\": 2 } },"
                 + "{ \"id\": \"t-korona\", \"type\": \"sprint\", \"name\": \"Odcinek korony\", \"start_m\": 70, \"end_m\": 100, \"length_m\": 30, \"kom\": { \"time_ms\": 1000, \"name\": \"Ola Nowak\" }, \"podium\": { \"ok\": true, \"all\": [ { \"ms\": 1000 }, { \"ms\": 60000 } ] } } ] }");
             System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(tablica));
-            System.IO.File.WriteAllText(tablica, "{ \"ok\": true, \"list\": [ { \"rank\": 1, \"time_ms\": 2000, \"name\": \"Ola Nowak\" }, { \"rank\": 2, \"time_ms\": 3000, \"me\": true } ] }");
+            System.IO.File.WriteAllText(tablica, "{ \"ok\": true, \"list\": [ { \"rank\": 1, \"time_ms\": 2000, \"name\": \"Ola Nowak\" }, { \"rank\": 2, \"time_ms\": 3000, \"uid\": 101 } ] }");
             try
             {
                 Rides(() =>
@@ -258,8 +258,9 @@ namespace GarvoRia.Tests
                     Gra.Do("tap ZAPISZ W LIDZE");
                     Assert.True(Gra.Shows("2. miejsce"), Gra.Do("screen"));   // the Panel timed the armed stretch against the board
                 });
+                Assert.Contains("\"uid\": 101", System.IO.File.ReadAllText(tablica.Replace("t-wolny", "t-rekord")));   // the new record is on the league's board
             }
-            finally { System.IO.File.WriteAllText(plik, dane); System.IO.File.Delete(tablica); }
+            finally { System.IO.File.WriteAllText(plik, dane); foreach (var t in new[] { "t-wolny", "t-rekord", "t-korona" }) System.IO.File.Delete(tablica.Replace("t-wolny", t)); }
         }
 
         [Fact]
