@@ -232,7 +232,7 @@ sealed partial class Store
         return o;
     }
 
-    /// <summary>Czasy odcinków uzbrojonych przez grę, z przejazdu (metr trasy = startM + dystans jazdy), wobec tablic Ligi.</summary>
+    /// <summary>Czasy odcinków uzbrojonych przez grę, z przejazdu (metr trasy = startM + dystans jazdy), wobec tablic Ligi; nowy rekord konta idzie na tablicę.</summary>
     string Odcinki(Jazda j)
     {
         var items = new JsonArray();
@@ -301,7 +301,7 @@ sealed partial class Store
 
     static string Bezpieczna(string s) => string.IsNullOrEmpty(s) || s.Contains("..") || s.IndexOfAny(new[] { '/', '\\' }) >= 0 ? null : s;
 
-    // Ścieżka i jej warianty z jednym segmentem zastąpionym "_" (np. profile/_ dla każdego id).
+    // Ścieżka i jej warianty z jednym segmentem zastąpionym "_" (np. ride/segments/_/board dla każdego odcinka).
     static IEnumerable<string> Warianty(string p)
     {
         yield return p;
