@@ -7,15 +7,6 @@ namespace GarvoRia.Tests
     {
         static string Data(string rel) => Path.Combine(Gra.PanelData, rel);
 
-        // Riders online: this game and the Panel's world rider (Ola) besides the signed-in account's own.
-        [Fact]
-        public void L5_RidersOnlineComeFromThePanel()
-        {
-            Gra.Start();
-            Gra.SignIn();
-            Assert.True(Gra.Shows("2 zawodników"), Gra.Do("screen"));
-        }
-
         // The account's last route and where its last ride there ended come back at sign-in, from the rides saved on it.
         [Fact]
         public void A3_TheLastRouteAndPlaceFollowTheAccount()
@@ -310,11 +301,17 @@ namespace GarvoRia.Tests
             var card = Gra.Do("screen");
             Assert.Contains("KOBIETA   ·   GDAŃSK", card);
             Assert.Contains("180 W", card);
-            // A rider the league has no account for: no one's card, the league answers 404.
+            // A rider of the Panel's world the league has no account for: no one's card, the league answers 404.
             Gra.Do("key Escape");
-            Assert.True(Gra.Until(() => { bridge.InjectLocal(world.Replace("\"userId\":102", "\"userId\":999")); return Gra.Do("screen").Contains("OLA N."); }), Gra.Do("screen"));
-            Gra.Do("tap OLA N.");
-            Assert.True(Gra.Shows("nie udało się pobrać profilu (404)"), Gra.Do("screen"));
+            string swiat = Data("world.json"), was = File.ReadAllText(swiat);
+            File.WriteAllText(swiat, "[ { \"id\": 9, \"userId\": 999, \"name\": \"Gość Ligi\", \"route\": \"petla_parkowa\", \"startM\": 60, \"kmh\": 25 }," + was[(was.IndexOf('[') + 1)..]);
+            try
+            {
+                Assert.True(Gra.Shows("GOŚĆ LIGI"), Gra.Do("screen"));
+                Gra.Do("tap GOŚĆ LIGI");
+                Assert.True(Gra.Shows("nie udało się pobrać profilu (404)"), Gra.Do("screen"));
+            }
+            finally { File.WriteAllText(swiat, was); }
         }
     }
 }

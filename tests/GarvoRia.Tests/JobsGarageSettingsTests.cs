@@ -195,7 +195,7 @@ namespace GarvoRia.Tests
             var wiersze = jazdy.Where(j => (string)j["date"] == data)
                 .Select(j => $"Ostatnia/T | text | {j["name"]} · {Math.Round((double)j["distanceM"] / 1000, 2).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture).Replace('.', ',')} km").ToList();
             Assert.True(Gra.Until(() => wiersze.Any(Gra.Do("screen").Contains)), Gra.Do("screen"));
-            Assert.True(Gra.Shows("Teraz/T | text | "));
+            Assert.True(Gra.Shows("Teraz/T | text | 2 zawodników"), Gra.Do("screen"));   // this game and the Panel's world rider (Ola) besides jan's own
         }
     }
 }
