@@ -7,7 +7,7 @@ partial class Store
 {
     static readonly long Start = (DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 60000 + 1) * 60000;   // fale „start_in_min” liczone od tej minuty
     static long Teraz => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-    int kod = 0;   // kody logowania w przeglądarce wydane w tej sesji panelu
+    int kod = 0;   // kody stron w przeglądarce (logowanie, Strava, intervals.icu, plan) wydane w tej sesji panelu
 
     static (int, string) J(int st, JsonObject o) => (st, o.ToJsonString(Zwarty));
     static (int, string) Blad(int st, string code, string msg = "", string next = "")
