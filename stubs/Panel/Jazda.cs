@@ -45,6 +45,8 @@ sealed class Jazda
     // Kroki/min biegacza przy danej prędkości (10 km/h: 164).
     public static double Kroki(double kmh) => kmh > 0 ? Math.Round(140 + 2.4 * kmh) : 0;
     public double Kg => kg;
+    // Metr trasy, na którym jest zawodnik (na pętli: w jej obrębie).
+    public double NaTrasie => loop && dl > leadIn + 1 && D >= dl ? leadIn + (D - leadIn) % (dl - leadIn) : D;
 
     double Wys(double x)
     {

@@ -7,7 +7,7 @@ partial class Store
 {
     static readonly long Start = (DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 60000 + 1) * 60000;   // fale „start_in_min” liczone od tej minuty
     static long Teraz => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-    int kod = 0;   // kody logowania w przeglądarce wydane w tej sesji panelu
+    int kod = 0;   // kody stron w przeglądarce (logowanie, Strava, intervals.icu, plan) wydane w tej sesji panelu
 
     static (int, string) J(int st, JsonObject o) => (st, o.ToJsonString(Zwarty));
     static (int, string) Blad(int st, string code, string msg = "", string next = "")
@@ -31,7 +31,7 @@ partial class Store
         if (method == "POST" && p == "ride/auth/device")
         {
             // Kod urządzenia: strona logowania w przeglądarce loguje konto panelu, gra pyta o stan (wpstatus).
-            string c = $"GR{++kod:00}-{Random.Shared.Next(1000, 9999)}";
+            string c = Kod("device");
             return J(200, new JsonObject { ["ok"] = true, ["code"] = c, ["url"] = "https://account-portal.example/urzadzenie/?kod=" + c });
         }
         if (s.Length < 2 || s[0] != "ride" || s[1] != "events") return null;
