@@ -292,7 +292,8 @@ namespace GarvoRia
         public void SendStart(bool eventRide, float finishSpeed)
         {
             jazda = true; ergOn = false; ergW = -1;
-            Send("start", "event", eventRide, "finishSpeed", finishSpeed);
+            // part > 0: kolejna część serii tras, dalszy ciąg tej samej jazdy w panelu
+            Send("start", "event", eventRide, "finishSpeed", finishSpeed, "part", KilkaTrasJazda.Aktywna ? KilkaTrasJazda.Idx : 0);
         }
 
         public void SendAbort()

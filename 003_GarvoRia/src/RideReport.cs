@@ -57,7 +57,8 @@ namespace GarvoRia
         readonly List<FitWriter.Sample> zbior = new List<FitWriter.Sample>();
         DateTime startUtc = DateTime.UtcNow, startRaportu = DateTime.UtcNow;
         bool poWyniku, decyzja, meta;
-        float ostatniaV;
+        float ostatniaV, ostatniaD;
+        BridgeMsg czesci;   // seria: suma ukończonych części; następna część dokłada się do tej jazdy
         Texture2D wykresTex;
         OpiniaSheet arkusz;
         MainMenuController menu;
@@ -99,24 +100,29 @@ namespace GarvoRia
         void NaTele(BridgeMsg m)
         {
             if (m == null || m.paused) return;
-            // Pierwsza telemetria po wyniku albo zegar cofnięty = nowa jazda.
-            if (poWyniku || (zbior.Count > 0 && m.t + 1f < zbior[zbior.Count - 1].t)) NowaJazda();
+            // Pierwsza telemetria po wyniku albo zegar cofnięty = nowa jazda (w serii: następna część, zegar i dystans dalej).
+            float tPrzed = czesci != null ? czesci.timeSec : 0f;
+            if (poWyniku || (zbior.Count > 0 && m.t + tPrzed + 1f < zbior[zbior.Count - 1].t)) NowaJazda();
+            if (czesci == null) tPrzed = 0f;
             ostatniaV = m.v;
-            int s = Mathf.FloorToInt(Mathf.Max(0f, m.t));
+            ostatniaD = m.d;
+            int s = Mathf.FloorToInt(Mathf.Max(0f, m.t + tPrzed));
             if (zbior.Count > 0 && s <= zbior[zbior.Count - 1].t) return;
             RoadPath p = routes != null ? routes.CurrentPath : null;
             zbior.Add(new FitWriter.Sample
             {
                 t = s, power = Mathf.Max(0f, m.power), hr = m.hr > 0f ? m.hr : -1f,
                 cadence = DyscyplinaGry.TrybBiegu(m.sport) && m.spm > 0f ? m.spm : Mathf.Max(0f, m.cadence),
-                speed = Mathf.Max(0f, m.v), dist = m.RideD, alt = p != null ? p.SamplePos(m.d).y : 0f,
+                speed = Mathf.Max(0f, m.v), dist = m.RideD + (czesci != null ? czesci.distanceM : 0f), alt = p != null ? p.SamplePos(m.d).y : 0f,
             });
         }
 
         void NowaJazda()
         {
-            zbior.Clear();
             poWyniku = false;
+            if (czesci != null && KilkaTrasJazda.Idx > 0) return;
+            czesci = null;
+            zbior.Clear();
             startUtc = DateTime.UtcNow;
         }
 
@@ -127,17 +133,36 @@ namespace GarvoRia
         {
             if (r == null) return;
             poWyniku = true;
+            if (routes != null && routes.CurrentPath != null) RideStart.NoteRideEnd(routes.SelectedId, routes.CurrentPath.Wrap(ostatniaD));
+            // Seria to jedna jazda: wynik części dokłada się do poprzednich (raport, zapis i FIT obejmują wszystkie części).
+            BridgeMsg calosc = czesci != null && KilkaTrasJazda.Idx > 0 ? Suma(czesci, r) : r;
+            czesci = null;
             var probki = new List<FitWriter.Sample>(zbior);
             // Seria: ukończona część przechodzi w następną bez raportu.
             if (r.completed && KilkaTrasJazda.MaNastepna && !KilkaTrasJazda.Przejscie && !EventRun.Armed)
             {
                 KilkaTrasJazda.DodajDoLicznika(r.timeSec, r.distanceM);
                 KilkaTrasJazda.DodajWGore(r.ascentM);
+                czesci = calosc;
                 NastepnaTrasa();
                 return;
             }
             int rodzaj = FtpTestRun.Active ? 3 : EventRun.Armed ? 2 : WorkoutRun.Active ? 1 : 0;
-            Pokaz(r, probki, rodzaj, EventRun.Armed && r.completed);
+            Pokaz(calosc, probki, rodzaj, EventRun.Armed && r.completed);
+        }
+
+        /// <summary>Dwie części jednej jazdy: czas, dystans i podjazdy sumą, maksima większe, średnie ważone czasem.</summary>
+        static BridgeMsg Suma(BridgeMsg a, BridgeMsg b)
+        {
+            float t = a.timeSec + b.timeSec, wa = t > 0f ? a.timeSec / t : 0f;
+            int Sr(int x, int y) => Mathf.RoundToInt(x * wa + y * (1f - wa));
+            return new BridgeMsg
+            {
+                type = b.type, completed = b.completed, sport = b.sport, timeSec = t, distanceM = a.distanceM + b.distanceM,
+                ascentM = a.ascentM + b.ascentM, avgW = Sr(a.avgW, b.avgW), maxW = Mathf.Max(a.maxW, b.maxW),
+                avgHr = Sr(a.avgHr, b.avgHr), maxHr = Mathf.Max(a.maxHr, b.maxHr), avgCadence = Sr(a.avgCadence, b.avgCadence),
+                wkg = a.wkg * wa + b.wkg * (1f - wa),
+            };
         }
 
         void NaEtap()

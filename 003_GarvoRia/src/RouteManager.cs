@@ -44,6 +44,7 @@ namespace GarvoRia
 
         static RouteManager inst;
         static bool pamiecPotwierdzona;
+        static Sprite pustaMapa;    // zaślepka obrazu mapy: pusty obraz pod kształtem trasy z jej osi
         /// <summary>-garvoria-noperf: bez strojenia świata (GarvoRiaLowRam.ApplyWorld) po wczytaniu.</summary>
         public static bool PerfDisabled;
 
@@ -196,6 +197,13 @@ namespace GarvoRia
                 Vector3 v = p[i * (p.Count - 1) / Mathf.Max(1, n - 1)];
                 e.elevation[i] = v.y;
                 e.shape[i] = new Vector2((v.x - minX) / s, (v.z - minZ) / s);
+            }
+            // bez obrazu mapy (karta z serwera go podmienia): pusta zaślepka, na niej kształt z osi
+            if (e.mapImage == null || e.mapImage == pustaMapa)
+            {
+                if (pustaMapa == null) pustaMapa = Sprite.Create(new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = "mapa_pusta" }, new Rect(0, 0, 2, 2), new Vector2(0.5f, 0.5f), 100f);
+                e.mapImage = pustaMapa;
+                e.shapeOnMap = e.shape;
             }
         }
 
@@ -403,7 +411,9 @@ namespace GarvoRia
             bool ok = false;
             yield return MapDownloader.CoDownload(e, p => MapDownloadOverlay.Progress = p, r => ok = r);
             MapDownloadOverlay.Hide();
-            if (ok) { PendingUpdate = null; bezSceny.Remove(e.id); }
+            // nieudana aktualizacja (np. zły sha256) odpada na tę jazdę: jedzie się na poprzedniej wersji
+            PendingUpdate = null;
+            if (ok) bezSceny.Remove(e.id);
             Switching = false;
             if (i == routeIndex && wczytana != i) yield return CoZmien(i, false);
             done?.Invoke(ok);

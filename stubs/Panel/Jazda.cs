@@ -108,6 +108,13 @@ sealed class Jazda
         };
     }
 
+    /// <summary>Następna część serii tras dołączona do tej jazdy: próbki dalej w czasie i dystansie, sumy.</summary>
+    public void Dolacz(Jazda c)
+    {
+        foreach (var s in c.Probki) Probki.Add(new FitWriter.Sample { t = s.t + (int)T, power = s.power, hr = s.hr, cadence = s.cadence, speed = s.speed, dist = s.dist + (float)Rd, alt = s.alt });
+        T += c.T; Rd += c.Rd; Ascent += c.Ascent;
+    }
+
     /// <summary>Podsumowanie z wysłanej telemetrii (próbki aktywnych sekund).</summary>
     public JsonObject Wynik(bool completed)
     {

@@ -32,7 +32,7 @@ sealed class Mostek
     public double BiezniaKmh;
     const double PodWsp = 0.94;
     JsonObject cfg;
-    Jazda jazda, ostatnia;
+    Jazda jazda, ostatnia, seria;   // seria: dotychczasowe części serii tras, do których dołączy bieżąca
     JsonObject ostatniWynik;
     readonly object lk = new();
 
@@ -122,7 +122,7 @@ sealed class Mostek
     {
         var p = l.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (p.Length == 2 && p[0] == "treadmill" && double.TryParse(p[1], System.Globalization.CultureInfo.InvariantCulture, out double v)) BiezniaKmh = Math.Max(0, v);
-        else if (l == "reset") lock (lk) { jazda = ostatnia = null; ostatniWynik = cfg = null; stan.Clear(); wybrane.Clear(); sim = false; ctrlMode = runCal = ""; BiezniaKmh = 0; }
+        else if (l == "reset") lock (lk) { jazda = ostatnia = seria = null; ostatniWynik = cfg = null; stan.Clear(); wybrane.Clear(); sim = false; ctrlMode = runCal = ""; BiezniaKmh = 0; }
         else if (p.Length > 0 && p[0] == "lost")
         {
             var o = store.Wp("wplogout", null);
@@ -160,10 +160,13 @@ sealed class Mostek
     {
         Jazda j = jazda;
         if (j == null) return;
-        jazda = null; ostatnia = j;
-        ostatniWynik = j.Wynik(ukonczona);
+        jazda = null;
+        var wynik = j.Wynik(ukonczona);
+        // Część serii tras: wynik części do gry, a zapis i FIT obejmują całą jazdę (wszystkie części).
+        if (seria != null) { seria.Dolacz(j); ostatnia = seria; seria = null; } else ostatnia = j;
+        ostatniWynik = ostatnia.Wynik(ukonczona);
         Console.WriteLine($"[panel] ride ended: {ostatniWynik.ToJsonString()}");
-        await Wszystkim(ostatniWynik);
+        await Wszystkim(wynik);
         if (j.Etap && ukonczona)
         {
             long raceMs = j.RaceStartMs > 0 ? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - j.RaceStartMs : (long)(j.T * 1000);
@@ -220,6 +223,7 @@ sealed class Mostek
             case "shutdown": life.StopApplication(); break;
             case "configure": cfg = c; break;
             case "start":
+                seria = N("part") > 0 ? ostatnia : null;
                 jazda = new Jazda(cfg, B("event"));
                 Console.WriteLine($"[panel] ride started on {jazda.Str("routeId")} ({jazda.Str("sport")}, event={jazda.Etap})");
                 break;
