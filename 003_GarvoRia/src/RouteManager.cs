@@ -201,7 +201,13 @@ namespace GarvoRia
             // bez obrazu mapy (karta z serwera go podmienia): pusta zaślepka, na niej kształt z osi
             if (e.mapImage == null || e.mapImage == pustaMapa)
             {
-                if (pustaMapa == null) pustaMapa = Sprite.Create(new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = "mapa_pusta" }, new Rect(0, 0, 2, 2), new Vector2(0.5f, 0.5f), 100f);
+                if (pustaMapa == null)
+                {
+                    var t = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = "mapa_pusta" };
+                    t.SetPixels32(new Color32[4]);   // przezroczysta
+                    t.Apply();
+                    pustaMapa = Sprite.Create(t, new Rect(0, 0, 2, 2), new Vector2(0.5f, 0.5f), 100f);
+                }
                 e.mapImage = pustaMapa;
                 e.shapeOnMap = e.shape;
             }

@@ -62,25 +62,29 @@ namespace GarvoRia.Tests
         }
 
         // -garvoria-kilkatest -garvoria-dev: a series of the two routes on disk; the first part ends at its end and the ride switches to part 2,
-        // both results come and the report counts 2 TRASY. With one route on disk there is no series to test.
+        // both results come and the report counts 2 TRASY: one ride, both parts' time and samples. With one route on disk there is no series to test.
         [Theory]
         [InlineData(2, 0)]
         [InlineData(1, 1)]
         public void KilkaTestSwitchesToTheSecondRoute(int naDysku, int kod)
         {
-            var dir = Uruchom(s => s.kilkaTest = true, 90f, () => { Dev(true); Paczki(new[] { "petla_parkowa", "nawrot_dolina" }.Take(naDysku).ToArray()); });
+            var wyniki = new List<BridgeMsg>();
+            var dir = Uruchom(s => s.kilkaTest = true, 90f, () => { Dev(true); Paczki(new[] { "petla_parkowa", "nawrot_dolina" }.Take(naDysku).ToArray()); UnityEngine.Object.FindFirstObjectByType<BridgeClient>().OnResult += wyniki.Add; });
             Assert.Equal(kod, PlayerHost.ExitCode);
             Assert.Equal(naDysku == 2, File.Exists(Path.Combine(dir, "kilkatest-trasa2.png")));
-            if (naDysku == 2) Assert.Equal("nawrot_dolina", UnityEngine.Object.FindFirstObjectByType<RouteManager>().SelectedId);
+            if (naDysku < 2) return;
+            Assert.Equal("nawrot_dolina", UnityEngine.Object.FindFirstObjectByType<RouteManager>().SelectedId);
+            Assert.Equal(wyniki.Sum(w => w.timeSec), RideReport.Current.NowyWynik.timeSec);
+            Assert.InRange(RideReport.Current.NowyProbki.Count, wyniki.Sum(w => w.timeSec) - 3, wyniki.Sum(w => w.timeSec));
         }
 
-        // -garvoria-corner ROUTE KM0 KM1 THROTTLE: the rider driven through the stretch, the frame table in the CSV.
+        // -garvoria-corner ROUTE KM0 KM1 THROTTLE (defaults: sierakow 12.3-12.62): the rider driven through the stretch, the frame table in the CSV.
         [Fact]
         public void CornerWritesTheStretchTable()
         {
-            var dir = Uruchom(s => { s.cornerMode = true; s.cornerRouteId = "petla_parkowa"; s.cornerKm0 = 0.1f; s.cornerKm1 = 0.3f; s.cornerThrottle = 80; }, 30f);
+            var dir = Uruchom(s => { s.cornerMode = true; s.cornerThrottle = 80; }, 30f);
             Assert.Equal(0, PlayerHost.ExitCode);
-            var csv = File.ReadAllLines(Path.Combine(dir, "corner-petla_parkowa-0.10-0.30.csv"));
+            var csv = File.ReadAllLines(Path.Combine(dir, "corner-sierakow-12.30-12.62.csv"));
             Assert.True(csv.Length > 2, string.Join("\n", csv));
         }
 

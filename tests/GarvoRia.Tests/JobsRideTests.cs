@@ -92,6 +92,36 @@ namespace GarvoRia.Tests
             Assert.True(Gra.Shows("OLA NOWAK", 20), Gra.Do("screen"));
         }
 
+        // F4: the route data's cycle of parts is a full route; its parts come down from the route page and JEDŹ PEŁNĄ TRASĘ rides them in order.
+        [Fact]
+        public void F4_TheFullRouteRidesItsParts()
+        {
+            RideMenu();
+            Gra.Do("tap ZakTrasa");
+            Gra.Do("tap Pelna_trasy treningowe");
+            Assert.True(Gra.Shows("POBIERZ CZĘŚCI: 2 Z 2"), Gra.Do("screen"));
+            Gra.Do("tap POBIERZ CZĘŚCI: 2 Z 2");
+            Go(1, "JEDŹ PEŁNĄ TRASĘ");
+            Assert.True(KilkaTrasJazda.Pelna);
+            Assert.Equal(new[] { "petla_parkowa", "nawrot_dolina" }, KilkaTrasJazda.Plan);
+        }
+
+        // F2, A3: where a ride ended is offered as KONTYNUUJ at the next start on that route.
+        [Fact]
+        public void F2_KontynuujIsOfferedWhereTheLastRideEnded()
+        {
+            RideMenu();
+            Gra.Do("tap ZakTrasa"); Gra.Do("tap Opcja_start"); Gra.Do("tap Wskażesz miejsce na mapie trasy");
+            Go(2, "BlokRama/Jedz");
+            Gra.Do("key P");
+            Assert.True(Gra.Shows("Jazda stoi"), Gra.Do("screen"));
+            Gra.Do("tap ZAKOŃCZ JAZDĘ");
+            Assert.True(Gra.Shows("MENU GŁÓWNE"), Gra.Do("screen"));
+            Gra.Do("tap MENU GŁÓWNE");
+            Gra.Do("tap Jedz"); Gra.Do("tap ZakTrasa"); Gra.Do("tap Opcja_start");
+            Assert.True(Gra.Shows("Skończyłeś na km 2,2"), Gra.Do("screen"));
+        }
+
         [Fact]
         public void J2_J3_J4_FitExportGraphicAndFeedbackFromTheReport()
         {

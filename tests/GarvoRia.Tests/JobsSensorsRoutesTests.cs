@@ -46,7 +46,7 @@ namespace GarvoRia.Tests
             Gra.Do("tap Menu2/Rama/BlokLewy/Jedz");
             Assert.True(Gra.Shows("ZakTrasa"), Gra.Do("screen"));
             Gra.Do("tap ZakTrasa");
-            Assert.True(Gra.Shows("3 z 3 tras"), Gra.Do("screen"));
+            Assert.True(Gra.Shows("7 z 7 tras"), Gra.Do("screen"));
         }
 
         [Fact]
@@ -150,9 +150,9 @@ namespace GarvoRia.Tests
         }
 
         [Theory]
-        [InlineData("type Szukaj dolin", "1 z 3 tras", "Trasa_nawrot_dolina")]
-        [InlineData("tap Chip_kolarska", "1 z 3 tras", "Trasa_przelecz")]
-        [InlineData("tap Chip_triathlon", "2 z 3 tras", "Trasa_petla_parkowa")]
+        [InlineData("type Szukaj dolin", "1 z 7 tras", "Trasa_nawrot_dolina")]
+        [InlineData("tap Chip_kolarska", "1 z 7 tras", "Trasa_przelecz")]
+        [InlineData("tap Chip_triathlon", "6 z 7 tras", "Trasa_petla_parkowa")]
         public void E1_RouteListFiltersSearchAndPick(string krok, string licznik, string trasa)
         {
             TrasyJazdy();
@@ -247,11 +247,12 @@ namespace GarvoRia.Tests
         }
 
         // The package of the last ridden route came on an earlier day; the server has a new one: JEDŹ asks first.
-        // POBIERZ takes the new package and rides, JEDŹ NA STAREJ rides the old one.
+        // POBIERZ takes the new package and rides, JEDŹ NA STAREJ rides the old one; a new package that fails its sha256 rides the old one too.
         [Theory]
-        [InlineData("POBIERZ", true)]
-        [InlineData("JEDŹ NA STAREJ", false)]
-        public void E2_UpdateTheRoutePackageBeforeTheRide(string wybor, bool nowa)
+        [InlineData("POBIERZ", true, false)]
+        [InlineData("JEDŹ NA STAREJ", false, false)]
+        [InlineData("POBIERZ", false, true)]
+        public void E2_UpdateTheRoutePackageBeforeTheRide(string wybor, bool nowa, bool zepsuta)
         {
             Gra.Start();
             string dane = Application.persistentDataPath, plik = WorldBundleManager.BundlePath("nawrot_dolina");
@@ -261,6 +262,7 @@ namespace GarvoRia.Tests
             PlayerPrefs.Save();
             byte[] v2 = System.Text.Encoding.UTF8.GetBytes("GarvoRia world package nawrot_dolina, version 2");
             var cofnij = NowaWersja(v2);
+            if (zepsuta) File.WriteAllBytes(Path.Combine(Serwer, "world_nawrot_dolina.bundle"), v2.Reverse().ToArray());
             try
             {
                 // The game starts again on the same data folder.

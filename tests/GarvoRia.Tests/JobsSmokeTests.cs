@@ -35,6 +35,14 @@ namespace GarvoRia.Tests
             Assert.Equal(34, File.ReadAllLines(Path.Combine(Application.persistentDataPath, "fps-katalog.csv")).Length);
         }
 
+        // -garvoria-smoke: every route of the route data loads, and each has a map behind the minimap (a blank placeholder where art is missing).
+        [Fact]
+        public void SmokeLoadsEveryRouteWithItsMap()
+        {
+            Uruchom(s => { });
+            Assert.Equal(0, PlayerHost.ExitCode);
+        }
+
         // -garvoria-shotui N: the screen N drawn and saved.
         [Theory]
         [InlineData(3, "ui-3-menu.png")]
