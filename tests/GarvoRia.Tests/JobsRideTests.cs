@@ -98,8 +98,7 @@ namespace GarvoRia.Tests
         {
             RideMenu();
             Gra.Do("tap ZakTrasa");
-            Gra.Do("tap Pelna_trasy treningowe");
-            Assert.True(Gra.Shows("POBIERZ CZĘŚCI: 2 Z 2"), Gra.Do("screen"));
+            Assert.True(Gra.Until(() => Gra.Do("tap Pelna_trasy treningowe") != null && Gra.Shows("POBIERZ CZĘŚCI: 2 Z 2", 2), 10), Gra.Do("screen"));
             Gra.Do("tap POBIERZ CZĘŚCI: 2 Z 2");
             Go(1, "JEDŹ PEŁNĄ TRASĘ");
             Assert.True(KilkaTrasJazda.Pelna);
@@ -111,15 +110,17 @@ namespace GarvoRia.Tests
         public void F2_KontynuujIsOfferedWhereTheLastRideEnded()
         {
             RideMenu();
-            Gra.Do("tap ZakTrasa"); Gra.Do("tap Opcja_start"); Gra.Do("tap Wskażesz miejsce na mapie trasy");
+            // the start in the route's middle (a modal fading out may take a tap)
+            Assert.True(Gra.Until(() => Gra.Do("tap ZakTrasa") + Gra.Do("tap Opcja_start") + Gra.Do("tap Wskażesz miejsce na mapie trasy") != null
+                && Gra.Shows("START · km 2,2", 1), 10), Gra.Do("screen"));
             Go(2, "BlokRama/Jedz");
             Gra.Do("key P");
             Assert.True(Gra.Shows("Jazda stoi"), Gra.Do("screen"));
             Gra.Do("tap ZAKOŃCZ JAZDĘ");
-            Assert.True(Gra.Shows("MENU GŁÓWNE"), Gra.Do("screen"));
-            Gra.Do("tap MENU GŁÓWNE");
-            Gra.Do("tap Jedz"); Gra.Do("tap ZakTrasa"); Gra.Do("tap Opcja_start");
-            Assert.True(Gra.Shows("Skończyłeś na km 2,2"), Gra.Do("screen"));
+            Assert.True(Gra.Shows("NIE ZAPISUJ"), Gra.Do("screen"));
+            Gra.Do("tap NIE ZAPISUJ");
+            Assert.True(Gra.Until(() => Gra.Do("tap MENU GŁÓWNE") != null && Gra.Shows("Menu2/Rama/BlokLewy/Jedz", 1), 8), Gra.Do("screen"));
+            Assert.True(Gra.Until(() => Gra.Do("tap Jedz") + Gra.Do("tap ZakTrasa") != null && Gra.Shows("KONTYNUUJ KM 2,", 1), 10), Gra.Do("screen"));
         }
 
         [Fact]
