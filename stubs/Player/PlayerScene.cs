@@ -76,9 +76,10 @@ namespace GarvoRia.Player
             Set(fr, "ftpBig", Ui("FtpBig", frCard.transform).AddComponent<TextMeshProUGUI>()); Set(fr, "subText", Ui("Sub", frCard.transform).AddComponent<TextMeshProUGUI>());
             var frBtn = Ui("BtnApply", frCard.transform).AddComponent<Button>(); frBtn.targetGraphic = frBtn.gameObject.AddComponent<Image>(); frBtn.onClick.AddListener(fr.UiApply);
             Set(fr, "applyBtn", frBtn); Set(fr, "applyLabel", Ui("Label", frBtn.transform).AddComponent<TextMeshProUGUI>());
-            // The minimap's own parts (MinimapHud's inspector fields): a mask, the map's content in it, the map image and the route line on it.
+            // The minimap's own parts (MinimapHud's inspector fields): a mask, the map's content in it, the map image and the route line on it (they take no taps).
             var mini = parts.First(p => p.GetType().Name == "MinimapHud"); var maska = Ui("Mask", mini.transform); var tresc = Ui("Content", maska.transform);
-            Set(mini, "mask", maska.transform); Set(mini, "content", tresc.transform); Set(mini, "mapImage", Ui("Map", tresc.transform).AddComponent<RawImage>()); Add(Ui("Line", tresc.transform), "RouteShapeGraphic");
+            var mapa = Ui("Map", tresc.transform).AddComponent<RawImage>(); mapa.raycastTarget = false; ((Graphic)Add(Ui("Line", tresc.transform), "RouteShapeGraphic")).raycastTarget = false;
+            Set(mini, "mask", maska.transform); Set(mini, "content", tresc.transform); Set(mini, "mapImage", mapa);
 
             // The menu: MenuRoot/Content with the old menu's cards (the new menu draws over them and clicks their buttons) and the panels.
             var menuCanvas = Canvas(Root("MenuCanvas"), 0);
