@@ -38,7 +38,7 @@ sealed class Mostek
     // Jazdy z decyzją „zapisz” bez zalogowanego konta (sesja utracona): idą na konto po ponownym zalogowaniu.
     readonly List<(Jazda j, JsonObject wynik, string tytul)> czekajace = new();
     JsonObject cfg;
-    Jazda jazda, ostatnia;
+    Jazda jazda, ostatnia, seria;   // seria: dotychczasowe części serii tras, do których dołączy bieżąca
     JsonObject ostatniWynik, pobrana;
     readonly object lk = new();
 
@@ -138,7 +138,7 @@ sealed class Mostek
     {
         var p = l.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (p.Length == 2 && p[0] == "treadmill" && double.TryParse(p[1], System.Globalization.CultureInfo.InvariantCulture, out double v)) BiezniaKmh = Math.Max(0, v);
-        else if (l == "reset") lock (lk) { jazda = ostatnia = null; ostatniWynik = cfg = pobrana = null; stan.Clear(); wybrane.Clear(); sim = false; ctrlMode = runCal = ""; BiezniaKmh = 0; pilot = null; czekajace.Clear(); }
+        else if (l == "reset") lock (lk) { jazda = ostatnia = seria = null; ostatniWynik = cfg = pobrana = null; stan.Clear(); wybrane.Clear(); sim = false; ctrlMode = runCal = ""; BiezniaKmh = 0; pilot = null; czekajace.Clear(); }
         else if (p.Length == 2 && p[0] == "shift" && (p[1] == "up" || p[1] == "down")) return Manetka(p[1] == "up");
         else if (p.Length > 0 && p[0] == "lost")
         {
@@ -194,10 +194,13 @@ sealed class Mostek
     {
         Jazda j = jazda;
         if (j == null) return;
-        jazda = null; ostatnia = j; store.Trasa = "";
-        ostatniWynik = j.Wynik(ukonczona);
+        jazda = null; store.Trasa = "";
+        var wynik = j.Wynik(ukonczona);
+        // Część serii tras: wynik części do gry, a zapis i FIT obejmują całą jazdę (wszystkie części).
+        if (seria != null) { seria.Dolacz(j); ostatnia = seria; seria = null; } else ostatnia = j;
+        ostatniWynik = ostatnia.Wynik(ukonczona);
         Console.WriteLine($"[panel] ride ended: {ostatniWynik.ToJsonString()}");
-        await Wszystkim(ostatniWynik);
+        await Wszystkim(wynik);
         if (j.Etap && ukonczona)
         {
             long raceMs = j.RaceStartMs > 0 ? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - j.RaceStartMs : (long)(j.T * 1000);
@@ -261,6 +264,7 @@ sealed class Mostek
             case "shutdown": life.StopApplication(); break;
             case "configure": cfg = c; break;
             case "start":
+                seria = N("part") > 0 ? ostatnia : null;
                 jazda = new Jazda(cfg, B("event"));
                 store.Trasa = jazda.Str("routeId");
                 Console.WriteLine($"[panel] ride started on {jazda.Str("routeId")} ({jazda.Str("sport")}, event={jazda.Etap})");

@@ -138,6 +138,37 @@ namespace GarvoRia.Tests
             Assert.True(Gra.Shows("OLA NOWAK", 20), Gra.Do("screen"));
         }
 
+        // F4: the route data's cycle of parts is a full route; its parts come down from the route page and JEDŹ PEŁNĄ TRASĘ rides them in order.
+        [Fact]
+        public void F4_TheFullRouteRidesItsParts()
+        {
+            RideMenu();
+            Gra.Do("tap ZakTrasa");
+            Assert.True(Gra.Until(() => Gra.Do("tap Pelna_trasy treningowe") != null && Gra.Shows("POBIERZ CZĘŚCI: 2 Z 2", 2), 10), Gra.Do("screen"));
+            Gra.Do("tap POBIERZ CZĘŚCI: 2 Z 2");
+            Go(1, "JEDŹ PEŁNĄ TRASĘ");
+            Assert.True(KilkaTrasJazda.Pelna);
+            Assert.Equal(new[] { "petla_parkowa", "nawrot_dolina" }, KilkaTrasJazda.Plan);
+        }
+
+        // F2, A3: where a ride ended is offered as KONTYNUUJ at the next start on that route.
+        [Fact]
+        public void F2_KontynuujIsOfferedWhereTheLastRideEnded()
+        {
+            RideMenu();
+            // the start in the route's middle (a modal fading out may take a tap)
+            Assert.True(Gra.Until(() => Gra.Do("tap ZakTrasa") + Gra.Do("tap Opcja_start") + Gra.Do("tap Wskażesz miejsce na mapie trasy") != null
+                && Gra.Shows("START · km 2,2", 1), 10), Gra.Do("screen"));
+            Go(2, "BlokRama/Jedz");
+            Gra.Do("key P");
+            Assert.True(Gra.Shows("Jazda stoi"), Gra.Do("screen"));
+            Gra.Do("tap ZAKOŃCZ JAZDĘ");
+            Assert.True(Gra.Shows("NIE ZAPISUJ"), Gra.Do("screen"));
+            Gra.Do("tap NIE ZAPISUJ");
+            Assert.True(Gra.Until(() => Gra.Do("tap MENU GŁÓWNE") != null && Gra.Shows("Menu2/Rama/BlokLewy/Jedz", 1), 8), Gra.Do("screen"));
+            Assert.True(Gra.Until(() => Gra.Do("tap Jedz") + Gra.Do("tap ZakTrasa") != null && Gra.Shows("KONTYNUUJ KM 2,", 1), 10), Gra.Do("screen"));
+        }
+
         [Fact]
         public void J2_J3_J4_FitExportGraphicAndFeedbackFromTheReport()
         {
