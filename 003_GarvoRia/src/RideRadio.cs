@@ -10,7 +10,7 @@ using UnityEngine.UI;
 
 namespace GarvoRia
 {
-    /// <summary>RADIO - odtwarzacz muzyki w tle, tylko na ekranie startowym (menu głównym), nigdy w jeździe.
+    /// <summary>RADIO - odtwarzacz muzyki w tle, tylko w jeździe (przycisk MUZYKA na HUD-zie), nigdy w menu głównym.
     /// Przycisk MUZYKA włącza i wyłącza radio.
     /// Źródła piosenek: utwory wbudowane, folder gracza i piosenki pobrane z serwera.
     /// Odtwarzane losowo; przełącznik BEZ 18+ pomija utwory oznaczone jako 18+.</summary>
@@ -121,6 +121,10 @@ namespace GarvoRia
             if (RadioTest)
                 Debug.Log(string.Format("[radio] TEST: wbudowane {0} + gracza {1}, ON wymuszone, BEZ 18+ {2}",
                     builtIn.Length, files.Count, bez18 ? "WŁ." : "WYŁ."));
+        }
+
+        void OnEnable()
+        {
             if (on) StartSync();
         }
 
@@ -516,11 +520,11 @@ namespace GarvoRia
             }
         }
 
-        /// <summary>Czy radio ma odegranie: aktywny ekran startowy (menu główne), nie jazda ani podgląd ludzika.</summary>
+        /// <summary>Czy radio ma odegranie: aktywny HUD jazdy, nie menu główne ani podgląd ludzika.</summary>
         bool InRideUi()
         {
             if (menu == null) return false;
-            return !(menu.hudCanvas != null && menu.hudCanvas.activeInHierarchy);
+            return menu.hudCanvas != null && menu.hudCanvas.activeInHierarchy;
         }
 
         /// <summary>Dopasowanie plakietki, chowanie komunikatu, wygaszanie głośności i przejście do kolejnego utworu.</summary>
@@ -535,7 +539,7 @@ namespace GarvoRia
                 return;
             }
 
-            // wygaszanie przy wejściu do jazdy / wskrzeszanie w menu głównym
+            // wskrzeszanie przy wejściu do jazdy / wygaszanie w menu głównym
             float target = on && InRideUi() ? 1f : 0f;
             // The fade level moves by a fraction of the full range each frame, so a fade always
             // takes fadeSec seconds. Example: fadeSec 0.8 at 60 fps gives steps of about 0.021,

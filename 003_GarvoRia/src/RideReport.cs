@@ -186,6 +186,9 @@ namespace GarvoRia
             NowyWersja++;
             panel.SetActive(true);
             panel.transform.SetAsLastSibling();
+            // The FTP test's result card stays on top while it is open (its USTAW JAKO NOWE FTP).
+            var ftp = FindFirstObjectByType<FtpResultPanel>(FindObjectsInactive.Include);
+            if (ftp != null && ftp.panel != null && ftp.panel.activeSelf) ftp.panel.transform.SetAsLastSibling();
             if (meta && EventsBootstrap.Board != null) EventsBootstrap.Board.ShowFinish();   // meta etapu: tablica fali nad raportem
             Debug.Log($"[raport] {r.distanceM:0} m, {r.timeSec:0} s, śr. {r.avgW} W, {probki.Count} próbek" + (meta ? " (meta)" : ""));
         }

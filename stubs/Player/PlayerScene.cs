@@ -64,18 +64,28 @@ namespace GarvoRia.Player
             // HUD of the ride: off in the menu, MainMenuController turns it on for a ride.
             var hud = Canvas(Root("HudCanvas"), 10);
             foreach (var n in new[] { "HudV3Controller", "WorkoutHud", "FtpTestHud", "RideReport", "FtpResultPanel" }) Add(hud, n);
-            foreach (var n in new[] { "FreeRidePanelHud", "RidersList", "MinimapHud", "LiveGraph" }) Add(Ui(n, hud.transform), n);
+            foreach (var n in new[] { "FreeRidePanelHud", "RidersList", "MinimapHud" }) Add(Ui(n, hud.transform), n);
+            var hv3 = hud.GetComponent(Game.GetType("GarvoRia.HudV3Controller"));
+            var graf = Ui("GraphPanel", hud.transform); Add(Ui("LiveGraph", graf.transform), "LiveGraph"); Set(hv3, "graphPanel", graf);  // the H key shows and hides it
             var pauza = Ui("MenuPanel", hud.transform); pauza.SetActive(false);  // the pause menu (PauzaNowa draws its look over it)
-            Set(hud.GetComponent(Game.GetType("GarvoRia.HudV3Controller")), "menuPanel", pauza);
+            Set(hv3, "menuPanel", pauza);
             var bieg = Ui("GearPanel", hud.transform); Txt("Head", bieg.transform).text = "BIEG";  // the gear box: its head and number (the dev drive's checkbox goes under it)
-            Set(hud.GetComponent(Game.GetType("GarvoRia.HudV3Controller")), "gearText", Txt("Gear", bieg.transform));
+            Set(hv3, "gearText", Txt("Gear", bieg.transform));
+            // The old HUD's centre numbers, which the new HUD copies (power, heart rate, cadence, speed).
+            var srodek = Ui("CenterPanel", hud.transform);
+            foreach (var f in new[] { "powerText", "hrText", "cadenceText", "speedText" }) Set(hv3, f, Txt(f, srodek.transform));
+            // The radio's MUZYKA button (its label Txt) and info line on the ride HUD.
+            var radioBtn = Ui("RadioBtn", hud.transform); var radioBg = radioBtn.AddComponent<Image>(); radioBtn.AddComponent<Button>().targetGraphic = radioBg;
+            var radioRt = (RectTransform)radioBtn.transform; radioRt.anchorMin = radioRt.anchorMax = Vector2.one; radioRt.sizeDelta = new Vector2(120f, 56f); radioRt.anchoredPosition = new Vector2(-80f, -40f);
+            var radioTxt = Txt("Txt", radioBtn.transform); radioTxt.text = "MUZYKA";
+            var radioInfo = Txt("RadioInfo", hud.transform);
             roots.Remove(hud);  // stays inactive
-            // The FTP test's result card (FtpResultPanel's inspector fields): the card, the big number, the apply button.
+            // The FTP test's result card (FtpResultPanel's inspector fields): the card, the big number, the apply and close buttons.
             var fr = hud.GetComponentInChildren<GarvoRia.FtpResultPanel>(true);
             var frCard = Ui("Karta", fr.transform); frCard.SetActive(false); Set(fr, "panel", frCard);
-            Set(fr, "ftpBig", Ui("FtpBig", frCard.transform).AddComponent<TextMeshProUGUI>()); Set(fr, "subText", Ui("Sub", frCard.transform).AddComponent<TextMeshProUGUI>());
-            var frBtn = Ui("BtnApply", frCard.transform).AddComponent<Button>(); frBtn.targetGraphic = frBtn.gameObject.AddComponent<Image>(); frBtn.onClick.AddListener(fr.UiApply);
-            Set(fr, "applyBtn", frBtn); Set(fr, "applyLabel", Ui("Label", frBtn.transform).AddComponent<TextMeshProUGUI>());
+            Set(fr, "ftpBig", Txt("FtpBig", frCard.transform)); Set(fr, "subText", Txt("Sub", frCard.transform));
+            Card(frCard, "BtnApply", "", fr.UiApply); Card(frCard, "BtnClose", "ZAMKNIJ", fr.UiClose);
+            Set(fr, "applyBtn", frCard.transform.Find("BtnApply").GetComponent<Button>()); Set(fr, "applyLabel", frCard.transform.Find("BtnApply/Label").GetComponent<TMP_Text>());
 
             // The menu: MenuRoot/Content with the old menu's cards (the new menu draws over them and clicks their buttons) and the panels.
             var menuCanvas = Canvas(Root("MenuCanvas"), 0);
@@ -95,7 +105,9 @@ namespace GarvoRia.Player
             var gear = Ui("CardGear", profile.transform); Ui("Bg", gear.transform).AddComponent<Image>(); Txt("Head", gear.transform);
             var options = Panel("OptionsPanel", null, menuCanvas);
             var workouts = Panel("WorkoutsPanel", "WorkoutsScreen");
-            Add(Ui("ViewEditor", workouts.transform), "WorkoutEditor");   // the workout editor behind the KREATOR page
+            var editor = Add(Ui("ViewEditor", workouts.transform), "WorkoutEditor");   // the workout editor behind the KREATOR page: its name input and total line
+            var nazwa = Ui("NameInput", editor.transform).AddComponent<TMP_InputField>(); nazwa.targetGraphic = nazwa.gameObject.AddComponent<Image>(); nazwa.textComponent = Txt("Text", nazwa.transform); Set(editor, "nameInput", nazwa);
+            Set(editor, "totalText", Txt("Total", editor.transform));
             var wsList = Ui("ViewList", workouts.transform);   // the list view under the new page: the import button and the status line it mirrors
             var wsc = workouts.GetComponent<GarvoRia.WorkoutsScreen>(); wsc.viewList = wsList; wsc.statusText = Txt("Status", wsList.transform);
             var garagePanel = Panel("GaragePanel", null);
@@ -116,9 +128,19 @@ namespace GarvoRia.Player
             Card(content, "CardGaraz", "GARAŻ", Call(garage, "UiToggle"));
             Card(content, "BtnJedzTeraz", "JEDŹ TERAZ", Call(menu, "UiFreeRide"));
             Card(content, "BtnWybierzTrase", "WYBIERZ TRASĘ", () => routesPanel.SetActive(true));
-            var bar = Add(Ui("BottomBar", content.transform), "MenuBottomBar");  // the old status bar, which the new home page reads
+            // The old header: the player's name and stats; a click opens the League account panel (sign-out) beside MenuRoot.
+            Card(content, "Naglowek", "", Call(menu, "UiToggleAccount"));
+            Set(menu, "playerNameText", content.transform.Find("Naglowek/Label").GetComponent<TMP_Text>());
+            Set(menu, "statsText", Txt("Stats", content.transform.Find("Naglowek")));
+            var account = Panel("AccountPanel", null, menuCanvas);
+            Set(menu, "accountPanel", account); Set(menu, "accStatusText", Txt("Status", account.transform));
+            Card(account, "BtnLogout", "WYLOGUJ", Call(menu, "UiAccountLogout")); Set(menu, "accLogoutBtn", account.transform.Find("BtnLogout").gameObject);
+            Card(account, "BtnClose", "ZAMKNIJ", Call(menu, "UiToggleAccount"));
+            Set(menu, "profileAccountText", Txt("Account", profile.transform));   // the profile's account line; the delete-account link hangs under it
+            var bar = Add(Ui("BottomBar", content.transform), "MenuBottomBar");  // the old status bar along the bottom, which the new home page reads
+            var barRt = (RectTransform)bar.transform; barRt.anchorMax = new Vector2(1f, 0f); barRt.sizeDelta = new Vector2(0f, 60f); barRt.pivot = new Vector2(0.5f, 0f);
             foreach (var f in new[] { "onlineText", "eventLabel", "eventText", "weatherLabel", "weatherText" })
-                Set(bar, f, Ui(f, bar.transform).AddComponent<TextMeshProUGUI>());
+                Set(bar, f, Txt(f, bar.transform));
 
             Add(Root("LoginGate"), "LoginGate");
             var music = Root("MenuMusic"); music.AddComponent<AudioSource>();
@@ -126,6 +148,9 @@ namespace GarvoRia.Player
             // The volume sliders of the old options panel, which the new settings page moves.
             foreach (var c in new[] { Add(music, "MenuMusic"), Add(radio, "RideRadio"), Add(Root("RideAudio"), "RideAudio") })
                 Set(c, "slider", Ui(c.GetType().Name + "Slider", options.transform).AddComponent<Slider>());
+            var rr = radio.GetComponent(Game.GetType("GarvoRia.RideRadio"));
+            Set(rr, "btnText", radioTxt); Set(rr, "btnBg", radioBg); Set(rr, "infoText", radioInfo);
+            radioBtn.GetComponent<Button>().onClick.AddPersistentListener(rr, "UiToggle");
             Add(Root("UiEscapeRouter"), "UiEscapeRouter");
             RiderParts(hud);
 
@@ -142,7 +167,7 @@ namespace GarvoRia.Player
             TMP_Text T(GameObject go, string name, string text) { var t = Ui(name, go.transform).AddComponent<TextMeshProUGUI>(); t.text = text; t.raycastTarget = false; return t; }
             GameObject B(GameObject parent, string name, string label, Action click)
             {
-                var go = Ui(name, parent.transform);
+                var go = Cell(Ui(name, parent.transform));
                 var bt = go.AddComponent<Button>();
                 bt.targetGraphic = go.AddComponent<Image>();
                 if (click != null) bt.onClick.AddListener(() => click());
@@ -160,9 +185,11 @@ namespace GarvoRia.Player
             ss.simChip = B(panel, "SimChip", "SYMULATOR", ss.UiToggleSim).GetComponent<Image>();
             B(panel, "BtnUnlockV2", "ODBLOKUJ ZWIFT CLICK V2", ss.UiUnlockClickV2);
             ss.hint = T(panel, "Hint", "");
+            menu.bridgeHint = ss.hint;   // why a ride is refused (no trainer), which the sensors page shows
             menu.btListPanel = Ui("BtListPanel", menuRoot.transform);
             menu.btListRoot = (RectTransform)Ui("Content", menu.btListPanel.transform).transform;
             menu.btRowTemplate = B(menu.btListRoot.gameObject, "Row", "", null);
+            var rowRt = (RectTransform)menu.btRowTemplate.transform; rowRt.anchorMin = Vector2.up; rowRt.anchorMax = rowRt.pivot = Vector2.one; rowRt.sizeDelta = new Vector2(0f, 50f);   // a row at the list's top
             T(menu.btRowTemplate, "Act", "POŁĄCZ");
             menu.btRowTemplate.SetActive(false);
             menu.btListPanel.SetActive(false);
@@ -249,18 +276,24 @@ namespace GarvoRia.Player
         // A card of the old menu: an image with a button and a Label.
         static void Card(GameObject content, string name, string label, Action click)
         {
-            var go = Ui(name, content.transform);
-            var rt = (RectTransform)go.transform;
-            rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 0.5f);
-            rt.sizeDelta = new Vector2(320f, 120f);
-            int i = content.transform.childCount - 1;
-            rt.anchoredPosition = new Vector2(-700f + 350f * (i % 5), 300f - 150f * (i / 5));
+            var go = Cell(Ui(name, content.transform));
             var img = go.AddComponent<Image>();
             // A card without a click (WYDARZENIA) gets its button from the game (EventsMenuCard).
             if (click != null) { var bt = go.AddComponent<Button>(); bt.targetGraphic = img; bt.onClick.AddListener(() => click()); }
             var t = Ui("Label", go.transform).AddComponent<TextMeshProUGUI>();
             t.text = label;
             t.raycastTarget = false;
+        }
+
+        // A card's place: a grid of five a row by its index under its parent (the old menu's cards, the sensors prefab's).
+        static GameObject Cell(GameObject go)
+        {
+            var rt = (RectTransform)go.transform;
+            rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 0.5f);
+            rt.sizeDelta = new Vector2(320f, 120f);
+            int i = rt.GetSiblingIndex();
+            rt.anchoredPosition = new Vector2(-700f + 350f * (i % 5), 300f - 150f * (i / 5));
+            return go;
         }
 
         static Component Add(GameObject go, string type)

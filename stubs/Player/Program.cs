@@ -1,4 +1,4 @@
-// Stand-in for Unity's player: runs the game headless, paced to real time, and takes screen/tap/type/key/wait/quit lines on stdin.
+// Stand-in for Unity's player: runs the game headless, paced to real time, and takes screen/tap/type/scroll/key/wait/quit lines on stdin.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -83,6 +83,13 @@ namespace GarvoRia.Player
                     field.text = "";
                     UiHost.Type(field, s2 < 0 ? "" : arg.Substring(s2 + 1), false);
                     break;
+                case "scroll":   // a mouse wheel over the object: N notches, up (away) when positive
+                    int s3 = arg.LastIndexOf(' ');
+                    var over = s3 < 0 ? null : FindTarget(arg.Substring(0, s3));
+                    if (over == null || !float.TryParse(arg.Substring(s3 + 1), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float n))
+                    { Console.WriteLine("! scroll PATH N: nothing on the screen matches " + arg); break; }
+                    UiHost.Scroll(UiHost.ScreenCenter((RectTransform)over.transform), n);
+                    break;
                 case "key":
                     var pad = PadButton(arg);
                     if (pad != null) { InputHost.Press(pad); InputHost.Release(pad); }
@@ -90,7 +97,7 @@ namespace GarvoRia.Player
                     else Console.WriteLine("! no such key: " + arg);
                     break;
                 case "quit": Application.Quit(); break;
-                default: Console.WriteLine("! commands: screen, tap TEXT-OR-PATH, type PATH TEXT, key NAME, wait SECONDS, quit"); break;
+                default: Console.WriteLine("! commands: screen, tap TEXT-OR-PATH, type PATH TEXT, scroll PATH N, key NAME, wait SECONDS, quit"); break;
             }
         }
 

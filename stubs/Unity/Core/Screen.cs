@@ -22,7 +22,8 @@ namespace UnityEngine
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
         public static bool fullScreen { get => fullScreenMode != FullScreenMode.Windowed; set => fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
         public static Rect safeArea => new Rect(0, 0, width, height);
-        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
+        // The display's own mode: a resolution change sizes the window, the display keeps its native size.
+        public static Resolution currentResolution => new Resolution { width = 1920, height = 1080, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
         public static void SetResolution(int w, int h, FullScreenMode mode) { width = Math.Max(1, w); height = Math.Max(1, h); fullScreenMode = mode; }
         public static void SetResolution(int w, int h, bool full) => SetResolution(w, h, full ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
     }
