@@ -18,7 +18,8 @@ namespace GarvoRia.Tests
         // A line on the Panel's standard input (e.g. "treadmill 8").
         public static void Panel(string line) => panelIn.WriteLine(line);
 
-        public static void Start()
+        // dane: files the player put in the game's data folder before the start (e.g. menu2.txt).
+        public static void Start(Action<string> dane = null)
         {
             var dir = Directory.CreateTempSubdirectory("garvoria-test-").FullName;
             if (!panel)
@@ -31,6 +32,7 @@ namespace GarvoRia.Tests
             Environment.SetEnvironmentVariable("WEB_HOST_REDIRECT", "http://127.0.0.1:" + Port);
             PlayerHost.Reset();   // a fresh game, as a new Player process
             Application.SetPaths(dir, AppContext.BaseDirectory);
+            dane?.Invoke(dir);
             PlayerScene.Load();
             UnityEngine.Object.FindFirstObjectByType<BridgeClient>().url = $"ws://127.0.0.1:{Port}/mostek";
         }

@@ -47,6 +47,19 @@ namespace GarvoRia.Tests
             Assert.True(Gra.Until(() => !LoginGate.Current.Unlocked), Gra.Do("screen"));
         }
 
+        // The old menu (menu2.txt with 0): the header's name opens the League account panel; its sign-out relocks the gate.
+        [Fact]
+        public void A2_SignOutFromTheMenuRelocksTheGate()
+        {
+            Gra.Start(dir => File.WriteAllText(Path.Combine(dir, "menu2.txt"), "0"));
+            Gra.SignIn();
+            Gra.Do("key Escape");   // the sensors page
+            Gra.Do("tap JAN KOWALSKI");
+            Assert.True(Gra.Shows("zalogowano: Jan Kowalski"), Gra.Do("screen"));
+            Gra.Do("tap WYLOGUJ");
+            Assert.True(Gra.Until(() => !LoginGate.Current.Unlocked) && Gra.Shows("ZALOGUJ"), Gra.Do("screen"));
+        }
+
         // The account's saved garage replaces the device's; the device's garage goes to an account without one.
         [Fact]
         public void A3_TheGarageFollowsTheAccount()

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace GarvoRia.Tests
 {
-    // Background work through the Player's scene: idle release, login guard, keep awake, menu radio.
+    // Background work through the Player's scene: idle release, login guard, keep awake, the ride's radio.
     public class JobsBackgroundTests
     {
         static List<string> Sent(string type)
@@ -66,20 +66,20 @@ namespace GarvoRia.Tests
         }
 
         [Fact]
-        public void MenuRadio_ServerSongsFetchedCheckedAndPlayedInTheMenu_Not18WithTheFilter()
+        public void RideRadio_MuzykaOnTheHudFetchesChecksAndPlaysTheServerSongs_Not18WithTheFilter()
         {
-            Gra.Start();
-            Gra.SignIn();
+            JobsRideTests.RideMenu();
             var radio = UnityEngine.Object.FindFirstObjectByType<RideRadio>();
             var source = radio.GetComponent<AudioSource>();
             radio.ToggleBez18();   // RADIO BEZ 18+ in the settings
-            radio.UiToggle();      // MUZYKA
+            JobsRideTests.Go(1);
+            Gra.Do("tap MUZYKA");
             var grane = new HashSet<string>();
             Assert.True(Gra.Until(() => { if (source.isPlaying) grane.Add(source.clip.name); return grane.Count > 0 && !RadioZdalne.Trwa; }, 20));
             Assert.True(System.IO.File.Exists(System.IO.Path.Combine(RadioZdalne.Katalog, "nocna-jazda.mp3")));   // cached, but 18+
             Gra.Until(() => { if (source.isPlaying) grane.Add(source.clip.name); return false; }, 4);
             Assert.Equal(new[] { "Poranek na trasie" }, grane.ToArray());
-            radio.UiToggle();
+            Gra.Do("tap MUZYKA");
             Assert.False(source.isPlaying);
         }
     }

@@ -33,6 +33,8 @@ namespace GarvoRia.Tests
             Gra.Do("tap LUSTRO NIEBIESKIE");
             Assert.Equal("lustro:niebieskie", PlayerPrefs.GetString("bramevel.garage.okulary", ""));
             Assert.True(Gra.Until(() => File.ReadAllText(Path.Combine(Gra.PanelData, "users/101/posted/ride/prefs.json")).Contains("lustro:niebieskie")));
+            Gra.Do("scroll KolP/Panel/Lista -5"); Gra.Do("tap BEZ OKULARÓW");   // the last row, below the fold
+            Assert.Equal("bez", PlayerPrefs.GetString("bramevel.garage.okulary", ""));
         }
 
         [Fact]
@@ -45,6 +47,8 @@ namespace GarvoRia.Tests
             Assert.Equal(2, PlayerPrefs.GetInt("bramevel.quality", -1));
             Assert.Equal(30, Application.targetFrameRate);
             Assert.True(Gra.Shows("Tag0/T | text | WYSOKA", 2), Gra.Do("screen"));
+            Gra.Do("tap Rozdz2"); Gra.Do("tap Rozdz0");   // 1280×720, then the list's first entry again
+            Assert.Equal(1920, Screen.width);
         }
 
         [Fact]

@@ -70,6 +70,41 @@ namespace GarvoRia.Tests
         }
 
         [Fact]
+        public void F1_HudNumbersFollowTheTelemetry_HHidesTheGraph()
+        {
+            RideMenu();
+            var tele = Go(2);
+            Assert.True(Gra.Until(() => Gra.Do("screen").Contains("hnMocLicz | text | " + Mathf.RoundToInt(tele[^1].power3s))), Gra.Do("screen"));
+            Gra.Do("key H");
+            Assert.DoesNotContain("GraphPanel/", Gra.Do("screen"));
+        }
+
+        [Fact]
+        public void F1_WithoutATrainerJedzSaysWhyOnTheSensorsPage()
+        {
+            Gra.Start();
+            Gra.SignIn();
+            Gra.Do("tap Jedz");
+            Assert.True(Gra.Until(() => Gra.Do("tap BlokPrawy/Jedz") != null && Gra.Shows("Podłącz trenażer, żeby wystartować", 3), 12), Gra.Do("screen"));
+        }
+
+        // The old menu (menu2.txt with 0 in the data folder): the trainer paired on the old sensors page, JEDŹ TERAZ.
+        [Fact]
+        public void F1_OldMenu_JedzTerazStartsARide()
+        {
+            Gra.Start(dir => File.WriteAllText(Path.Combine(dir, "menu2.txt"), "0"));
+            Gra.SignIn();
+            Gra.Do("tap CardTrainer");
+            Assert.True(Gra.Shows("GARVORIA TRAINER"), Gra.Do("screen"));
+            Gra.Do("tap GARVORIA TRAINER");
+            Assert.True(Gra.Until(() => Find<MainMenuController>().TrainerConnected));
+            Gra.Do("key Escape");
+            Gra.Do("tap JEDŹ TERAZ");
+            Gra.Do("tap BtnGo");
+            Assert.True(Gra.Shows("CZAS JAZDY"), Gra.Do("screen"));
+        }
+
+        [Fact]
         public void F2_F3_DifficultyAndGroupBotsReachTheRide()
         {
             RideMenu();

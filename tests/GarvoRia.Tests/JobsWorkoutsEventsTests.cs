@@ -48,9 +48,9 @@ namespace GarvoRia.Tests
             Assert.True(Gra.Shows("SWEET SPOT 2×8"));
             Gra.Do("tap Nowy");
             Assert.True(Gra.Shows("NOWY TRENING"), Gra.Do("screen"));
-            Gra.Do("tap Pal0"); Gra.Do("tap Zapisz");
+            Gra.Do("tap Pal0"); Gra.Do("type NameInput Progi"); Gra.Do("tap Zapisz");
             Assert.True(Gra.Shows("MOJE  2"), Gra.Do("screen"));
-            Gra.Do("tap W_" + System.Linq.Enumerable.First(WorkoutLog.All(), w => w.name == "Trening").id);
+            Gra.Do("tap W_" + System.Linq.Enumerable.First(WorkoutLog.All(), w => w.name == "Progi").id);
             Assert.True(Gra.Shows("1 blok"), Gra.Do("screen"));
             Gra.Do("tap Edytuj"); Gra.Do("tap Pal3"); Gra.Do("tap Zapisz");
             Assert.True(Gra.Shows("2 bloki"), Gra.Do("screen"));
@@ -263,19 +263,22 @@ namespace GarvoRia.Tests
         }
 
         [Fact]
-        public void G4_FtpResultShownAndApplied_StoredLocallyAndOnTheAccount()
+        public void G4_FtpResultShownOverTheReportAndApplied_StoredLocallyAndOnTheAccount()
         {
-            var bridge = Menu();
+            JobsRideTests.RideMenu();
+            var bridge = UnityEngine.Object.FindFirstObjectByType<BridgeClient>();
             var sent = new System.Collections.Generic.List<string>();
             bridge.OnSend += s => { if (s.Contains("wpsetprofile")) sent.Add(s); };
-            var panel = UnityEngine.Object.FindFirstObjectByType<FtpResultPanel>(FindObjectsInactive.Include);
-            panel.transform.root.gameObject.SetActive(true);   // the ride's HUD
+            JobsRideTests.Go(1);
             FtpTestRun.Begin(FtpProtocol.Ftp20);
             for (int s = 0; s < 2460; s++) FtpTestRun.Sample(s, 260f);
-            panel.ShowOutcome(FtpTestRun.Finish(2460, null));
+            FtpTestRun.Finish(2460, null);   // the test's 20 minutes, as ridden
+            Gra.Do("key P");
+            Assert.True(Gra.Shows("Jazda stoi"), Gra.Do("screen"));
+            Gra.Do("tap ZAKOŃCZ JAZDĘ");
+            Assert.True(Gra.Shows("PODSUMOWANIE JAZDY") && Gra.Shows("247 W"), Gra.Do("screen"));
+            Assert.DoesNotContain("covered", Gra.Do("tap BtnApply"));
             FtpTestRun.End();
-            Assert.True(Gra.Shows("247 W"), Gra.Do("screen"));
-            Gra.Do("tap BtnApply");
             Assert.Equal(247f, PlayerPrefs.GetFloat("bramevel.ftp", 0f));
             var konto = System.IO.Path.Combine(Gra.PanelData, "users", "101", "profile.json");
             try { Assert.True(Gra.Until(() => System.IO.File.ReadAllText(konto).Contains("\"profileFtp\": 247")), string.Join("\n", sent)); }
