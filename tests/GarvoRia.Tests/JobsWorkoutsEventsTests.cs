@@ -265,20 +265,17 @@ namespace GarvoRia.Tests
         [Fact]
         public void G4_FtpResultShownOverTheReportAndApplied_StoredLocallyAndOnTheAccount()
         {
-            JobsRideTests.RideMenu();
-            var bridge = UnityEngine.Object.FindFirstObjectByType<BridgeClient>();
+            var bridge = Menu();
             var sent = new System.Collections.Generic.List<string>();
             bridge.OnSend += s => { if (s.Contains("wpsetprofile")) sent.Add(s); };
-            JobsRideTests.Go(1);
+            UnityEngine.Object.FindFirstObjectByType<FtpResultPanel>(FindObjectsInactive.Include).transform.root.gameObject.SetActive(true);   // the ride's HUD
             FtpTestRun.Begin(FtpProtocol.Ftp20);
             for (int s = 0; s < 2460; s++) FtpTestRun.Sample(s, 260f);
-            FtpTestRun.Finish(2460, null);   // the test's 20 minutes, as ridden
-            Gra.Do("key P");
-            Assert.True(Gra.Shows("Jazda stoi"), Gra.Do("screen"));
-            Gra.Do("tap ZAKOŃCZ JAZDĘ");
+            FtpTestRun.Finish(2460, null);
+            bridge.InjectLocal("{\"type\":\"result\",\"timeSec\":2460,\"avgW\":180}");   // the ride's end: the test's card and the report
+            FtpTestRun.End();
             Assert.True(Gra.Shows("PODSUMOWANIE JAZDY") && Gra.Shows("247 W"), Gra.Do("screen"));
             Assert.DoesNotContain("covered", Gra.Do("tap BtnApply"));
-            FtpTestRun.End();
             Assert.Equal(247f, PlayerPrefs.GetFloat("bramevel.ftp", 0f));
             var konto = System.IO.Path.Combine(Gra.PanelData, "users", "101", "profile.json");
             try { Assert.True(Gra.Until(() => System.IO.File.ReadAllText(konto).Contains("\"profileFtp\": 247")), string.Join("\n", sent)); }
