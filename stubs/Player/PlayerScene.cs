@@ -69,6 +69,8 @@ namespace GarvoRia.Player
             var graf = Ui("GraphPanel", hud.transform); Add(Ui("LiveGraph", graf.transform), "LiveGraph"); Set(hv3, "graphPanel", graf);  // the H key shows and hides it
             var pauza = Ui("MenuPanel", hud.transform); pauza.SetActive(false);  // the pause menu (PauzaNowa draws its look over it)
             Set(hv3, "menuPanel", pauza);
+            var karta = Ui("Card", pauza.transform);   // its old card (with the old menu): back to the ride, end the ride
+            Card(karta, "BtnResume", "WRÓĆ DO JAZDY", Call(hv3, "UiToggleMenu")); Card(karta, "BtnAbort", "ZAKOŃCZ JAZDĘ", Call(hv3, "UiAbort"));
             var bieg = Ui("GearPanel", hud.transform); Txt("Head", bieg.transform).text = "BIEG";  // the gear box: its head and number (the dev drive's checkbox goes under it)
             Set(hv3, "gearText", Txt("Gear", bieg.transform));
             // The old HUD's centre numbers, which the new HUD copies (power, heart rate, cadence, speed).
