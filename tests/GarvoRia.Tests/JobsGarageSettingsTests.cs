@@ -36,6 +36,8 @@ namespace GarvoRia.Tests
             Assert.Equal(2, PlayerPrefs.GetInt("bramevel.quality", -1));
             Assert.Equal(30, Application.targetFrameRate);
             Assert.True(Gra.Shows("Tag0/T | text | WYSOKA", 2), Gra.Do("screen"));
+            Gra.Do("tap Rozdz2"); Gra.Do("tap Rozdz0");   // 1280×720, then the list's first entry again
+            Assert.Equal(1920, Screen.width);
         }
 
         [Fact]
@@ -108,6 +110,10 @@ namespace GarvoRia.Tests
             Gra.Do("tap KOŁA TĘCZA");
             Assert.Equal("p:kola_tecza", PlayerPrefs.GetString("bramevel.garage.kolam", ""));
             Assert.True(Gra.Until(() => File.ReadAllText(Path.Combine(Gra.PanelData, "users/101/posted/ride/prefs.json")).Contains("p:kola_tecza")));
+            Gra.Do("tap Wiersz_Kat1");
+            Assert.True(Gra.Shows("Panel/Naglowek | text | KASK"), Gra.Do("screen"));
+            Gra.Do("scroll KolP/Panel/Lista -5"); Gra.Do("tap BEZ OKULARÓW");   // the last row, below the fold
+            Assert.Equal("bez", PlayerPrefs.GetString("bramevel.garage.okulary", ""));
         }
 
         // The owned-items rule (the -garvoria-przedmioty-wszystkie dev switch stays off): wearable = in the index and owned.

@@ -313,7 +313,8 @@ namespace GarvoRia.Tests
                 Assert.True(Gra.Shows("trenażer połączony"), Gra.Do("screen"));
                 Gra.Do("tap Jedz");
                 Assert.True(Gra.Shows("OPCJE JAZDY"), Gra.Do("screen"));
-                Assert.True(Gra.Until(() => Gra.Do("tap BlokPrawy/Jedz") != null && Gra.Shows("MAPA MA AKTUALIZACJĘ", 3), 12), Gra.Do("screen"));
+                Gra.Do("tap ZakTrasa"); Gra.Do("tap Trasa_nawrot_dolina");   // the account's last route, from the suite's rides, may be another
+                Assert.True(Gra.Until(() => Gra.Do("tap StronaTrasa/BlokRama/Jedz") != null && Gra.Shows("MAPA MA AKTUALIZACJĘ", 3), 12), Gra.Do("screen"));
                 Gra.Do("tap " + wybor);
                 Assert.True(Gra.Shows("CZAS JAZDY"), Gra.Do("screen"));
                 Assert.Equal(nowa, File.ReadAllBytes(plik).SequenceEqual(v2));
