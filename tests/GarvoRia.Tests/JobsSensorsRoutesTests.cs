@@ -299,6 +299,9 @@ namespace GarvoRia.Tests
             byte[] v2 = System.Text.Encoding.UTF8.GetBytes("GarvoRia world package nawrot_dolina, version 2");
             var cofnij = NowaWersja(v2);
             if (zepsuta) File.WriteAllBytes(Path.Combine(Serwer, "world_nawrot_dolina.bundle"), v2.Reverse().ToArray());
+            // The account's last ride was there too (its route comes back at sign-in).
+            var ride = Path.Combine(Gra.PanelData, "users/101/rides/20990101120000.json");
+            File.WriteAllText(ride, "{ \"rideId\": \"20990101120000\", \"routeId\": \"nawrot_dolina\", \"startUtc\": \"2099-01-01T12:00:00Z\" }");
             try
             {
                 // The game starts again on the same data folder.
@@ -313,13 +316,12 @@ namespace GarvoRia.Tests
                 Assert.True(Gra.Shows("trenażer połączony"), Gra.Do("screen"));
                 Gra.Do("tap Jedz");
                 Assert.True(Gra.Shows("OPCJE JAZDY"), Gra.Do("screen"));
-                Gra.Do("tap ZakTrasa"); Gra.Do("tap Trasa_nawrot_dolina");   // the account's last route, from the suite's rides, may be another
-                Assert.True(Gra.Until(() => Gra.Do("tap StronaTrasa/BlokRama/Jedz") != null && Gra.Shows("MAPA MA AKTUALIZACJĘ", 3), 12), Gra.Do("screen"));
+                Assert.True(Gra.Until(() => Gra.Do("tap BlokPrawy/Jedz") != null && Gra.Shows("MAPA MA AKTUALIZACJĘ", 3), 12), Gra.Do("screen"));
                 Gra.Do("tap " + wybor);
                 Assert.True(Gra.Shows("CZAS JAZDY"), Gra.Do("screen"));
                 Assert.Equal(nowa, File.ReadAllBytes(plik).SequenceEqual(v2));
             }
-            finally { cofnij(); }
+            finally { cofnij(); File.Delete(ride); }
         }
     }
 }
