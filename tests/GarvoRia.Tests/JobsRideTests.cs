@@ -13,14 +13,12 @@ namespace GarvoRia.Tests
         static readonly CultureInfo Pl = CultureInfo.GetCultureInfo("pl-PL");
         static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindFirstObjectByType<T>(FindObjectsInactive.Include);
 
-        // Signed in as jan, the trainer paired through the menu, the ride menu open (JEDŹ on the home screen).
+        // Signed in as jan, the trainer paired on the sensors page, the ride menu open (JEDŹ on the home screen).
         internal static void RideMenu()
         {
-            Gra.Start();
-            Gra.SignIn();
-            Find<MainMenuController>().UiPairTrainer();
-            Find<BridgeClient>().SendBtSelect("TR-01");
-            if (Gra.Shows("GOTOWE", 2f)) Gra.Do("tap GOTOWE");
+            JobsSensorsRoutesTests.Wejdz();
+            JobsSensorsRoutesTests.Paruj("GARVORIA TRAINER (STAND-IN) · FTMS");
+            Gra.Do("tap GOTOWE");
             Assert.True(Gra.Shows("trenażer połączony"), Gra.Do("screen"));
             Gra.Do("tap Jedz");
             Assert.True(Gra.Shows("OPCJE JAZDY"), Gra.Do("screen"));

@@ -10,7 +10,7 @@ namespace GarvoRia.Tests
         static string Config => Path.Combine(Gra.PanelData, "web/rides.example/wp-json/league/v1/ride/config.json");
 
         // Start, sign in with the demo account, pick the discipline: the game opens CZUJNIKI.
-        static BridgeClient Wejdz(string dyscyplina = "JADĘ")
+        internal static BridgeClient Wejdz(string dyscyplina = "JADĘ")
         {
             Gra.Start();
             Assert.True(Gra.Shows("BtnEnter"), Gra.Do("screen"));
@@ -27,7 +27,7 @@ namespace GarvoRia.Tests
         static void Sekundy(int n) { for (int i = 0; i < n; i++) PlayerHost.Frame(1f); }
 
         // The tile's list, the device's row, until the tile shows it connected; the list closed.
-        static void Paruj(string kafel, string tile = "Kafel_Trainer")
+        internal static void Paruj(string kafel, string tile = "Kafel_Trainer")
         {
             string nazwa = kafel.Split(" · ")[0];
             Gra.Do("tap " + tile);
@@ -310,9 +310,9 @@ namespace GarvoRia.Tests
                 GarvoRia.Player.PlayerScene.Load();
                 UnityEngine.Object.FindFirstObjectByType<BridgeClient>().url = $"ws://127.0.0.1:{Gra.Port}/mostek";
                 Gra.SignIn();
-                UnityEngine.Object.FindFirstObjectByType<MainMenuController>().UiPairTrainer();
-                UnityEngine.Object.FindFirstObjectByType<BridgeClient>().SendBtSelect("TR-01");
-                if (Gra.Shows("GOTOWE", 2f)) Gra.Do("tap GOTOWE");
+                Gra.Do("tap Kafel_CardCzujniki");
+                Paruj("GARVORIA TRAINER (STAND-IN) · FTMS");
+                Gra.Do("tap GOTOWE");
                 Assert.True(Gra.Shows("trenażer połączony"), Gra.Do("screen"));
                 Gra.Do("tap Jedz");
                 Assert.True(Gra.Shows("OPCJE JAZDY"), Gra.Do("screen"));

@@ -170,7 +170,8 @@ namespace GarvoRia.Tests
         {
             Wave("10000", () =>
             {
-                UnityEngine.Object.FindFirstObjectByType<HudV3Controller>().UiAbort();   // off the route: DNF
+                Gra.Do("key Escape");   // off the route from the pause page: DNF
+                Gra.Do("tap ZAKOŃCZ JAZDĘ");
                 Assert.True(Gra.Shows("ZEJŚĆ Z TRASY?"), Gra.Do("screen"));
                 Gra.Do("tap InfoModalCanvas/SafeArea/Card/BtnOk");
                 var dnf = System.IO.Path.Combine(Gra.PanelData, "events", "trening-panel", "dnf.json");
