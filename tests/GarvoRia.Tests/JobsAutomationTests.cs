@@ -17,12 +17,11 @@ namespace GarvoRia.Tests
             return Application.persistentDataPath;
         }
 
-        // The stand-in trainer picked, as the sensors page picks it: the free ride starts.
+        // A new game signed in, the stand-in trainer paired on the sensors page: the free ride starts.
         static void Trenazer()
         {
-            var bridge = UnityEngine.Object.FindFirstObjectByType<BridgeClient>();
-            Assert.True(Gra.Until(() => bridge.Connected));
-            bridge.SendBtSelect("TR-01");
+            JobsSensorsRoutesTests.Wejdz();
+            JobsSensorsRoutesTests.Paruj("GARVORIA TRAINER (STAND-IN) · FTMS");
         }
 
         // -garvoria-dev, as GarvoRiaDev reads it once per process (set after Gra.Start, which puts the statics back for the next test).
@@ -56,7 +55,7 @@ namespace GarvoRia.Tests
         [InlineData(false, 1)]
         public void DevTestDrivesAndStopsOnlyInDevMode(bool dev, int kod)
         {
-            var dir = Uruchom(s => s.devTest = true, 45f, () => { Dev(dev); Trenazer(); });
+            var dir = Uruchom(s => s.devTest = true, 45f, () => { Trenazer(); Dev(dev); });
             Assert.Equal(kod, PlayerHost.ExitCode);
             Assert.Equal(dev, Directory.GetFiles(dir, "devtest-0-*.png").Length > 0);
         }

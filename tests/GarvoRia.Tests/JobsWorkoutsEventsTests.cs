@@ -23,8 +23,9 @@ namespace GarvoRia.Tests
         [Fact]
         public void G1_WorkoutTargetsReachTheTrainerAsErgStepByStep()
         {
-            var bridge = Menu();
-            bridge.SendBtSelect("TR-01");   // the trainer, as the sensors page picks it
+            var bridge = JobsSensorsRoutesTests.Wejdz();
+            JobsSensorsRoutesTests.Paruj("GARVORIA TRAINER (STAND-IN) · FTMS");
+            Gra.Do("tap GOTOWE");
             var erg = new System.Collections.Generic.List<string>();
             bridge.OnSend += s => { if (s.Contains("\"erg\"")) erg.Add(s); };
             Gra.Do("tap Kafel_CardTreningi");
@@ -148,7 +149,9 @@ namespace GarvoRia.Tests
             System.IO.File.WriteAllText(plik, dane.Replace("{ \"id\": \"f1\", \"start_in_min\": 20 }", "{ \"id\": \"f1\", \"start_ms\": " + start + " }").Replace("\"require_hr\": 1, \"allow_sim\": 1", "\"require_hr\": 0, \"allow_sim\": 1").Replace("\"finish_m\": 10000", "\"finish_m\": " + finishM));
             try
             {
-                Menu().SendBtSelect("TR-01");
+                JobsSensorsRoutesTests.Wejdz();
+                JobsSensorsRoutesTests.Paruj("GARVORIA TRAINER (STAND-IN) · FTMS");
+                Gra.Do("tap GOTOWE");
                 Gra.Do("tap Kafel_CardWydarzenia");
                 Assert.True(Gra.Shows("TRENING GRUPOWY LIGI"), Gra.Do("screen"));
                 if (Gra.Shows("Duzy/Napis | text | ZAPISZ SIĘ", 3)) Gra.Do("tap Duzy");   // signed up already when another test did
