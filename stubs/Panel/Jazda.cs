@@ -98,7 +98,8 @@ sealed class Jazda
         }
         ostatnie.Enqueue(P); while (ostatnie.Count > 3) ostatnie.Dequeue();
         P3 = ostatnie.Average();
-        Hr = hrOn ? Math.Round(Math.Min(185, 92 + 0.3 * P3)) : -1;
+        // Tętno idzie za wysiłkiem: na rowerze za mocą, w biegu za prędkością (ok. 1 W/kg na każdy m/s).
+        Hr = hrOn ? Math.Round(Math.Min(185, 92 + 0.3 * (Bieg ? kg * V : P3))) : -1;
         if (!stoi) Probki.Add(new FitWriter.Sample { t = (int)T, power = (float)P, hr = (float)Hr, cadence = (float)Cad, speed = (float)V, dist = (float)Rd, alt = (float)Wys(D) });
         double meta = finishM > 0 ? finishM : !loop && dl > 0 ? dl : 0;
         if (!Finished && meta > 0 && (finishM > 0 ? Rd : D) >= meta) Finished = true;

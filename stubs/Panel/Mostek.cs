@@ -314,7 +314,9 @@ sealed class Mostek
                 break;
             }
             case "segarm": jazda?.Odcinki.Add((S("segId"), (int)N("pass"))); break;
-            case "showpanel": case "awake": case "wpidle": break;
+            // Zastępczy panel nie ma okna: pokazuje je linią na wyjściu (okno czujników, w którym odblokowuje się pilota biegów).
+            case "showpanel": Console.WriteLine("[panel] window shown: the sensors, where the shifter (Zwift Click v2) is unlocked"); break;
+            case "awake": case "wpidle": break;
             default:
             {
                 var odp = store.Wp(typ, c);

@@ -18,6 +18,16 @@ namespace GarvoRia.Tests
         // A line on the Panel's standard input (e.g. "treadmill 8").
         public static void Panel(string line) => panelIn.WriteLine(line);
 
+        // What the Panel printed on its standard output: it writes from its own threads, Do takes the Player's lines on the test's.
+        static readonly StringWriter panelOut = new();
+        [ThreadStatic] static StringWriter playerOut;
+        public static string PanelOut() { lock (panelOut) return panelOut.ToString(); }
+        sealed class Wyjscie : TextWriter
+        {
+            public override System.Text.Encoding Encoding => System.Text.Encoding.UTF8;
+            public override void Write(char c) { var w = playerOut ?? panelOut; lock (w) w.Write(c); }
+        }
+
         // dane: files the player put in the game's data folder before the start (e.g. menu2.txt).
         public static void Start(Action<string> dane = null)
         {
@@ -51,6 +61,7 @@ namespace GarvoRia.Tests
             var pipe = new System.IO.Pipes.AnonymousPipeServerStream(System.IO.Pipes.PipeDirection.Out);
             Console.SetIn(new StreamReader(new System.IO.Pipes.AnonymousPipeClientStream(System.IO.Pipes.PipeDirection.In, pipe.ClientSafePipeHandle)));
             panelIn = new StreamWriter(pipe) { AutoFlush = true };
+            Console.SetOut(new Wyjscie());
             var main = System.Reflection.Assembly.Load("Panel").EntryPoint;
             new Thread(() => main.Invoke(null, new object[] { new[] { "--port", Port.ToString(), "--data", PanelData } })) { IsBackground = true }.Start();
             for (int i = 0; i < 200; i++)
@@ -96,10 +107,8 @@ namespace GarvoRia.Tests
         // One of the Player's input lines, and what it printed.
         public static string Do(string line)
         {
-            var w = new StringWriter();
-            var old = Console.Out;
-            Console.SetOut(w);
-            try { GarvoRia.Player.Program.Execute(line); } finally { Console.SetOut(old); }
+            var w = playerOut = new StringWriter();
+            try { GarvoRia.Player.Program.Execute(line); } finally { playerOut = null; }
             Klatka(); Klatka();
             return w.ToString();
         }

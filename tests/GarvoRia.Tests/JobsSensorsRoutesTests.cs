@@ -108,12 +108,17 @@ namespace GarvoRia.Tests
         {
             var bridge = Wejdz("BIEGNĘ");
             Paruj("TREADMILL (STAND-IN) · bieżnia FTMS");
-            Gra.Panel("treadmill 12");
+            Paruj("HR STRAP (STAND-IN)", "Kafel_Hr");
+            Gra.Panel("treadmill 8");
             Gra.Do("tap GOTOWE");
             Gra.Do("tap Menu2/Rama/BlokLewy/Jedz");
             var tele = new List<BridgeMsg>();
             bridge.OnTelemetry += m => { if (!m.paused) tele.Add(m); };
             Assert.True(Gra.Until(() => Gra.Do("tap BlokRama/Jedz") != null && tele.Count >= 2, 20), Gra.Do("screen"));
+            float hr = tele[^1].hr;
+            Gra.Panel("treadmill 12");
+            Assert.True(Gra.Until(() => tele[^1].v > 3), Gra.Do("screen"));
+            Assert.True(tele[^1].hr > hr, $"{hr} -> {tele[^1].hr}");   // the strap follows the run's speed
             Assert.Equal(12 / 3.6f, tele[^1].v, 2);
             Assert.Equal(169f, tele[^1].spm);
         }
@@ -134,16 +139,16 @@ namespace GarvoRia.Tests
         [Fact]
         public void C2_ResistanceModeAndClickV2Unlock()
         {
-            var wyslane = new System.Collections.Generic.List<string>();
-            Wejdz().OnSend += s => wyslane.Add(s);
+            Wejdz();
             Paruj("ICONSOLE BIKE (STAND-IN) · FTMS");
             Assert.True(Gra.Shows("TRYB OPORU: POZIOM OPORU (AUTO) · TERAZ 8/16"), Gra.Do("screen"));
             Gra.Do("tap Dodatki/D1");
             Assert.True(Gra.Shows("TRYB OPORU: NACHYLENIE (RĘCZNIE)"), Gra.Do("screen"));
             Gra.Do("tap Dodatki/D1");
             Assert.True(Gra.Shows("TRYB OPORU: POZIOM OPORU (AUTO)"), Gra.Do("screen"));
+            int juz = Gra.PanelOut().Length;
             Gra.Do("tap ODBLOKUJ ZWIFT CLICK V2");
-            Assert.Contains(wyslane, s => s.Contains("\"type\":\"showpanel\""));
+            Assert.True(Gra.Until(() => Gra.PanelOut()[juz..].Contains("[panel] window shown: the sensors, where the shifter (Zwift Click v2) is unlocked"), 5f), Gra.PanelOut()[juz..]);
         }
 
         // The player sets the treadmill as the game asks (or leaves it at the first speed): three 40 s segments against the foot pod.
@@ -294,6 +299,7 @@ namespace GarvoRia.Tests
             string dane = Application.persistentDataPath, plik = WorldBundleManager.BundlePath("nawrot_dolina");
             Directory.CreateDirectory(WorldBundleManager.MapsDir);
             File.Copy(Path.Combine(Serwer, "world_nawrot_dolina.bundle"), plik);
+            byte[] stara = File.ReadAllBytes(plik);
             PlayerPrefs.SetString("bramevel.trasa", "nawrot_dolina");
             PlayerPrefs.Save();
             byte[] v2 = System.Text.Encoding.UTF8.GetBytes("GarvoRia world package nawrot_dolina, version 2");
@@ -319,7 +325,7 @@ namespace GarvoRia.Tests
                 Assert.True(Gra.Until(() => Gra.Do("tap BlokPrawy/Jedz") != null && Gra.Shows("MAPA MA AKTUALIZACJĘ", 3), 12), Gra.Do("screen"));
                 Gra.Do("tap " + wybor);
                 Assert.True(Gra.Shows("CZAS JAZDY"), Gra.Do("screen"));
-                Assert.Equal(nowa, File.ReadAllBytes(plik).SequenceEqual(v2));
+                Assert.Equal(nowa ? v2 : stara, File.ReadAllBytes(plik));
             }
             finally { cofnij(); File.Delete(ride); }
         }
