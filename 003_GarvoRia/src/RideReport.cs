@@ -59,6 +59,7 @@ namespace GarvoRia
         bool poWyniku, decyzja, meta;
         float ostatniaV, ostatniaD;
         BridgeMsg czesci;   // seria: suma ukończonych części; następna część dokłada się do tej jazdy
+        readonly List<GarvoRia.Core.KilkaTras.Podsumowanie> wynikiCzesci = new List<GarvoRia.Core.KilkaTras.Podsumowanie>();   // seria: wynik każdej części
         Texture2D wykresTex;
         OpiniaSheet arkusz;
         MainMenuController menu;
@@ -135,7 +136,10 @@ namespace GarvoRia
             poWyniku = true;
             if (routes != null && routes.CurrentPath != null) RideStart.NoteRideEnd(routes.SelectedId, routes.CurrentPath.Wrap(ostatniaD));
             // Seria to jedna jazda: wynik części dokłada się do poprzednich (raport, zapis i FIT obejmują wszystkie części).
-            BridgeMsg calosc = czesci != null && KilkaTrasJazda.Idx > 0 ? Suma(czesci, r) : r;
+            if (czesci == null || KilkaTrasJazda.Idx == 0) wynikiCzesci.Clear();
+            wynikiCzesci.Add(new GarvoRia.Core.KilkaTras.Podsumowanie { TimeSec = r.timeSec, DistanceM = r.distanceM, AscentM = r.ascentM, Wkg = r.wkg,
+                AvgW = r.avgW, MaxW = r.maxW, AvgHr = r.avgHr, MaxHr = r.maxHr, AvgCad = r.avgCadence, Completed = r.completed });
+            BridgeMsg calosc = wynikiCzesci.Count > 1 ? Suma(r) : r;
             czesci = null;
             var probki = new List<FitWriter.Sample>(zbior);
             // Seria: ukończona część przechodzi w następną bez raportu.
@@ -151,17 +155,15 @@ namespace GarvoRia
             Pokaz(calosc, probki, rodzaj, EventRun.Armed && r.completed);
         }
 
-        /// <summary>Dwie części jednej jazdy: czas, dystans i podjazdy sumą, maksima większe, średnie ważone czasem.</summary>
-        static BridgeMsg Suma(BridgeMsg a, BridgeMsg b)
+        /// <summary>Części jednej jazdy sumą z Core (KilkaTras.Suma): średnie ważone czasem, tętno i kadencja tylko z części,
+        /// które je miały; ukończenie i sport z ostatniej części.</summary>
+        BridgeMsg Suma(BridgeMsg b)
         {
-            float t = a.timeSec + b.timeSec, wa = t > 0f ? a.timeSec / t : 0f;
-            int Sr(int x, int y) => Mathf.RoundToInt(x * wa + y * (1f - wa));
+            var s = GarvoRia.Core.KilkaTras.Suma(wynikiCzesci);
             return new BridgeMsg
             {
-                type = b.type, completed = b.completed, sport = b.sport, timeSec = t, distanceM = a.distanceM + b.distanceM,
-                ascentM = a.ascentM + b.ascentM, avgW = Sr(a.avgW, b.avgW), maxW = Mathf.Max(a.maxW, b.maxW),
-                avgHr = Sr(a.avgHr, b.avgHr), maxHr = Mathf.Max(a.maxHr, b.maxHr), avgCadence = Sr(a.avgCadence, b.avgCadence),
-                wkg = a.wkg * wa + b.wkg * (1f - wa),
+                type = b.type, completed = b.completed, sport = b.sport, timeSec = s.TimeSec, distanceM = s.DistanceM, ascentM = s.AscentM,
+                avgW = s.AvgW, maxW = s.MaxW, avgHr = s.AvgHr, maxHr = s.MaxHr, avgCadence = s.AvgCad, wkg = s.Wkg,
             };
         }
 

@@ -182,6 +182,46 @@ namespace GarvoRia.Tests
             Go(1, "JEDŹ PEŁNĄ TRASĘ");
             Assert.True(KilkaTrasJazda.Pelna);
             Assert.Equal(new[] { "petla_parkowa", "nawrot_dolina" }, KilkaTrasJazda.Plan);
+            // KILKA TRAS: part 1 from the sprint (km 3,2) to its end without the heart-rate strap, part 2 with the strap paired on the pause's
+            // CZUJNIKI; the report's average heart rate skips the empty part, as the Panel's saved ride does.
+            Gra.Do("key P");
+            Assert.True(Gra.Shows("Jazda stoi"), Gra.Do("screen"));
+            Gra.Do("tap ZAKOŃCZ JAZDĘ");
+            Assert.True(Gra.Shows("NIE ZAPISUJ"), Gra.Do("screen"));
+            Gra.Do("tap NIE ZAPISUJ");
+            Assert.True(Gra.Until(() => Gra.Do("tap MENU GŁÓWNE") != null && Gra.Shows("Menu2/Rama/BlokLewy/Jedz", 1), 8), Gra.Do("screen"));
+            Assert.True(Gra.Until(() => Gra.Do("tap Menu2/Rama/BlokLewy/Jedz") != null && Gra.Shows("ZakTrasa", 1), 10), Gra.Do("screen"));
+            Assert.True(Gra.Until(() => Gra.Do("tap ZakTrasa") + Gra.Do("tap Trasa_petla_parkowa") != null && Gra.Shows("Opcja_kilka", 1), 10), Gra.Do("screen"));
+            Gra.Do("tap Opcja_kilka"); Gra.Do("tap Do 6 tras po kolei, jeden plik .FIT"); Gra.Do("tap Trasa_nawrot_dolina"); Gra.Do("tap Okno/Zamknij");
+            Gra.Do("tap Opcja_start"); Gra.Do("tap Start 100 m przed odcinkiem"); Gra.Do("tap Sprint nad stawem · km 3,2"); Gra.Do("tap Okno/Zamknij");
+            Assert.True(Gra.Shows("2 TRASY · 10,5 KM") && Gra.Shows("KM 3,2 · ODCINEK"), Gra.Do("screen"));
+            var tele = Go(1, "BlokRama/Jedz");
+            for (int i = 0; i < 10; i++) Gra.Do("key UpArrow");
+            Assert.True(Gra.Until(() => KilkaTrasJazda.Idx == 1 && !KilkaTrasJazda.Przejscie && Gra.Shows("CZAS JAZDY", 1), 240), Gra.Do("screen"));
+            Assert.DoesNotContain(tele, m => m.hr > 0);
+            // (the pause takes the key once the next part's card has gone)
+            Assert.True(Gra.Until(() => Gra.Do("key P") != null && Gra.Shows("Jazda stoi", 2), 20), Gra.Do("screen"));
+            Gra.Do("tap CZUJNIKI");
+            JobsSensorsRoutesTests.Paruj("HR STRAP (STAND-IN)", "Kafel_Hr");
+            Gra.Do("tap GOTOWE");
+            Assert.True(Gra.Until(() => tele.Count(m => !m.paused && m.hr > 0) >= 5, 20), Gra.Do("screen"));
+            Gra.Do("key P");
+            Assert.True(Gra.Shows("Jazda stoi"), Gra.Do("screen"));
+            Gra.Do("tap ZAKOŃCZ JAZDĘ");
+            Assert.True(Gra.Shows("PODSUMOWANIE JAZDY"), Gra.Do("screen"));
+            var linie = Gra.Do("screen").Split('\n');
+            string srednie = linie[Array.FindIndex(linie, l => l.EndsWith("| TĘTNO ŚREDNIE")) + 1];
+            string dir = Path.Combine(Gra.PanelData, "users/101/rides");
+            var were = Directory.GetFiles(dir);
+            try
+            {
+                Gra.Do("tap ZAPISZ W LIDZE");
+                Assert.True(Gra.Shows("Jazda zapisana na koncie Ligi"), Gra.Do("screen"));
+                var r = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Directory.GetFiles(dir).Except(were).Single()));
+                Assert.True((int)r["avgHr"] > 0);
+                Assert.EndsWith("| " + (int)r["avgHr"] + " bpm", srednie);
+            }
+            finally { foreach (var f in Directory.GetFiles(dir).Except(were)) File.Delete(f); }
         }
 
         // F2, A3: where a ride ended is offered as KONTYNUUJ at the next start on that route.
