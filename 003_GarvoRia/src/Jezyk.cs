@@ -221,9 +221,6 @@ namespace GarvoRia
             }
             if (latki != null)
             {
-                // A word of three letters or more, outside rich-text tags, that no phrase took leaves
-                // the whole text as it is, so a text is either English or Polish, never half.
-                if (rxSlowo.IsMatch(rxZnacznik.Replace(s2, ""))) return s;
                 sb!.Length = 0;
                 for (int j = 0; j < s2.Length; j++)
                 {
@@ -256,8 +253,6 @@ namespace GarvoRia
             return s;
         }
 
-        static readonly Regex rxZnacznik = new Regex("<[^>]*>");
-        static readonly Regex rxSlowo = new Regex("\\p{L}{3}");
         static readonly Regex rxZ = new Regex("(?<=\\d) z (?=\\d)");
         static readonly Regex rxZd = new Regex("(?<=\\d) Z (?=\\d)");
         static readonly Regex rxZa = new Regex("\\bza (?=\\d)");
@@ -331,6 +326,8 @@ namespace GarvoRia
             var go = new GameObject("JezykNapisy");
             DontDestroyOnLoad(go);
             ja = go.AddComponent<JezykNapisy>();
+            // The last rides come with the account's stats at sign-in, 15 scans before the next protection.
+            RideLog.Changed += NazwyTras;
         }
 
         void OnEnable()
@@ -404,6 +401,9 @@ namespace GarvoRia
         {
             // The names of the last rides are kept too, since the home page shows one beside the distance and the day.
             foreach (var e in RideLog.Recent()) if (e != null) Jezyk.Chron(e.name);
+            // The HUD's and the report's route names (hudName) are kept beside the list's.
+            var rm = UnityEngine.Object.FindFirstObjectByType<RouteManager>(FindObjectsInactive.Include);
+            if (rm != null && rm.routeNames != null) foreach (var n in rm.routeNames) Jezyk.Chron(n);
             var kt = UnityEngine.Object.FindFirstObjectByType<RouteCatalog>(FindObjectsInactive.Include);
             if (kt == null || kt.entries == null) return;
             for (int i = 0; i < kt.entries.Length; i++)

@@ -2,9 +2,8 @@ namespace GarvoRia
 {
     /// <summary>
     /// Słownik angielski Jezyk: pary polski → angielski. Klucz całego napisu trafia w całość (też WIELKIMI),
-    /// klucz od 3 liter podmienia też frazę wewnątrz dłuższego napisu, o ile po podmianach nie zostaje w nim słowo od 3 liter
-    /// (wtedy napis zostaje cały po polsku). Stąd napisy ekranów stoją tu w całości, a frazy tylko te, które obok liczby
-    /// albo nazwy trasy składają się na cały napis. Prefiks "jazda|" = tylko w jeździe (HUD, wyścig, odcinki).
+    /// klucz od 3 liter podmienia też frazę wewnątrz dłuższego napisu. Stąd napisy ekranów stoją tu w całości, a frazy te,
+    /// które obok liczby albo nazwy składają się na cały napis. Prefiks "jazda|" = tylko w jeździe (HUD, wyścig, odcinki).
     /// </summary>
     public static class JezykSlownikEn
     {
@@ -336,6 +335,8 @@ namespace GarvoRia
             "Tryb symulatora: jedziesz bez sprzętu, moc ustawiasz klawiszami.", "Simulator mode: you ride without equipment and set the power with the keys.",
             "Bez sprzętu też pojedziesz: włącz tryb symulatora, a moc ustawisz klawiszami.", "You can ride without equipment too: turn on simulator mode and set the power with the keys.",
             "DALEJ DO MENU", "ON TO THE MENU",
+            "Podłącz trenażer, żeby wystartować — jazda wymaga pomiaru mocy.", "Connect a trainer to start: a ride needs power measurement.",
+            "Podłącz bieżnię albo czujnik biegowy, żeby wystartować — karta BIEŻNIA w CZUJNIKACH.", "Connect a treadmill or a running sensor to start: the TREADMILL card in SENSORS.",
 
             // --- ekran główny: całe napisy i części napisów z liczbą albo nazwą
             "PN", "MO",
@@ -354,6 +355,43 @@ namespace GarvoRia
             "ODEBRANO CI ZŁOTĄ KORONĘ", "YOUR GOLDEN CROWN WAS TAKEN",
             "KTOŚ POBIŁ TWÓJ CZAS", "SOMEONE BEAT YOUR TIME",
             "WSZECH CZASÓW", "ALL TIME",
+
+            // --- komunikaty: wynik fali, nowy przedmiot, nowe FTP
+            "MIEJSCE", "PLACE",
+            "GENERALNIE", "OVERALL",
+            "NOWY PRZEDMIOT", "NEW ITEM",
+            "Masz nowy przedmiot:", "You have a new item:",
+            "Znajdziesz go w garażu,", "You will find it in the garage,",
+            "w zakładce KOŁA", "on the WHEELS tab",
+            "w zakładce KASK", "on the HELMET tab",
+            "w zakładce ROWER", "on the BIKE tab",
+            "w zakładce ZAWODNIK", "on the RIDER tab",
+            "w zakładce BUTY", "on the SHOES tab",
+            "PRZEJDŹ DO GARAŻU", "GO TO THE GARAGE",
+            "NOWE FTP USTAWIONE", "NEW FTP SET",
+            "PIERWSZE FTP W GRZE", "FIRST FTP IN THE GAME",
+            "BEZ ZMIANY WZGLĘDEM DOTYCHCZASOWEGO", "NO CHANGE FROM THE CURRENT ONE",
+            "W WIĘCEJ NIŻ DOTĄD", "W MORE THAN BEFORE",
+            "W MNIEJ NIŻ DOTĄD", "W LESS THAN BEFORE",
+
+            // --- karta zawodnika
+            "WAGA", "WEIGHT",
+            "WZROST", "HEIGHT",
+            "KOBIETA", "WOMAN",
+            "MĘŻCZYZNA", "MAN",
+            "PKT", "PTS",
+            "W RANKINGU", "IN THE RANKING",
+            "STARTÓW", "STARTS",
+            "km w tej jeździe", "km in this ride",
+            "km na trasie", "km on the route",
+            "TERAZ NA TRASIE", "NOW ON THE ROUTE",
+            "KATEGORIA", "CATEGORY",
+            "STARTY W SEZONIE", "STARTS THIS SEASON",
+            "dane z konta Ligi", "data from the League account",
+            "pobieram profil z konta Ligi…", "getting the profile from the League account…",
+            "bot Ligi — bez konta, profil niedostępny", "League bot — no account, no profile",
+            "nie udało się pobrać profilu", "could not get the profile",
+            "profil w nieznanym formacie", "profile in an unknown format",
 
             // --- opcje jazdy: całe napisy i części napisów z liczbą albo nazwą
             "Trasa:", "Route:",
@@ -432,6 +470,11 @@ namespace GarvoRia
             "Wpisz nazwę trasy albo miasto", "Type a route name or a town",
             "WSZYSTKIE", "ALL",
             "osoby na trasie teraz", "people on the route now",
+            "osoba na trasie", "person on the route",
+            "osoby na trasie", "people on the route",
+            "osób na trasie", "people on the route",
+            "TRASY TRENINGOWE", "TRAINING ROUTES",
+            "CZĘŚCI PO KOLEI", "PARTS IN A ROW",
             "tras", "routes",
 
             // --- HUD, pauza i raport: całe napisy i części napisów z liczbą albo nazwą
@@ -526,6 +569,30 @@ namespace GarvoRia
             "Ta jazda bez odcinków na czas, wybór w OPCJACH JAZDY przed jazdą.", "This ride has no timed segments; that is chosen in RIDE OPTIONS before the ride.",
             "Ta jazda poza rankingami odcinków: CdA inne niż wyliczone z Twojego wzrostu i wagi.", "This ride is outside the segment rankings: its CdA differs from the one worked out from your height and weight.",
             "Na tej trasie nie ma odcinków na czas.", "This route has no timed segments.",
+
+            // --- test FTP: HUD i karta wyniku
+            "TEST FTP · PRÓG", "FTP TEST · STEP",
+            "TEST FTP", "FTP TEST",
+            "ROZGRZEWKA", "WARM-UP",
+            "RAMPA", "RAMP",
+            "KONIEC · SCHŁODZENIE", "END · COOL-DOWN",
+            "NA MAKSA", "ALL OUT",
+            "ZOSTAŁO", "LEFT",
+            "TWOJE FTP (75% NAJLEPSZEJ MINUTY)", "YOUR FTP (75% OF THE BEST MINUTE)",
+            "TWOJE FTP (95% ŚREDNIEJ Z 20 MINUT)", "YOUR FTP (95% OF THE 20-MINUTE AVERAGE)",
+            "NAJLEPSZA", "BEST",
+            "MIN RAMPY", "MIN OF RAMP",
+            "OSTATNI PRÓG", "LAST STEP",
+            "ŚREDNIA Z 20 MINUT:", "20-MINUTE AVERAGE:",
+            "CAŁE 20 MINUT PRZEJECHANE", "ALL 20 MINUTES RIDDEN",
+            "TEST NIEWAŻNY — MNIEJ NIŻ 3 PEŁNE MINUTY RAMPY", "TEST INVALID — UNDER 3 FULL MINUTES OF RAMP",
+            "TEST NIEWAŻNY — PRZERWANY PRZED KOŃCEM 20 MINUT", "TEST INVALID — STOPPED BEFORE THE END OF 20 MINUTES",
+            "MIN Z 20", "MIN OF 20",
+            "WZÓR:", "FORMULA:",
+            "POPRZEDNIE FTP:", "PREVIOUS FTP:",
+            "USTAW JAKO NOWE FTP", "SET AS NEW FTP",
+            "WYNIK NIEWAŻNY", "RESULT INVALID",
+            "USTAWIONO", "SET",
             "ZAPIS JAZDY", "SAVE THE RIDE",
             "ZAPIS BIEGU", "SAVE THE RUN",
             "Zapisz jazdę w Lidze albo zrezygnuj z zapisu.", "Save the ride in the League or skip saving.",

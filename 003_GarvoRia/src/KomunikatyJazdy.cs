@@ -376,6 +376,7 @@ namespace GarvoRia
                 if (u.ts <= 0 || teraz - u.ts <= KoronaSwiezaSek) swieze.Add(u);
             }
             if (swieze.Count == 0) yield break;
+            foreach (var u in swieze) Jezyk.Chron(u.odcinek);   // nazwa odcinka jest Ligi: po angielsku zostaje cała
             if (swieze.Count == 1)
             {
                 KoronaUtracona u = swieze[0];

@@ -65,22 +65,45 @@ namespace GarvoRia.Tests
             Assert.True(Gra.Shows("WYJDŹ Z GRY", 2));
         }
 
-        // Issue 22: in English, the sign-in card, the discipline prompt and the sensors page keep no Polish letter and no
-        // word of the dictionary's Polish side (none of "SIGN IN SIĘ", "NIE CONNECTED", "DYSCYPLINA: CYCLING").
+        // Issue 22, 28: in English, the sign-in card, the discipline prompt, the sensors page, the home's first screen, a notice
+        // (the lost crown) and the ride's report keep no Polish letter and no word of the dictionary's Polish side (none of
+        // "SIGN IN SIĘ", "NIE CONNECTED", "DYSCYPLINA: CYCLING") outside the League's and the routes' names, which stay whole
+        // (no "Loop nad jeziorem", "CLIMB W PARKU").
         [Fact]
         public void L3_EnglishPagesShowWholeTextsNeverHalf()
         {
             static IEnumerable<string> Slowa(string s) => Regex.Matches(s, @"\p{L}{3,}").Select(m => m.Value.ToUpperInvariant());
-            var polskie = JezykSlownikEn.Pary.Where((_, i) => i % 2 == 0).SelectMany(Slowa).ToHashSet();
-            polskie.ExceptWith(JezykSlownikEn.Pary.Where((_, i) => i % 2 == 1).SelectMany(Slowa));
+            var angielskie = JezykSlownikEn.Pary.Where((_, i) => i % 2 == 1).SelectMany(Slowa).ToHashSet();
+            var polskie = JezykSlownikEn.Pary.Where((_, i) => i % 2 == 0).SelectMany(Slowa).Except(angielskie).ToHashSet();
+            var nazwy = Directory.GetFiles(Gra.Repo("stubs/Panel/data"), "*.json", SearchOption.AllDirectories)
+                .Concat(Directory.GetFiles(Gra.Repo("003_GarvoRia/Resources/Routes")))
+                .SelectMany(f => Regex.Matches(File.ReadAllText(f), "\"(name|hudName|odcinek|displayName|label)\": *\"([^\"]+)\"").Select(m => m.Groups[2].Value))
+                .SelectMany(n => new[] { n, n.ToUpperInvariant() }).Distinct().OrderByDescending(n => n.Length).ToList();
+            var slowaNazw = nazwy.SelectMany(Slowa).Except(angielskie).ToHashSet();
             var strony = new System.Text.StringBuilder();
-            try { Menu(strony); } finally { Gra.Do("tap FlagaPL"); }
-            var teksty = strony.ToString().Split('\n').Where(l => l.Contains(" | text | ")
-                && !l.StartsWith("MenuCanvas/MenuRoot") && !l.StartsWith("Komunikaty")).ToList();   // home and notices carry the league's names
-            foreach (var l in teksty)
+            Menu(strony);
+            string kom = null;
+            Assert.True(Gra.Until(() => (kom = Gra.Do("screen")).Contains("\nKomunikaty/"), 30), kom);
+            strony.Append(kom);
+            Gra.Do("tap Kafel_CardCzujniki");
+            JobsSensorsRoutesTests.Paruj("GARVORIA TRAINER (STAND-IN) · FTMS");
+            Gra.Do("tap BlokP/Gotowe");
+            Gra.Do("tap Menu2/Rama/BlokLewy/Jedz");
+            Assert.True(Gra.Until(() => Gra.Do("tap BlokPrawy/Jedz") != null && Gra.Shows("hnHud", 3), 12), Gra.Do("screen"));
+            Gra.Do("key P");
+            Assert.True(Gra.Shows("PauzaNowa"), Gra.Do("screen"));
+            Gra.Do("tap Zakoncz/Napis");
+            Assert.True(Gra.Shows("RaportNowy/Rama/Tytul"), Gra.Do("screen"));
+            strony.Append(Gra.Do("screen"));
+            Gra.Do("tap Zapisz/Napis");
+            Assert.True(Gra.Shows(" ✓"), Gra.Do("screen"));
+            Gra.Do("tap MenuGlowne/Napis");
+            Assert.True(Gra.Until(() => (kom = Gra.Do("screen")).Contains("InfoModalCanvas/SafeArea/Card/Body"), 25), kom);
+            strony.Append(kom);
+            foreach (var l in strony.ToString().Split('\n').Where(l => l.Contains(" | text | ") && !l.Contains("/FlagaPL/")))   // POLSKI
             {
-                string t = l.Substring(l.IndexOf(" | text | ") + 10);
-                Assert.False(Regex.IsMatch(t, "[ąćęłńóśźżĄĆĘŁŃÓŚŹŻ]") || Slowa(t).Any(polskie.Contains), l);
+                string t = nazwy.Aggregate(l.Substring(l.IndexOf(" | text | ") + 10), (s, n) => s.Replace(n, "·"));
+                Assert.False(Regex.IsMatch(t, "[ąćęłńóśźżĄĆĘŁŃÓŚŹŻ]") || Slowa(t).Any(w => polskie.Contains(w) || slowaNazw.Contains(w)), l);
             }
         }
 
