@@ -328,6 +328,8 @@ namespace GarvoRia
             ja = go.AddComponent<JezykNapisy>();
             // The last rides come with the account's stats at sign-in, 15 scans before the next protection.
             RideLog.Changed += NazwyTras;
+            // The League's items come with its index and the account's wardrobe, any time after the start.
+            PrzedmiotyZdalne.ListaZmieniona += NazwyTras;
         }
 
         void OnEnable()
@@ -401,6 +403,10 @@ namespace GarvoRia
         {
             // The names of the last rides are kept too, since the home page shows one beside the distance and the day.
             foreach (var e in RideLog.Recent()) if (e != null) Jezyk.Chron(e.name);
+            // The League's item names (the garage's rows, the new-item notice) stay whole beside the slots' names (KOŁA).
+            foreach (SlotPrzedmiotu s in Enum.GetValues(typeof(SlotPrzedmiotu)))
+                foreach (bool bieg in new[] { false, true })
+                    foreach (var w in PrzedmiotyZdalne.Lista(s, bieg)) Jezyk.Chron(w.nazwa);
             // The HUD's and the report's route names (hudName) are kept beside the list's.
             var rm = UnityEngine.Object.FindFirstObjectByType<RouteManager>(FindObjectsInactive.Include);
             if (rm != null && rm.routeNames != null) foreach (var n in rm.routeNames) Jezyk.Chron(n);

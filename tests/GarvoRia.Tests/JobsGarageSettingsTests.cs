@@ -66,9 +66,9 @@ namespace GarvoRia.Tests
         }
 
         // Issue 22, 28: in English, the sign-in card, the discipline prompt, the sensors page, the home's first screen, a notice
-        // (the lost crown) and the ride's report keep no Polish letter and no word of the dictionary's Polish side (none of
-        // "SIGN IN SIĘ", "NIE CONNECTED", "DYSCYPLINA: CYCLING") outside the League's and the routes' names, which stay whole
-        // (no "Loop nad jeziorem", "CLIMB W PARKU").
+        // (the lost crown), the workouts' library and builder, the garage and the ride's report keep no Polish letter and no
+        // word of the dictionary's Polish side (none of "SIGN IN SIĘ", "NIE CONNECTED", "DYSCYPLINA: CYCLING") outside the
+        // League's and the routes' names, which stay whole (no "Loop nad jeziorem", "CLIMB W PARKU").
         [Fact]
         public void L3_EnglishPagesShowWholeTextsNeverHalf()
         {
@@ -85,6 +85,17 @@ namespace GarvoRia.Tests
             string kom = null;
             Assert.True(Gra.Until(() => (kom = Gra.Do("screen")).Contains("\nKomunikaty/"), 30), kom);
             strony.Append(kom);
+            Gra.Do("tap Kafel_CardTreningi");   // the workouts' library, then jan's own workout in the builder
+            Assert.True(Gra.Shows("ZakKreator"), Gra.Do("screen"));
+            strony.Append(Gra.Do("screen"));
+            Gra.Do("tap KolP/Panel/Edytuj");
+            Assert.True(Gra.Shows("PanelBlok/Usun"), Gra.Do("screen"));
+            strony.Append(Gra.Do("screen"));
+            Gra.Do("tap WorkoutsPanel/EkranNowy/Rama/Wstecz"); Gra.Do("tap WorkoutsPanel/EkranNowy/Rama/Wstecz");
+            Gra.Do("tap Kafel_CardGaraz");
+            Assert.True(Gra.Shows("GaragePanel/EkranNowy/Rama/KolL/Wiersz_Kat4"), Gra.Do("screen"));
+            strony.Append(Gra.Do("screen"));
+            Gra.Do("tap GaragePanel/EkranNowy/Rama/KolP/Gotowe");
             Gra.Do("tap Kafel_CardCzujniki");
             JobsSensorsRoutesTests.Paruj("GARVORIA TRAINER (STAND-IN) · FTMS");
             Gra.Do("tap BlokP/Gotowe");
@@ -100,7 +111,8 @@ namespace GarvoRia.Tests
             Gra.Do("tap MenuGlowne/Napis");
             Assert.True(Gra.Until(() => (kom = Gra.Do("screen")).Contains("InfoModalCanvas/SafeArea/Card/Body"), 25), kom);
             strony.Append(kom);
-            foreach (var l in strony.ToString().Split('\n').Where(l => l.Contains(" | text | ") && !l.Contains("/FlagaPL/")))   // POLSKI
+            foreach (var l in strony.ToString().Split('\n').Where(l => l.Contains(" | text | ") && !l.Contains("/FlagaPL/")   // POLSKI
+                && !Regex.IsMatch(l, "/W_[^/]+/N \\| ")))   // a workout's own name (TEST FTP 20 MINUT) on its row
             {
                 string t = nazwy.Aggregate(l.Substring(l.IndexOf(" | text | ") + 10), (s, n) => s.Replace(n, "·"));
                 Assert.False(Regex.IsMatch(t, "[ąćęłńóśźżĄĆĘŁŃÓŚŹŻ]") || Slowa(t).Any(w => polskie.Contains(w) || slowaNazw.Contains(w)), l);
