@@ -16,6 +16,8 @@ sealed class Jazda
     public int Gear = 12, FtpMark;
     public bool Hold, Pauza, Finished, ErgOn;
     public long RaceStartMs;
+    public int Konto;       // konto Ligi zalogowane na starcie jazdy: jazda odłożona bez sesji idzie na nie
+    public Jazda Czesc;     // seria tras: ostatnia dołączona część, na której jazda się skończyła
     readonly double[] prof;
     readonly double krok, dl, leadIn, finishM, kg, cda, diff;
     readonly bool loop;

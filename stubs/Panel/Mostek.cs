@@ -35,7 +35,7 @@ sealed class Mostek
     const double PodWsp = 0.94;
     // Pilot biegów: jego ramki (linia „shift up|down” na wejściu panelu) czyta PilotLink.
     PilotLink pilot;
-    // Jazdy z decyzją „zapisz” bez zalogowanego konta (sesja utracona): idą na konto po ponownym zalogowaniu.
+    // Jazdy z decyzją „zapisz” bez zalogowanego konta (sesja utracona): idą na konto jazdy, gdy ono znów się zaloguje.
     readonly List<(Jazda j, JsonObject wynik, string tytul)> czekajace = new();
     JsonObject cfg;
     Jazda jazda, ostatnia, seria;   // seria: dotychczasowe części serii tras, do których dołączy bieżąca
@@ -196,8 +196,8 @@ sealed class Mostek
         if (j == null) return;
         jazda = null; store.Trasa = "";
         var wynik = j.Wynik(ukonczona);
-        // Część serii tras: wynik części do gry, a zapis i FIT obejmują całą jazdę (wszystkie części).
-        if (seria != null) { seria.Dolacz(j); ostatnia = seria; seria = null; } else ostatnia = j;
+        // Część serii tras: wynik części do gry, a zapis i FIT obejmują całą jazdę (wszystkie części); trasa i miejsce końca to ostatnia część.
+        if (seria != null) { seria.Dolacz(j); seria.Czesc = j; ostatnia = seria; seria = null; } else ostatnia = j;
         ostatniWynik = ostatnia.Wynik(ukonczona);
         Console.WriteLine($"[panel] ride ended: {ostatniWynik.ToJsonString()}");
         await Wszystkim(wynik);
@@ -265,7 +265,7 @@ sealed class Mostek
             case "configure": cfg = c; break;
             case "start":
                 seria = N("part") > 0 ? ostatnia : null;
-                jazda = new Jazda(cfg, B("event"));
+                jazda = new Jazda(cfg, B("event")) { Konto = store.Zalogowane };
                 store.Trasa = jazda.Str("routeId");
                 Console.WriteLine($"[panel] ride started on {jazda.Str("routeId")} ({jazda.Str("sport")}, event={jazda.Etap})");
                 break;
@@ -321,9 +321,9 @@ sealed class Mostek
                 if (odp != null) await Wyslij(k, odp);
                 if (typ == "wplogin" && odp?["logged"]?.GetValue<bool>() == true)
                 {
-                    foreach (var (j, wynik, tytul) in czekajace)
+                    foreach (var (j, wynik, tytul) in czekajace.Where(c => c.j.Konto == store.Zalogowane))
                         Console.WriteLine("[panel] kept ride saved to the account: " + store.ZapiszJazde(j, wynik, true, false, "", tytul, "")?.ToJsonString());
-                    czekajace.Clear();
+                    czekajace.RemoveAll(c => c.j.Konto == store.Zalogowane);
                 }
                 break;
             }

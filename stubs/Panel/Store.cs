@@ -11,6 +11,7 @@ sealed partial class Store
     public readonly string Dir;
     readonly object lk = new();
     int uid;   // zalogowane konto, 0 = nikt
+    public int Zalogowane => uid;
     static readonly JsonSerializerOptions Wciecia = new() { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     public static readonly JsonSerializerOptions Zwarty = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
@@ -158,7 +159,7 @@ sealed partial class Store
         return null;
     }
 
-    /// <summary>Statystyki konta liczone z zapisanych jazd (XP 10/km, dni, ostatnie, tydzień od poniedziałku).</summary>
+    /// <summary>Statystyki konta liczone z zapisanych jazd (XP 10/km od 500 m i 60 s jak w grze, dni, ostatnie, tydzień od poniedziałku).</summary>
     JsonObject Statystyki()
     {
         var o = new JsonObject { ["type"] = "wpstats" };
@@ -174,7 +175,8 @@ sealed partial class Store
         {
             bool bieg = j["sport"]?.ToString() == "run";
             double km = N(j, "distanceM") / 1000, sec = N(j, "timeSec");
-            if (bieg) runXp += km * 10; else xp += km * 10;
+            double pkt = N(j, "distanceM") >= 500 && sec >= 60 ? km * 10 : 0;   // krótszej gra nie zalicza (RideLog.Record)
+            if (bieg) runXp += pkt; else xp += pkt;
             if (DateTime.TryParse(j["date"]?.ToString(), Inv, DateTimeStyles.None, out var d) && d.Date >= pon)
             {
                 var t = tydz[bieg];
@@ -221,9 +223,10 @@ sealed partial class Store
         bool byla = File.Exists(P(U($"rides/{id}.json")));
         var r = (JsonObject)wynik.DeepClone();
         r.Remove("type");
-        r["rideId"] = id; r["name"] = string.IsNullOrEmpty(tytul) ? j.Str("routeName") : tytul; r["routeId"] = j.Str("routeId");
+        var k = j.Czesc ?? j;   // trasa i miejsce, gdzie jazda się skończyła (w serii: ostatnia część)
+        r["rideId"] = id; r["name"] = string.IsNullOrEmpty(tytul) ? k.Str("routeName") : tytul; r["routeId"] = k.Str("routeId");
         r["date"] = j.Start.ToLocalTime().ToString("yyyy-MM-dd HH:mm"); r["startUtc"] = j.Start.ToString("o");
-        r["startM"] = j.Num("startM", 0); r["endM"] = Math.Round(j.NaTrasie, 1); r["kg"] = j.Kg;
+        r["startM"] = k.Num("startM", 0); r["endM"] = Math.Round(k.NaTrasie, 1); r["kg"] = j.Kg;
         r["sport"] = j.Bieg ? "run" : "bike"; r["kcal"] = Math.Round((int)wynik["avgW"] * N(wynik, "timeSec") / 1000);
         if (j.FtpMark > 0) r["ftpW"] = j.FtpMark;
         r["samples"] = new JsonArray(j.Probki.Select(s => (JsonNode)new JsonArray(s.t, s.power, s.hr, s.cadence, Math.Round(s.speed, 3), Math.Round(s.dist, 1), Math.Round(s.alt, 1))).ToArray());

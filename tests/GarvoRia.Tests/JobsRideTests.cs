@@ -49,7 +49,7 @@ namespace GarvoRia.Tests
         public void F1_F5_J1_FreeRideGearsPauseEndAndTheReportMatchesTheTelemetry()
         {
             RideMenu();
-            var tele = Go(2);
+            var tele = Go(20);   // past 100 m: XP for it would show in the account's whole XP
             int bieg = tele[^1].gear;
             Gra.Do("key UpArrow");
             Assert.True(Gra.Until(() => tele.Count > 0 && tele[^1].gear == bieg + 1), "the trainer's gear did not follow");
@@ -63,10 +63,13 @@ namespace GarvoRia.Tests
             Assert.Contains(MenuNowe.Czas(jazda[^1].t), ekran);
             Assert.Contains(Mathf.RoundToInt(jazda.Average(m => m.power)) + " W", ekran);
             Assert.Contains((jazda[^1].RideD / 1000f).ToString("0.00", Pl) + " km", ekran);
-            float tydzien = RideLog.WeekTimeSec;
+            float tydzien = RideLog.WeekTimeSec, xp = RideLog.Xp;
             Gra.Do("tap ZAPISZ W LIDZE");
             Assert.True(Gra.Shows("Jazda zapisana na koncie Ligi"), Gra.Do("screen"));
             Assert.True(Gra.Until(() => RideLog.WeekTimeSec > tydzien), "the account's stats did not follow the save");
+            // under 60 s: no XP in the report, none on the account
+            Assert.Contains("bez XP (za krótko)", ekran);
+            Assert.Equal(xp, RideLog.Xp);
         }
 
         [Fact]
@@ -136,13 +139,13 @@ namespace GarvoRia.Tests
             Assert.All(swiat, m => Assert.Empty(m.riders));
         }
 
-        // The session lost in the ride's report: the ride saved from it waits on the Panel and goes to the account at the next
-        // sign-in, with its kcal from the average power.
+        // The session lost in the ride's report: the ride saved from it waits on the Panel and goes to its account at that
+        // account's next sign-in (not to Ola's, who signs in first), with its kcal from the average power.
         [Fact]
         public void J1_RideSavedWithTheSessionLostGoesToTheAccountAtTheNextSignIn()
         {
             RideToReport();
-            string dir = Path.Combine(Gra.PanelData, "users/101/rides");
+            string dir = Path.Combine(Gra.PanelData, "users/101/rides"), ola = Path.Combine(Gra.PanelData, "users/102/rides");
             var were = Directory.GetFiles(dir);
             try
             {
@@ -154,13 +157,23 @@ namespace GarvoRia.Tests
                 Assert.True(Gra.Until(() => !LoginGate.Current.Unlocked, 10), Gra.Do("screen"));
                 Assert.Equal(were, Directory.GetFiles(dir));
                 if (Gra.Shows("NOWY PRZEDMIOT", 2)) Gra.Do("tap ZAMKNIJ");
+                Gra.Do("type EmailInput ola"); Gra.Do("type PassInput bieg456"); Gra.Do("tap BtnEnter");
+                Assert.True(Gra.Until(() => LoginGate.Current.Unlocked), Gra.Do("screen"));
+                Gra.Panel("lost");
+                Assert.True(Gra.Until(() => !LoginGate.Current.Unlocked, 10), Gra.Do("screen"));
+                Assert.False(Directory.Exists(ola), "the ride went to Ola's account");
+                if (Gra.Shows("NOWY PRZEDMIOT", 2)) Gra.Do("tap ZAMKNIJ");
                 Gra.Do("type EmailInput jan"); Gra.Do("type PassInput rower123"); Gra.Do("tap BtnEnter");
                 Assert.True(Gra.Until(() => Directory.GetFiles(dir).Length > were.Length), Gra.Do("screen"));
                 var r = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Directory.GetFiles(dir).Except(were).Single()));
                 Assert.True((double)r["kcal"] > 0);
                 Assert.Equal(Math.Round((int)r["avgW"] * (double)r["timeSec"] / 1000), (double)r["kcal"]);
             }
-            finally { foreach (var f in Directory.GetFiles(dir).Except(were)) File.Delete(f); }
+            finally
+            {
+                foreach (var f in Directory.GetFiles(dir).Except(were)) File.Delete(f);
+                if (Directory.Exists(ola)) Directory.Delete(ola, true);
+            }
         }
 
         [Fact]
@@ -172,9 +185,13 @@ namespace GarvoRia.Tests
         }
 
         // F4: the route data's cycle of parts is a full route; its parts come down from the route page and JEDŹ PEŁNĄ TRASĘ rides them in order.
+        // A series (KILKA TRAS) from KONTYNUUJ near part 1's end is saved on the route and at the place where it ended: its last part's.
         [Fact]
         public void F4_TheFullRouteRidesItsParts()
         {
+            string dir = Path.Combine(Gra.PanelData, "users/101/rides"), dawna = Path.Combine(dir, "20200101120000.json");
+            File.WriteAllText(dawna, "{ \"rideId\": \"20200101120000\", \"routeId\": \"nawrot_dolina\", \"startUtc\": \"2020-01-01T12:00:00Z\", \"date\": \"2020-01-01 13:00\", \"timeSec\": 600, \"endM\": 5800 }");
+            var were = Directory.GetFiles(dir);
             RideMenu();
             Gra.Do("tap ZakTrasa");
             Assert.True(Gra.Until(() => Gra.Do("tap Pelna_trasy treningowe") != null && Gra.Shows("POBIERZ CZĘŚCI: 2 Z 2", 2), 10), Gra.Do("screen"));
@@ -182,6 +199,29 @@ namespace GarvoRia.Tests
             Go(1, "JEDŹ PEŁNĄ TRASĘ");
             Assert.True(KilkaTrasJazda.Pelna);
             Assert.Equal(new[] { "petla_parkowa", "nawrot_dolina" }, KilkaTrasJazda.Plan);
+            try
+            {
+                Gra.Do("key P");
+                Assert.True(Gra.Shows("Jazda stoi"), Gra.Do("screen"));
+                Gra.Do("tap ZAKOŃCZ JAZDĘ");
+                Assert.True(Gra.Until(() => Gra.Do("tap NIE ZAPISUJ") + Gra.Do("tap MENU GŁÓWNE") != null && Gra.Shows("Menu2/Rama/BlokLewy/Jedz", 1), 10), Gra.Do("screen"));
+                Gra.Do("tap Jedz");
+                Assert.True(Gra.Until(() => Gra.Do("tap ZakTrasa") + Gra.Do("type Szukaj dolin") + Gra.Do("tap Trasa_nawrot_dolina") != null
+                    && Gra.Shows("KONTYNUUJ KM 5,8", 1), 10), Gra.Do("screen"));
+                Gra.Do("tap Opcja_kilka"); Gra.Do("tap Do 6 tras po kolei, jeden plik .FIT"); Gra.Do("type Szukaj parkowa"); Gra.Do("tap Trasa_petla_parkowa");
+                Assert.True(Gra.Shows("2 TRASY"), Gra.Do("screen"));
+                Gra.Do("tap Okno/Zamknij");
+                var tele = Go(1, "BlokRama/Jedz");
+                Assert.True(Gra.Until(() => KilkaTrasJazda.Idx == 1 && tele[^1].d < 100 && tele[^1].t > 1, 90), Gra.Do("screen"));
+                Gra.Do("key P");
+                Assert.True(Gra.Shows("Jazda stoi"), Gra.Do("screen"));
+                Gra.Do("tap ZAKOŃCZ JAZDĘ");
+                Assert.True(Gra.Until(() => Gra.Do("tap ZAPISZ W LIDZE") != null && Gra.Shows("Jazda zapisana na koncie Ligi", 1), 10), Gra.Do("screen"));
+                var r = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Directory.GetFiles(dir).Except(were).Single()));
+                Assert.Equal(("petla_parkowa", 0.0), ((string)r["routeId"], (double)r["startM"]));
+                Assert.InRange((double)r["endM"], tele[^1].d - 1, tele[^1].d + 1);
+            }
+            finally { foreach (var f in Directory.GetFiles(dir).Except(were)) File.Delete(f); File.Delete(dawna); }
         }
 
         // F2, A3: where a ride ended is offered as KONTYNUUJ at the next start on that route.
