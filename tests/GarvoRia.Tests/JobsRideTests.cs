@@ -189,6 +189,7 @@ namespace GarvoRia.Tests
         [Fact]
         public void F4_TheFullRouteRidesItsParts()
         {
+            Gra.Start();   // the Panel and its data
             string dir = Path.Combine(Gra.PanelData, "users/101/rides"), dawna = Path.Combine(dir, "20200101120000.json");
             File.WriteAllText(dawna, "{ \"rideId\": \"20200101120000\", \"routeId\": \"nawrot_dolina\", \"startUtc\": \"2020-01-01T12:00:00Z\", \"date\": \"2020-01-01 13:00\", \"timeSec\": 600, \"endM\": 5800 }");
             var were = Directory.GetFiles(dir);
