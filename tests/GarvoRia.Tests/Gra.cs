@@ -11,7 +11,9 @@ namespace GarvoRia.Tests
     public static class Gra
     {
         public static readonly int Port = int.Parse(Environment.GetEnvironmentVariable("GARVORIA_TEST_PORT") ?? "7391");
-        public static string PanelData { get; private set; }
+        // The Panel's copy of its data; a test that reads it before its first game starts one.
+        public static string PanelData { get { if (!panel) Start(); return panelData; } }
+        static string panelData;
         static bool panel;
         static StreamWriter panelIn;
 
@@ -51,10 +53,10 @@ namespace GarvoRia.Tests
         {
             panel = true;
             var src = Repo("stubs/Panel/data");
-            PanelData = Directory.CreateTempSubdirectory("garvoria-panel-").FullName;
+            panelData = Directory.CreateTempSubdirectory("garvoria-panel-").FullName;
             foreach (var f in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
             {
-                var to = Path.Combine(PanelData, Path.GetRelativePath(src, f));
+                var to = Path.Combine(panelData, Path.GetRelativePath(src, f));
                 Directory.CreateDirectory(Path.GetDirectoryName(to));
                 File.Copy(f, to);
             }
@@ -63,7 +65,7 @@ namespace GarvoRia.Tests
             panelIn = new StreamWriter(pipe) { AutoFlush = true };
             Console.SetOut(new Wyjscie());
             var main = System.Reflection.Assembly.Load("Panel").EntryPoint;
-            new Thread(() => main.Invoke(null, new object[] { new[] { "--port", Port.ToString(), "--data", PanelData } })) { IsBackground = true }.Start();
+            new Thread(() => main.Invoke(null, new object[] { new[] { "--port", Port.ToString(), "--data", panelData } })) { IsBackground = true }.Start();
             for (int i = 0; i < 200; i++)
             {
                 try { using (new TcpClient("127.0.0.1", Port)) return; } catch (SocketException) { Thread.Sleep(50); }
