@@ -146,7 +146,13 @@ sealed class Mostek
             o["lost"] = true; o["przejeta"] = p.Length > 1; o["przejetaGdzie"] = string.Join(' ', p.Skip(1));
             return Wszystkim(o);
         }
-        else if (p.Length >= 2 && p[0] == "browser") { Console.WriteLine("[panel] browser: " + store.Przegladarka(p[1], p.ElementAtOrDefault(2), p.ElementAtOrDefault(3))); return Task.CompletedTask; }
+        else if (p.Length >= 2 && p[0] == "browser")
+        {
+            string w = store.Przegladarka(p[1], p.ElementAtOrDefault(2), p.ElementAtOrDefault(3));
+            Console.WriteLine("[panel] browser: " + w);
+            if (w.EndsWith("(device)")) Zalegle();
+            return Task.CompletedTask;
+        }
         else Console.WriteLine("[panel] input: treadmill KMH | reset | lost [WHERE] | shift up|down | browser CODE [LOGIN PASSWORD]");
         return Wszystkim(Urzadzenia());
     }
@@ -321,15 +327,18 @@ sealed class Mostek
             {
                 var odp = store.Wp(typ, c);
                 if (odp != null) await Wyslij(k, odp);
-                if (typ == "wplogin" && odp?["logged"]?.GetValue<bool>() == true)
-                {
-                    foreach (var (j, wynik, tytul) in czekajace.Where(c => c.j.Konto == store.Zalogowane))
-                        Console.WriteLine("[panel] kept ride saved to the account: " + store.ZapiszJazde(j, wynik, true, false, "", tytul, "")?.ToJsonString());
-                    czekajace.RemoveAll(c => c.j.Konto == store.Zalogowane);
-                }
+                if (typ == "wplogin" && odp?["logged"]?.GetValue<bool>() == true) Zalegle();
                 break;
             }
         }
+    }
+
+    /// <summary>Konto właśnie zalogowane (hasłem albo kodem w przeglądarce): jego jazdy z utraconej sesji zapisane na nim.</summary>
+    void Zalegle()
+    {
+        foreach (var (j, wynik, tytul) in czekajace.Where(c => c.j.Konto == store.Zalogowane))
+            Console.WriteLine("[panel] kept ride saved to the account: " + store.ZapiszJazde(j, wynik, true, false, "", tytul, "")?.ToJsonString());
+        czekajace.RemoveAll(c => c.j.Konto == store.Zalogowane);
     }
 
     /// <summary>Aktualizacja z danych panelu (update.json): wersja nowsza od tej, którą ma gra — sprawdzanie, pobieranie plików, gotowa; inaczej aktualna.</summary>

@@ -140,7 +140,7 @@ namespace GarvoRia.Tests
         }
 
         // The session lost in the ride's report: the ride saved from it waits on the Panel and goes to its account at that
-        // account's next sign-in (not to Ola's, who signs in first), with its kcal from the average power.
+        // account's next sign-in, by password or the browser's code (not to Ola's, who signs in first), with its kcal from the average power.
         [Fact]
         public void J1_RideSavedWithTheSessionLostGoesToTheAccountAtTheNextSignIn()
         {
@@ -163,7 +163,10 @@ namespace GarvoRia.Tests
                 Assert.True(Gra.Until(() => !LoginGate.Current.Unlocked, 10), Gra.Do("screen"));
                 Assert.False(Directory.Exists(ola), "the ride went to Ola's account");
                 if (Gra.Shows("NOWY PRZEDMIOT", 2)) Gra.Do("tap ZAMKNIJ");
-                Gra.Do("type EmailInput jan"); Gra.Do("type PassInput rower123"); Gra.Do("tap BtnEnter");
+                // Jan signs in through the browser's code
+                Gra.Do("tap ZALOGUJ PRZEZ PRZEGLĄDARKĘ");
+                Assert.True(Gra.Until(() => System.Text.RegularExpressions.Regex.IsMatch(Gra.Do("screen"), @"GR\d+-\d{4}")), Gra.Do("screen"));
+                Gra.Panel($"browser {System.Text.RegularExpressions.Regex.Match(Gra.Do("screen"), @"GR\d+-\d{4}").Value} jan rower123");
                 Assert.True(Gra.Until(() => Directory.GetFiles(dir).Length > were.Length), Gra.Do("screen"));
                 var r = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Directory.GetFiles(dir).Except(were).Single()));
                 Assert.True((double)r["kcal"] > 0);
