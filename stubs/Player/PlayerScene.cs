@@ -66,16 +66,23 @@ namespace GarvoRia.Player
             foreach (var n in new[] { "HudV3Controller", "WorkoutHud", "FtpTestHud", "RideReport", "FtpResultPanel" }) Add(hud, n);
             foreach (var n in new[] { "FreeRidePanelHud", "RidersList", "MinimapHud" }) Add(Ui(n, hud.transform), n);
             var hv3 = hud.GetComponent(Game.GetType("GarvoRia.HudV3Controller"));
-            var graf = Ui("GraphPanel", hud.transform); Add(Ui("LiveGraph", graf.transform), "LiveGraph"); Set(hv3, "graphPanel", graf);  // the H key shows and hides it
+            // The free ride's panel: the route's name (the new HUD shows it), the distance and the total time (a full route's counter).
+            var wolna = parts.First(p => p.GetType().Name == "FreeRidePanelHud");
+            foreach (var (f, n) in new[] { ("subtitle", "Subtitle"), ("distText", "Dist"), ("totalTimeText", "TotalTime") }) Set(wolna, f, Txt(n, wolna.transform));
+            var graf = Ui("GraphPanel", hud.transform); var wykres = Add(Ui("LiveGraph", graf.transform), "LiveGraph"); Set(hv3, "graphPanel", graf);  // the H key shows and hides it
+            Set(hv3, "graphMarker", Ui("Marker", wykres.transform).transform);   // the graph's now-marker (the new HUD's TERAZ)
+            // The graph's legend: the averages of heart rate and power (ŚR. TĘTNO, ŚR. MOC), and the power's unit, which the cadence average copies.
+            Set(wykres, "legendHrText", Txt("LegHr", graf.transform)); Set(wykres, "legendPwText", Txt("LegPw", graf.transform)); Txt("LegPwU", graf.transform).text = "ŚR. W";
             var pauza = Ui("MenuPanel", hud.transform); pauza.SetActive(false);  // the pause menu (PauzaNowa draws its look over it)
             Set(hv3, "menuPanel", pauza);
             var karta = Ui("Card", pauza.transform);   // its old card (with the old menu): back to the ride, end the ride
             Card(karta, "BtnResume", "WRÓĆ DO JAZDY", Call(hv3, "UiToggleMenu")); Card(karta, "BtnAbort", "ZAKOŃCZ JAZDĘ", Call(hv3, "UiAbort"));
             var bieg = Ui("GearPanel", hud.transform); Txt("Head", bieg.transform).text = "BIEG";  // the gear box: its head and number (the dev drive's checkbox goes under it)
-            Set(hv3, "gearText", Txt("Gear", bieg.transform));
-            // The old HUD's centre numbers, which the new HUD copies (power, heart rate, cadence, speed).
+            var gearTxt = Txt("Gear", bieg.transform); gearTxt.text = "12"; Set(hv3, "gearText", gearTxt);   // the HUD's starting gear
+            // The old HUD's centre numbers, which the new HUD copies (power, heart rate, cadence, speed, a run's incline in
+            // the W/kg cell), and the remaining distance.
             var srodek = Ui("CenterPanel", hud.transform);
-            foreach (var f in new[] { "powerText", "hrText", "cadenceText", "speedText" }) Set(hv3, f, Txt(f, srodek.transform));
+            foreach (var f in new[] { "powerText", "hrText", "cadenceText", "speedText", "wkgText", "distText" }) Set(hv3, f, Txt(f, srodek.transform));
             // The radio's MUZYKA button (its label Txt) and info line on the ride HUD.
             var radioBtn = Ui("RadioBtn", hud.transform); var radioBg = radioBtn.AddComponent<Image>(); radioBtn.AddComponent<Button>().targetGraphic = radioBg;
             var radioRt = (RectTransform)radioBtn.transform; radioRt.anchorMin = radioRt.anchorMax = Vector2.one; radioRt.sizeDelta = new Vector2(120f, 56f); radioRt.anchoredPosition = new Vector2(-80f, -40f);
@@ -137,7 +144,7 @@ namespace GarvoRia.Player
             // The old header: the player's name and stats; a click opens the League account panel (sign-out) beside MenuRoot.
             Card(content, "Naglowek", "", Call(menu, "UiToggleAccount"));
             Set(menu, "playerNameText", content.transform.Find("Naglowek/Label").GetComponent<TMP_Text>());
-            Set(menu, "statsText", Txt("Stats", content.transform.Find("Naglowek")));
+            Set(menu, "statsText", Txt("Stats", content.transform.Find("Naglowek"))); Set(menu, "playerInitialsText", Txt("Initials", content.transform.Find("Naglowek")));
             var account = Panel("AccountPanel", null, menuCanvas);
             Set(menu, "accountPanel", account); Set(menu, "accStatusText", Txt("Status", account.transform));
             Card(account, "BtnLogout", "WYLOGUJ", Call(menu, "UiAccountLogout")); Set(menu, "accLogoutBtn", account.transform.Find("BtnLogout").gameObject);

@@ -35,7 +35,7 @@ namespace GarvoRia.Tests
         {
             Gra.Start();
             Gra.SignIn();
-            Assert.True(Gra.Shows("243 / 1000 XP"), Gra.Do("screen"));
+            Assert.True(Gra.Shows("243 / 1000 XP") && Gra.Shows("Konto/Awatar/Inicjaly | text | JK"), Gra.Do("screen"));
             Assert.Equal(101, PlayerPrefs.GetInt("bramevel.userId", 0));
         }
 
@@ -169,6 +169,11 @@ namespace GarvoRia.Tests
             Gra.SignIn();
             Gra.Do("tap Kafel_CardProfil");
             Assert.True(Gra.Shows("Jan Kowalski"), Gra.Do("screen"));
+            string otwarte = "";
+            Application.logMessageReceived += (m, _, _) => { if (m.StartsWith("[Application.OpenURL]")) otwarte = m; };
+            Gra.Until(() => false, 1.5f);   // the page settles under the pointer, still on the PROFIL tile
+            Gra.Do("tap KONTO");   // one tap opens the account's page
+            Assert.EndsWith("/user/", otwarte);
             Gra.Do("tap Plus386");
             Gra.Do("tap BlokL/Gotowe");
             Assert.True(Gra.Until(() => File.ReadAllText(Data("users/101/profile.json")).Contains("\"profileFtp\": 235")));

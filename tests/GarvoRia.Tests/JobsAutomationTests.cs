@@ -73,8 +73,37 @@ namespace GarvoRia.Tests
             Assert.Equal(naDysku == 2, File.Exists(Path.Combine(dir, "kilkatest-trasa2.png")));
             if (naDysku < 2) return;
             Assert.Equal("nawrot_dolina", UnityEngine.Object.FindFirstObjectByType<RouteManager>().SelectedId);
+            // The minimap draws the second route's shape.
+            var trasa = UnityEngine.Object.FindFirstObjectByType<RouteCatalog>().entries.First(e => e.routeId == "nawrot_dolina");
+            Assert.Equal(trasa.HasMinimap ? trasa.minimapShape : trasa.shapeOnMap, UnityEngine.Object.FindFirstObjectByType<MinimapHud>(FindObjectsInactive.Include).routeLine.points);
             Assert.Equal(wyniki.Sum(w => w.timeSec), RideReport.Current.NowyWynik.timeSec);
             Assert.InRange(RideReport.Current.NowyProbki.Count, wyniki.Sum(w => w.timeSec) - 3, wyniki.Sum(w => w.timeSec));
+        }
+
+        // The same with -garvoria-pelna, in the Player's own process (the flags on its command line): the series rides as one full
+        // route, and the free-ride panel's counter (DYSTANS, CZAS CAŁKOWITY) carries the parts before over to the next one.
+        [Fact]
+        public void KilkaTestPelnaCarriesTheCounterOver()
+        {
+            Gra.Start();   // the Panel
+            var dane = Directory.CreateTempSubdirectory("garvoria-pelna-").FullName;
+            var mapy = Directory.CreateDirectory(Path.Combine(dane, "maps", WorldBundleManager.PlatformTag)).FullName;
+            foreach (var id in new[] { "petla_parkowa", "nawrot_dolina" })
+                File.Copy(Path.Combine(Gra.PanelData, "downloads/maps2/win64/world_" + id + ".bundle"), Path.Combine(mapy, "world_" + id + ".bundle"));
+            var start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "Player.dll"), "-garvoria-kilkatest", "-garvoria-kilkaroutes", "petla_parkowa,nawrot_dolina", "-garvoria-pelna", "-garvoria-dev" })
+                start.ArgumentList.Add(a);
+            start.Environment["WEB_HOST_REDIRECT"] = "http://127.0.0.1:" + Gra.Port;
+            start.Environment["PLAYER_DATA"] = dane;
+            using var gra = System.Diagnostics.Process.Start(start);
+            _ = gra.StandardOutput.ReadToEndAsync();
+            var err = gra.StandardError.ReadToEndAsync();
+            bool koniec = gra.WaitForExit(120000);
+            if (!koniec) gra.Kill(true);
+            string log = err.Result;
+            Assert.True(koniec, log);
+            Assert.Matches(@"PEŁNA TRASA panel po przejściu 1: DYSTANS \d+\.\d\d km, CZAS CAŁKOWITY \d+ s, .* → OK", log);
+            Assert.Equal(0, gra.ExitCode);
         }
 
         // -garvoria-corner ROUTE KM0 KM1 THROTTLE (defaults: sierakow 12.3-12.62): the rider driven through the stretch, the frame table in the CSV.

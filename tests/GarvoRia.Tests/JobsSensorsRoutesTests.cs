@@ -116,6 +116,7 @@ namespace GarvoRia.Tests
             Assert.True(Gra.Until(() => Gra.Do("tap BlokRama/Jedz") != null && tele.Count >= 2, 20), Gra.Do("screen"));
             Assert.Equal(12 / 3.6f, tele[^1].v, 2);
             Assert.Equal(169f, tele[^1].spm);
+            Assert.True(Gra.Shows("hnNachTxt | text | 1,0\n"), Gra.Do("screen"));   // the treadmill's incline on the run's HUD (NACH. %)
         }
 
         // The ramp test needs ERG: the bike with resistance levels has none, so JEDŹ stays off.

@@ -14,9 +14,18 @@ namespace UnityEngine.EventSystems
             return hits.Count > 0 ? hits[0].gameObject : null;
         }
 
-        // Screen position of the centre of the rect.
+        // Screen position of the centre of the object as drawn: its mesh after the mesh effects (a tilted menu draws its
+        // parts away from their rects), else its rect.
         public static Vector2 ScreenCenter(RectTransform rt)
         {
+            var g = rt.GetComponent<UI.Graphic>();
+            var v = g != null && g.isActiveAndEnabled ? g.Built() : null;
+            if (v != null && v.Count > 0)
+            {
+                Vector2 min = v[0].position, max = min;
+                foreach (var p in v) { min = Vector2.Min(min, p.position); max = Vector2.Max(max, p.position); }
+                return RectTransformUtility.WorldToScreenPoint(null, rt.TransformPoint((min + max) * 0.5f));
+            }
             var c = new Vector3[4];
             rt.GetWorldCorners(c);
             return RectTransformUtility.WorldToScreenPoint(null, (c[0] + c[2]) * 0.5f);
