@@ -83,7 +83,7 @@ namespace GarvoRia.Tests
         // The same with -garvoria-pelna, in the Player's own process (the flags on its command line): the series rides as one full
         // route, and the free-ride panel's counter (DYSTANS, CZAS CAŁKOWITY) carries the parts before over to the next one.
         [Fact]
-        public void KilkaTestPelnaCarriesTheCounterOver()
+        public async Task KilkaTestPelnaCarriesTheCounterOver()
         {
             Gra.Start();   // the Panel
             var dane = Directory.CreateTempSubdirectory("garvoria-pelna-").FullName;
@@ -100,7 +100,7 @@ namespace GarvoRia.Tests
             var err = gra.StandardError.ReadToEndAsync();
             bool koniec = gra.WaitForExit(120000);
             if (!koniec) gra.Kill(true);
-            string log = err.Result;
+            string log = await err;
             Assert.True(koniec, log);
             Assert.Matches(@"PEŁNA TRASA panel po przejściu 1: DYSTANS \d+\.\d\d km, CZAS CAŁKOWITY \d+ s, .* → OK", log);
             Assert.Equal(0, gra.ExitCode);

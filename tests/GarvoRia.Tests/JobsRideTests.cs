@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
@@ -80,7 +79,7 @@ namespace GarvoRia.Tests
             string ekran = Gra.Do("screen");
             foreach (var s in new[] { "hnTrasaN | text | PĘTLA PARKOWA", "GearPanel/Gear | text | 12", "hnTeraz | text | TERAZ" }) Assert.Contains(s, ekran);
             float trasa = Find<RouteManager>().CurrentPath.TotalLength;
-            Assert.True(Gra.Until(() => Mathf.Abs(float.Parse(Regex.Match(Gra.Do("screen"), @"hnD \| text \| ([\d,]+)").Groups[1].Value, Pl) - (trasa - tele[^1].d) / 1000f) < 0.015f), Gra.Do("screen"));
+            Assert.True(Gra.Until(() => Mathf.Abs(float.Parse(System.Text.RegularExpressions.Regex.Match(Gra.Do("screen"), @"hnD \| text \| ([\d,]+)").Groups[1].Value, Pl) - (trasa - tele[^1].d) / 1000f) < 0.015f), Gra.Do("screen"));
             // The averages under the graph over the ride's time (each step at most 2 s; cadence over its readings); no heart-rate strap.
             string Sr(System.Func<BridgeMsg, float> f, bool odczyty) { float w = 0f, t = 0f; for (int i = 1; i < tele.Count; i++) { float dt = Mathf.Min(2f, tele[i].t - tele[i - 1].t); if (dt > 0f && (!odczyty || f(tele[i]) > 0f)) { w += f(tele[i]) * dt; t += dt; } } return Mathf.RoundToInt(w / t).ToString(); }
             Assert.True(Gra.Until(() => { string e = Gra.Do("screen"); return e.Contains("hnDSr0 | text | –") && e.Contains("hnDSr1 | text | " + Sr(m => m.power3s, false) + "\n") && e.Contains("hnDSr2 | text | " + Sr(m => m.cadence, true) + "\n"); }), Gra.Do("screen"));
