@@ -508,6 +508,8 @@ namespace GarvoRia
             "ŚR. KADENCJA", "AVG CADENCE",
             "ŚR. PRĘDKOŚĆ", "AVG SPEED",
             "ŚR. TEMPO", "AVG PACE",
+            "ŚR. RPM", "AVG RPM",
+            "ŚR. W", "AVG W",
             "CZAS OD STRZAŁU", "TIME SINCE THE GUN",
             "OD STRZAŁU", "SINCE THE GUN",
             "W FALI", "IN THE WAVE",

@@ -78,7 +78,7 @@ namespace GarvoRia.Tests
             var nazwy = Directory.GetFiles(Gra.Repo("stubs/Panel/data"), "*.json", SearchOption.AllDirectories)
                 .Concat(Directory.GetFiles(Gra.Repo("003_GarvoRia/Resources/Routes")))
                 .SelectMany(f => Regex.Matches(File.ReadAllText(f), "\"(name|hudName|odcinek|displayName|label)\": *\"([^\"]+)\"").Select(m => m.Groups[2].Value))
-                .SelectMany(n => new[] { n, n.ToUpperInvariant() }).Distinct().OrderByDescending(n => n.Length).ToList();
+                .SelectMany(n => new[] { n, n.ToUpperInvariant(), n.ToLowerInvariant() }).Distinct().OrderByDescending(n => n.Length).ToList();
             var slowaNazw = nazwy.SelectMany(Slowa).Except(angielskie).ToHashSet();
             var strony = new System.Text.StringBuilder();
             Menu(strony);
