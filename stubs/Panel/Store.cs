@@ -175,7 +175,7 @@ sealed partial class Store
         {
             bool bieg = j["sport"]?.ToString() == "run";
             double km = N(j, "distanceM") / 1000, sec = N(j, "timeSec");
-            double pkt = N(j, "distanceM") >= 500 && sec >= 60 ? km * 10 : 0;   // krótszej gra nie zalicza (RideLog.Record)
+            double pkt = km >= 0.5 && sec >= 60 ? km * 10 : 0;   // krótszej gra nie zalicza (RideLog.Record)
             if (bieg) runXp += pkt; else xp += pkt;
             if (DateTime.TryParse(j["date"]?.ToString(), Inv, DateTimeStyles.None, out var d) && d.Date >= pon)
             {
