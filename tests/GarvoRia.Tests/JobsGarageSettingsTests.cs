@@ -72,14 +72,6 @@ namespace GarvoRia.Tests
         [Fact]
         public void L3_EnglishPagesShowWholeTextsNeverHalf()
         {
-            static IEnumerable<string> Slowa(string s) => Regex.Matches(s, @"\p{L}{3,}").Select(m => m.Value.ToUpperInvariant());
-            var angielskie = JezykSlownikEn.Pary.Where((_, i) => i % 2 == 1).SelectMany(Slowa).ToHashSet();
-            var polskie = JezykSlownikEn.Pary.Where((_, i) => i % 2 == 0).SelectMany(Slowa).Except(angielskie).ToHashSet();
-            var nazwy = Directory.GetFiles(Gra.Repo("stubs/Panel/data"), "*.json", SearchOption.AllDirectories)
-                .Concat(Directory.GetFiles(Gra.Repo("003_GarvoRia/Resources/Routes")))
-                .SelectMany(f => Regex.Matches(File.ReadAllText(f), "\"(name|hudName|odcinek|displayName|label)\": *\"([^\"]+)\"").Select(m => m.Groups[2].Value))
-                .SelectMany(n => new[] { n, n.ToUpperInvariant(), n.ToLowerInvariant() }).Distinct().OrderByDescending(n => n.Length).ToList();
-            var slowaNazw = nazwy.SelectMany(Slowa).Except(angielskie).ToHashSet();
             var strony = new System.Text.StringBuilder();
             Menu(strony);
             string kom = null;
@@ -111,7 +103,22 @@ namespace GarvoRia.Tests
             Gra.Do("tap MenuGlowne/Napis");
             Assert.True(Gra.Until(() => (kom = Gra.Do("screen")).Contains("InfoModalCanvas/SafeArea/Card/Body"), 25), kom);
             strony.Append(kom);
-            foreach (var l in strony.ToString().Split('\n').Where(l => l.Contains(" | text | ") && !l.Contains("/FlagaPL/")   // POLSKI
+            BezPolskiego(strony.ToString());
+        }
+
+        // Every text line of the screens seen keeps no Polish letter and no word of the dictionary's Polish side, outside the
+        // League's and the routes' names.
+        static void BezPolskiego(string strony)
+        {
+            static IEnumerable<string> Slowa(string s) => Regex.Matches(s, @"\p{L}{3,}").Select(m => m.Value.ToUpperInvariant());
+            var angielskie = JezykSlownikEn.Pary.Where((_, i) => i % 2 == 1).SelectMany(Slowa).ToHashSet();
+            var polskie = JezykSlownikEn.Pary.Where((_, i) => i % 2 == 0).SelectMany(Slowa).Except(angielskie).ToHashSet();
+            var nazwy = Directory.GetFiles(Gra.Repo("stubs/Panel/data"), "*.json", SearchOption.AllDirectories)
+                .Concat(Directory.GetFiles(Gra.Repo("003_GarvoRia/Resources/Routes")))
+                .SelectMany(f => Regex.Matches(File.ReadAllText(f), "\"(name|hudName|odcinek|displayName|label)\": *\"([^\"]+)\"").Select(m => m.Groups[2].Value))
+                .SelectMany(n => new[] { n, n.ToUpperInvariant(), n.ToLowerInvariant() }).Distinct().OrderByDescending(n => n.Length).ToList();
+            var slowaNazw = nazwy.SelectMany(Slowa).Except(angielskie).ToHashSet();
+            foreach (var l in strony.Split('\n').Where(l => l.Contains(" | text | ") && !l.Contains("/FlagaPL/")   // POLSKI
                 && !Regex.IsMatch(l, "/W_[^/]+/N \\| ")))   // a workout's own name (TEST FTP 20 MINUT) on its row
             {
                 string t = nazwy.Aggregate(l.Substring(l.IndexOf(" | text | ") + 10), (s, n) => s.Replace(n, "·"));
