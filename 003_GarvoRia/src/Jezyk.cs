@@ -253,7 +253,7 @@ namespace GarvoRia
             return s;
         }
 
-        static readonly Regex rxZ = new Regex("(?<=\\d) z (?=\\d)");
+        static readonly Regex rxZ = new Regex("(?<=\\d\\.?) z (?=\\d)");
         static readonly Regex rxZd = new Regex("(?<=\\d) Z (?=\\d)");
         static readonly Regex rxZa = new Regex("\\bza (?=\\d)");
         static readonly Regex rxZad = new Regex("\\bZA (?=\\d)");

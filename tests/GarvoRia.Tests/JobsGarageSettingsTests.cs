@@ -65,10 +65,10 @@ namespace GarvoRia.Tests
             Assert.True(Gra.Shows("WYJDŹ Z GRY", 2));
         }
 
-        // Issue 22, 28: in English, the sign-in card, the discipline prompt, the sensors page, the home's first screen, a notice
-        // (the lost crown), the workouts' library and builder, the garage and the ride's report keep no Polish letter and no
-        // word of the dictionary's Polish side (none of "SIGN IN SIĘ", "NIE CONNECTED", "DYSCYPLINA: CYCLING") outside the
-        // League's and the routes' names, which stay whole (no "Loop nad jeziorem", "CLIMB W PARKU").
+        // Issue 22, 28, 32: in English, the sign-in card, the discipline prompt, the sensors page, the home's first screen, a
+        // notice (the lost crown), the workouts' library and builder, the garage, the profile's tabs and the ride's report keep
+        // no Polish letter and no word of the dictionary's Polish side (none of "SIGN IN SIĘ", "NIE CONNECTED", "DYSCYPLINA:
+        // CYCLING", "MINE DANE") outside the League's and the routes' names, which stay whole (no "Loop nad jeziorem", "CLIMB W PARKU").
         [Fact]
         public void L3_EnglishPagesShowWholeTextsNeverHalf()
         {
@@ -88,6 +88,11 @@ namespace GarvoRia.Tests
             Assert.True(Gra.Shows("GaragePanel/EkranNowy/Rama/KolL/Wiersz_Kat4"), Gra.Do("screen"));
             strony.Append(Gra.Do("screen"));
             Gra.Do("tap GaragePanel/EkranNowy/Rama/KolP/Gotowe");
+            Gra.Do("tap Kafel_CardProfil");   // the profile's tabs, without the old page's cards under it and the League's city and club
+            Assert.True(Gra.Shows("Zakl_Zakladka0/N | text | MY DATA"), Gra.Do("screen"));
+            foreach (var z in new[] { "Zakl_Zakladka0", "Zakl_Zakladka1", "Zakl_Zakladka2" })
+            { Gra.Do("tap " + z); strony.Append(Regex.Replace(Gra.Do("screen"), @".*ProfilePanel/(Card|Account|EkranNowy/Rama/BlokL/Karta/Miejsce).*\n", "")); }
+            Gra.Do("tap ProfilePanel/EkranNowy/Rama/BlokL/Gotowe");
             Gra.Do("tap Kafel_CardCzujniki");
             JobsSensorsRoutesTests.Paruj("GARVORIA TRAINER (STAND-IN) · FTMS");
             Gra.Do("tap BlokP/Gotowe");
