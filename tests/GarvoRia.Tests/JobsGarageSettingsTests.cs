@@ -80,6 +80,9 @@ namespace GarvoRia.Tests
             Gra.Do("tap Kafel_CardTreningi");   // the workouts' library, then jan's own workout in the builder
             Assert.True(Gra.Shows("ZakKreator"), Gra.Do("screen"));
             strony.Append(Gra.Do("screen"));
+            Gra.Do("tap W_test-ftp-pelny");   // its zone legend names Z3 by the zone (TEMPO), not the run's PACE
+            Assert.True(Gra.Shows("Legenda/L2 | text | Z3 TEMPO · "), Gra.Do("screen"));
+            Gra.Do("tap W_wk-sweetspot");
             Gra.Do("tap KolP/Panel/Edytuj");
             Assert.True(Gra.Shows("PanelBlok/Usun"), Gra.Do("screen"));
             strony.Append(Gra.Do("screen"));
@@ -92,6 +95,13 @@ namespace GarvoRia.Tests
             JobsSensorsRoutesTests.Paruj("GARVORIA TRAINER (STAND-IN) · FTMS");
             Gra.Do("tap BlokP/Gotowe");
             Gra.Do("tap Menu2/Rama/BlokLewy/Jedz");
+            Assert.True(Gra.Until(() => Gra.Do("tap ZakTrasa") != null && Gra.Shows("Opcja_kilka", 1), 10), Gra.Do("screen"));   // each options window, then back to the bike
+            foreach (var (o, t) in new[] { ("start", "WHERE TO START"), ("segs", "TIMED SEGMENTS"), ("trening", "WORKOUT"), ("bots", "BOTS ON THE ROUTE"), ("solo", "FOCUS"), ("kilka", "SEVERAL ROUTES") })
+            {
+                Assert.True(Gra.Until(() => Gra.Do("tap Opcja_" + o) != null && Gra.Shows("Okno/Tytul | text | " + t + "\n", 1), 10), Gra.Do("screen"));
+                strony.Append(Gra.Do("screen"));
+            }
+            Gra.Do("tap Okno/Zamknij"); Gra.Do("tap ZakRower");
             Assert.True(Gra.Until(() => Gra.Do("tap BlokPrawy/Jedz") != null && Gra.Shows("hnHud", 3), 12), Gra.Do("screen"));
             Gra.Do("key P");
             Assert.True(Gra.Shows("PauzaNowa"), Gra.Do("screen"));
@@ -107,7 +117,7 @@ namespace GarvoRia.Tests
         }
 
         // Every text line of the screens seen keeps no Polish letter and no word of the dictionary's Polish side, outside the
-        // League's and the routes' names.
+        // League's and the routes' names and towns.
         static void BezPolskiego(string strony)
         {
             static IEnumerable<string> Slowa(string s) => Regex.Matches(s, @"\p{L}{3,}").Select(m => m.Value.ToUpperInvariant());
@@ -115,7 +125,7 @@ namespace GarvoRia.Tests
             var polskie = JezykSlownikEn.Pary.Where((_, i) => i % 2 == 0).SelectMany(Slowa).Except(angielskie).ToHashSet();
             var nazwy = Directory.GetFiles(Gra.Repo("stubs/Panel/data"), "*.json", SearchOption.AllDirectories)
                 .Concat(Directory.GetFiles(Gra.Repo("003_GarvoRia/Resources/Routes")))
-                .SelectMany(f => Regex.Matches(File.ReadAllText(f), "\"(name|hudName|odcinek|displayName|label)\": *\"([^\"]+)\"").Select(m => m.Groups[2].Value))
+                .SelectMany(f => Regex.Matches(File.ReadAllText(f), "\"(name|hudName|odcinek|displayName|label|city)\": *\"([^\"]+)\"").Select(m => m.Groups[2].Value))
                 .SelectMany(n => new[] { n, n.ToUpperInvariant(), n.ToLowerInvariant() }).Distinct().OrderByDescending(n => n.Length).ToList();
             var slowaNazw = nazwy.SelectMany(Slowa).Except(angielskie).ToHashSet();
             foreach (var l in strony.Split('\n').Where(l => l.Contains(" | text | ") && !l.Contains("/FlagaPL/")   // POLSKI
