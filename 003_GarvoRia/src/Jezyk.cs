@@ -250,6 +250,8 @@ namespace GarvoRia
             s = rxOdd.Replace(s, "FROM ");
             s = rxDo.Replace(s, "to ");
             s = rxDod.Replace(s, "TO ");
+            s = rxO.Replace(s, "by ");
+            s = rxOO.Replace(s, "BY ");
             return s;
         }
 
@@ -261,6 +263,8 @@ namespace GarvoRia
         static readonly Regex rxOdd = new Regex("\\bOD (?=\\d)");
         static readonly Regex rxDo = new Regex("\\bdo (?=\\d)");
         static readonly Regex rxDod = new Regex("\\bDO (?=\\d)");
+        static readonly Regex rxO = new Regex("\\bo (?=\\d)");
+        static readonly Regex rxOO = new Regex("\\bO (?=\\d)");
 
         static bool CaleDuzymi(string s)
         {
@@ -407,6 +411,8 @@ namespace GarvoRia
             foreach (SlotPrzedmiotu s in Enum.GetValues(typeof(SlotPrzedmiotu)))
                 foreach (bool bieg in new[] { false, true })
                     foreach (var w in PrzedmiotyZdalne.Lista(s, bieg)) Jezyk.Chron(w.nazwa);
+            // The events' route names as the events' data gives them (the events page's TRASA row: "Pętla Parkowa").
+            if (EventsClient.Instance != null) foreach (var ev in EventsClient.Instance.Events) if (ev != null) Jezyk.Chron(ev.route_name);
             // The HUD's and the report's route names (hudName) are kept beside the list's.
             var rm = UnityEngine.Object.FindFirstObjectByType<RouteManager>(FindObjectsInactive.Include);
             if (rm != null && rm.routeNames != null) foreach (var n in rm.routeNames) Jezyk.Chron(n);

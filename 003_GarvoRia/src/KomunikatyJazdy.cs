@@ -155,10 +155,10 @@ namespace GarvoRia
             // 3,57 W/KG".
             string wper = waga > 20f ? " · " + (ftpW / waga).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture).Replace('.', ',') + " W/KG" : "";
             // The old value is rounded before comparing. 249.6 against 250 counts as "no change",
-            // and 240 against 250 gives "10 W WIĘCEJ".
+            // and 240 against 250 gives "O 10 W WIĘCEJ".
             string opis = stare < 50f ? "PIERWSZE FTP W GRZE"
                 : Mathf.RoundToInt(stare) == ftpW ? "BEZ ZMIANY WZGLĘDEM DOTYCHCZASOWEGO"
-                : Mathf.Abs(ftpW - Mathf.RoundToInt(stare)) + " W " + (ftpW > stare ? "WIĘCEJ" : "MNIEJ") + " NIŻ DOTĄD";
+                : "O " + Mathf.Abs(ftpW - Mathf.RoundToInt(stare)) + " W " + (ftpW > stare ? "WIĘCEJ" : "MNIEJ") + " NIŻ DOTĄD";
             Komunikaty.Pokaz(new Komunikat
             {
                 rodzaj = KomRodzaj.Duza, kolor = KomKolor.Limonka, ikona = KomIkona.Liczba,

@@ -65,18 +65,33 @@ namespace GarvoRia.Tests
             Assert.True(Gra.Shows("WYJDŹ Z GRY", 2));
         }
 
-        // Issue 22, 28: in English, the sign-in card, the discipline prompt, the sensors page, the home's first screen, a notice
-        // (the lost crown), the workouts' library and builder, the garage and the ride's report keep no Polish letter and no
-        // word of the dictionary's Polish side (none of "SIGN IN SIĘ", "NIE CONNECTED", "DYSCYPLINA: CYCLING") outside the
-        // League's and the routes' names, which stay whole (no "Loop nad jeziorem", "CLIMB W PARKU").
+        // Issue 22, 28, 32: in English, the sign-in card, the discipline prompt, the sensors page, the home's first screen, a notice
+        // (a lost silver crown), the events page and its code panel, the workouts' library and builder, the garage and the ride's
+        // report keep no Polish letter and no word of the dictionary's Polish side (none of "SIGN IN SIĘ", "NIE CONNECTED",
+        // "DYSCYPLINA: CYCLING") outside the League's and the routes' names, which stay whole (no "Loop nad jeziorem", "CLIMB W
+        // PARKU", "Loop Parkowa").
         [Fact]
         public void L3_EnglishPagesShowWholeTextsNeverHalf()
         {
             var strony = new System.Text.StringBuilder();
-            Menu(strony);
-            string kom = null;
-            Assert.True(Gra.Until(() => (kom = Gra.Do("screen")).Contains("\nKomunikaty/"), 30), kom);
+            string kom = null, korony = Path.Combine(Gra.PanelData, "users/101/api/ride/segments/utracone-korony.json"), zloto = File.ReadAllText(korony);
+            File.WriteAllText(korony, zloto.Replace("\"okres\": \"all\", \"miejsce\": 1", "\"okres\": \"month\", \"miejsce\": 2"));   // a silver crown of 30 days lost
+            try
+            {
+                Menu(strony);
+                Assert.True(Gra.Until(() => (kom = Gra.Do("screen")).Contains("YOUR SILVER CROWN WAS TAKEN"), 30), kom);
+            }
+            finally { File.WriteAllText(korony, zloto); }
             strony.Append(kom);
+            Gra.Do("tap Kafel_CardWydarzenia");   // the events page: the training signed up for (YOUR START, its route as the event names it), the code panel
+            Gra.Do("tap TRENING GRUPOWY LIGI");
+            if (Gra.Shows("Duzy/Napis | text | SIGN UP", 5)) Gra.Do("tap Duzy");
+            Assert.True(Gra.Shows("Warunek7/W | text | Pętla Parkowa"), Gra.Do("screen"));
+            strony.Append(Gra.Do("screen"));
+            Gra.Do("tap Wypisz"); Gra.Do("tap EVENT BY CODE");
+            Assert.True(Gra.Shows("Sprawdz/Napis"), Gra.Do("screen"));
+            strony.Append(Gra.Do("screen"));
+            Gra.Do("tap EventsCanvas/EkranNowy/Rama/Wstecz");
             Gra.Do("tap Kafel_CardTreningi");   // the workouts' library, then jan's own workout in the builder
             Assert.True(Gra.Shows("ZakKreator"), Gra.Do("screen"));
             strony.Append(Gra.Do("screen"));
@@ -115,7 +130,7 @@ namespace GarvoRia.Tests
             var polskie = JezykSlownikEn.Pary.Where((_, i) => i % 2 == 0).SelectMany(Slowa).Except(angielskie).ToHashSet();
             var nazwy = Directory.GetFiles(Gra.Repo("stubs/Panel/data"), "*.json", SearchOption.AllDirectories)
                 .Concat(Directory.GetFiles(Gra.Repo("003_GarvoRia/Resources/Routes")))
-                .SelectMany(f => Regex.Matches(File.ReadAllText(f), "\"(name|hudName|odcinek|displayName|label)\": *\"([^\"]+)\"").Select(m => m.Groups[2].Value))
+                .SelectMany(f => Regex.Matches(File.ReadAllText(f), "\"(name|hudName|odcinek|displayName|label|desc)\": *\"(?<v>[^\"]+)\"|(?<=\"rules\": *\\[[^\\]]*)\"(?<v>[^\"]+)\"").Select(m => m.Groups["v"].Value))
                 .SelectMany(n => new[] { n, n.ToUpperInvariant(), n.ToLowerInvariant() }).Distinct().OrderByDescending(n => n.Length).ToList();
             var slowaNazw = nazwy.SelectMany(Slowa).Except(angielskie).ToHashSet();
             foreach (var l in strony.Split('\n').Where(l => l.Contains(" | text | ") && !l.Contains("/FlagaPL/")   // POLSKI
