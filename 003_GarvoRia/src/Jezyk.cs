@@ -401,8 +401,10 @@ namespace GarvoRia
 
         static void NazwyTras()
         {
-            // The names of the last rides are kept too, since the home page shows one beside the distance and the day.
-            foreach (var e in RideLog.Recent()) if (e != null) Jezyk.Chron(e.name);
+            // The names of the last rides are kept too, since the home page shows one beside the distance and the day; of a
+            // name the report made from the game's words (TEST FTP · route, PEŁNA TRASA · cycle) only the route's name.
+            foreach (var e in RideLog.Recent())
+                if (e != null && e.name != null && !e.name.StartsWith("PEŁNA TRASA · ", StringComparison.Ordinal)) Jezyk.Chron(e.name.Replace("TEST FTP · ", ""));
             // The League's item names (the garage's rows, the new-item notice) stay whole beside the slots' names (KOŁA).
             foreach (SlotPrzedmiotu s in Enum.GetValues(typeof(SlotPrzedmiotu)))
                 foreach (bool bieg in new[] { false, true })

@@ -368,6 +368,7 @@ namespace GarvoRia
             try
             {
                 ExportFitTo(plik);
+                Jezyk.Chron(Path.GetFileName(plik));   // nazwa pliku po angielsku taka, jak plik
                 if (exportBtnText != null) exportBtnText.text = "ZAPISANO: " + Path.GetFileName(plik);
                 if (uploadText != null && decyzja) uploadText.text += "\n• Plik FIT: " + plik;
             }

@@ -139,6 +139,42 @@ namespace GarvoRia.Tests
             Assert.True(Gra.Until(() => Gra.Do("screen") == pl, 3), Gra.Do("screen"));
         }
 
+        // Issue 32: in English, a saved FTP test's report keeps the game's words English beside the route's whole name, and
+        // the update gate (the config's min_version above the game's) reads English, also after its check of the files.
+        [Fact]
+        public void L3_EnglishSavedFtpTestAndUpdateGate()
+        {
+            var strony = new System.Text.StringBuilder();
+            Menu(strony);
+            Gra.Do("tap Kafel_CardCzujniki");
+            JobsSensorsRoutesTests.Paruj("GARVORIA TRAINER (STAND-IN) · FTMS");
+            Gra.Do("tap BlokP/Gotowe");
+            Gra.Do("tap Kafel_CardTreningi");
+            Assert.True(Gra.Until(() => Gra.Do("tap W_test-ftp-pelny") + Gra.Do("tap KolP/Jedz") != null && Gra.Do("tap BlokPrawy/Jedz") != null && Gra.Shows("hnHud", 3), 15), Gra.Do("screen"));
+            Gra.Do("key Escape");
+            Gra.Do("tap Zakoncz/Napis");
+            Assert.True(Gra.Shows("RaportNowy/Rama/Tytul"), Gra.Do("screen"));
+            Gra.Do("tap Zapisz/Napis");
+            Assert.True(Gra.Shows(" ✓"), Gra.Do("screen"));
+            string raport = Gra.Do("screen");
+            Assert.Contains("Rama/Pods | text | FTP TEST · PĘTLA PARKOWA · ", raport);
+            strony.Append(raport);
+            var cfg = Path.Combine(Gra.PanelData, "web/rides.example/wp-json/league/v1/ride/config.json");
+            var was = File.ReadAllText(cfg);
+            File.WriteAllText(cfg, was.Replace("\"min_version\": \"1.0.0\"", "\"min_version\": \"9.1.0\""));
+            try
+            {
+                Gra.Start(d => File.WriteAllText(Path.Combine(d, "playerprefs.json"), "{ \"bramevel.lang\": \"en\" }"));
+                Assert.True(Gra.Shows("UpdateGateCanvas/Card/BtnSkip"), Gra.Do("screen"));
+                strony.Append(Gra.Do("screen"));
+                Gra.Do("tap BtnMain");
+                Assert.True(Gra.Shows("already up to date"), Gra.Do("screen"));   // the Panel offers the game's own version
+                strony.Append(Gra.Do("screen"));
+            }
+            finally { File.WriteAllText(cfg, was); Gra.Start(); Assert.True(Gra.Until(() => RideConfig.MinVersion == "1.0.0")); }
+            BezPolskiego(strony.ToString());
+        }
+
         // K1 owned items: the Panel's items index has kola_tecza and kola_zlote, jan's wardrobe grants only the first.
         [Fact]
         public void K1_OwnedItemIsListedWornAndSavedTheOtherStaysLocked()

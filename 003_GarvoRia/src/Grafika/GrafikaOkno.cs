@@ -713,6 +713,7 @@ namespace GarvoRia.Grafika
             zapisanaSciezka = sciezka;
             zapisaneUri = uri;
             zapisaneGdzie = gdzie;
+            Jezyk.Chron(System.IO.Path.GetFileName(sciezka));   // nazwa pliku po angielsku taka, jak plik
             zapisanaAktualna = true;
             if (status != null) status.text = "Zapisano: <color=#cef714>" + gdzie + "</color>";
             Debug.Log("[grafika] zapisana: " + sciezka + (uri.Length > 0 ? " · " + uri : ""));
