@@ -93,6 +93,7 @@ namespace GarvoRia.Player
             var fr = hud.GetComponentInChildren<GarvoRia.FtpResultPanel>(true);
             var frCard = Ui("Karta", fr.transform); frCard.SetActive(false); Set(fr, "panel", frCard);
             Set(fr, "ftpBig", Txt("FtpBig", frCard.transform)); Set(fr, "subText", Txt("Sub", frCard.transform));
+            Txt("FtpLabel", Ui("Card", frCard.transform).transform);   // the number's label (20 minutes or the ramp), which the card finds by name
             Card(frCard, "BtnApply", "", fr.UiApply); Card(frCard, "BtnClose", "ZAMKNIJ", fr.UiClose);
             Set(fr, "applyBtn", frCard.transform.Find("BtnApply").GetComponent<Button>()); Set(fr, "applyLabel", frCard.transform.Find("BtnApply/Label").GetComponent<TMP_Text>());
             // The minimap's own parts (MinimapHud's inspector fields): a mask, the map's content in it, the map image and the route line on it (they take no taps).
@@ -141,10 +142,24 @@ namespace GarvoRia.Player
             Card(content, "CardGaraz", "GARAŻ", Call(garage, "UiToggle"));
             Card(content, "BtnJedzTeraz", "JEDŹ TERAZ", Call(menu, "UiFreeRide"));
             Card(content, "BtnWybierzTrase", "WYBIERZ TRASĘ", () => routesPanel.SetActive(true));
+            // What the game finds on the cards by name: WYDARZENIA's background and badge (a graphic with its text, in the
+            // coming-soon colours EventsMenuCard reads from it), where the events' state goes; the state lines (Stat) of
+            // PROFIL, TRENINGI and GARAŻ and the garage's Title (GARDEROBA for a run), which the new home copies.
+            var wyd = content.transform.Find("CardWydarzenia");
+            Ui("Bg", wyd).AddComponent<Image>().transform.SetAsFirstSibling();
+            var badge = (RectTransform)Ui("Badge", wyd).transform;
+            badge.anchorMin = badge.anchorMax = badge.pivot = Vector2.up; badge.sizeDelta = new Vector2(56f, 28f); badge.anchoredPosition = new Vector2(16f, -12f);
+            var badgeBg = badge.gameObject.AddComponent<Image>(); badgeBg.color = new Color(0.067f, 0.122f, 0.247f, 1f); badgeBg.raycastTarget = false;
+            var badgeTxt = Txt("Text", badge); badgeTxt.color = GarvoRia.HudSkin.Muted; badgeTxt.fontSize = 14f;
+            badgeTxt.rectTransform.anchorMin = badgeTxt.rectTransform.anchorMax = new Vector2(0.5f, 0.5f); badgeTxt.rectTransform.sizeDelta = new Vector2(48f, 28f);
+            foreach (var (c, f) in new[] { ("CardProfil", "tileProfileFill"), ("CardTreningi", "tileWorkoutsStatus"), ("CardGaraz", "tileGarageStatus") })
+                Set(menu, f, Txt("Stat", content.transform.Find(c)));
+            content.transform.Find("CardGaraz/Label").name = "Title";
             // The old header: the player's name and stats; a click opens the League account panel (sign-out) beside MenuRoot.
             Card(content, "Naglowek", "", Call(menu, "UiToggleAccount"));
             Set(menu, "playerNameText", content.transform.Find("Naglowek/Label").GetComponent<TMP_Text>());
             Set(menu, "statsText", Txt("Stats", content.transform.Find("Naglowek"))); Set(menu, "playerInitialsText", Txt("Initials", content.transform.Find("Naglowek")));
+            Card(content, "CardRace", "TEAMY", null);   // the coming-soon card, which the new home's TEAMY tile finds by name
             var account = Panel("AccountPanel", null, menuCanvas);
             Set(menu, "accountPanel", account); Set(menu, "accStatusText", Txt("Status", account.transform));
             Card(account, "BtnLogout", "WYLOGUJ", Call(menu, "UiAccountLogout")); Set(menu, "accLogoutBtn", account.transform.Find("BtnLogout").gameObject);
@@ -197,6 +212,7 @@ namespace GarvoRia.Player
             }
             ss.simChip = B(panel, "SimChip", "SYMULATOR", ss.UiToggleSim).GetComponent<Image>();
             B(panel, "BtnUnlockV2", "ODBLOKUJ ZWIFT CLICK V2", ss.UiUnlockClickV2);
+            B(panel, "BtnNext", "DALEJ DO MENU", ss.UiBack);   // the page's way on, which the game relabels in a ride and the new page copies and clicks
             ss.hint = T(panel, "Hint", "");
             menu.bridgeHint = ss.hint;   // why a ride is refused (no trainer), which the sensors page shows
             menu.btListPanel = Ui("BtListPanel", menuRoot.transform);
@@ -231,6 +247,7 @@ namespace GarvoRia.Player
             rt.anchorMin = rt.anchorMax = rt.pivot = new Vector2(0.5f, 1f); rt.sizeDelta = new Vector2(500f, 44f);
             row.AddComponent<Button>().targetGraphic = row.AddComponent<Image>();
             Ui("Label", row.transform).AddComponent<TextMeshProUGUI>();
+            Ui("Chk", row.transform).AddComponent<Image>().raycastTarget = false;   // the worn item's tick, which the new page shows as WYBRANE
             row.SetActive(false);
             Set(garage, "rowTemplate", row);
         }

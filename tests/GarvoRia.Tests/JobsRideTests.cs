@@ -231,7 +231,7 @@ namespace GarvoRia.Tests
                 Assert.True(Gra.Until(() => Gra.Do("key P") != null && Gra.Shows("Jazda stoi", 2), 20), Gra.Do("screen"));
                 Gra.Do("tap CZUJNIKI");
                 JobsSensorsRoutesTests.Paruj("HR STRAP (STAND-IN)", "Kafel_Hr");
-                Gra.Do("tap GOTOWE");
+                Gra.Do("tap WRÓĆ DO JAZDY");   // the sensors page's button in a ride
                 Assert.True(Gra.Until(() => tele.Count(m => !m.paused && m.hr > 0) >= 5, 20), Gra.Do("screen"));
                 Gra.Do("key P");
                 Assert.True(Gra.Shows("Jazda stoi"), Gra.Do("screen"));

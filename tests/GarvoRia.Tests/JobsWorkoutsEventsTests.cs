@@ -212,11 +212,12 @@ namespace GarvoRia.Tests
         }
 
         // The wave's line on the events page: it opens with the grid (15 min before the gun), a late joiner has 2 min after the gun, then no wave is left.
+        // The home's WYDARZENIA tile reads the signed-up state: upcoming, the race open in the wave, going on without a wave left.
         [Theory]
-        [InlineData(1200, "Zapis/I | text | wejście za ")]
-        [InlineData(-60, "Zapis/I | text | fala jedzie od ")]
-        [InlineData(-180, "Duzy/Napis | text | BRAK FAL")]
-        public void H1_TheWavesLineOpensWithTheGridAndClosesAfterTheLateJoin(int zaSekund, string stan)
+        [InlineData(1200, "Zapis/I | text | wejście za ", "NADCHODZI · START ZA ")]
+        [InlineData(-60, "Zapis/I | text | fala jedzie od ", "WYŚCIG OTWARTY · FALA ")]
+        [InlineData(-180, "Duzy/Napis | text | BRAK FAL", "TRWA · TRENING GRUPOWY")]
+        public void H1_TheWavesLineOpensWithTheGridAndClosesAfterTheLateJoin(int zaSekund, string stan, string kafel)
         {
             Gra.Start();
             string plik = System.IO.Path.Combine(Gra.PanelData, "events.json"), konto = System.IO.Path.Combine(Gra.PanelData, "users/101/events-state.json");
@@ -230,6 +231,8 @@ namespace GarvoRia.Tests
                 Assert.True(Gra.Shows("TRENING GRUPOWY LIGI"), Gra.Do("screen"));
                 if (Gra.Shows("Duzy/Napis | text | ZAPISZ SIĘ", 3)) Gra.Do("tap Duzy");
                 Assert.True(Gra.Shows(stan), Gra.Do("screen"));
+                Gra.Do("key Escape");
+                Assert.True(Gra.Shows("Kafel_CardWydarzenia/Stan | text | " + kafel), Gra.Do("screen"));
             }
             finally { System.IO.File.WriteAllText(plik, dane); if (zapis != null) System.IO.File.WriteAllText(konto, zapis); else System.IO.File.Delete(konto); }
         }
