@@ -679,6 +679,24 @@ namespace GarvoRia
             "NAJSZYBCIEJ NA TEJ TRASIE", "FASTEST ON THIS ROUTE",
             "Z PAUZĄ · POZA RANKINGIEM", "WITH A PAUSE · OUTSIDE THE RANKING",
 
+            // --- kafle ekranu głównego: stan wydarzeń (EventsMenuCard.BadgeFor), treningi, garaż
+            "WYDARZEŃ", "EVENTS",
+            "SEZON 2026/27", "SEASON 2026/27",
+            "TRWA · ", "LIVE · ",
+            "ROWER UKOŃCZONY", "RIDE FINISHED",
+            "NASTĘPNA FALA", "NEXT WAVE",
+            "WYŚCIG OTWARTY · FALA", "RACE OPEN · WAVE",
+            "START ZA", "START IN",
+            "NA ROWERZE · ", "ON THE BIKE · ",
+            "trening · TEST FTP", "workout · FTP TEST",
+            "treningi · TEST FTP", "workouts · FTP TEST",
+            "treningów · TEST FTP", "workouts · FTP TEST",
+            "trening biegowych · CELE TEMPA", "running workout · PACE TARGETS",
+            "treningi biegowych · CELE TEMPA", "running workouts · PACE TARGETS",
+            "treningów biegowych · CELE TEMPA", "running workouts · PACE TARGETS",
+            "STRÓJ · KASK · RAMA · KOŁA", "KIT · HELMET · FRAME · WHEELS",
+            "STRÓJ · BUTY · OKULARY · NA GŁOWĘ", "KIT · SHOES · GLASSES · HEADWEAR",
+
             // --- karta zawodnika
             "WAGA", "WEIGHT",
             "WZROST", "HEIGHT",

@@ -135,7 +135,7 @@ namespace GarvoRia.Tests
         }
 
         // Every text line of the screens seen keeps no Polish letter and no word of the dictionary's Polish side, outside the
-        // League's and the routes' names and towns.
+        // League's and the routes' names and towns (an event's badge is the League's data, turned by the game's phrases as it is).
         static void BezPolskiego(string strony)
         {
             static IEnumerable<string> Slowa(string s) => Regex.Matches(s, @"\p{L}{3,}").Select(m => m.Value.ToUpperInvariant());
@@ -143,7 +143,8 @@ namespace GarvoRia.Tests
             var polskie = JezykSlownikEn.Pary.Where((_, i) => i % 2 == 0).SelectMany(Slowa).Except(angielskie).ToHashSet();
             var nazwy = Directory.GetFiles(Gra.Repo("stubs/Panel/data"), "*.json", SearchOption.AllDirectories)
                 .Concat(Directory.GetFiles(Gra.Repo("003_GarvoRia/Resources/Routes")))
-                .SelectMany(f => Regex.Matches(File.ReadAllText(f), "\"(name|hudName|odcinek|displayName|label|city|desc)\": *\"(?<v>[^\"]+)\"|(?<=\"rules\": *\\[[^\\]]*)\"(?<v>[^\"]+)\"").Select(m => m.Groups["v"].Value))
+                .SelectMany(f => Regex.Matches(File.ReadAllText(f), "\"(name|hudName|odcinek|displayName|label|city|desc|badge)\": *\"(?<v>[^\"]+)\"|(?<=\"rules\": *\\[[^\\]]*)\"(?<v>[^\"]+)\"")
+                    .SelectMany(m => m.Groups[1].Value == "badge" ? new[] { m.Groups["v"].Value, Jezyk.Tlumacz(m.Groups["v"].Value, false) } : new[] { m.Groups["v"].Value }))   // an event's badge as the game shows it
                 .SelectMany(n => new[] { n, n.ToUpperInvariant(), n.ToLowerInvariant() }).Distinct().OrderByDescending(n => n.Length).ToList();
             var slowaNazw = nazwy.SelectMany(Slowa).Except(angielskie).ToHashSet();
             foreach (var l in strony.Split('\n').Where(l => l.Contains(" | text | ") && !l.Contains("/FlagaPL/")   // POLSKI
