@@ -16,6 +16,7 @@ namespace GarvoRia
     {
         public const string Klucz = "bramevel.lang";
         const string PrefiksJazdy = "jazda|";
+        const string PrefiksCalych = "cale|";
         const int PamiecMaks = 6000;
         /// <summary>
         /// Zakladka, a patch index character and Znak together make a three-character token
@@ -117,7 +118,7 @@ namespace GarvoRia
                 string pl = par[i], en = par[i + 1];
                 if (string.IsNullOrEmpty(pl) || en == null) continue;
                 // First pass: entries shared by menus and races go into both sets.
-                if (pl.StartsWith(PrefiksJazdy, StringComparison.Ordinal)) continue;
+                if (pl.StartsWith(PrefiksJazdy, StringComparison.Ordinal) || pl.StartsWith(PrefiksCalych, StringComparison.Ordinal)) continue;
                 Dodaj(nowyMenu, pl, en); Dodaj(nowaJazda, pl, en);
             }
             // Second pass: "jazda|" entries go only into the race set. Because they are added
@@ -143,6 +144,10 @@ namespace GarvoRia
                 z.zwroty.Sort((a, b) => b.Key.Length == a.Key.Length
                     ? string.CompareOrdinal(a.Key, b.Key)
                     : b.Key.Length.CompareTo(a.Key.Length));
+                // "cale|" entries are added after the phrases are listed, so they turn only a whole text.
+                for (int i = 0; i + 1 < par.Length; i += 2)
+                    if (par[i] != null && par[i].StartsWith(PrefiksCalych, StringComparison.Ordinal) && par[i + 1] != null)
+                        Dodaj(z, par[i].Substring(PrefiksCalych.Length), par[i + 1]);
             }
             jazda = nowaJazda;
             // menu is set last because a non-null menu is what marks the dictionaries as built.

@@ -1031,6 +1031,9 @@ namespace GarvoRia
             "np. K7RM3X", "e.g. K7RM3X",
             "Kod ma co najmniej 4 znaki.", "The code has at least 4 characters.",
             "Ten etap jedzie się na innej platformie — na tym urządzeniu nie pokażemy go na liście.", "This stage is ridden on another platform — this device does not show it on the list.",
+            "cale|TRASY", "ROUTES",
+            "cale|CZARNA", "BLACK",
+            "cale|BIAŁA", "WHITE",
 
             // --- test FTP: HUD i karta wyniku
             "TEST FTP · PRÓG", "FTP TEST · STEP",
@@ -1327,6 +1330,8 @@ namespace GarvoRia
             "LIMONKOWE", "LIME",
             "POMARAŃCZOWE", "ORANGE",
             "NIEBIESKIE", "BLUE",
+            "Podjazdy", "Climbs",
+            "Zawody", "Races",
 
             // --- garaż (nazwy przedmiotów Ligi chronione, zob. Jezyk.NazwyTras)
             "Strój, kask i rower widzą też inni zawodnicy.", "Other riders see your kit, helmet and bike too.",

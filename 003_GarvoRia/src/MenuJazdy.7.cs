@@ -524,7 +524,7 @@ namespace GarvoRia
                 float x = 0, h = u.rzad.height, f = u.rzadF;
                 guzikCykl = GuzikRozw(wybRzad, "Cykl", x, h, f, "CYKL",
                     cykl.Length > 0 ? cykl.ToUpperInvariant() : "WSZYSTKIE",
-                    cykl.Length > 0, "cykl");
+                    false, "cykl");
                 x += guzikCykl.sizeDelta.x + 8;
                 guzikSort = GuzikRozw(wybRzad, "Sort", x, h, f,
                     u.bezSortuj ? "" : "SORTUJ",

@@ -53,7 +53,7 @@ namespace GarvoRia
                 // no cycle is chosen.
                 pozycje.Add(("WSZYSTKIE", "", cykl.Length == 0, false));
                 foreach (KeyValuePair<string, int> par in TrasyMapaLogika.Cykle(CykleTras()))
-                    pozycje.Add((par.Key.ToUpperInvariant(), par.Key, cykl == par.Key, true));
+                    pozycje.Add((par.Key.ToUpperInvariant(), par.Key, cykl == par.Key, false));
             }
             else
             {

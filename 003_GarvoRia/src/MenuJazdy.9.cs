@@ -134,7 +134,7 @@ public partial class MenuJazdy: MonoBehaviour {
       // when there is one.
       string linia = pz != null && pz.JestPelna
         ? Miejsce(pz.e, pz.tytul) + " · " + (Jezyk.En ? pz.czesci.Length + " parts in a row" : pz.czesci.Length + " części po kolei")
-        : Miejsce(wpis, nazwa) + (cyk.Length > 0 ? Jezyk.En ? " · " + cyk + " series" : " · cykl " + cyk : "");
+        : Miejsce(wpis, nazwa) + (cyk.Length > 0 ? Jezyk.En ? " · " + Jezyk.T(cyk) + " series" : " · cykl " + cyk : "");
       t = MenuNowe.Napis(P, "Miejsce", linia, 17f, y - k.kmf * .1f, w - 17f, Mathf.Ceil(k.kmf * 1.4f), k.kmf, MenuNowe.Tekst2, MenuNowe.Gruby, TextAlignmentOptions.MidlineLeft);
       t.enableAutoSizing = false; t.fontSize = k.kmf; t.textWrappingMode = TextWrappingModes.NoWrap; t.overflowMode = TextOverflowModes.Ellipsis;
       t.gameObject.AddComponent<JezykBez>();
