@@ -1011,8 +1011,8 @@ namespace GarvoRia
                     px, ok ? 12f : 0f, ww - px - 18f, ok ? 24f : wh, Tel ? 15f : 18f,
                     MenuNowe.Tekst, MenuNowe.Gruby, TextAlignmentOptions.Left, !ok);
                 nt.fontStyle = FontStyles.Bold;
-                // Device names are excluded from language handling.
-                nt.gameObject.AddComponent<JezykBez>();
+                // Device names are excluded from language handling; an info row (connecting, a hint) is the game's text.
+                if (ok) nt.gameObject.AddComponent<JezykBez>();
                 if (ok)
                     MenuNowe.Napis(wiersz.transform, "P", akcja == "POKAŻ" ? "kliknij, żeby pokazać wszystkie" : "kliknij, żeby połączyć",
                         px, 36f, ww - px - 18f, 22f, Tel ? 15f : 15.5f, MenuNowe.Tekst2,

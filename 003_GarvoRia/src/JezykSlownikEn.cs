@@ -347,6 +347,7 @@ namespace GarvoRia
             "JAZDA ROWEREM: trenażer jak dotąd.", "CYCLING: the trainer as before.",
             "Połącz bieżnię albo czujnik biegowy i pulsometr przez Bluetooth.", "Connect a treadmill or a running sensor and a heart rate monitor via Bluetooth.",
             "Kliknij, żeby sparować bieżnię, czujnik na but albo zegarek, a po połączeniu naciśnij START na zegarku", "Click to pair a treadmill, a shoe sensor or a watch, and once connected press START on the watch",
+            "ŁĄCZĘ Z", "CONNECTING TO",
             "okno czujników w starszej wersji — zaktualizuj grę", "the sensor window is an older version — update the game",
             "Bluetooth nie odpowiada — połączę po zakończeniu jazdy", "Bluetooth is not responding — it will reconnect after the ride",
             "Bluetooth nie odpowiada — okno czujników uruchomi się ponownie", "Bluetooth is not responding — the sensor window will restart",
@@ -464,6 +465,8 @@ namespace GarvoRia
             "Jazda trafia tam sama, zaraz po zapisie.", "The ride goes there by itself, right after saving.",
             "Jazdy trafiają do kalendarza, a zaplanowane treningi do TRENINGÓW.", "Rides go to the calendar, and planned workouts to WORKOUTS.",
             "POŁĄCZONE", "CONNECTED",
+            "ZARZĄDZAJ", "MANAGE",
+            "CZEKAM…", "WAITING…",
             "Każda jazda zapisuje się w pliku .FIT. Pobierz go, jeśli chcesz wgrać jazdę gdzie indziej.", "Every ride is saved in a .FIT file. Download it if you want to upload the ride elsewhere.",
             "Brak aktywności. Czas na pierwszy bieg!", "No activities. Time for your first run!",
             "Brak aktywności. Czas na pierwszą jazdę!", "No activities. Time for your first ride!",
@@ -517,6 +520,8 @@ namespace GarvoRia
             "ODEBRANO CI ZŁOTĄ KORONĘ", "YOUR GOLDEN CROWN WAS TAKEN",
             "KTOŚ POBIŁ TWÓJ CZAS", "SOMEONE BEAT YOUR TIME",
             "WSZECH CZASÓW", "ALL TIME",
+            "uzupełnij profil", "complete your profile",
+            "UZUPEŁNIJ PROFIL", "COMPLETE YOUR PROFILE",
 
             // --- komunikaty: wynik fali, nowy przedmiot, nowe FTP
             "MIEJSCE", "PLACE",

@@ -75,13 +75,15 @@ namespace GarvoRia.Tests
         {
             var strony = new System.Text.StringBuilder();
             string kom = null, korony = Path.Combine(Gra.PanelData, "users/101/api/ride/segments/utracone-korony.json"), zloto = File.ReadAllText(korony);
+            string profil = Path.Combine(Gra.PanelData, "users/101/profile.json"), jan = File.ReadAllText(profil);
             File.WriteAllText(korony, zloto.Replace("\"okres\": \"all\", \"miejsce\": 1", "\"okres\": \"month\", \"miejsce\": 2"));   // a silver crown of 30 days lost
+            File.WriteAllText(profil, jan.Replace("\"profileGender\": \"M\"", "\"profileGender\": \"\""));   // no gender: the home's PROFILE tile of an incomplete profile
             try
             {
                 Menu(strony);
-                Assert.True(Gra.Until(() => (kom = Gra.Do("screen")).Contains("YOUR SILVER CROWN WAS TAKEN"), 30), kom);
+                Assert.True(Gra.Until(() => (kom = Gra.Do("screen")).Contains("YOUR SILVER CROWN WAS TAKEN") && kom.Contains("CardProfil/Stan | text | complete your profile · 75\u00A0%"), 30), kom);
             }
-            finally { File.WriteAllText(korony, zloto); }
+            finally { File.WriteAllText(korony, zloto); File.WriteAllText(profil, jan); }
             strony.Append(kom);
             Gra.Do("tap Kafel_CardWydarzenia");   // the events page: the training signed up for (YOUR START, its route as the event names it), the code panel
             Gra.Do("tap TRENING GRUPOWY LIGI");
