@@ -1037,7 +1037,7 @@ namespace GarvoRia
                     // Long device names are cut to 26 characters plus an ellipsis, so the
                     // connecting row fits on one line.
                     string shortName = (name != null && name.Length > 26) ? name.Substring(0, 26) + "…" : name;
-                    Jezyk.Chron(shortName);   // nazwa urządzenia po angielsku zostaje cała
+                    Jezyk.Chron(shortName);   // the device's name stays whole in English, as its own row does
                     AddBtRow("⏳ ŁĄCZĘ Z " + shortName + "…", null);
                     btConnecting = true;
                     btConnectingAt = Time.unscaledTime;
