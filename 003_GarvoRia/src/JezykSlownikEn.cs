@@ -234,6 +234,7 @@ namespace GarvoRia
             "profil pojawi się po pobraniu mapy", "the profile appears once the map is downloaded",
             "trasa", "route",
             "trenażer niepotrzebny", "no trainer needed",
+            "ŚR. {0} W", "AVG {0} W",
             "ŚREDNIO", "AVERAGE",
 
             // --- karta logowania: całe napisy
@@ -669,8 +670,12 @@ namespace GarvoRia
             "ZDOBYŁAŚ SREBRNĄ KORONĘ", "YOU WON A SILVER CROWN",
             "ZDOBYŁEŚ BRĄZOWĄ KORONĘ", "YOU WON A BRONZE CROWN",
             "ZDOBYŁAŚ BRĄZOWĄ KORONĘ", "YOU WON A BRONZE CROWN",
-            "MIEJSCE WŚRÓD MĘŻCZYZN", "PLACE AMONG MEN",
-            "MIEJSCE WŚRÓD KOBIET", "PLACE AMONG WOMEN",
+            "1 MIEJSCE WŚRÓD MĘŻCZYZN", "PLACE 1 AMONG MEN",
+            "2 MIEJSCE WŚRÓD MĘŻCZYZN", "PLACE 2 AMONG MEN",
+            "3 MIEJSCE WŚRÓD MĘŻCZYZN", "PLACE 3 AMONG MEN",
+            "1 MIEJSCE WŚRÓD KOBIET", "PLACE 1 AMONG WOMEN",
+            "2 MIEJSCE WŚRÓD KOBIET", "PLACE 2 AMONG WOMEN",
+            "3 MIEJSCE WŚRÓD KOBIET", "PLACE 3 AMONG WOMEN",
             "OKR.", "LAP",
             "SZYBCIEJ NIŻ DOTĄD", "FASTER THAN BEFORE",
             "PIERWSZY PRZEJAZD · CZAS TRAFI DO TABLICY", "FIRST RIDE · THE TIME GOES ON THE BOARD",
@@ -678,6 +683,7 @@ namespace GarvoRia
             "NAJSZYBCIEJ NA TEJ TRASIE · DOTĄD", "FASTEST ON THIS ROUTE · PREVIOUSLY",
             "NAJSZYBCIEJ NA TEJ TRASIE", "FASTEST ON THIS ROUTE",
             "Z PAUZĄ · POZA RANKINGIEM", "WITH A PAUSE · OUTSIDE THE RANKING",
+            "1 zaw.", "1 rider",
 
             // --- kafle ekranu głównego: stan wydarzeń (EventsMenuCard.BadgeFor), treningi, garaż
             "WYDARZEŃ", "EVENTS",

@@ -464,7 +464,7 @@ namespace GarvoRia
                 float t = Mathf.Max(0f, live.LastT - o.tStart);
                 // Only the part before the first comma of the formatted time is kept.
                 SetCell(3, "CZAS", Odcinki.Fmt(Mathf.RoundToInt(t * 1000f)).Split(',')[0], HudSkin.TextHi,
-                    o.avgW > 1f ? $"ŚR. {Mathf.RoundToInt(o.avgW)} W" : "", HudSkin.Text2);
+                    o.avgW > 1f ? string.Format(Jezyk.T("ŚR. {0} W"), Mathf.RoundToInt(o.avgW)) : "", HudSkin.Text2);
                 backCol = ramp;
             }
             // The bar colour eases toward the target with the same exponential rate, so there is
