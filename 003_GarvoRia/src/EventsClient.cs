@@ -294,6 +294,8 @@ namespace GarvoRia
             int was = Events != null ? Events.Length : 0;
             // A missing events array becomes an empty list, so Events is never null after Apply.
             Events = resp.events ?? new EvEventDto[0];
+            // The events' badges stay whole beside the game's words, from the first tile that shows one (TRENING GRUPOWY).
+            foreach (var e in Events) if (e != null) Jezyk.Chron(e.badge);
             Loaded = true;
             // Only a server reply is stored, and only for a known account, as the raw body so
             // LoadCache can parse it back the same way.

@@ -421,7 +421,7 @@ namespace GarvoRia
             var kt = UnityEngine.Object.FindFirstObjectByType<RouteCatalog>(FindObjectsInactive.Include);
             if (kt == null || kt.entries == null) return;
             for (int i = 0; i < kt.entries.Length; i++)
-                if (kt.entries[i] != null) Jezyk.Chron(kt.entries[i].name);
+                if (kt.entries[i] != null) { Jezyk.Chron(kt.entries[i].name); Jezyk.Chron(kt.entries[i].description); }   // the old panel's description too
         }
 
         float nastepny;

@@ -396,7 +396,7 @@ namespace GarvoRia
             {
                 MenuNowe.Napis(O, "OdcP", "ODCINKI TEJ TRASY", 22f, y0, 180f, 30f, 11.5f, MenuNowe.Podpis, MenuNowe.Tytul, TextAlignmentOptions.Left).characterSpacing = 3f;
                 List<(string, Action, bool)> ls = new List<(string, Action, bool)>();
-                foreach (SegDto s in segs) ls.Add((SegName(s) + " · " + Jezyk.T(TypOdcinka(s)) + " · " + Jezyk.Liczba(KmOdcinka(s), "0.0") + " km", null, false));
+                foreach (SegDto s in segs) ls.Add((SegName(s) + " · " + Jezyk.T(TypOdcinka(s) + " · " + Jezyk.Liczba(KmOdcinka(s), "0.0") + " km"), null, false));
                 // Badges start at x 206 to clear the 180-wide heading to their left.
                 y0 = Plakietki(O, 206f, y0, OW - 228f, ls) + 10f;
             }

@@ -280,7 +280,7 @@ namespace GarvoRia
             if (wide && segs.Count > 0)
             {
                 float legendY = y + (lf + bf * 0.8f) * 1.5f + 4f;
-                Legenda(body, x0, legendY, SegClimb, "podjazd");
+                Legenda(body, x0, legendY, SegClimb, Jezyk.T("PODJAZD").ToLowerInvariant());   // no bare "podjazd" pair, which would turn names
                 Legenda(body, x0 + 112f, legendY, SegSprint, "sprint");
             }
             // This runs once after building so the markers and texts show the current start

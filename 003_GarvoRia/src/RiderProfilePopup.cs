@@ -201,6 +201,7 @@ namespace GarvoRia
             if (plec != "") meta.Add(plec);
             if (!string.IsNullOrEmpty(p.city)) meta.Add(p.city.ToUpperInvariant());
             if (!string.IsNullOrEmpty(p.klub)) meta.Add(p.klub.ToUpperInvariant());
+            Jezyk.Chron(p.klub);   // the club's name stays whole beside the game's words (KS ROWER)
             if (metaText != null) metaText.text = string.Join("   ·   ", meta);
 
             string rank = $"<color=#CAF603>{p.punkty:n0}</color> PKT";

@@ -46,6 +46,8 @@ namespace GarvoRia
                 else Debug.Log("[odcinki] /ride/segments?route=" + rid + " → " + status);
                 // Failures are not cached, so the next call tries the server again.
                 if (resp != null && resp.segments != null) cache[rid] = new KeyValuePair<float, SegRouteResp>(Time.unscaledTime, resp);
+                // The segments' names stay whole beside the game's words (the climb card's PODJAZD POD PARK, a board's Odcinek korony).
+                if (resp != null && resp.segments != null) foreach (var s in resp.segments) if (s != null) Jezyk.Chron(s.name);
                 cb?.Invoke(resp);
             });
         }

@@ -119,7 +119,17 @@ namespace GarvoRia.Tests
                 Assert.True(Gra.Until(() => Gra.Do("tap Opcja_" + o) != null && Gra.Shows("Okno/Tytul | text | " + t + "\n", 1), 10), Gra.Do("screen"));
                 strony.Append(Gra.Do("screen"));
             }
-            Gra.Do("tap Okno/Zamknij"); Gra.Do("tap ZakRower");
+            var plik = Path.Combine(Gra.PanelData, "api/ride/segments@route=petla_parkowa.json"); var dane = File.ReadAllText(plik);
+            File.WriteAllText(plik, dane.Replace("Podjazd pod park", "Odcinek korony"));   // a segment named with the game's words: its row and board keep it whole
+            try
+            {
+                Gra.Do("tap Okno/Zamknij"); Gra.Do("tap Profil/Link"); Gra.Do("tap Odcinki/Rankingi");
+                Assert.True(Gra.Until(() => Gra.Do("tap Odcinek_pp-podjazd/Bg") != null && Gra.Shows("Card/Title | text | Odcinek korony\n", 1), 10)
+                    && Gra.Do("screen").Contains("Odcinek_pp-podjazd/Nazwa | text | Odcinek korony\n"), Gra.Do("screen"));
+                strony.Append(Gra.Do("screen").Replace("Odcinek korony", "·"));
+            }
+            finally { File.WriteAllText(plik, dane); }
+            Gra.Do("tap BtnClose"); Gra.Do("tap OdcinkiCanvas/Karta/Zamknij"); Gra.Do("tap ZakRower");
             Assert.True(Gra.Until(() => Gra.Do("tap BlokPrawy/Jedz") != null && Gra.Shows("hnHud", 3), 12), Gra.Do("screen"));
             Gra.Do("key P");
             Assert.True(Gra.Shows("PauzaNowa"), Gra.Do("screen"));
@@ -135,7 +145,7 @@ namespace GarvoRia.Tests
         }
 
         // Every text line of the screens seen keeps no Polish letter and no word of the dictionary's Polish side, outside the
-        // League's and the routes' names and towns (an event's badge is the League's data, turned by the game's phrases as it is).
+        // League's and the routes' names and towns (an event's badge is the League's data, a name that stays whole).
         static void BezPolskiego(string strony)
         {
             static IEnumerable<string> Slowa(string s) => Regex.Matches(s, @"\p{L}{3,}").Select(m => m.Value.ToUpperInvariant());
@@ -143,8 +153,7 @@ namespace GarvoRia.Tests
             var polskie = JezykSlownikEn.Pary.Where((_, i) => i % 2 == 0).SelectMany(Slowa).Except(angielskie).ToHashSet();
             var nazwy = Directory.GetFiles(Gra.Repo("stubs/Panel/data"), "*.json", SearchOption.AllDirectories)
                 .Concat(Directory.GetFiles(Gra.Repo("003_GarvoRia/Resources/Routes")))
-                .SelectMany(f => Regex.Matches(File.ReadAllText(f), "\"(name|hudName|odcinek|displayName|label|city|desc|badge)\": *\"(?<v>[^\"]+)\"|(?<=\"rules\": *\\[[^\\]]*)\"(?<v>[^\"]+)\"")
-                    .SelectMany(m => m.Groups[1].Value == "badge" ? new[] { m.Groups["v"].Value, Jezyk.Tlumacz(m.Groups["v"].Value, false) } : new[] { m.Groups["v"].Value }))   // an event's badge as the game shows it
+                .SelectMany(f => Regex.Matches(File.ReadAllText(f), "\"(name|hudName|odcinek|displayName|label|city|desc|badge)\": *\"(?<v>[^\"]+)\"|(?<=\"rules\": *\\[[^\\]]*)\"(?<v>[^\"]+)\"").Select(m => m.Groups["v"].Value))
                 .SelectMany(n => new[] { n, n.ToUpperInvariant(), n.ToLowerInvariant() }).Distinct().OrderByDescending(n => n.Length).ToList();
             var slowaNazw = nazwy.SelectMany(Slowa).Except(angielskie).ToHashSet();
             foreach (var l in strony.Split('\n').Where(l => l.Contains(" | text | ") && !l.Contains("/FlagaPL/")   // POLSKI
