@@ -65,11 +65,12 @@ namespace GarvoRia.Tests
             Assert.True(Gra.Shows("WYJDŹ Z GRY", 2));
         }
 
-        // Issue 22, 28, 32: in English, the sign-in card, the discipline prompt, the sensors page, the home's first screen, a notice
-        // (a lost silver crown), the events page and its code panel, the workouts' library and builder, the garage, the profile's
-        // tabs, the ride options' windows and the ride's report keep no Polish letter and no word of the dictionary's Polish side
-        // (none of "SIGN IN SIĘ", "NIE CONNECTED", "DYSCYPLINA: CYCLING", "MINE DANE") outside the League's and the routes' names,
-        // which stay whole (no "Loop nad jeziorem", "CLIMB W PARKU", "Loop Parkowa").
+        // Issue 22, 28, 32, 35: in English, the sign-in card, the discipline prompt, the sensors page, the home's first screen (the
+        // PROFILE tile of an incomplete profile), a notice (a lost silver crown), the events page and its code panel, the workouts'
+        // library and builder, the garage, the profile's tabs, the ride options' windows, a segment board and the ride's report keep
+        // no Polish letter and no word of the dictionary's Polish side (none of "SIGN IN SIĘ", "NIE CONNECTED", "DYSCYPLINA: CYCLING",
+        // "MINE DANE") outside the League's and the routes' names, which stay whole (no "Loop nad jeziorem", "CLIMB W PARKU",
+        // "Loop Parkowa", "Segment korony").
         [Fact]
         public void L3_EnglishPagesShowWholeTextsNeverHalf()
         {
