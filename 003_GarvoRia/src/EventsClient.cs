@@ -294,8 +294,9 @@ namespace GarvoRia
             int was = Events != null ? Events.Length : 0;
             // A missing events array becomes an empty list, so Events is never null after Apply.
             Events = resp.events ?? new EvEventDto[0];
-            // The events' badges stay whole beside the game's words, from the first tile that shows one (TRENING GRUPOWY).
-            foreach (var e in Events) if (e != null) Jezyk.Chron(e.badge);
+            // The events' badges and route names stay whole beside the game's words, from the first tile that shows one
+            // (TRENING GRUPOWY; the events page's TRASA row: "Pętla Parkowa").
+            foreach (var e in Events) if (e != null) { Jezyk.Chron(e.badge); Jezyk.Chron(e.route_name); }
             Loaded = true;
             // Only a server reply is stored, and only for a known account, as the raw body so
             // LoadCache can parse it back the same way.

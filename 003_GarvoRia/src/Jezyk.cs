@@ -418,8 +418,6 @@ namespace GarvoRia
             foreach (SlotPrzedmiotu s in Enum.GetValues(typeof(SlotPrzedmiotu)))
                 foreach (bool bieg in new[] { false, true })
                     foreach (var w in PrzedmiotyZdalne.Lista(s, bieg)) Jezyk.Chron(w.nazwa);
-            // The events' route names as the events' data gives them (the events page's TRASA row: "Pętla Parkowa").
-            if (EventsClient.Instance != null) foreach (var ev in EventsClient.Instance.Events) if (ev != null) Jezyk.Chron(ev.route_name);
             // The HUD's and the report's route names (hudName) are kept beside the list's.
             var rm = UnityEngine.Object.FindFirstObjectByType<RouteManager>(FindObjectsInactive.Include);
             if (rm != null && rm.routeNames != null) foreach (var n in rm.routeNames) Jezyk.Chron(n);
