@@ -226,6 +226,7 @@ namespace GarvoRia
             if (st.connected)
             {
                 string who = string.IsNullOrEmpty(st.athlete) ? "Twoje konto" : st.athlete;
+                Jezyk.Chron(st.athlete);   // the athlete's name stays whole in English beside "Połączono:"
                 bool run = DyscyplinaGry.Bieganie;
                 string sync = st.auto_rides && st.auto_workouts
                     ? (run ? "Biegi" : "Jazdy") + " wysyłamy same, treningi z najbliższych 7 dni są w TRENINGACH."

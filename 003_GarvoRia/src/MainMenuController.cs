@@ -521,6 +521,7 @@ namespace GarvoRia
         {
             wpLogged = m.logged;
             wpName = m.displayName ?? "";
+            Jezyk.Chron(wpName);   // the account's name stays whole in English beside the profile's account line
             // zapamiętane userId konta: zmiana konta czyści dane poprzedniego
             if (m.logged && m.userId > 0)
             {

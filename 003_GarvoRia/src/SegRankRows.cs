@@ -36,7 +36,7 @@ namespace GarvoRia
                     16f, HudSkin.Lime, UiRuntimeFonts.Bold, x, yy, w - 10f, 24f);
                 var me = seg.me;
                 string moj = me != null && me.time_ms > 0
-                    ? Jezyk.T("TY") + " " + Czas(me.time, me.time_ms) + (me.rank > 0 ? " · " + me.rank + ". miejsce" : "") + (me.kmh > 0f ? " · " + Km(me.kmh) : "")
+                    ? Jezyk.T("TY") + " " + Czas(me.time, me.time_ms) + (me.rank > 0 ? " · " + string.Format(Jezyk.T("{0}. miejsce"), me.rank) : "") + (me.kmh > 0f ? " · " + Km(me.kmh) : "")
                       + (me.w > 0 ? " · " + me.w + " W" : "") + (me.wkg > 0f ? " · " + me.wkg.ToString("0.0").Replace('.', ',') + " W/kg" : "")
                     : r.logged ? "TY — jeszcze bez przejazdu" : "TY — zaloguj się";
                 Tekst(rt, "Moj", moj, 16f, HudSkin.TextHi, UiRuntimeFonts.Body, x + w, yy, w - 10f, 24f);
