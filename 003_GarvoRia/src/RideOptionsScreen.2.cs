@@ -426,7 +426,8 @@ namespace GarvoRia
             // Level is clamped first so the name lookup stays in range; level 0 carries no
             // percent.
             if (L == 0) return Gears.GEAR_STEP_NAMES[0];
-            return Gears.GEAR_STEP_NAMES[L] + " " + KrokPct(L) + " %";
+            // The name through Jezyk.T, as a whole word: "MAŁY" has no phrase pair, which would turn other texts.
+            return Jezyk.T(Gears.GEAR_STEP_NAMES[L]) + " " + KrokPct(L) + " %";
         }
 
         string KrokPct(int level)
