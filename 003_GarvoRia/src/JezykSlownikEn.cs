@@ -1419,6 +1419,21 @@ namespace GarvoRia
             "PIERWSZY PRZEJAZD TEJ TRASY", "FIRST RIDE OF THIS ROUTE",
             "PIERWSZY BIEG NA TEJ TRASIE", "FIRST RUN ON THIS ROUTE",
 
+            // --- stary HUD: tablica odcinka, meta fali: całe napisy i części napisów z liczbą albo nazwą
+            "MIEJSCE NA ŻYWO", "LIVE PLACE",
+            "MIEJSCE NA MECIE", "PLACE AT THE FINISH",
+            "TABLICA\nNIEDOSTĘPNA", "BOARD\nUNAVAILABLE",
+            "WCZYTUJĘ\nTABLICĘ…", "LOADING\nTHE BOARD…",
+            "POZA\nRANKINGIEM", "OUTSIDE\nTHE RANKING",
+            "PROWADZISZ", "IN THE LEAD",
+            "PRZED 2.", "AHEAD OF PLACE 2",
+            "PIERWSZY CZAS\nNA ODCINKU", "FIRST TIME\nON THIS SEGMENT",
+            "DO {0}. MIEJSCA", "TO PLACE {0}",
+            "DO METY", "TO THE FINISH",
+            "NOWA\nKORONA", "NEW\nCROWN",
+            "NOWY REKORD OSOB.", "NEW PERSONAL BEST",
+            "DO\nTWOJEGO REKORDU", "TO\nYOUR RECORD",
+
             // --- skróty, po angielsku te same: biorą swoje miejsce w napisie z liczbą
             "min", "min",
             "bpm", "bpm",

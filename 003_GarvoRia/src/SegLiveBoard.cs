@@ -486,7 +486,8 @@ namespace GarvoRia
             }
             else
             {
-                posSub.text = "DO " + (pos - 1) + ". MIEJSCA\n" + SegPace.Delta((myMs - ahead) / 1000f);
+                // The place's number goes where the language puts it (TO PLACE 2).
+                posSub.text = string.Format(Jezyk.T("DO {0}. MIEJSCA"), pos - 1) + "\n" + SegPace.Delta((myMs - ahead) / 1000f);
                 posSub.color = pc;
             }
 
