@@ -1545,6 +1545,8 @@ namespace GarvoRia
             "DO METY", "TO THE FINISH",
             "NOWA\nKORONA", "NEW\nCROWN",
             "NOWY REKORD OSOB.", "NEW PERSONAL BEST",
+            "PROGNOZA", "FORECAST",
+            "jazda|ETAP", "STAGE",
             "DO\nTWOJEGO REKORDU", "TO\nYOUR RECORD",
 
             // --- skróty, po angielsku te same: biorą swoje miejsce w napisie z liczbą
