@@ -776,6 +776,8 @@ namespace GarvoRia
             "Automatyczna wysyłka biegów jest wyłączona.", "Automatic upload of runs is off.",
             "Nie udało się otworzyć strony intervals.icu. Spróbuj jeszcze raz.", "Could not open the intervals.icu page. Try again.",
             "1 STARTÓW", "1 START",
+            "{0}. W RANKINGU", "PLACE {0} IN THE RANKING",
+            "{0}. W {1}", "PLACE {0} IN {1}",
             "{0}. miejsce", "place {0}",
 
             // --- opcje jazdy: całe napisy i części napisów z liczbą albo nazwą
@@ -821,6 +823,8 @@ namespace GarvoRia
             "Prędkości w grze to nie zmienia: pod górę i tak zwolnisz, bo liczą się Twoje waty i waga.", "It does not change in-game speed: you still slow down uphill, because your watts and weight count.",
             "CdA to opór powietrza sylwetki z rowerem. Wyższy i cięższy zawodnik stawia większy opór.", "CdA is the air resistance of the rider with the bike. A taller and heavier rider meets more resistance.",
             "Na etapach Ligi CdA ustawia się samo z Twojego wzrostu i wagi. Wzrost podajesz raz w profilu na profil-zawodnika.example.", "In League stages CdA sets itself from your height and weight. You give your height once in your profile at profil-zawodnika.example.",
+            "Z tym CdA jedziesz każdą jazdę i wyścigi Ligi. Wzrost podajesz raz, potem jest zamrożony.", "You ride every ride and the League's races with this CdA. You give your height once; after that it is frozen.",
+            "Twoje CdA, policzone z Twojego wzrostu i wagi. Tu się go nie zmienia.", "Your CdA, worked out from your height and weight. It is not changed here.",
             "Takie CdA ma każdy zawodnik. Tu się go nie zmienia.", "Every rider has this CdA. It is not changed here.",
             "BEZ BOTÓW", "NO BOTS",
             "BEZ TRENINGU", "NO WORKOUT",

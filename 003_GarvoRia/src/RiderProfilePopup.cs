@@ -207,8 +207,8 @@ namespace GarvoRia
             string rank = $"<color=#CAF603>{p.punkty:n0}</color> PKT";
             if (p.stats != null)
             {
-                if (p.stats.pozycja > 0) rank += $"   ·   {p.stats.pozycja}. W RANKINGU";
-                if (p.stats.pozycja_cat > 0 && !string.IsNullOrEmpty(p.stats.cat_short)) rank += $"   ·   {p.stats.pozycja_cat}. W {p.stats.cat_short}";
+                if (p.stats.pozycja > 0) rank += "   ·   " + string.Format(Jezyk.T("{0}. W RANKINGU"), p.stats.pozycja);   // the place goes where the language puts it (PLACE 1 IN THE RANKING)
+                if (p.stats.pozycja_cat > 0 && !string.IsNullOrEmpty(p.stats.cat_short)) rank += "   ·   " + string.Format(Jezyk.T("{0}. W {1}"), p.stats.pozycja_cat, p.stats.cat_short);
                 rank += $"   ·   {p.stats.starty} STARTÓW";
             }
             // The n0 format groups thousands with commas, e.g. 12345 gives "12,345"; these become
