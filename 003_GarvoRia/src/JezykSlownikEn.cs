@@ -1291,6 +1291,8 @@ namespace GarvoRia
             "ERG TRZYMA", "ERG HOLDS",
             "+ KOLEJNA TRASA\nZ LISTY", "+ NEXT ROUTE\nFROM THE LIST",
             "+ kolejna trasa z listy", "+ next route from the list",
+            "TRASY  ", "ROUTES  ",
+            "RAZEM ", "TOTAL ",
             "cale|BLOK", "BLOCK",
             "BLOKÓW", "BLOCKS",
 
