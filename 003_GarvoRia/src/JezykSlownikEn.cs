@@ -1672,6 +1672,13 @@ namespace GarvoRia
             "NOWY REKORD OSOB.", "NEW PERSONAL BEST",
             "PROGNOZA", "FORECAST",
             "jazda|ETAP", "STAGE",
+            "jazda|PIERWSZY", "FIRST",
+            "PROGNOZA · ODC.", "FORECAST · SEG.",
+            "NIE UDAŁO SIĘ WYSTARTOWAĆ", "COULD NOT START",
+            "Aplikacja GarvoRia nie ruszyła jazdy:", "The GarvoRia app did not start the ride:",
+            ". Popraw to i wejdź do wyścigu ponownie.", ". Fix it and join the race again.",
+            "Aplikacja GarvoRia nie ruszyła jazdy (trenażer rozłączony?). Sprawdź CZUJNIKI i wejdź do wyścigu ponownie — do", "The GarvoRia app did not start the ride (trainer disconnected?). Check SENSORS and join the race again — up to",
+            "min po strzale można jeszcze wejść.", "min after the gun you can still join.",
             "DO\nTWOJEGO REKORDU", "TO\nYOUR RECORD",
 
             // --- skróty, po angielsku te same: biorą swoje miejsce w napisie z liczbą
