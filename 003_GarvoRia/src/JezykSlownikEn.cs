@@ -1000,6 +1000,8 @@ namespace GarvoRia
             "Cel widzisz na ekranie, moc trzymasz przerzutkami, a trenażer oddaje nachylenie trasy.", "You see the target on the screen, you hold the power with your gears, and the trainer renders the route's grade.",
             "Trenażer sam trzyma moc z każdego odcinka treningu.", "The trainer holds the power of each workout step by itself.",
             "ERG przełączysz też w trakcie jazdy.", "You can switch ERG during the ride too.",
+            "Kliknij kafel, żeby zmienić opcję.", "Click a tile to change the option.",
+            "Dotknij kafel, żeby zmienić opcję.", "Tap a tile to change the option.",
 
             // --- HUD, pauza i raport: całe napisy i części napisów z liczbą albo nazwą
             "REGENERACJA", "RECOVERY",
@@ -1673,6 +1675,8 @@ namespace GarvoRia
             "PROGNOZA", "FORECAST",
             "jazda|ETAP", "STAGE",
             "jazda|PIERWSZY", "FIRST",
+            "jazda|LIDER", "LEADER",
+            "DO RYWALA", "TO THE RIVAL",
             "PROGNOZA · ODC.", "FORECAST · SEG.",
             "NIE UDAŁO SIĘ WYSTARTOWAĆ", "COULD NOT START",
             "Aplikacja GarvoRia nie ruszyła jazdy:", "The GarvoRia app did not start the ride:",
