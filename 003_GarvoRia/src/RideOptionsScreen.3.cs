@@ -220,7 +220,7 @@ List<Var> Variants(out string extra, out string note, out bool note_warn, out bo
             var dkB = new[] { (1, "MAŁY", 1), (2, "ŚREDNI", 2), (3, "DUŻY", 3), (0, "STAŁY", 0) };
             foreach (var d in dkB) o.Add(new Var { key = d.Item1.ToString(), title = d.Item2,
                 // The whole sentence goes through Jezyk.T: "Ok." before the number can't be a phrase pair.
-                sub = d.Item1 == 0 ? "Bieg dokłada 0,9 % nachylenia, jak do 1.1.4" : string.Format(Jezyk.T(d.Item1 == 1 ? "Ok. {0} % oporu na bieg, najdrobniej" : d.Item1 == 3 ? "Ok. {0} % oporu na bieg, mniej klikania" : "Ok. {0} % oporu na bieg, jak w kasecie"), KrokPct(d.Item3)),
+                sub = d.Item1 == 0 ? "Bieg dokłada 0,9 % nachylenia, jak do 1.1.4" : string.Format(Jezyk.T("Ok. {0} % oporu na bieg, " + (d.Item1 == 1 ? "najdrobniej" : d.Item1 == 3 ? "mniej klikania" : "jak w kasecie")), KrokPct(d.Item3)),
                 on = st.GearStep == d.Item1, en = !Cps, pick = () => { st.GearStep = d.Item1; Refresh(); } });
             if (Cps) { note = "Twój miernik mocy nie zmienia oporu, więc ta opcja nic nie zmieni."; note_warn = true; }
             break; }
