@@ -1674,6 +1674,12 @@ namespace GarvoRia
             "min po strzale można jeszcze wejść.", "min after the gun you can still join.",
             "DO\nTWOJEGO REKORDU", "TO\nYOUR RECORD",
 
+            // --- stary raport: status pełnej trasy, statystyki, zapis FIT, wysyłka; stary HUD: karta startu odcinka
+
+            // --- stary HUD (HudV3Controller): napis i podpowiedź pauzy, dymki rozmiaru HUD i przerwy
+
+            // --- stary HUD (HudV3Controller): opis karty pauzy, wynik jazdy
+
             // --- skróty, po angielsku te same: biorą swoje miejsce w napisie z liczbą
             "min", "min",
             "bpm", "bpm",
