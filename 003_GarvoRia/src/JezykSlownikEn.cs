@@ -1677,6 +1677,24 @@ namespace GarvoRia
             // --- stary raport: status pełnej trasy, statystyki, zapis FIT, wysyłka; stary HUD: karta startu odcinka
 
             // --- stary HUD (HudV3Controller): napis i podpowiedź pauzy, dymki rozmiaru HUD i przerwy
+            "NACIŚNIJ START NA ZEGARKU", "PRESS START ON THE WATCH",
+            "BLUETOOTH NIE ODPOWIADA", "BLUETOOTH IS NOT RESPONDING",
+            "BRAK SYGNAŁU BIEŻNI", "NO TREADMILL SIGNAL",
+            "BRAK SYGNAŁU TRENAŻERA", "NO TRAINER SIGNAL",
+            "PAUZA — RUSZ, BY WZNOWIĆ", "PAUSE — MOVE TO RESUME",
+            "PAUZA — KRĘĆ, BY WZNOWIĆ", "PAUSE — PEDAL TO RESUME",
+            "Okno czujników straciło Bluetooth i w trakcie biegu nie połączy czujników ponownie.\nZakończ bieg i zapisz w raporcie. Okno czujników uruchomi się wtedy samo i połączy czujniki, a trasę wznowisz przez KONTYNUUJ.", "The sensor window lost Bluetooth and will not reconnect the sensors during the run.\nEnd the run and save it in the report. The sensor window will then restart by itself and connect the sensors, and you resume the route with CONTINUE.",
+            "Okno czujników straciło Bluetooth i w trakcie jazdy nie połączy czujników ponownie.\nZakończ jazdę i zapisz w raporcie. Okno czujników uruchomi się wtedy samo i połączy czujniki, a trasę wznowisz przez KONTYNUUJ.", "The sensor window lost Bluetooth and will not reconnect the sensors during the ride.\nEnd the ride and save it in the report. The sensor window will then restart by itself and connect the sensors, and you resume the route with CONTINUE.",
+            "Bieżnia albo czujnik biegowy przestały nadawać. Sprawdź, czy bieżnia jest włączona (zegarek: tryb Virtual Run),\ni połącz ponownie — przyciskiem poniżej albo z menu pauzy: MENU → CZUJNIKI.", "The treadmill or the running sensor stopped sending. Check that the treadmill is on (watch: Virtual Run mode),\nand reconnect — with the button below or from the pause menu: MENU → SENSORS.",
+            "Trenażer się rozłączył albo przestał nadawać. Sprawdź, czy jest włączony,\ni połącz go ponownie — przyciskiem poniżej albo z menu pauzy: MENU → CZUJNIKI.", "The trainer disconnected or stopped sending. Check that it is on,\nand reconnect it — with the button below or from the pause menu: MENU → SENSORS.",
+            "Zegarek jest połączony, ale wysyła tempo 0.\nJeśli stoper na zegarku nie ruszył, naciśnij na nim START i biegnij.", "The watch is connected but sends pace 0.\nIf the watch's stopwatch has not started, press START on it and run.",
+            "WIĘKSZY HUD", "LARGER HUD",
+            "NAJWIĘKSZY HUD", "LARGEST HUD",
+            "HUD DOMYŚLNY", "DEFAULT HUD",
+            "HUD WYŁĄCZONY · DOTKNIJ EKRANU, ŻEBY POKAZAĆ PRZYCISKI", "HUD OFF · TAP THE SCREEN TO SHOW THE BUTTONS",
+            "HUD WYŁĄCZONY · RUSZ MYSZĄ, ŻEBY POKAZAĆ PRZYCISKI", "HUD OFF · MOVE THE MOUSE TO SHOW THE BUTTONS",
+            "PRZERWA? PAUZA W LEWYM DOLNYM ROGU", "NEED A BREAK? PAUSE IN THE BOTTOM LEFT CORNER",
+            "PRZERWA? PAUZA NA DOLE ALBO KLAWISZ P", "NEED A BREAK? PAUSE AT THE BOTTOM OR THE P KEY",
 
             // --- stary HUD (HudV3Controller): opis karty pauzy, wynik jazdy
 
