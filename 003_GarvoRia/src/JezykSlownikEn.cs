@@ -1679,6 +1679,16 @@ namespace GarvoRia
             // --- stary HUD (HudV3Controller): napis i podpowiedź pauzy, dymki rozmiaru HUD i przerwy
 
             // --- stary HUD (HudV3Controller): opis karty pauzy, wynik jazdy
+            "<b>JAZDA STOI · ERG CZEKA</b>\nWróć do jazdy i kręć, żeby ruszyć.", "<b>RIDE PAUSED · ERG ON HOLD</b>\nGo back to the ride and pedal to get going.",
+            "<b>JAZDA STOI · TRENAŻER NA PŁASKO</b>\nWróć do jazdy i kręć, żeby ruszyć.", "<b>RIDE PAUSED · TRAINER SET TO FLAT</b>\nGo back to the ride and pedal to get going.",
+            "<b>BIEG STOI · ZEGAR ZATRZYMANY</b>\nWróć do biegu i ruszaj, żeby biec dalej.", "<b>RUN PAUSED · CLOCK STOPPED</b>\nGo back to the run and get moving to keep running.",
+            "META!", "FINISH!",
+            "JAZDA PRZERWANA", "RIDE STOPPED",
+            "BIEG PRZERWANY", "RUN STOPPED",
+            "Czas:", "Time:",
+            "Śr. moc:", "Avg power:",
+            "Śr. tempo:", "Avg pace:",
+            "Śr. tętno:", "Avg heart rate:",
 
             // --- skróty, po angielsku te same: biorą swoje miejsce w napisie z liczbą
             "min", "min",
