@@ -625,19 +625,20 @@ namespace GarvoRia
                 EventUi.Stretch(g, 0f, 0f, 0f, 0f);
                 return g.gameObject;
             }
+            // Przyciski i opinia w prawej kolumnie (x od 560): lewą stronę pod napisem wysyłki zajmuje karta odcinków (SegmentResultCard.Anchor).
             saveBtn = Grupa("SaveGroup");
-            B(saveBtn.transform, "Save", "ZAPISZ W LIDZE", EventUi.BtnStyle.Primary, UiSaveToBramevel, 40f, 470f, 250f, out _);
-            B(saveBtn.transform, "SaveFit", "ZAPISZ + EKSPORTUJ FIT", EventUi.BtnStyle.Blue, UiSaveAndExport, 306f, 470f, 290f, out _);
-            B(saveBtn.transform, "Discard", "NIE ZAPISUJ", EventUi.BtnStyle.Ghost, UiDiscard, 612f, 470f, 200f, out _);
+            B(saveBtn.transform, "Save", "ZAPISZ W LIDZE", EventUi.BtnStyle.Primary, UiSaveToBramevel, 560f, 470f, 250f, out _);
+            B(saveBtn.transform, "SaveFit", "ZAPISZ + EKSPORTUJ FIT", EventUi.BtnStyle.Blue, UiSaveAndExport, 828f, 470f, 252f, out _);
+            B(saveBtn.transform, "Discard", "NIE ZAPISUJ", EventUi.BtnStyle.Ghost, UiDiscard, 560f, 536f, 250f, out _);
             continueBtn = Grupa("ContinueGroup");
-            B(continueBtn.transform, "Continue", "JEDŹ DALEJ", EventUi.BtnStyle.Primary, UiContinue, 40f, 470f, 250f, out _);
-            B(continueBtn.transform, "End", "ZAKOŃCZ JAZDĘ", EventUi.BtnStyle.Ghost, UiEndRide, 306f, 470f, 250f, out _);
-            closeBtn = B(c, "Close", "MENU GŁÓWNE", EventUi.BtnStyle.Primary, UiClose, 40f, 470f, 250f, out _);
-            exportBtn = B(c, "Export", "EKSPORTUJ TRENING (.FIT)", EventUi.BtnStyle.Secondary, UiExportFit, 828f, 470f, 252f, out var et);
+            B(continueBtn.transform, "Continue", "JEDŹ DALEJ", EventUi.BtnStyle.Primary, UiContinue, 560f, 470f, 250f, out _);
+            B(continueBtn.transform, "End", "ZAKOŃCZ JAZDĘ", EventUi.BtnStyle.Ghost, UiEndRide, 828f, 470f, 252f, out _);
+            closeBtn = B(c, "Close", "MENU GŁÓWNE", EventUi.BtnStyle.Primary, UiClose, 560f, 470f, 250f, out _);
+            exportBtn = B(c, "Export", "EKSPORTUJ TRENING (.FIT)", EventUi.BtnStyle.Secondary, UiExportFit, 828f, 536f, 252f, out var et);
             exportBtnText = et;
-            B(c, "Grafika", "WYGENERUJ GRAFIKĘ", EventUi.BtnStyle.Secondary, UiGrafika, 828f, 540f, 252f, out _);
+            B(c, "Grafika", "WYGENERUJ GRAFIKĘ", EventUi.BtnStyle.Secondary, UiGrafika, 828f, 602f, 252f, out _);
             var pole = EventUi.Card(c, "Feedback", HudSkin.Navy3, -1f, true);
-            EventUi.TopLeft(pole.rectTransform, 40f, 620f, 760f, 56f);
+            EventUi.TopLeft(pole.rectTransform, 560f, 668f, 344f, 56f);
             var obszar = EventUi.Rect("Text Area", pole.rectTransform);
             EventUi.Stretch(obszar, 14f, 8f, 14f, 8f);
             var tx = EventUi.Text(obszar, "Text", "", 16f, HudSkin.TextHi, UiRuntimeFonts.Body, TextAlignmentOptions.TopLeft, true);
@@ -651,8 +652,8 @@ namespace GarvoRia
             feedbackInput.placeholder = ph;
             feedbackInput.lineType = TMP_InputField.LineType.MultiLineNewline;
             feedbackInput.characterLimit = OpiniaMaks;
-            feedbackSendBtn = B(c, "Send", "WYŚLIJ", EventUi.BtnStyle.Blue, UiSendFeedback, 816f, 620f, 160f, out _);
-            feedbackHint = T("Hint", 40f, 686f, 1040f, 40f, 14f, HudSkin.Muted, true);
+            feedbackSendBtn = B(c, "Send", "WYŚLIJ", EventUi.BtnStyle.Blue, UiSendFeedback, 920f, 668f, 160f, out _);
+            feedbackHint = T("Hint", 560f, 734f, 520f, 40f, 14f, HudSkin.Muted, true);
         }
     }
 }
