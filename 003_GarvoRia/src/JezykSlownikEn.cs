@@ -1675,6 +1675,14 @@ namespace GarvoRia
             "DO\nTWOJEGO REKORDU", "TO\nYOUR RECORD",
 
             // --- stary raport: status pełnej trasy, statystyki, zapis FIT, wysyłka; stary HUD: karta startu odcinka
+            "jazda|CZĘŚCI", "PARTS",
+            "W · MAKS", "W · MAX",
+            "BŁĄD ZAPISU FIT", "FIT SAVE ERROR",
+            "Wysyłka nieudana:", "Upload failed:",
+            "bpm · kadencja", "bpm · cadence",
+            "jazda|· TWÓJ", "· YOURS",
+            "NA CZAS? KLIKNIJ START, ZANIM RUSZYSZ ·", "TIMED? CLICK START BEFORE YOU GO ·",
+            "JEDZIESZ JUŻ ODCINEK · START JESZCZE", "YOU'RE ON THE SEGMENT · START WITHIN",
 
             // --- stary HUD (HudV3Controller): napis i podpowiedź pauzy, dymki rozmiaru HUD i przerwy
 

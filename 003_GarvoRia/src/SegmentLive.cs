@@ -361,7 +361,7 @@ public class SegmentLive : MonoBehaviour
     {
         if (s == null) return "";
         string kom = s.kom != null && s.kom.time_ms > 0
-            ? "KORONA " + Odcinki.Fmt(s.kom.time_ms) + (s.kom.me ? " · TY" : string.IsNullOrEmpty(s.kom.name) ? "" : " · " + Odcinki.ShortName(s.kom.name))
+            ? "KORONA " + Odcinki.Fmt(s.kom.time_ms) + (s.kom.me ? " · " + Jezyk.T("TY") : string.IsNullOrEmpty(s.kom.name) ? "" : " · " + Odcinki.ShortName(s.kom.name))
             : "BEZ KORONY · PIERWSZY CZAS BĘDZIE KORONĄ";
         if (s.me != null && s.me.time_ms > 0 && (s.kom == null || !s.kom.me)) kom += " · TWÓJ " + Odcinki.Fmt(s.me.time_ms);
         return kom;
