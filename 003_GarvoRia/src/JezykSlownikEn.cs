@@ -1683,6 +1683,9 @@ namespace GarvoRia
             "jazda|· TWÓJ", "· YOURS",
             "NA CZAS? KLIKNIJ START, ZANIM RUSZYSZ ·", "TIMED? CLICK START BEFORE YOU GO ·",
             "JEDZIESZ JUŻ ODCINEK · START JESZCZE", "YOU'RE ON THE SEGMENT · START WITHIN",
+            "OKRĄŻENIE ·", "LAP ·",
+            "cale|OKRĄŻENIE", "LAP",
+            "ENTER · SPACJA", "ENTER · SPACE",
 
             // --- stary HUD (HudV3Controller): napis i podpowiedź pauzy, dymki rozmiaru HUD i przerwy
             "NACIŚNIJ START NA ZEGARKU", "PRESS START ON THE WATCH",
