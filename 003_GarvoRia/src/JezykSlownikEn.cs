@@ -1717,6 +1717,12 @@ namespace GarvoRia
             "Śr. tempo:", "Avg pace:",
             "Śr. tętno:", "Avg heart rate:",
 
+            // --- stary ekran wydarzeń: stan zapisu, stan fali, odliczanie, data
+
+            // --- stary ekran wydarzeń: warunki, przyciski, pusta lista
+
+            // --- start wyścigu (EventStarter, EventMath): odmowy
+
             // --- skróty, po angielsku te same: biorą swoje miejsce w napisie z liczbą
             "min", "min",
             "bpm", "bpm",
