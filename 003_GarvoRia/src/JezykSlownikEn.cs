@@ -1718,6 +1718,21 @@ namespace GarvoRia
             "Śr. tętno:", "Avg heart rate:",
 
             // --- stary ekran wydarzeń: stan zapisu, stan fali, odliczanie, data
+            "BEZ ZAPISU", "NOT SIGNED UP",
+            "ZAPISANY · FALA", "SIGNED UP · WAVE",
+            "cale|ZAPISANY", "SIGNED UP",
+            "UKOŃCZONE", "COMPLETED",
+            "UKOŃCZONE · czas", "COMPLETED · time",
+            "LINIA OTWIERA SIĘ", "START LINE OPENS",
+            "LINIA OTWARTA", "START LINE OPEN",
+            "FALA JEDZIE", "WAVE UNDER WAY",
+            "WEJŚCIE JESZCZE", "JOIN WITHIN",
+            "FALA ZAKOŃCZONA", "WAVE OVER",
+            "1 DZIEŃ", "1 DAY",
+            "DNI", "DAYS",
+            "poniedziałek", "Monday", "wtorek", "Tuesday", "środa", "Wednesday", "czwartek", "Thursday", "piątek", "Friday", "sobota", "Saturday", "niedziela", "Sunday",
+            "stycznia", "January", "lutego", "February", "marca", "March", "kwietnia", "April", "maja", "May", "czerwca", "June",
+            "lipca", "July", "sierpnia", "August", "września", "September", "października", "October", "listopada", "November", "grudnia", "December",
 
             // --- stary ekran wydarzeń: warunki, przyciski, pusta lista
 
