@@ -1722,6 +1722,33 @@ namespace GarvoRia
             // --- stary ekran wydarzeń: warunki, przyciski, pusta lista
 
             // --- start wyścigu (EventStarter, EventMath): odmowy
+            "Najpierw zakończ bieżącą jazdę.", "End the current ride first.",
+            "NIE MOŻNA WEJŚĆ DO WYŚCIGU", "CANNOT JOIN THE RACE",
+            "Zaloguj się na konto Ligi (kafel CZUJNIKI).", "Sign in to your League account (SENSORS tile).",
+            "Aplikacja GarvoRia (okno czujników) nie działa.", "The GarvoRia app (the sensors window) is not running.",
+            "Aplikacja GarvoRia (okno czujników) nie działa — uruchom grę skrótem z Pulpitu.", "The GarvoRia app (the sensors window) is not running — start the game from the desktop shortcut.",
+            "Zaktualizuj aplikację GarvoRia do wersji", "Update the GarvoRia app to version",
+            "w nowej wersji jest start w fali. Zamknij grę i uruchom ją ponownie skrótem z Pulpitu (aktualizacja pobierze się sama).", "the new version has the wave start. Close the game and start it again from the desktop shortcut (the update downloads itself).",
+            "Zaktualizuj grę do wersji", "Update the game to version",
+            ", żeby wystartować w tym etapie.", " to start in this stage.",
+            "Brak menu gry.", "The game menu is missing.",
+            "Etapy wirtualne są tylko na rowerze: zmień dyscyplinę przyciskiem DYSCYPLINA w menu.", "Virtual stages are only on the bike: change the discipline with the DISCIPLINE button in the menu.",
+            "Podłącz trenażer — etap wymaga pomiaru mocy.", "Connect a trainer — the stage needs power measurement.",
+            "W wyścigu Ligi jedziesz na własnym trenażerze — podłącz go w CZUJNIKACH.", "In a League race you ride on your own trainer — connect it in SENSORS.",
+            "Ten etap wymaga pulsometru. Podłącz pas HR w CZUJNIKACH.", "This stage needs a heart rate monitor. Connect an HR strap in SENSORS.",
+            "Trasy tego etapu (", "The route of this stage (",
+            ") nie ma w tej wersji gry. Zaktualizuj grę.", ") is not in this game version. Update the game.",
+            "Uzupełnij wagę w profilu na konto-zawodnika.example — bez niej nie policzymy W/kg.", "Fill in your weight in the profile at konto-zawodnika.example — without it we cannot work out W/kg.",
+            "Sprawdź internet i spróbuj ponownie. Do wyścigu możesz wejść do 2 min po strzale.", "Check your internet and try again. You can join the race up to 2 min after the gun.",
+            "Serwer odpowiedział niezrozumiale. Spróbuj ponownie.", "The server's answer could not be understood. Try again.",
+            "Trasa etapu zmieniła się — nie udało się jej wczytać.", "The stage's route has changed — it could not be loaded.",
+            "Serwer nie odpowiada — spróbuj za chwilę.", "The server does not answer — try again in a moment.",
+            "Za dużo prób — odczekaj chwilę.", "Too many tries — wait a moment.",
+            "Ta fala jest już zamknięta.", "This wave is already closed.",
+            "Ta fala jest pełna.", "This wave is full.",
+            "Następna fala:", "Next wave:",
+            "Serwer nie odpowiedział na czas — spróbuj jeszcze raz.", "The server did not answer in time — try again.",
+            "Serwer nie wpuścił do wyścigu", "The server did not let you into the race",
 
             // --- skróty, po angielsku te same: biorą swoje miejsce w napisie z liczbą
             "min", "min",
