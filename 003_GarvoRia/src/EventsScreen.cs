@@ -453,6 +453,7 @@ namespace GarvoRia
             warunkiT = Napis(det, "EvChecks", "", 16f, HudSkin.Text2, 32f, 256f, 600f, 300f);
             opisT = Napis(det, "EvDesc", "", 16f, HudSkin.Text2, 660f, 256f, 604f, 420f);
             warunkiT.textWrappingMode = opisT.textWrappingMode = TextWrappingModes.Normal;
+            opisT.gameObject.AddComponent<JezykBez>();   // opis i reguły to dane Ligi: zostają, jak przyszły (jak na nowej stronie)
             duzy = EventUi.Button(det, "BtnMain", "", EventUi.BtnStyle.Primary, UiDuzy, out duzyT, 26f);
             EventUi.TopLeft((RectTransform)duzy.transform, 32f, 760f, 560f, 72f);
             wypisz = Guzik(det, "BtnUnsign", "WYPISZ SIĘ", EventUi.BtnStyle.Ghost, NowyWypisz, 612f, 770f, 200f, 52f);

@@ -1720,6 +1720,18 @@ namespace GarvoRia
             // --- stary ekran wydarzeń: stan zapisu, stan fali, odliczanie, data
 
             // --- stary ekran wydarzeń: warunki, przyciski, pusta lista
+            "APLIKACJA GARVORIA: nie działa — uruchom grę skrótem z Pulpitu", "GARVORIA APP: not running — start the game from the desktop shortcut",
+            "etap jest na rowerze — zmień dyscyplinę", "the stage is on the bike — change the discipline",
+            "podłącz trenażer — etap wymaga pomiaru mocy", "connect a trainer — the stage needs power measurement",
+            "symulator niedozwolony — podłącz własny trenażer", "simulator not allowed — connect your own trainer",
+            "wymagany — podłącz pas HR", "required — connect an HR strap",
+            "brak w tej wersji gry — zaktualizuj grę", "not in this game version — update the game",
+            "TABLICA FALI", "WAVE BOARD",
+            "Zaloguj się, żeby zobaczyć wydarzenia.", "Sign in to see the events.",
+            "Brak wydarzeń.", "No events.",
+            "Zaktualizuj aplikację GarvoRia — ta wersja nie pobiera wydarzeń.", "Update the GarvoRia app — this version does not fetch events.",
+            "JESZCZE NIE TERAZ", "NOT YET",
+            "To wydarzenie nie ma już fal, do których można wejść.", "This event has no waves left that you can join.",
 
             // --- start wyścigu (EventStarter, EventMath): odmowy
 
