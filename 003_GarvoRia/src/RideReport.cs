@@ -344,6 +344,7 @@ namespace GarvoRia
             EventRun.Continue();
             meta = false;
             if (!poWyniku) { Ukryj(); return; }
+            if (uploadText != null) uploadText.text = "• Zapisz jazdę w Lidze albo zrezygnuj z zapisu.";
             Przyciski();
         }
 
@@ -354,6 +355,7 @@ namespace GarvoRia
             KilkaTrasJazda.Koniec();
             meta = false;
             if (!poWyniku && bridge != null) { Ukryj(); bridge.SendAbort(); return; }
+            if (uploadText != null) uploadText.text = "• Zapisz jazdę w Lidze albo zrezygnuj z zapisu.";
             Przyciski();
         }
 
