@@ -312,7 +312,8 @@ namespace GarvoRia
             if (!AnyOpen || NowaWarstwa != null && NowaWarstwa.Widac || Time.unscaledTime < nastepny) return;
             nastepny = Time.unscaledTime + 0.5f;
             var l = NowaLista();
-            string sig = "";
+            // Stan konta i wersji w podpisie: pusta lista też rysuje swój napis (i zmienia go po zalogowaniu).
+            string sig = client == null ? "|" : client.Logged + "|" + client.PanelTooOld + "|";
             foreach (var e in l) sig += e.id + (EventsClient.IsSigned(e) ? "+" : "-") + EventsClient.LivePhase(e) + (e.id == NowyWybranyId ? "*" : "") + ";";
             if (sig != listaSig) { listaSig = sig; Lista(l); }
             Szczegoly(NowyWybrany);
