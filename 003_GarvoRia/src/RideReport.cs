@@ -206,7 +206,7 @@ namespace GarvoRia
             FeedbackStatus = "";
             if (feedbackInput != null) feedbackInput.SetTextWithoutNotify("");
             if (exportBtnText != null) exportBtnText.text = "EKSPORTUJ TRENING (.FIT)";
-            if (uploadText != null) uploadText.text = meta ? "• Meta! Jedź dalej albo zakończ jazdę." : "• Zapisz jazdę w Lidze albo zrezygnuj z zapisu.";
+            LiniaPrzedDecyzja();
             Wypelnij();
             Przyciski();
             Wykres();
@@ -262,6 +262,12 @@ namespace GarvoRia
             if (feedbackHint != null) feedbackHint.text = FeedbackStatus.Length > 0 ? FeedbackStatus : "Do " + OpiniaMaks + " znaków — co byś zmienił?";
             var t = feedbackSendBtn != null ? feedbackSendBtn.GetComponentInChildren<TMP_Text>(true) : null;
             if (t != null) t.text = FeedbackMailMode ? "WYŚLIJ MAILEM" : "WYŚLIJ";
+        }
+
+        /// <summary>Linia nad przyciskami, dopóki raport czeka: na mecie etapu JEDŹ DALEJ / ZAKOŃCZ JAZDĘ, potem decyzja o zapisie.</summary>
+        void LiniaPrzedDecyzja()
+        {
+            if (uploadText != null) uploadText.text = meta ? "• Meta! Jedź dalej albo zakończ jazdę." : "• Zapisz jazdę w Lidze albo zrezygnuj z zapisu.";
         }
 
         static void Wlacz(GameObject go, bool on) { if (go != null && go.activeSelf != on) go.SetActive(on); }
@@ -344,7 +350,7 @@ namespace GarvoRia
             EventRun.Continue();
             meta = false;
             if (!poWyniku) { Ukryj(); return; }
-            if (uploadText != null) uploadText.text = "• Zapisz jazdę w Lidze albo zrezygnuj z zapisu.";
+            LiniaPrzedDecyzja();
             Przyciski();
         }
 
@@ -355,7 +361,7 @@ namespace GarvoRia
             KilkaTrasJazda.Koniec();
             meta = false;
             if (!poWyniku && bridge != null) { Ukryj(); bridge.SendAbort(); return; }
-            if (uploadText != null) uploadText.text = "• Zapisz jazdę w Lidze albo zrezygnuj z zapisu.";
+            LiniaPrzedDecyzja();
             Przyciski();
         }
 
