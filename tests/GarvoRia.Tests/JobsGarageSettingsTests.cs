@@ -134,8 +134,7 @@ namespace GarvoRia.Tests
             finally { File.WriteAllText(plik, dane); }
             Gra.Do("tap BtnClose"); Gra.Do("tap OdcinkiCanvas/Karta/Zamknij"); Gra.Do("tap ZakRower");
             Assert.True(Gra.Until(() => Gra.Do("tap BlokPrawy/Jedz") != null && Gra.Shows("hnHud", 3), 12), Gra.Do("screen"));
-            Gra.Do("key P");
-            Assert.True(Gra.Shows("PauzaNowa"), Gra.Do("screen"));
+            Assert.True(Gra.Until(() => Gra.Do("key P") != null && Gra.Shows("PauzaNowa", 2), 20), Gra.Do("screen"));   // pressed again until the pause shows (once in CI a first press went unanswered)
             Gra.Do("tap Zakoncz/Napis");
             Assert.True(Gra.Shows("RaportNowy/Rama/Tytul"), Gra.Do("screen"));
             strony.Append(Gra.Do("screen"));
