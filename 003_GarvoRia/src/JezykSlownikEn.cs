@@ -1777,6 +1777,14 @@ namespace GarvoRia
             "Serwer nie odpowiedział na czas — spróbuj jeszcze raz.", "The server did not answer in time — try again.",
             "Serwer nie wpuścił do wyścigu", "The server did not let you into the race",
 
+            // --- komunikaty jazdy i biegu (czujniki, zapis, Strava, miejsce wśród kobiet/mężczyzn), stary HUD, pełna trasa, ciężka trasa
+
+            // --- stare menu: konto i wysyłka, czujniki i kalibracja biegu, profil, Strava, intervals.icu, bramka aktualizacji
+
+            // --- nowości w garażu i garderobie, za mało pamięci, grafika do udostępnienia
+
+            // --- treningi, mapa i paczki offline, rankingi tras, menu jazdy, opcje jazdy
+
             // --- skróty, po angielsku te same: biorą swoje miejsce w napisie z liczbą
             "min", "min",
             "bpm", "bpm",
