@@ -1778,6 +1778,28 @@ namespace GarvoRia
             "Serwer nie wpuścił do wyścigu", "The server did not let you into the race",
 
             // --- komunikaty jazdy i biegu (czujniki, zapis, Strava, miejsce wśród kobiet/mężczyzn), stary HUD, pełna trasa, ciężka trasa
+            "PAS TĘTNA NIE NADAJE", "HEART RATE STRAP NOT SENDING",
+            "PAS TĘTNA NIE NADAJE · ŁĄCZĘ PONOWNIE", "HEART RATE STRAP NOT SENDING · RECONNECTING",
+            "PAS TĘTNA ZNÓW NADAJE", "HEART RATE STRAP SENDING AGAIN",
+            "TRENAŻER ZNÓW NADAJE", "TRAINER SENDING AGAIN",
+            "BIEŻNIA ZNÓW NADAJE", "TREADMILL SENDING AGAIN",
+            "BIEG WYSŁANY NA STRAVĘ", "RUN SENT TO STRAVA",
+            "JAZDA WYSŁANA NA STRAVĘ", "RIDE SENT TO STRAVA",
+            "STRAVA NIE PRZYJĘŁA BIEGU", "STRAVA DID NOT ACCEPT THE RUN",
+            "STRAVA NIE PRZYJĘŁA JAZDY", "STRAVA DID NOT ACCEPT THE RIDE",
+            "BIEG ZAPISANY NA KONCIE LIGI", "RUN SAVED TO YOUR LEAGUE ACCOUNT",
+            "BIEG W KOLEJCE · WYŚLE SIĘ, GDY WRÓCI INTERNET", "RUN QUEUED · IT WILL BE SENT WHEN THE INTERNET IS BACK",
+            "JAZDA W KOLEJCE · WYŚLE SIĘ, GDY WRÓCI INTERNET", "RIDE QUEUED · IT WILL BE SENT WHEN THE INTERNET IS BACK",
+            "BIEG NIE ZAPISAŁ SIĘ NA KONCIE LIGI", "RUN NOT SAVED TO YOUR LEAGUE ACCOUNT",
+            "JAZDA NIE ZAPISAŁA SIĘ NA KONCIE LIGI", "RIDE NOT SAVED TO YOUR LEAGUE ACCOUNT",
+            "WŚRÓD KOBIET", "AMONG WOMEN",
+            "WŚRÓD MĘŻCZYZN", "AMONG MEN",
+            "CZAS CAŁKOWITY", "TOTAL TIME",
+            "CIĘŻKA TRASA", "HEAVY ROUTE",
+            "Ta mapa jest duża jak na pamięć tego urządzenia: wczytanie potrwa dłużej, a inne aplikacje warto zamknąć.", "This map is large for this device's memory: loading will take longer, and it is worth closing other apps.",
+            "UWAGA NA NIEDŹWIEDZIE", "WATCH OUT FOR BEARS",
+            "KRĘĆ DALEJ", "KEEP PEDALLING",
+            "NIEDŹWIEDŹ PRZEGRYZŁ KABEL", "A BEAR BIT THROUGH THE CABLE",
 
             // --- stare menu: konto i wysyłka, czujniki i kalibracja biegu, profil, Strava, intervals.icu, bramka aktualizacji
 
