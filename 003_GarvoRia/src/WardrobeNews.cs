@@ -255,6 +255,7 @@ namespace GarvoRia
         {
             // Both buttons mark everything shown as seen; only the first one also opens the
             // garage.
+            foreach (var f in items) Jezyk.Chron(f.label);   // the League's names stay whole in English beside the game's words
             InfoModal.Show(
                 Title(items),
                 Body(items), null, null,
