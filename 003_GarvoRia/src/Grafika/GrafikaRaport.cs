@@ -173,7 +173,7 @@ namespace GarvoRia.Grafika
                 // the right B panel always filled.
                 if (styl.hr)
                 {
-                    Panel(k, z, 548, u.B.x, 492, u.B.y, "TĘTNO", $"śr. {d.srHr} · maks. {d.maxHr} bpm", out Rect rt);
+                    Panel(k, z, 548, u.B.x, 492, u.B.y, "TĘTNO", $"{Jezyk.T("śr.")} {d.srHr} · maks. {d.maxHr} bpm", out Rect rt);
                     GrafikaModuly.Wykres(GrafikaWykresTyp.Tetno, k, rt.x, rt.y, rt.width, rt.height, d, styl);
                 }
                 else

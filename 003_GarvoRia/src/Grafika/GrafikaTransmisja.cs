@@ -170,7 +170,7 @@ namespace GarvoRia.Grafika
                 // The third slot holds either heart rate or best powers, never both.
                 if (m.hr)
                 {
-                    Pnl(k, F, PX, y, PW, b.trzH, "TĘTNO", $"śr. {d.srHr} · maks. {d.maxHr}", false, out var hrR);
+                    Pnl(k, F, PX, y, PW, b.trzH, "TĘTNO", $"{Jezyk.T("śr.")} {d.srHr} · maks. {d.maxHr}", false, out var hrR);
                     GrafikaModuly.Wykres(GrafikaWykresTyp.Tetno, k, hrR.x, hrR.y, hrR.width, hrR.height, d,
                         m.Kopia(ww => ww.fs = m.fs * 0.9f));
                 }
