@@ -444,7 +444,7 @@ namespace GarvoRia
         {
             if (canvas == null) return;
             var mt = MapTilesDownloadUi.I;
-            Poz sel = wybrana >= 0 ? PozDla(wybrana) : null;
+            Poz sel = wybrana != -1 ? PozDla(wybrana) : null;
             if (sel != null)
             {
                 string jedz = DyscyplinaGry.Bieganie ? "BIEGNIJ" : "JEDŹ";
@@ -565,7 +565,7 @@ namespace GarvoRia
 
         private void Jedz()
         {
-            if (br == null || wybrana < 0) return;
+            if (br == null || wybrana == -1) return;
             Poz sel = PozDla(wybrana);
             // Full routes take their own ride path and never reach br.
             if (sel != null && sel.JestPelna) { JedzPelna(sel); return; }

@@ -114,6 +114,8 @@ namespace GarvoRia
         void Update()
         {
             if (!AnyOpen) return;
+            // Panel tras schowany (jazda z listy, RouteBrowser.Ride): mapa nad nim zamyka się z nim.
+            if (br != null && !br.gameObject.activeInHierarchy) { Zamknij(); return; }
             if (brudne || Screen.width != builtW || Screen.height != builtH || UiCzytelnosc.SafeArea != builtSafe)
             {
                 if (brudne) Zbierz();
