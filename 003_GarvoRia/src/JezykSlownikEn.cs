@@ -1957,7 +1957,6 @@ namespace GarvoRia
             "% CELU", "% OF TARGET",
             "PRZERWY", "REST",
             "cel", "target",
-            "Mapę wybierzesz po kliknięciu — ERG trzyma cel niezależnie od terenu, więc teren nie ma znaczenia.", "You pick the map after clicking; ERG holds the target whatever the terrain, so the terrain does not matter.",
             "tętno", "heart rate",
             "kadencja", "cadence",
             "cale|moc", "power",
