@@ -2025,6 +2025,8 @@ namespace GarvoRia
             "To ustawienie jest wspólne dla wszystkich zawodników.", "This setting is the same for all riders.",
             "W ERG trenażer trzyma moc z treningu. Opór przewyższeń zadziała, gdy wyłączysz ERG.", "In ERG the trainer holds the workout's power. Grade resistance works once you turn ERG off.",
             "BEZ ZMIANY OPORU", "NO RESISTANCE CHANGE",
+            "BLOK", "BLOCK",
+            "· STAŁY", "· STEADY",
             "pełna trasa jedzie, gdy wszystkie części są na dysku", "the full route starts once all its parts are on the disk",
             "części pobierają się po kolei", "the parts download one after another",
             "części po kolei, jedna jazda i jeden plik .FIT", "parts in a row, one ride and one .FIT file",
