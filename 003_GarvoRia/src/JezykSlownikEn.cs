@@ -2027,6 +2027,8 @@ namespace GarvoRia
             "BEZ ZMIANY OPORU", "NO RESISTANCE CHANGE",
             "BLOK", "BLOCK",
             "· STAŁY", "· STEADY",
+            "POBIERANIE MAPY", "MAP DOWNLOAD",
+            "MB z", "MB of",
             "pełna trasa jedzie, gdy wszystkie części są na dysku", "the full route starts once all its parts are on the disk",
             "części pobierają się po kolei", "the parts download one after another",
             "części po kolei, jedna jazda i jeden plik .FIT", "parts in a row, one ride and one .FIT file",
