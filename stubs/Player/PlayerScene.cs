@@ -161,7 +161,7 @@ namespace GarvoRia.Player
             Set(menu, "statsText", Txt("Stats", content.transform.Find("Naglowek"))); Set(menu, "playerInitialsText", Txt("Initials", content.transform.Find("Naglowek")));
             Card(content, "CardRace", "TEAMY", null);   // the coming-soon card, which the new home's TEAMY tile finds by name
             var account = Panel("AccountPanel", null, menuCanvas);
-            Set(menu, "accountPanel", account); Set(menu, "accStatusText", Txt("Status", account.transform));
+            Set(menu, "accountPanel", account); Set(menu, "accStatusText", Txt("Status", account.transform)); Set(menu, "accUploadText", Txt("Upload", account.transform));
             Card(account, "BtnLogout", "WYLOGUJ", Call(menu, "UiAccountLogout")); Set(menu, "accLogoutBtn", account.transform.Find("BtnLogout").gameObject);
             Card(account, "BtnClose", "ZAMKNIJ", Call(menu, "UiToggleAccount"));
             Set(menu, "profileAccountText", Txt("Account", profile.transform));   // the profile's account line; the delete-account link hangs under it
