@@ -442,7 +442,7 @@ namespace GarvoRia.Core {
             float najblizszy = 0f;
             if (poczatki != null)
                 foreach (float p in poczatki)
-                    if (Math.Abs(p - cel) < Math.Abs(najblizszy - cel)) najblizszy = p;
+                    if (p <= wierszY && Math.Abs(p - cel) < Math.Abs(najblizszy - cel)) najblizszy = p;
             return Math.Max(0f, Math.Min(najblizszy, Math.Max(0f, tresc - okno)));
         }
 
