@@ -27,6 +27,7 @@ namespace GarvoRia
 
         static readonly Dictionary<Image, Sprite> orygIkon = new Dictionary<Image, Sprite>();
         static readonly Dictionary<TMP_Text, string> orygTekstow = new Dictionary<TMP_Text, string>();
+        static readonly HashSet<TMP_Text> napisy = new HashSet<TMP_Text>();
         /// <summary>
         /// Sprites built from loaded textures, reused so each name makes one Sprite per run.
         /// </summary>
@@ -106,9 +107,10 @@ namespace GarvoRia
             if (text == null)
                 return;
             // The same dictionary is used by JedzNaBiegnij, so a label recorded there is restored
-            // here too, and the other way round.
+            // here too; labels set here are left alone by JedzNaBiegnij.
             if (!orygTekstow.ContainsKey(text))
                 orygTekstow[text] = text.text;
+            napisy.Add(text);
             string docelowy = bieg ? tekst : orygTekstow[text];
             if (text.text != docelowy)
                 text.text = docelowy;
@@ -144,6 +146,8 @@ namespace GarvoRia
             foreach (TMP_Text text in root.GetComponentsInChildren<TMP_Text>(true))
             {
                 string oryginal;
+                if (napisy.Contains(text))
+                    continue;
                 if (!orygTekstow.TryGetValue(text, out oryginal))
                 {
                     // Only labels containing "JEDŹ" or "Jedź" (case-sensitive) are recorded and
