@@ -72,8 +72,9 @@ namespace GarvoRia
             if (badgeText != null) soonFg = badgeText.color;
 
             button = card.GetComponent<Button>();
-            // Reset so the next Refresh always calls SetLive and sets up the newly found card.
+            // SetLive is called here so the newly found card is always set up, logged in or not.
             live = false;        // wymuś przeliczenie stanu kafla
+            SetLive(client != null && EventsClient.Supported && client.Logged);
             badgeShown = null;
             Refresh();
         }
@@ -112,7 +113,9 @@ namespace GarvoRia
         {
             live = on;
             if (group == null)
-                group = card.GetComponent<CanvasGroup>() ?? card.gameObject.AddComponent<CanvasGroup>();
+                group = card.GetComponent<CanvasGroup>();
+            if (group == null)
+                group = card.gameObject.AddComponent<CanvasGroup>();
             // Zapowiedź przygaszona, ale dalej przyjmuje kliknięcia.
             group.alpha = on ? 1f : 0.60f;
             // The card stays clickable while dimmed; the Button, not the CanvasGroup, decides if a

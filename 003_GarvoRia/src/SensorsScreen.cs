@@ -144,7 +144,8 @@ namespace GarvoRia
                 btn.transition = Selectable.Transition.None;
                 if (c.bgTop != null) c.bgTop.raycastTarget = true;
                 btn.onClick.AddListener(UiPairCadence);
-                var fx = c.root.GetComponent<UiButtonFx>() ?? c.root.AddComponent<UiButtonFx>();
+                var fx = c.root.GetComponent<UiButtonFx>();
+                if (fx == null) fx = c.root.AddComponent<UiButtonFx>();
                 // UiButtonFx gets a null tint, so the card keeps the colours from DrawCard.
                 fx.tint = null;
                 return;

@@ -20,7 +20,8 @@ namespace GarvoRia
 
         void Awake()
         {
-            if (menu == null) menu = GetComponent<MainMenuController>() ?? FindFirstObjectByType<MainMenuController>(FindObjectsInactive.Include);
+            if (menu == null) menu = GetComponent<MainMenuController>();
+            if (menu == null) menu = FindFirstObjectByType<MainMenuController>(FindObjectsInactive.Include);
             if (hud == null) hud = FindFirstObjectByType<HudV3Controller>(FindObjectsInactive.Include);
             if (browser == null) browser = FindFirstObjectByType<RouteBrowser>(FindObjectsInactive.Include);
             if (garage == null) garage = FindFirstObjectByType<GarageController>(FindObjectsInactive.Include);
