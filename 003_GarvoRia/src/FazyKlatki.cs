@@ -172,6 +172,11 @@ namespace GarvoRia
                     jest[j] = false;
                 }
             }
+            // Marker 3 fires once per fixed step; the first step of the frame opens the physics phase.
+            if (i == 3 && jest[3])
+            {
+                return;
+            }
             // Marker 0 keeps jest[0] set, so every later frame is closed against it.
             znak[i] = t;
             jest[i] = true;
