@@ -151,6 +151,8 @@ namespace GarvoRia
 
         private void OnResult(BridgeMsg r)
         {
+            prevT = -1f; splits.Clear();
+            if (splitsText != null) splitsText.text = "";
             if (resultPanel != null) resultPanel.SetActive(true);
             if (resultText != null)
                 resultText.text = (r.completed ? "META!" : "JAZDA PRZERWANA") +

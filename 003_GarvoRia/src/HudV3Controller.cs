@@ -1272,7 +1272,7 @@ namespace GarvoRia
             else
             {
                 label = "DO KOŃCA";
-                val = Km(DistToEnd(d));
+                val = Km(DistToEnd(pos));
             }
             distText.text = val;
             if (distUnitText != null && distUnitText.text != label) distUnitText.text = label;
@@ -1290,7 +1290,7 @@ namespace GarvoRia
         {
             if (EventRun.Armed && EventRun.FinishM > 0f) return Mathf.Max(0f, EventRun.FinishM - d);
             if (DoMetyWPetli(pos, out var doMety)) return doMety;
-            return DistToEnd(d);
+            return DistToEnd(pos);
         }
 
         internal bool NowyZnakPauzy => menuIco != null && icoPause != null && menuIco.sprite == icoPause;
@@ -1724,6 +1724,9 @@ namespace GarvoRia
             pauseSent = false;
             pauzaZOkna = false;
             podpTejJazdy = false;
+            prevT = -1f;
+            splits.Clear();
+            if (splitsText != null) splitsText.text = "";
             ApplyCanvasScale(1f);
             if (resultPanel != null) resultPanel.SetActive(true);
             if (resultText != null)
