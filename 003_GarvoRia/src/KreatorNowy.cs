@@ -596,7 +596,9 @@ namespace GarvoRia
                 {
                     Stat(0, "CZAS", Minuty(sek));
                     Stat(1, "DYSTANS", df != null ? WorkoutBieg.FmtKm(WorkoutBieg.DystansKm(df)).Replace(" KM", " km") : "–");
-                    Stat(2, "ŚREDNIE TEMPO", srw > 0f ? WorkoutMath.FmtPace(Mathf.RoundToInt(srw)) + " /km" : "–");
+                    float km = df != null ? WorkoutBieg.DystansKm(df) : 0f;
+                    float tempo = km > 0f ? sek / km : 0f;
+                    Stat(2, "ŚREDNIE TEMPO", tempo > 0f ? WorkoutMath.FmtPace(Mathf.RoundToInt(tempo)) + " /km" : "–");
                     Stat(3, "BLOKI", bk.ToString());
                     plPod.text = (Jezyk.En ? "total " : "razem ") + Minuty(sek) + " · " + (df != null ? WorkoutBieg.FmtKm(WorkoutBieg.DystansKm(df)).Replace(" KM", " km") : "");
                 }

@@ -935,7 +935,8 @@ namespace GarvoRia
             {
                 Stat(0, "CZAS", Czas(sek));
                 Stat(1, "DYSTANS", WorkoutBieg.FmtKm(WorkoutBieg.DystansKm(d)).Replace(" KM", " km"));
-                Stat(2, "ŚREDNIE TEMPO", si > 0 ? WorkoutMath.FmtPace(Mathf.RoundToInt(si)) + " /km" : "–");
+                float km = WorkoutBieg.DystansKm(d);
+                Stat(2, "ŚREDNIE TEMPO", km > 0f ? WorkoutMath.FmtPace(Mathf.RoundToInt(sek / km)) + " /km" : "–");
                 Stat(3, "BLOKI", n.ToString());
                 uwaga.text = "Tempo jest celem biegu. Bieżnia albo zegarek mówią, czy biegniesz w celu.";
             }
