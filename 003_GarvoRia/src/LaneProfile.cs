@@ -23,9 +23,9 @@ namespace GarvoRia
             d = Mathf.Repeat(d, total);       // pętla trasa (spline cykliczny)
             float f = d / step;
             int i0 = Mathf.Clamp((int)f, 0, lane.Length - 1);
-            // Past the last sample both indices are the last one, so the offset holds that value
-            // until the lap wraps.
-            int i1 = Mathf.Min(i0 + 1, lane.Length - 1);
+            // Past the last sample the next index wraps to the first, so the offset blends toward
+            // the first sample until the lap wraps.
+            int i1 = (i0 + 1) % lane.Length;
             return Mathf.Lerp(lane[i0], lane[i1], f - i0);
         }
     }
