@@ -217,8 +217,8 @@ namespace GarvoRia
                             float lim = (ey[l] - staleDo) / od - rzedy * 0.0025f + 0.01f;
                             // Picks the 2x2 block of 8 m cells on the sample's side of the tree,
                             // so only crowns between the tree and the eye are tested.
-                            int x0 = (int)((ddx < 0 ? k.w.x - 8 : k.w.x) - minx) / 8;
-                            int y0 = (int)((ddz < 0 ? k.w.z - 8 : k.w.z) - minz) / 8;
+                            int x0 = (int)((ddx > 0 ? k.w.x - 8 : k.w.x) - minx) / 8;
+                            int y0 = (int)((ddz > 0 ? k.w.z - 8 : k.w.z) - minz) / 8;
                             for (int y = y0; y <= y0 + 1; y++)
                                 for (int x = x0; x <= x0 + 1; x++)
                                 {
