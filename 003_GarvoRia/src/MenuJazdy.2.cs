@@ -240,7 +240,11 @@ namespace GarvoRia
             // Children are removed back to front so the indices still to visit stay valid while
             // destroying.
             for (int i = panelR.childCount - 1; i >= 0; i--)
-                Destroy(panelR.GetChild(i).gameObject);
+            {
+                GameObject stary = panelR.GetChild(i).gameObject;
+                stary.transform.SetParent(null, false);
+                Destroy(stary);
+            }
             // Each panel builder raises panelDol to its lowest drawn edge, so it must start from
             // zero before the rebuild.
             panelDol = 0;
