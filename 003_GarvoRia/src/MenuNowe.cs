@@ -854,6 +854,14 @@ namespace GarvoRia
                 }
                 return;
             }
+            if (!u.w.gameObject.activeSelf) u.w.gameObject.SetActive(true);
+            if (u.n.alignment == TextAlignmentOptions.Center)
+            {
+                u.n.alignment = TextAlignmentOptions.MidlineLeft;
+                u.n.fontSizeMax = 15f;
+                u.n.fontSize = 15f;
+                EventUi.TopLeft(u.n.rectTransform, 12f, 0f, u.rt.sizeDelta.x - 24f, 20f);
+            }
             // Skips the work only if the text matches and the caption has already been positioned;
             // a fresh tab with y at 0 is still laid out.
             if (u.w.text == wartosc && u.n.rectTransform.anchoredPosition.y < -0.5f) return;
