@@ -431,7 +431,7 @@ namespace GarvoRia {
             if (appliedClockVer != clockVer) { appliedClockVer = clockVer; ghostRun = false; ghostT = 0; ghostTeleBase = -1; teleFresh = false; alignedTrack = null; }
             // Respawn runs after the clock reset, so bots spawned for the new mode start with a
             // cleared clock in the same frame.
-            if (appliedModeVer != modeVer) { appliedModeVer = modeVer; Respawn(); }   // zmiana trybu w toku: boty rodzą się od nowa
+            if (appliedModeVer != modeVer) { appliedModeVer = modeVer; Respawn(); if (Suppressed) shownSuppressed = false; }   // zmiana trybu w toku: boty rodzą się od nowa
             if (Suppressed != shownSuppressed) {   // jazda etapowa: boty się chowają
                 shownSuppressed = Suppressed;
                 foreach (var n in npcs) if (n.tr != null) n.tr.gameObject.SetActive(!Suppressed);
