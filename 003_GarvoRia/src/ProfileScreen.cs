@@ -216,7 +216,7 @@ namespace GarvoRia
             // LeagueStarts are ignored.
             int nLeague = Mathf.Min(led.Count, 2);
             if (nLeague > 0)
-                rec.RemoveAll(r => r != null && led.Exists(e => e != null && !string.IsNullOrEmpty(e.label)
+                rec.RemoveAll(r => r != null && led.GetRange(0, nLeague).Exists(e => e != null && !string.IsNullOrEmpty(e.label)
                     && (r.name == e.label || r.name == "Ukończony " + e.label)));   // ten sam start nie pojawia się dwa razy
             if (actEmpty != null)
             {
