@@ -439,8 +439,8 @@ namespace GarvoRia
             indeksZSieci |= zSieci;
             // wczytane przedmioty, których plik na dysku ma inne sha niż wpis — do wczytania od nowa
             foreach (var w in indeks.Values)
-                if (wczytane.ContainsKey(w.id) && File.Exists(Path.Combine(Katalog, w.file ?? w.id + ".bundle"))
-                    && ShaLokalne(Path.Combine(Katalog, w.file ?? w.id + ".bundle")) != w.sha256)
+                if (wczytane.ContainsKey(w.id) && File.Exists(Path.Combine(Katalog, !string.IsNullOrEmpty(w.file) ? w.file : w.id + ".bundle"))
+                    && ShaLokalne(Path.Combine(Katalog, !string.IsNullOrEmpty(w.file) ? w.file : w.id + ".bundle")) != w.sha256)
                 { wczytane.Remove(w.id); zle.Remove(w.id); }
             // Listeners are notified only when the set of ids changes; edits inside entries with
             // the same ids do not raise ListaZmieniona.
@@ -453,7 +453,7 @@ namespace GarvoRia
 
         IEnumerator CoPobierz(Wpis w, string sciezka, Action<bool> done)
         {
-            string plik = w.file ?? w.id + ".bundle";
+            string plik = !string.IsNullOrEmpty(w.file) ? w.file : w.id + ".bundle";
             using (var req = UnityWebRequest.Get(AdresPlatformy + plik))
             {
                 req.timeout = 120;
