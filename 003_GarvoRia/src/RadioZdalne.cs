@@ -61,8 +61,8 @@ namespace GarvoRia
         static List<RadioUtwor> Parsuj(string json)
         {
             var lista = new List<RadioUtwor>();
-            // Empty or broken JSON gives an empty list, not null, so the caller cannot tell it
-            // apart from an empty catalogue.
+            // Empty or broken JSON gives an empty list, not null, so the result alone does not
+            // tell it apart from an empty catalogue.
             if (string.IsNullOrEmpty(json)) return lista;
             KatalogJson kat = null;
             try { kat = JsonUtility.FromJson<KatalogJson>(json); }
@@ -98,6 +98,14 @@ namespace GarvoRia
                 });
             }
             return lista;
+        }
+
+        /// <summary>Czy tekst to katalog JSON z listą utworów.</summary>
+        static bool PoprawnyKatalog(string json)
+        {
+            if (string.IsNullOrEmpty(json)) return false;
+            try { var kat = JsonUtility.FromJson<KatalogJson>(json); return kat != null && kat.utwory != null; }
+            catch (Exception) { return false; }
         }
 
         /// <summary>Czy nazwa to sama nazwa pliku w katalogu radia (bez folderów, dysku i "..").</summary>
@@ -172,6 +180,7 @@ namespace GarvoRia
                 // plan was handed over.
                 if (json == null) { powod = KoniecBrakSieci; yield break; }
                 var katalog = Parsuj(json);
+                if (katalog != null && katalog.Count == 0 && !PoprawnyKatalog(json)) { powod = KoniecBlad; yield break; }
                 // A catalogue in a newer format leaves files and the saved catalogue untouched and
                 // ends with "ok", so the player keeps the tracks already played from memory.
                 if (katalog == null) yield break;
