@@ -142,7 +142,7 @@ namespace GarvoRia
                     d -= Mathf.Round(d / loop) * loop;     // najkrótsza droga po pętli
                     entries.Add(new Entry { name = snap[i].name, delta = d,
                         wkg = snap[i].wkg > 0f ? snap[i].wkg : BotWkg(snap[i].v), cda = 0.35f,
-                        total = snap[i].total, power = snap[i].power });
+                        total = snap[i].total, power = snap[i].power, v = snap[i].v });
                 }
             }
 
