@@ -23,8 +23,8 @@ namespace GarvoRia
         Action pending;
         float t;                    // czas bieżącej fazy
         /// <summary>
-        /// Phase only moves 0→1→2→3→0, except FadeThrough can move 3 back to 1 and HoldStart can
-        /// start 1 from 0.
+        /// Phase only moves 0→1→2→3→0, except FadeThrough and HoldStart can move 3 back to 1 and
+        /// HoldStart can start 1 from 0.
         /// </summary>
         int   phase;                // 0 nic, 1 wpływanie, 2 w czerni (czeka), 3 schodzenie
         bool  hold;                 // trzymaj w czerni (dopóki nie puścimy)
@@ -131,9 +131,10 @@ namespace GarvoRia
         {
             var f = Ensure(); if (f == null) return;
             f.hold = true;
-            // When a fade is already running only the flag is set; phase 2 then waits until hold
-            // clears.
+            // When a fade in or hold is already running only the flag is set; phase 2 then waits
+            // until hold clears. A fade out returns to fading in from the current alpha.
             if (f.phase == 0) { f.phase = 1; f.t = 0f; }
+            if (f.phase == 3) { f.phase = 1; f.t = Mathf.Clamp01(f.black.color.a) * OutSec; }
             f.black.raycastTarget = true;
         }
         // Puszcza czerń; póki trwa niezwolniona plansza, tylko zgłasza jej gotowość świata.
@@ -209,6 +210,7 @@ namespace GarvoRia
             var c = go.GetComponent<Canvas>();
             c.renderMode = RenderMode.ScreenSpaceOverlay;
             c.sortingOrder = SortNad;
+            go.AddComponent<GraphicRaycaster>();
             var cs = go.AddComponent<CanvasScaler>();
             cs.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
             cs.referenceResolution = new Vector2(1920, 1080);
@@ -238,11 +240,11 @@ namespace GarvoRia
                 SetAlpha(Mathf.Clamp01(t / OutSec));
                 if (t >= OutSec)
                 {
-                    // Cleared before invoking so an action that calls FadeThrough starts a new
-                    // pending list instead of rerunning itself.
+                    // Cleared, with phase 2 set, before invoking so an action that calls
+                    // FadeThrough runs the new action at once instead of rerunning itself.
                     var a = pending; pending = null;
-                    try { a?.Invoke(); } catch (Exception e) { Debug.LogError("[fader] akcja w czerni: " + e); }
                     phase = 2; t = 0f;
+                    try { a?.Invoke(); } catch (Exception e) { Debug.LogError("[fader] akcja w czerni: " + e); }
                 }
             }
             else if (phase == 2)

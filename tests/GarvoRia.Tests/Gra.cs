@@ -109,6 +109,8 @@ namespace GarvoRia.Tests
         // One of the Player's input lines, and what it printed.
         public static string Do(string line)
         {
+            // A tap waits, as a user does, until the fader's black screen no longer takes clicks.
+            if (line.StartsWith("tap ")) Until(() => GameObject.Find("ScreenFader/Black")?.GetComponent<UnityEngine.UI.Image>().raycastTarget != true, 5f);
             var w = playerOut = new StringWriter();
             try { GarvoRia.Player.Program.Execute(line); } finally { playerOut = null; }
             Klatka(); Klatka();
