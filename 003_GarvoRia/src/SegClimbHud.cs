@@ -372,6 +372,7 @@ namespace GarvoRia
                 DlaNowegoHudu(show || DebugOdc != null, liveOn, sumOn, o, prof);
                 return;
             }
+            if (canvas != null && !canvas.enabled) canvas.enabled = true;
             // No canvas is created until something first needs to be shown.
             if (canvas == null && !show) { Showing = false; return; }
             var sz = EventUi.CanvasSize();
