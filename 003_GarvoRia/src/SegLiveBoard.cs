@@ -358,6 +358,7 @@ namespace GarvoRia
             // Rebuilds happen only when the width moves by more than 1 px, which keeps small
             // layout jitter from recreating the card each frame.
             if (canvas == null || Mathf.Abs(pw - builtW) > 1f) Build(pw);
+            if (!canvas.enabled) canvas.enabled = true;
             var bgC = bg.color;
             bgC.a = inPanel ? 1f : 0.9f;
             bg.color = bgC;
@@ -637,10 +638,10 @@ namespace GarvoRia
                 gap = true;
                 for (int i = 0; i < TopRows; i++) view.Add(ranked[i]);
                 var keep = rows - TopRows;
-                // The window ends one row below the player when a row exists, so the rider just
-                // behind stays visible; start never goes under TopRows, so rows are not shown
-                // twice.
-                var end = Mathf.Min(ranked.Count - 1, ins + 1);
+                // The window ends one row below the player when a row exists and there is room for
+                // it beside the player's row, so the rider just behind stays visible; start never
+                // goes under TopRows, so rows are not shown twice.
+                var end = Mathf.Min(ranked.Count - 1, keep > 1 ? ins + 1 : ins);
                 var start = Mathf.Max(TopRows, end - keep + 1);
                 for (int i = start; i <= end; i++) view.Add(ranked[i]);
             }
