@@ -314,6 +314,7 @@ namespace GarvoRia
                 if (!show) return;
                 Build();
             }
+            if (!canvas.enabled) canvas.enabled = true;
 
             float dtT = Time.unscaledDeltaTime;
             group.alpha = Mathf.MoveTowards(group.alpha, show ? 1f : 0f, dtT * (show ? 6f : 3f));
