@@ -42,8 +42,8 @@ namespace GarvoRia
             {
                 // A reply that arrives after the modal was closed is dropped.
                 if (canvas == null || !canvas.gameObject.activeSelf) return; // modal już zamknięty
-                // A failed reply is ignored when another route has been opened since this request.
-                if (r == null && rid != routeId) return; // już otwarto inną trasę
+                // A reply is ignored when another route has been opened since this request.
+                if (rid != (routeId ?? "")) return; // już otwarto inną trasę
                 Render(r);
             });
         }
