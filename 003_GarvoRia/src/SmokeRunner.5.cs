@@ -138,6 +138,7 @@ namespace GarvoRia
                     rm.WhenLateUpdate();
                     float lateMs = (Time.realtimeSinceStartup - t0) * 1000f;
                     float mono = gmMs + riderMs + lateMs;
+                    long gcB = GC.GetTotalMemory(false);
 
                     if (f >= 3)
                     {
@@ -154,7 +155,6 @@ namespace GarvoRia
                             .Append(rider.SmoothSpeed.ToString("F2", CultureInfo.InvariantCulture)).Append('\n');
                     }
 
-                    long gcB = GC.GetTotalMemory(false);
                     long delta = gcB - gcA;
                     // A negative delta means a collection ran between the two readings, so that
                     // frame is left out of the histogram rather than counted as zero.
@@ -299,7 +299,7 @@ namespace GarvoRia
 
                 float riderYaw = rider.transform.eulerAngles.y;
                 float lean = rider.Lean;
-                Vector3 camEuler = cam.transform.eulerAngles;
+                Vector3 camEuler = cam != null ? cam.transform.eulerAngles : Vector3.zero;
                 float camYaw = camEuler.y;
                 // Euler angles come back in 0..360; DeltaAngle maps them to -180..180, so a pitch
                 // of 350 reads as -10.
@@ -307,7 +307,7 @@ namespace GarvoRia
                 float camRoll = Mathf.DeltaAngle(0f, camEuler.z);
                 // Camera offset is taken in the rider's local frame, so x is sideways drift
                 // relative to the bike, not world movement.
-                Vector3 camLocal = rider.transform.InverseTransformPoint(cam.transform.position);
+                Vector3 camLocal = cam != null ? rider.transform.InverseTransformPoint(cam.transform.position) : Vector3.zero;
                 float turnYaw = rig != null ? rig.TurnYaw : 0f;
 
                 if (!float.IsNaN(prevRy))
