@@ -217,9 +217,10 @@ namespace GarvoRia
         // Po wywolaniu ani ZapiszLokalnie, ani Wyslij nie ruszaja kopii konta.
         public static void PokazTymczasowo(List<WorkoutDef> l)
         {
+            if (l == null) dlaKonta = -1; // null konczy podglad: kopia konta wczytana od nowa
             Kopie();
-            pokaz = true;
-            wlasne = l ?? new List<WorkoutDef>();
+            pokaz = l != null;
+            wlasne = l ?? wlasne;
             if (Changed != null) Changed();
         }
         static void ZapiszLokalnie()

@@ -20,7 +20,7 @@ namespace GarvoRia
         // Edytor pokazuje tymczasowy stan (Duplikuj, Cofnij) bez dotykania cache.
         public static void PokazTymczasowo(List<WorkoutDef> l)
         {
-            pokaz = l ?? new List<WorkoutDef>();
+            pokaz = l;
             Changed?.Invoke();
         }
 
