@@ -224,6 +224,10 @@ namespace GarvoRia.Tests
         [InlineData("tour de pologne", "", true)]
         public void Pasuje_EveryQueryWord(string klucz, string q, bool ok)
             => Assert.Equal(ok, TrasyMapaLogika.Pasuje(klucz, q));
+
+        [Fact]
+        public void Przewin_NeverPastTheRow()
+            => Assert.Equal(0f, TrasyMapaLogika.Przewin(450f, new[] { 0f, 500f }, 100f, 2000f));
     }
 
     public class PilotLinkTests
