@@ -90,6 +90,18 @@ namespace GarvoRia.Tests
             Assert.DoesNotContain("GraphPanel/", Gra.Do("screen"));
         }
 
+        // A start in the route's middle: the distance left counts from the place on the route, not from the distance ridden.
+        [Fact]
+        public void F1_HudDistanceLeftFromAStartInTheRoutesMiddle()
+        {
+            RideMenu();
+            Assert.True(Gra.Until(() => Gra.Do("tap ZakTrasa") + Gra.Do("tap Opcja_start") + Gra.Do("tap Wskażesz miejsce na mapie trasy") != null
+                && Gra.Shows("START · km 2,2", 1), 10), Gra.Do("screen"));
+            var tele = Go(2, "BlokRama/Jedz");
+            float trasa = Find<RouteManager>().CurrentPath.TotalLength;
+            Assert.True(Gra.Until(() => Mathf.Abs(float.Parse(System.Text.RegularExpressions.Regex.Match(Gra.Do("screen"), @"hnD \| text \| ([\d,]+)").Groups[1].Value, Pl) - (trasa - tele[^1].d) / 1000f) < 0.015f), Gra.Do("screen"));
+        }
+
         [Fact]
         public void F1_WithoutATrainerJedzSaysWhyOnTheSensorsPage()
         {
