@@ -248,6 +248,22 @@ namespace GarvoRia.Tests
             Assert.Equal(wearable, PrzedmiotyZdalne.Lista(SlotPrzedmiotu.Kola, false).Exists(w => w.id == id));
         }
 
+        // An index entry with an empty file field: the bundle is fetched under its id.
+        [Fact]
+        public void K1_EntryWithAnEmptyFileIsFetchedAsIdBundle()
+        {
+            var plik = Path.Combine(Gra.PanelData, "downloads/przedmioty/win64/index.json"); var was = File.ReadAllText(plik);
+            File.WriteAllText(plik, was.Replace("\"file\": \"kola_tecza.bundle\"", "\"file\": \"\""));
+            try
+            {
+                Gra.Start();
+                PrzedmiotyZdalne.UstawPosiadane(new[] { "kola_tecza" });
+                Assert.True(Gra.Until(() => PrzedmiotyZdalne.WpisDla("p:kola_tecza") != null), "no items index from the Panel");
+                Assert.True(Gra.Until(() => Directory.GetFiles(BramevelPlatforma.Dane, "kola_tecza.bundle", SearchOption.AllDirectories).Length > 0));
+            }
+            finally { File.WriteAllText(plik, was); }
+        }
+
         // J1 save notice (KomunikatyZdarzen) and K1 new-wardrobe notice after the ride (WardrobeNews), marked seen on the account.
         [Fact]
         public void L6_K1_SaveStripThenNewItemNoticeLeadsToTheGarage()
