@@ -82,5 +82,22 @@ namespace GarvoRia.Tests
             Gra.Do("tap MUZYKA");
             Assert.False(source.isPlaying);
         }
+
+        // A reply that is no catalogue (a Wi-Fi sign-in page) keeps the songs downloaded before.
+        [Fact]
+        public void RideRadio_AReplyThatIsNoCatalogueKeepsTheDownloadedSongs()
+        {
+            var radio = Path.Combine(Gra.PanelData, "downloads/radio"); var was = File.ReadAllText(Path.Combine(radio, "katalog.json"));
+            Gra.Start(d => { Directory.CreateDirectory(Path.Combine(d, "radio")); File.WriteAllText(Path.Combine(d, "radio/katalog.json"), was); File.Copy(Path.Combine(radio, "poranek.mp3"), Path.Combine(d, "radio/poranek.mp3")); });
+            File.WriteAllText(Path.Combine(radio, "katalog.json"), "<html><body>Zaloguj się do sieci Wi-Fi</body></html>");
+            try
+            {
+                string powod = null;
+                UnityEngine.Object.FindFirstObjectByType<BridgeClient>().StartCoroutine(RadioZdalne.Synchronizuj(null, null, p => powod = p));
+                Assert.True(Gra.Until(() => powod != null));
+                Assert.True(File.Exists(Path.Combine(RadioZdalne.Katalog, "poranek.mp3")));
+            }
+            finally { File.WriteAllText(Path.Combine(radio, "katalog.json"), was); }
+        }
     }
 }
