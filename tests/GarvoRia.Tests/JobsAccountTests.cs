@@ -210,6 +210,23 @@ namespace GarvoRia.Tests
             Gra.Do("tap Aktywnosci/Lista/Tresc/J/Fit");
             Assert.True(Gra.Shows("ZAPISANO"), Gra.Do("screen"));
         }
+
+        // Only the two newest league starts are listed: a ride named after a third one stays in the list.
+        [Fact]
+        public void B5_ARideNamedAfterAnUnlistedLeagueStartStays()
+        {
+            string ev = Data("users/101/events.json"), was = File.ReadAllText(ev);
+            File.WriteAllText(ev, "[ { \"id\": \"a\", \"label\": \"START A\" }, { \"id\": \"b\", \"label\": \"START B\" }, { \"id\": \"c\", \"label\": \"Pętla nad jeziorem\" } ]");
+            try
+            {
+                Gra.Start();
+                Gra.SignIn();
+                Gra.Do("tap Kafel_CardProfil");
+                Gra.Do("tap AKTYWNOŚCI");
+                Assert.True(Gra.Shows("Tresc/J/T | text | BRAMEVEL  START B") && Gra.Shows("Tresc/J/T | text | Pętla nad jeziorem", 3f), Gra.Do("screen"));
+            }
+            finally { File.WriteAllText(ev, was); }
+        }
         // The Panel is already connected: the launcher's wait ends without looking for a panel to start (its log says so).
         [Fact]
         public void A1_NoPanelIsStartedWhileOneIsConnected()
