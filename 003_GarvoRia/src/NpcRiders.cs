@@ -77,7 +77,7 @@ namespace GarvoRia {
         int appliedModeVer, appliedClockVer;
         public static double DevBeltRequest = double.NaN;
         public static float DevFrontCross = float.NaN;
-        double aol(double d) { return PacerGrade((float)d); }
+        double GradeAt(double d) { return PacerGrade((float)d); }
         RiderController playerRc;
         GarvoRia.Core.GroupRide group;
         BridgeClient teleBridge;
@@ -450,7 +450,7 @@ namespace GarvoRia {
             if (rideMode == GarvoRia.Core.RideBots.Ghost) { HookTelemetry(); TickGhostClock(dt); }
             if (group != null) {
                 if (!double.IsNaN(DevBeltRequest)) { group.SetBelt(group.LineSlots + 0.09 + DevBeltRequest, playerD); DevBeltRequest = double.NaN; }
-                group.Step(dt, playerD, playerV, riderKg, aol);
+                group.Step(dt, playerD, playerV, riderKg, GradeAt);
                 if (group.Changes != DevChanges) { DevChanges = group.Changes; Debug.Log($"[grupa] zmiana na czele #{DevChanges} (gracz {(group.PlayerLat > 0.5 ? "w lewej" : "w prawej")} linii)"); }
                 DevFrontCross = float.NaN;
                 // This keeps the lag of the last rider in the middle band (Lat 0.2–0.8) with R
