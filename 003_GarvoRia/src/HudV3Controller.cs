@@ -255,8 +255,8 @@ namespace GarvoRia
                     wkgLbl.enableAutoSizing = true;
                     // The floor of 10 keeps the label readable. The minimum never exceeds the
                     // maximum, so TMP gets a valid range.
-                    wkgLbl.fontSizeMax = Mathf.Max(10f, naMaks);
-                    wkgLbl.fontSizeMin = Mathf.Min(10f, wkgLbl.fontSizeMax);
+                    wkgLbl.fontSizeMax = Mathf.Max(NachMin, naMaks);
+                    wkgLbl.fontSizeMin = Mathf.Min(NachMin, wkgLbl.fontSizeMax);
                 }
             }
             // Podpis KADENCJA przy tempie: bez własnego odstępu liter i zawijania ucieka z belki.
@@ -268,8 +268,8 @@ namespace GarvoRia
                 {
                     var naMaks = cadLbl.enableAutoSizing ? cadLbl.fontSizeMax : cadLbl.fontSize;
                     cadLbl.enableAutoSizing = true;
-                    cadLbl.fontSizeMax = Mathf.Max(12f, naMaks);
-                    cadLbl.fontSizeMin = Mathf.Min(12f, cadLbl.fontSizeMax);
+                    cadLbl.fontSizeMax = Mathf.Max(KadencjaMin, naMaks);
+                    cadLbl.fontSizeMin = Mathf.Min(KadencjaMin, cadLbl.fontSizeMax);
                 }
             }
             if (powerText == null) return;
@@ -282,8 +282,8 @@ namespace GarvoRia
             powerText.enableAutoSizing = true;
             // Pace text such as "12:34" is wider than watts, so it is capped at 0.78 (TempoMaxK)
             // of the scaled size and may shrink to half the base size (TempoMinK).
-            powerText.fontSizeMax = bazaPow * Mathf.Max(1f, appliedTextK) * 0.78f;
-            powerText.fontSizeMin = bazaPow * 0.5f;
+            powerText.fontSizeMax = bazaPow * Mathf.Max(1f, appliedTextK) * TempoMaxK;
+            powerText.fontSizeMin = bazaPow * TempoMinK;
         }
 
         public static string Tempo(float vMs)
