@@ -471,20 +471,20 @@ namespace GarvoRia
                 if (Mathf.Max(barEnd + 16f, PhoneGraphMinX(k, boost)) + PhoneGraphMinW + 16f + gearW + 20f > safeW) return false;
                 // The riders list must keep at least two rows above the taller of the gear and
                 // graph panels.
-                if (ridersTop + RidersList.PanelHeight(2) + 8f > ch - 24f - Mathf.Max(H("GearPanel", 158f), H("GraphPanel", 158f))) return false;
-                bottomReserve = 24f + barH + 8f;
+                if (ridersTop + RidersList.PanelHeight(2) + PanelGap > ch - 24f - Mathf.Max(H("GearPanel", 158f), H("GraphPanel", 158f))) return false;
+                bottomReserve = 24f + barH + PanelGap;
             }
             else
             {
                 float graphLeft = cw / 2f - graphW / 2f;
-                float gearLeft = cw - 20f - gearW - 8f;
+                float gearLeft = cw - 20f - gearW - PanelGap;
                 // On desktop the centred graph is pushed right just far enough to clear the bar's
                 // right end plus 16 units.
                 graphShift = Mathf.Max(0f, barRight + 16f - graphLeft);
                 // If the shifted graph would overlap the gear panel, this scale is rejected.
                 if (cw / 2f + graphW / 2f + graphShift > gearLeft) return false;
-                bottomReserve = 24f + barH + 8f;
-                if (ridersTop + RidersList.PanelHeight(2) + 8f > ch - 24f - H("GearPanel", 158f)) return false;
+                bottomReserve = 24f + barH + PanelGap;
+                if (ridersTop + RidersList.PanelHeight(2) + PanelGap > ch - 24f - H("GearPanel", 158f)) return false;
             }
             float ergH = H("ErgBtn", 56f);
             float leftH0 = H("FreeRidePanel", 500f);
@@ -501,14 +501,14 @@ namespace GarvoRia
                 // below the centre panel instead.
                 float leftTop = LeftClearsBoostedCenter(cw) ? LeftTopY : Mathf.Max(LeftTopY, -centerBottom + 12f);
                 if (leftTop + leftH * bk + ergExtra + bottomReserve > ch) return false;
-                if (cw / 2f + centerW / 2f > cw - 20f - rightW - 8f) return false;
+                if (cw / 2f + centerW / 2f > cw - 20f - rightW - PanelGap) return false;
                 // The sub-bar must still clear the enlarged left panel.
-                if (cw / 2f - W("SubBar", 640f) * bk / 2f < 20f + leftW * bk + 8f) return false;
+                if (cw / 2f - W("SubBar", 640f) * bk / 2f < 20f + leftW * bk + PanelGap) return false;
                 return true;
             }
             // Unboosted, the left, centre and right panels must fit side by side with 20-unit
             // margins and 8-unit gaps.
-            if (20f + leftW + 8f + centerW + 8f + rightW + 20f > cw) return false;
+            if (20f + leftW + PanelGap + centerW + PanelGap + rightW + 20f > cw) return false;
             if (LeftTopY + leftH + ergExtra + bottomReserve > ch) return false;
             return true;
         }
@@ -533,14 +533,14 @@ namespace GarvoRia
             float graphTop = safeH - 24f - H("GraphPanel", 158f);
             // If the left panel ends above the graph row, the graph may start at x = 0. Otherwise
             // it must start right of the left panel.
-            if (leftBottom + 8f <= graphTop) return 0f;
-            return 20f + W("FreeRidePanel", 400f) * bk + 8f;
+            if (leftBottom + PanelGap <= graphTop) return 0f;
+            return 20f + W("FreeRidePanel", 400f) * bk + PanelGap;
         }
 
         bool LeftClearsBoostedCenter(float w)
         {
             float stackW = Mathf.Max(W("TimePill", 300f), Mathf.Max(W("CenterPanel", 840f), W("SubBar", 640f))) * BoostK;
-            return 20f + W("FreeRidePanel", 400f) * BoostK + 8f <= w / 2f - stackW / 2f;
+            return 20f + W("FreeRidePanel", 400f) * BoostK + PanelGap <= w / 2f - stackW / 2f;
         }
 
         public float GraphMinXInBottomRow => PhoneGraphMinX(appliedCanvasK, boosted);
