@@ -77,7 +77,7 @@ namespace GarvoRia {
         int appliedModeVer, appliedClockVer;
         public static double DevBeltRequest = double.NaN;
         public static float DevFrontCross = float.NaN;
-        double aol(double d) { return PacerGrade((float)d); }
+        double GradeAt(double d) { return PacerGrade((float)d); }
         RiderController playerRc;
         GarvoRia.Core.GroupRide group;
         BridgeClient teleBridge;
@@ -431,7 +431,7 @@ namespace GarvoRia {
             if (appliedClockVer != clockVer) { appliedClockVer = clockVer; ghostRun = false; ghostT = 0; ghostTeleBase = -1; teleFresh = false; alignedTrack = null; }
             // Respawn runs after the clock reset, so bots spawned for the new mode start with a
             // cleared clock in the same frame.
-            if (appliedModeVer != modeVer) { appliedModeVer = modeVer; Respawn(); }   // zmiana trybu w toku: boty rodzą się od nowa
+            if (appliedModeVer != modeVer) { appliedModeVer = modeVer; Respawn(); if (Suppressed) shownSuppressed = false; }   // zmiana trybu w toku: boty rodzą się od nowa
             if (Suppressed != shownSuppressed) {   // jazda etapowa: boty się chowają
                 shownSuppressed = Suppressed;
                 foreach (var n in npcs) if (n.tr != null) n.tr.gameObject.SetActive(!Suppressed);
@@ -450,7 +450,7 @@ namespace GarvoRia {
             if (rideMode == GarvoRia.Core.RideBots.Ghost) { HookTelemetry(); TickGhostClock(dt); }
             if (group != null) {
                 if (!double.IsNaN(DevBeltRequest)) { group.SetBelt(group.LineSlots + 0.09 + DevBeltRequest, playerD); DevBeltRequest = double.NaN; }
-                group.Step(dt, playerD, playerV, riderKg, aol);
+                group.Step(dt, playerD, playerV, riderKg, GradeAt);
                 if (group.Changes != DevChanges) { DevChanges = group.Changes; Debug.Log($"[grupa] zmiana na czele #{DevChanges} (gracz {(group.PlayerLat > 0.5 ? "w lewej" : "w prawej")} linii)"); }
                 DevFrontCross = float.NaN;
                 // This keeps the lag of the last rider in the middle band (Lat 0.2–0.8) with R
