@@ -433,17 +433,17 @@ namespace GarvoRia
             RouteBrowser browser = Przegladarka();
             // This is a reference comparison. A card with no logo leaves the old one in place, and
             // that counts as no change.
-            bool napiswalo = poprzedniLogo != e.cycleLogo;
+            bool logoZmienione = poprzedniLogo != e.cycleLogo;
             if (browser != null)
             {
                 browser.OdswiezTrase(idx, poprzedniTekst);
-                if (napiswalo) browser.OdswiezLogo(idx, poprzedniLogo);
+                if (logoZmienione) browser.OdswiezLogo(idx, poprzedniLogo);
             }
             string co = "kadr";
             if (poprzedniaNazwa != e.name) co += " i nazwa „" + e.name + "”";
             string noweZawody = RouteExtras.ZawodyDla(id);
             if (noweZawody != stareZawody) co += " i zawody „" + noweZawody + "”";
-            if (napiswalo) co += " i logo cyklu";
+            if (logoZmienione) co += " i logo cyklu";
             if (zmienilo.Count > 0) co += " i " + String.Join(", ", zmienilo);
             Debug.Log("[katalog] " + id + ": " + co + " z karty z serwera (karta " + kt.kiedy +
                       " > gra " + stempel + ")");
