@@ -204,12 +204,12 @@ namespace GarvoRia
                 bool mapa = g <= 1;
                 // The visible row count is at least 1 and never above wiersze, limited further by
                 // rezerwa.
-                int wered = Mathf.Clamp(Mathf.Min(wiersze, rezerwa), 1, wiersze);
+                int widoczneWiersze = Mathf.Clamp(Mathf.Min(wiersze, rezerwa), 1, wiersze);
                 pListaY0 = mapa ? OWierszH + 1f : 0f;
                 // Each row takes 37 units, and the final 3 are trimmed as the trailing gap.
                 // Example: with the header (OWierszH + 1) and 5 rows, the height is OWierszH + 1 +
                 // 182.
-                float wl = pListaY0 + wered * 37f - 3f;
+                float wl = pListaY0 + widoczneWiersze * 37f - 3f;
                 Poloz(kLista, Rog.PrawyGorny, 0f, gora, pr, wl);
                 Widac(pListaGl, mapa);
                 if (mapa)
