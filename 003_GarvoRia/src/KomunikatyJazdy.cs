@@ -431,7 +431,7 @@ namespace GarvoRia
         {
             miejsce = 0; okres = null;
             if (!MaPodium(s)) return false;
-            bool nadja = false;
+            bool zdobyteMiejsce = false;
             // Periods are checked in the order all time, month, today. Only the first improved
             // place is reported, but every period's podium is updated.
             for (int i = 0; i < 3; i++)
@@ -456,8 +456,8 @@ namespace GarvoRia
                 int now = 1; foreach (int r in rywale) if (r <= ms) now++;
                 // A place is reported only if it is on the podium and better than the old one, or
                 // if the player was not on it before.
-                if (!nadja && now <= 3 && (miejsceDotad < 0 || now < miejsceDotad))
-                { nadja = true; miejsce = now; okres = Okresy[i]; }
+                if (!zdobyteMiejsce && now <= 3 && (miejsceDotad < 0 || now < miejsceDotad))
+                { zdobyteMiejsce = true; miejsce = now; okres = Okresy[i]; }
                 var nowi = new List<SegPodiumWpis>();
                 bool wstawiony = false;
                 foreach (int r in rywale)
@@ -473,7 +473,7 @@ namespace GarvoRia
                 if (i == 0) s.podium.all = nowi.ToArray(); else if (i == 1) s.podium.month = nowi.ToArray();
                 else s.podium.today = nowi.ToArray();
             }
-            return nadja;
+            return zdobyteMiejsce;
         }
 
         static string Nazwa(SegDto s, int pass)
