@@ -382,7 +382,7 @@ namespace GarvoRia
             Wiersz z = lWiersz[lWiersz.Length - 1];
             var o = lewyStary != null ? lewyStary.NOdcinki : null;
             int km = o != null && o.Count > 0 ? (int)o[0].x : 0;
-            bool togj = tryb == Tryb.Wyscig || tryb == Tryb.Trening || odcinekTrwa;
+            bool pokazujKm = tryb == Tryb.Wyscig || tryb == Tryb.Trening || odcinekTrwa;
             // The first call only records the current km, so a ride resumed mid-way does not pop a
             // tile.
             if (!chwilaZnana) { chwilaZnana = true; chwilaKm = km; }
@@ -392,7 +392,7 @@ namespace GarvoRia
                 // just resync chwilaKm.
                 bool uko = km > chwilaKm && km > 0;
                 chwilaKm = km;
-                if (uko && togj && Efekty)
+                if (uko && pokazujKm && Efekty)
                 {
                     chwilaT = Time.unscaledTime;
                     Widac(z.rt, true);
@@ -404,7 +404,7 @@ namespace GarvoRia
             }
             if (chwilaT < 0f) return;
             float t = Time.unscaledTime - chwilaT;
-            if (t >= 3.9f || !togj)
+            if (t >= 3.9f || !pokazujKm)
             {
                 chwilaT = -1f;
                 // The last row is hidden only when it is not also one of the regular lWierszy
