@@ -205,12 +205,12 @@ namespace GarvoRia
             OdswiezZwin();
             OdswiezSter();
             if (kLewa == null) return;
-            string tryw = tryb == Tryb.Trening ? (FtpTestRun.Active ? "TEST FTP" : "TRENING")
+            string trybNapis = tryb == Tryb.Trening ? (FtpTestRun.Active ? "TEST FTP" : "TRENING")
                 : (tryb == Tryb.Wyscig ? "WYŚCIG" : (bieg ? "WOLNY BIEG" : "WOLNA JAZDA"));
-            if (tryw != zrTryb)
+            if (trybNapis != zrTryb)
             {
-                zrTryb = tryw;
-                Ustaw(lChipTxt, tryw);
+                zrTryb = trybNapis;
+                Ustaw(lChipTxt, trybNapis);
                 Kolor(lChip, tryb == Tryb.Trening ? Nieb
                     : tryb == Tryb.Wyscig ? Czer : Lim);
                 Kolor(lChipTxt, (int)tryb == 0 ? G9 : Color.white);
@@ -222,10 +222,10 @@ namespace GarvoRia
             // Length is kept in 100 m units for change detection, e.g. 12 345 m gives 123, so
             // small path jitter does not redraw the title.
             float tryt = hud.path != null ? Mathf.Round(hud.path.TotalLength / 100f) : 0f;
-            if (trasa != zrTrasa || tryw != zrTrasaK || tryt != zrTrasaDl)
+            if (trasa != zrTrasa || trybNapis != zrTrasaK || tryt != zrTrasaDl)
             {
                 zrTrasa = trasa;
-                zrTrasaK = tryw;
+                zrTrasaK = trybNapis;
                 zrTrasaDl = tryt;
                 int i = trasa.IndexOf(" · ", StringComparison.Ordinal);
                 trasaNazwa = i > 0 ? trasa.Substring(0, i) : trasa;
