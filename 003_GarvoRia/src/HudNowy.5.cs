@@ -221,12 +221,12 @@ namespace GarvoRia
             trasa = ZMarka(trasa);
             // Length is kept in 100 m units for change detection, e.g. 12 345 m gives 123, so
             // small path jitter does not redraw the title.
-            float tryt = hud.path != null ? Mathf.Round(hud.path.TotalLength / 100f) : 0f;
-            if (trasa != zrTrasa || trybNapis != zrTrasaK || tryt != zrTrasaDl)
+            float dlTrasy = hud.path != null ? Mathf.Round(hud.path.TotalLength / 100f) : 0f;
+            if (trasa != zrTrasa || trybNapis != zrTrasaK || dlTrasy != zrTrasaDl)
             {
                 zrTrasa = trasa;
                 zrTrasaK = trybNapis;
-                zrTrasaDl = tryt;
+                zrTrasaDl = dlTrasy;
                 int i = trasa.IndexOf(" · ", StringComparison.Ordinal);
                 trasaNazwa = i > 0 ? trasa.Substring(0, i) : trasa;
                 // i+3 skips the three-character " · " separator. A separator at index 0 is not
