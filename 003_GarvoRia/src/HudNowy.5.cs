@@ -617,9 +617,9 @@ namespace GarvoRia
             for (int i = 0; i < oW.Length; i++)
             {
                 OWiersz w = oW[i];
-                bool ziom = i < oWierszy;
-                Widac(w.rt, ziom);
-                if (!ziom) continue;
+                bool widoczny = i < oWierszy;
+                Widac(w.rt, widoczny);
+                if (!widoczny) continue;
                 // Rows are 31 units apart, which assumes OWierszH plus a 3-unit gap.
                 P(w.rt, 0f, y3 + i * 31f, szer, OWierszH);
                 P(w.nr, nrSzer, 0f, wysW, OWierszH);
