@@ -464,11 +464,11 @@ namespace GarvoRia
                 long left = anchor - now;
                 // The count includes the local rider, and filling othersD here also feeds the
                 // place calculation.
-                int funo = 1 + CountOthers();
+                int riders = 1 + CountOthers();
                 gridEyebrow.text = "WYŚCIG  ·  " + badgeRace + "  ·  FALA " + EventRun.WaveLabel;
                 if (EventRun.GoSent) gridBig.text = "START!";
                 else gridBig.text = left > 0 ? "START ZA " + EventMath.Countdown(left) : "START…";
-                gridSub.text = (bridge != null && bridge.WorldConnected ? "W wyścigu: " + funo + "  ·  " : "") + "Kręć spokojnie — dystans ruszy dopiero po strzale.";
+                gridSub.text = (bridge != null && bridge.WorldConnected ? "W wyścigu: " + riders + "  ·  " : "") + "Kręć spokojnie — dystans ruszy dopiero po strzale.";
                 int digit = EventMath.BigDigit(left);
                 // The large digit hides once the go has been sent, even if the clock has not yet
                 // passed the start.
@@ -487,10 +487,10 @@ namespace GarvoRia
                 // Without telemetry the distance counts as 0, so the full race distance is shown.
                 float d = lastTele != null ? lastTele.d : 0f;
                 raceLeft.text  = "DO METY\n<size=200%><color=#F4F7FF>" + EventMath.KmLeft(EventRun.FinishM, d) + "</color></size>";
-                int funo = CountOthers();
+                int others = CountOthers();
                 // Pozycja tylko przy połączeniu ze światem.
                 racePlace.text = bridge != null && bridge.WorldConnected
-                    ? "POZYCJA W FALI\n<size=200%><color=#F4F7FF>" + EventMath.PlaceInWave(d, othersD) + " / " + (funo + 1) + "</color></size>"
+                    ? "POZYCJA W FALI\n<size=200%><color=#F4F7FF>" + EventMath.PlaceInWave(d, othersD) + " / " + (others + 1) + "</color></size>"
                     : "POZYCJA W FALI\n<size=200%><color=#F4F7FF>–</color></size>";
                 if (bridge != null && bridge.WorldConnected) GrafikaWyscigLog.Punkt(d, EventMath.PlaceInWave(d, othersD), othersD, lastTele != null ? lastTele.v : 0f);
             }
