@@ -41,7 +41,7 @@ namespace GarvoRia.Grafika
             // render textures, vertex colour handling and the final byte copy. Reset in finally so
             // it only holds during a render.
             Gamma = QualitySettings.activeColorSpace == ColorSpace.Linear;
-            var formartHdr = Gamma ? RenderTextureReadWrite.Linear : RenderTextureReadWrite.sRGB;
+            var trybRw = Gamma ? RenderTextureReadWrite.Linear : RenderTextureReadWrite.sRGB;
 
             try
             {
@@ -67,7 +67,7 @@ namespace GarvoRia.Grafika
 
                 // Drawn at twice the size; the Blit to the 1x texture below averages it down to
                 // smooth edges since MSAA is off.
-                luz = RenderTexture.GetTemporary(w * Mnoznik, h * Mnoznik, 24, RenderTextureFormat.ARGB32, formartHdr);
+                luz = RenderTexture.GetTemporary(w * Mnoznik, h * Mnoznik, 24, RenderTextureFormat.ARGB32, trybRw);
                 kam.targetTexture = luz;
 
                 var coGo = new GameObject("plotno", typeof(RectTransform)) { hideFlags = HideFlags.HideAndDontSave, layer = Warstwa };
@@ -93,7 +93,7 @@ namespace GarvoRia.Grafika
                 Canvas.ForceUpdateCanvases();
                 kam.Render();
 
-                rt = RenderTexture.GetTemporary(w, h, 0, RenderTextureFormat.ARGB32, formartHdr);
+                rt = RenderTexture.GetTemporary(w, h, 0, RenderTextureFormat.ARGB32, trybRw);
                 Graphics.Blit(luz, rt);  // 2x -> 1x: usrednienie probek
                 RenderTexture.active = rt;
                 var tex = new Texture2D(w, h, TextureFormat.RGB24, false, Gamma) { name = $"Grafika {styl} {f}" };
