@@ -388,9 +388,9 @@ namespace GarvoRia.Grafika
                 var pw = TekstB(t, it.o, z.MontBlack, 11.5f, re ? Ciemny : Jasny, tx + 8, plY + plPad, kw - 16, Kotwica.Lewo, 8, true, true, 7);
                 // Background is clipped to the card's text width so a long badge never spills out
                 // of the card.
-                float szirA = Mathf.Min(kw, Szer(pw) + 16);
-                var pl = Wektor(t, tx, plY, szirA, plH, "plakietka");
-                pl.Prostokat(0, 0, szirA, plH, re ? Lime : K("9aa9ca", 0.18f));
+                float szerPl = Mathf.Min(kw, Szer(pw) + 16);
+                var pl = Wektor(t, tx, plY, szerPl, plH, "plakietka");
+                pl.Prostokat(0, 0, szerPl, plH, re ? Lime : K("9aa9ca", 0.18f));
                 pl.Gotowe();
                 // Tlo plakietki przed napisem w hierarchii, inaczej by go zaslanialo.
                 pl.transform.SetSiblingIndex(pw.transform.GetSiblingIndex());
