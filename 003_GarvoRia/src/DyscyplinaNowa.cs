@@ -232,25 +232,25 @@ namespace GarvoRia
                 // Card height is a 4 top gap, an image at 0.6 of the card width, and the name
                 // strip of karH.
                 float kaszW = uklW, trzPow = 4f + Mathf.Round(kaszW * 0.6f) + karH, odstPio = 18f;
-                float trzoZIO = FH - 18f, trzOd = 92f;
+                float trzDo = FH - 18f, trzOd = 92f;
                 // Centre the two stacked cards between the top offset 92 and FH-18, but never
                 // above 92. With FH 900, width 342 and strip 70, each card is 4+205+70=279 tall,
                 // the pair with gap is 576, and the top becomes 92+(790-576)/2=199.
-                float trzY = Mathf.Max(trzOd, trzOd + (trzoZIO - trzOd - (2f * trzPow + odstPio)) * 0.5f);
+                float trzY = Mathf.Max(trzOd, trzOd + (trzDo - trzOd - (2f * trzPow + odstPio)) * 0.5f);
                 KartaTel(R, x0, trzY, kaszW, trzPow, karH, gr, Dyscyplina.Rower, "ROWER", grafJazda, wybierz);
                 KartaTel(R, x0, trzY + trzPow + odstPio, kaszW, trzPow, karH, gr, Dyscyplina.Bieganie, "BIEGANIE", grafBieg, wybierz);
             }
             else
             {
-                float kaszTek = Mathf.Floor((uklW - 16f) * 0.5f), trzoZIO = FH - 6f, trzPowTek = 4f + Mathf.Round(kaszTek * 0.6f) + karH;
+                float kaszTek = Mathf.Floor((uklW - 16f) * 0.5f), trzDo = FH - 6f, trzPowTek = 4f + Mathf.Round(kaszTek * 0.6f) + karH;
                 float trzOd = 70f;
                 // If a side-by-side card is too tall for the height left, it is capped to fill
                 // that height exactly and its width is worked back from the 0.6 image ratio. This
                 // keeps landscape phones from overflowing at the cost of narrower cards.
-                if (trzPowTek > trzoZIO - trzOd) { trzPowTek = trzoZIO - trzOd; kaszTek = Mathf.Floor((trzPowTek - 4f - karH) / 0.6f); }
+                if (trzPowTek > trzDo - trzOd) { trzPowTek = trzDo - trzOd; kaszTek = Mathf.Floor((trzPowTek - 4f - karH) / 0.6f); }
                 // The pair (two widths plus the 16 gap) is recentred horizontally, which matters
                 // once the height cap has shrunk the cards below half the layout width.
-                float trzLW = x0 + (uklW - (2f * kaszTek + 16f)) * 0.5f, trzY = trzOd + (trzoZIO - trzOd - trzPowTek) * 0.5f;
+                float trzLW = x0 + (uklW - (2f * kaszTek + 16f)) * 0.5f, trzY = trzOd + (trzDo - trzOd - trzPowTek) * 0.5f;
                 KartaTel(R, trzLW, trzY, kaszTek, trzPowTek, karH, gr, Dyscyplina.Rower, "ROWER", grafJazda, wybierz);
                 KartaTel(R, trzLW + kaszTek + 16f, trzY, kaszTek, trzPowTek, karH, gr, Dyscyplina.Bieganie, "BIEGANIE", grafBieg, wybierz);
             }
