@@ -425,9 +425,9 @@ namespace GarvoRia
             {
                 // Only the size button keeps its old text visible; on the other buttons it stays
                 // hidden in favour of the new icon.
-                bool sterLia = gz.nazwa == "SettingsBtn";
-                if (gz.stary.enabled != sterLia) gz.stary.enabled = sterLia;
-                if (sterLia)
+                bool staryWidac = gz.nazwa == "SettingsBtn";
+                if (gz.stary.enabled != staryWidac) gz.stary.enabled = staryWidac;
+                if (staryWidac)
                 {
                     gz.stary.font = fLicz;
                     gz.stary.color = Color.white;
