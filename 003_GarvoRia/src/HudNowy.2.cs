@@ -410,7 +410,7 @@ namespace GarvoRia
             string stTxt = zrStan;
             int rodz; // 0 w strefie, 1 dołóż, 2 odpuść, 3 zapowiedź zmiany, 4 komunikat, 5 alarm
             int a = 0, b = 0;
-            bool katwr = false;
+            bool wCelu = false;
             if (stan)
             {
                 float t = trening.NZegar;
@@ -428,7 +428,7 @@ namespace GarvoRia
                     if (Time.unscaledTime - stanOd >= 1f) stanKier = wanted;
                 }
                 else stanChce = wanted;
-                katwr = stanKier == 0;
+                wCelu = stanKier == 0;
                 int cels = nxt != null && !nxt.free ? WorkoutRun.Scaled(nxt.wA, lastIdx + 1) : -1;
                 // An upcoming change is announced only in the last 10 s of the block, when the
                 // next step has a fixed target that differs from the current one by at least 3 W.
@@ -511,11 +511,11 @@ namespace GarvoRia
                 PSrodek(gOknoD, loWin - skw, ht + 6, hiWin - loWin, 4);
                 // Colours are also reapplied while the window is still transparent, so a freshly
                 // shown window gets a colour even when the in-target state has not changed.
-                if (katwr != zrWCelu || gOknoG.color.a < 0.5f)
+                if (wCelu != zrWCelu || gOknoG.color.a < 0.5f)
                 {
-                    zrWCelu = katwr;
-                    Kolor(gOknoG, katwr ? Lim : Color.white);
-                    Kolor(gOknoD, katwr ? Lim : Color.white);
+                    zrWCelu = wCelu;
+                    Kolor(gOknoG, wCelu ? Lim : Color.white);
+                    Kolor(gOknoD, wCelu ? Lim : Color.white);
                 }
             }
         }
