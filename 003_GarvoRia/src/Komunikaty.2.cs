@@ -428,10 +428,10 @@ namespace GarvoRia
             tytul.text = k.tytul ?? ""; linia.text = k.linia ?? ""; linia.color = c.jasny;
 
             // Karta. Przycisk (Zostań drugi / Jedź odebrać) poszerza ją o swoją szerokość.
-            bool ckl = !string.IsNullOrEmpty(k.przycisk) && !k.jazda;
+            bool zPrzyciskiem = !string.IsNullOrEmpty(k.przycisk) && !k.jazda;
             float kw = 0f;
-            kPrzycisk.gameObject.SetActive(ckl);
-            if (ckl)
+            kPrzycisk.gameObject.SetActive(zPrzyciskiem);
+            if (zPrzyciskiem)
             {
                 kPrzyciskT.text = k.przycisk;
                 // Forces a layout pass so preferredWidth matches the new text before the card is
@@ -441,7 +441,7 @@ namespace GarvoRia
             }
             // Example: a button 250 wide gives 900 + 50 = 950. The card grows only for buttons
             // wider than 200.
-            float kSx = ckl ? 900f + Mathf.Max(0f, kw - 200f) : 800f;
+            float kSx = zPrzyciskiem ? 900f + Mathf.Max(0f, kw - 200f) : 800f;
             kPas.color = c.baza;
 
             koronaMala.Ustaw(KomunikatGrafika.Ksztalt.Korona, ik.baza, ik.jasny, ik.ciemny);
@@ -459,7 +459,7 @@ namespace GarvoRia
             float kLw = k.ikona != KomIkona.Brak ? 140f : 44f;
             // Right margin for the text. With a button it also leaves room for the button and its
             // gaps.
-            float kLog = ckl ? 36f + kw + 28f : 40f;
+            float kLog = zPrzyciskiem ? 36f + kw + 28f : 40f;
             EventUi.TopLeft(kTytul.rectTransform, kLw, 20, kSx - kLw - kLog, 42);
             EventUi.TopLeft(kLinia.rectTransform, kLw, 68, kSx - kLw - kLog, 22);
 
@@ -472,11 +472,11 @@ namespace GarvoRia
             if (grany == KomRodzaj.Karta && k.rodzaj == KomRodzaj.Karta)
             { kTytul.text = k.tytulKarty ?? k.tytul ?? ""; kLinia.text = k.liniaKarty ?? k.linia ?? ""; }
 
-            if (ckl)
+            if (zPrzyciskiem)
                 EventUi.Place(kPrzyciskRt, new Vector2(1, 1), new Vector2(1, 1), new Vector2(-36, -30), new Vector2(kw, 50));
 
             // The card takes clicks only when it has a button. Otherwise touches pass through.
-            grKarta.blocksRaycasts = ckl;
+            grKarta.blocksRaycasts = zPrzyciskiem;
             float gByc = (k.jazda ? SegUi.Shift() : 0f);
             EventUi.Place(karta, new Vector2(.5f, 1), new Vector2(.5f, 1), new Vector2(0, -(GoraKarty + gByc)), new Vector2(kSx, 110));
             float sEc = k.jazda ? SegPanele.Skala : 1f;
