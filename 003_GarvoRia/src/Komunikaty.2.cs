@@ -477,8 +477,8 @@ namespace GarvoRia
 
             // The card takes clicks only when it has a button. Otherwise touches pass through.
             grKarta.blocksRaycasts = zPrzyciskiem;
-            float gByc = (k.jazda ? SegUi.Shift() : 0f);
-            EventUi.Place(karta, new Vector2(.5f, 1), new Vector2(.5f, 1), new Vector2(0, -(GoraKarty + gByc)), new Vector2(kSx, 110));
+            float przesuniecie = (k.jazda ? SegUi.Shift() : 0f);
+            EventUi.Place(karta, new Vector2(.5f, 1), new Vector2(.5f, 1), new Vector2(0, -(GoraKarty + przesuniecie)), new Vector2(kSx, 110));
             float sEc = k.jazda ? SegPanele.Skala : 1f;
             // Both groups start invisible, and the animation fades them in.
             karta.localScale = new Vector3(sEc, sEc, 1); grKarta.alpha = 0; grSrodek.alpha = 0;
