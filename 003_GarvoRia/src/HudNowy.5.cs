@@ -119,9 +119,9 @@ namespace GarvoRia
                     if (Mathf.Abs(w.grupa.alpha - cel) > 0.01f) w.grupa.alpha = cel;
                     bool pomi = WorkoutRun.IsSkippedStep(k);
                     // Skipped blocks show "–" instead of the done mark, even once passed.
-                    bool hap = zrobiony && !pomi;
-                    Widac(w.znak, hap);
-                    Widac(w.pod, !hap);
+                    bool znakWidac = zrobiony && !pomi;
+                    Widac(w.znak, znakWidac);
+                    Widac(w.pod, !znakWidac);
                     P(w.znak, padX, (h - 13f) / 2f, 13f, 13f);
                     KrojStaly(w.pod, 11f);
                     Kolor(w.pod, aktywny ? Color.white : C2);
