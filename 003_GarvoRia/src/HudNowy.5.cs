@@ -304,10 +304,10 @@ namespace GarvoRia
                 Ustaw(st.licz, Cy(tekst));
                 if (rodz == 0)
                 {
-                    string poper = PodpisStat(0);
+                    string podpis = PodpisStat(0);
                     // A changed time label (e.g. gun-time mode toggled) resets slad to -1, as a
                     // mode change does.
-                    if (st.pod.text != poper) slad = -1;
+                    if (st.pod.text != podpis) slad = -1;
                 }
             }
             ChwilaKm();
