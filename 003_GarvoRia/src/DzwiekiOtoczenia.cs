@@ -155,7 +155,7 @@ namespace GarvoRia
                         ileB++;
                     }
             }
-            float korg = V("drzewMin", 40f), korg2 = Mathf.Max(korg + 1f, V("drzewMax", 180f));
+            float drzew0 = V("drzewMin", 40f), drzew1 = Mathf.Max(drzew0 + 1f, V("drzewMax", 180f));
             float domy0 = V("domyMin", 15000f), domy1 = Mathf.Max(domy0 + 1f, V("domyMax", 50000f));
             las = new float[n]; miasto = new float[n];
             int[] masa = new int[n], masaM = new int[n];
@@ -180,7 +180,7 @@ namespace GarvoRia
                 masaM[i] = Mathf.RoundToInt(na1ha);
                 float masaWm2 = m2 * polePola;
                 masa[i] = Mathf.RoundToInt(masaWm2);
-                las[i] = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(korg, korg2, masaWm2));
+                las[i] = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(drzew0, drzew1, masaWm2));
                 miasto[i] = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(domy0, domy1, na1ha));
             }
             las = Wygladz(las); miasto = Wygladz(miasto);
