@@ -295,13 +295,13 @@ namespace GarvoRia
 
         static TreeInstance[] PelnaLista(TerrainData td)
         {
-            var mrtwe = new List<TerrainData>();
+            var martwe = new List<TerrainData>();
             // Destroyed TerrainData compares equal to null under Unity's overloaded ==, so those
             // keys are collected first and then removed, as the dictionary cannot change while it
             // is being enumerated.
             foreach (var k in pelneListy.Keys)
-                if (k == null) mrtwe.Add(k);
-            foreach (var mrtwy in mrtwe) pelneListy.Remove(mrtwy);
+                if (k == null) martwe.Add(k);
+            foreach (var martwy in martwe) pelneListy.Remove(martwy);
             TreeInstance[] pelna;
             // The first list read for each TerrainData is cached and returned on later calls.
             if (!pelneListy.TryGetValue(td, out pelna)) pelneListy[td] = pelna = td.treeInstances;
