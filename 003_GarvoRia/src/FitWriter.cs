@@ -93,7 +93,7 @@ namespace GarvoRia
             public void U8(int v) { w.Write(v < 0 ? (byte)0xFF : (byte)Math.Min(v, 254)); }
             public void U8Raw(byte v) { w.Write(v); }
             public void U16(long v) { w.Write(v < 0 ? (ushort)0xFFFF : (ushort)Math.Min(v, 0xFFFE)); }
-            public void U32(long v) { w.Write(v < 0 ? (uint)0xFFFFFFFF : (uint)Math.Min(v, 0xFFFFFFFE)); }
+            public void U32(long v) { w.Write(v < 0 ? 0xFFFFFFFF : (uint)Math.Min(v, 0xFFFFFFFE)); }
             public void S32(int v) { w.Write(v); }
             public void Str(string s, int size)
             {
@@ -289,7 +289,7 @@ namespace GarvoRia
                 if (masPos)
                 {
                     if (smm.hasPos) { msg.S32((int)Math.Round(smm.lat * Semi)); msg.S32((int)Math.Round(smm.lon * Semi)); }
-                    else { msg.S32((int)0x7FFFFFFF); msg.S32((int)0x7FFFFFFF); }  // brak pozycji
+                    else { msg.S32(0x7FFFFFFF); msg.S32(0x7FFFFFFF); }  // brak pozycji
                 }
                 msg.U32((long)Math.Round(Math.Max(0, smm.dist) * 100));
                 // Offset 500 m and scale 5. For example, 120 m becomes 3100. Values below -499 m
@@ -348,8 +348,8 @@ namespace GarvoRia
                 msg.U32(fitStart);          // start_time
                 if (masPos)
                 {
-                    msg.S32(hasFirst ? (int)Math.Round(firstLat * Semi) : (int)0x7FFFFFFF);
-                    msg.S32(hasFirst ? (int)Math.Round(firstLon * Semi) : (int)0x7FFFFFFF);
+                    msg.S32(hasFirst ? (int)Math.Round(firstLat * Semi) : 0x7FFFFFFF);
+                    msg.S32(hasFirst ? (int)Math.Round(firstLon * Semi) : 0x7FFFFFFF);
                 }
                 msg.U32(totalMs);           // total_elapsed_time
                 msg.U32(totalMs);           // total_timer_time
@@ -408,8 +408,8 @@ namespace GarvoRia
                     msg.U32(lstart);
                     if (masPos)
                     {
-                        msg.S32(lhasPos ? (int)Math.Round(llat * Semi) : (int)0x7FFFFFFF);
-                        msg.S32(lhasPos ? (int)Math.Round(llon * Semi) : (int)0x7FFFFFFF);
+                        msg.S32(lhasPos ? (int)Math.Round(llat * Semi) : 0x7FFFFFFF);
+                        msg.S32(lhasPos ? (int)Math.Round(llon * Semi) : 0x7FFFFFFF);
                     }
                     msg.U32(lelapsed);
                     msg.U32(lelapsed);
@@ -468,8 +468,8 @@ namespace GarvoRia
             msg.U32(fitStart);
             if (masPos)
             {
-                msg.S32(hasFirst ? (int)Math.Round(firstLat * Semi) : (int)0x7FFFFFFF);
-                msg.S32(hasFirst ? (int)Math.Round(firstLon * Semi) : (int)0x7FFFFFFF);
+                msg.S32(hasFirst ? (int)Math.Round(firstLat * Semi) : 0x7FFFFFFF);
+                msg.S32(hasFirst ? (int)Math.Round(firstLon * Semi) : 0x7FFFFFFF);
             }
             msg.U8Raw(ride.bieg ? (byte)1 : (byte)2); // sport
             msg.U8Raw(0x3A); // sub_sport
