@@ -483,8 +483,7 @@ namespace GarvoRia
             // mDychu is breaths per minute, so phase advances mDychu/60 cycles per second; e.g. 30
             // per minute at 60 fps adds about 0.0083 each frame.
             rFaza = Mathf.Repeat(rFaza + mDychu / 60f * dt, 1f);
-            float s = (float)GarvoRia.Core.RuchKolarzaModel.Oddech(rFaza) * ZawodnikV2.V("oddech", 1f, 0f) * Mathf.Lerp(.45f, 1f, rWysilek);
-            return s;
+            return (float)GarvoRia.Core.RuchKolarzaModel.Oddech(rFaza) * ZawodnikV2.V("oddech", 1f, 0f) * Mathf.Lerp(.45f, 1f, rWysilek);
         }
         // Skala klatki: spine2 rozszerza się do przodu i w bok, spine3 kompensuje odwrotnością.
         Vector3 skala2 = Vector3.one, skala3 = Vector3.one;
