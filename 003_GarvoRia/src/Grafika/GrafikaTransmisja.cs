@@ -88,7 +88,7 @@ namespace GarvoRia.Grafika
             // Title bar height is worked out from its own contents: 16 top pad, the title at 0.95
             // line height, a 6 gap, one 26 px meta line at 1.6, and 18 bottom pad. With Post (tyt
             // 58) that gives 16 + 55.1 + 6 + 41.6 + 18 = 136.7.
-            var pasTrasy = 16f + 0.95f * b.tyt + 6f + 26f * 1.6f + 18f;
+            var pasTrasy = 16f + 0.95f * b.tyt + 6f + 26f * LH + 18f;
             Pas(k, 46, y, 988, pasTrasy, GrafikaUi.K("08132c", 0.9f));
             GrafikaUi.TekstB(k, d.trasa, F, b.tyt, Bialy, 84f, y + 16 + GrafikaUi.Bazowa(F, b.tyt, 0.95f), 912f,
                 Kotwica.Lewo, 1f, wersaliki: true, szukajRozmiaru: true, min: 20f);
