@@ -37,11 +37,11 @@ namespace GarvoRia.Grafika
         /// Przybliżenie krzywej gamma → liniowa (odcinek liniowy przy zerze, wielomian dalej).
         static float UiGammaToLinear(float v)
         {
-            var p22k = 0.084971f * v - 0.000163029f;
-            var p22l = v * (v * (v * 0.265885f + 0.736584f) - 0.00980184f) + 0.00319697f;
+            var liniowa = 0.084971f * v - 0.000163029f;
+            var wielomian = v * (v * (v * 0.265885f + 0.736584f) - 0.00980184f) + 0.00319697f;
             // Below 0.072549 the linear piece is used and above it the cubic. The two are
             // evaluated first and picked after, so both always run.
-            return v < 0.072549f ? p22k : p22l;
+            return v < 0.072549f ? liniowa : wielomian;
         }
 
         static byte[] koduj;
