@@ -119,9 +119,9 @@ namespace GarvoRia
                     if (Mathf.Abs(w.grupa.alpha - cel) > 0.01f) w.grupa.alpha = cel;
                     bool pomi = WorkoutRun.IsSkippedStep(k);
                     // Skipped blocks show "–" instead of the done mark, even once passed.
-                    bool hap = zrobiony && !pomi;
-                    Widac(w.znak, hap);
-                    Widac(w.pod, !hap);
+                    bool znakWidac = zrobiony && !pomi;
+                    Widac(w.znak, znakWidac);
+                    Widac(w.pod, !znakWidac);
                     P(w.znak, padX, (h - 13f) / 2f, 13f, 13f);
                     KrojStaly(w.pod, 11f);
                     Kolor(w.pod, aktywny ? Color.white : C2);
@@ -205,12 +205,12 @@ namespace GarvoRia
             OdswiezZwin();
             OdswiezSter();
             if (kLewa == null) return;
-            string tryw = tryb == Tryb.Trening ? (FtpTestRun.Active ? "TEST FTP" : "TRENING")
+            string trybNapis = tryb == Tryb.Trening ? (FtpTestRun.Active ? "TEST FTP" : "TRENING")
                 : (tryb == Tryb.Wyscig ? "WYŚCIG" : (bieg ? "WOLNY BIEG" : "WOLNA JAZDA"));
-            if (tryw != zrTryb)
+            if (trybNapis != zrTryb)
             {
-                zrTryb = tryw;
-                Ustaw(lChipTxt, tryw);
+                zrTryb = trybNapis;
+                Ustaw(lChipTxt, trybNapis);
                 Kolor(lChip, tryb == Tryb.Trening ? Nieb
                     : tryb == Tryb.Wyscig ? Czer : Lim);
                 Kolor(lChipTxt, (int)tryb == 0 ? G9 : Color.white);
@@ -221,12 +221,12 @@ namespace GarvoRia
             trasa = ZMarka(trasa);
             // Length is kept in 100 m units for change detection, e.g. 12 345 m gives 123, so
             // small path jitter does not redraw the title.
-            float tryt = hud.path != null ? Mathf.Round(hud.path.TotalLength / 100f) : 0f;
-            if (trasa != zrTrasa || tryw != zrTrasaK || tryt != zrTrasaDl)
+            float dlTrasy = hud.path != null ? Mathf.Round(hud.path.TotalLength / 100f) : 0f;
+            if (trasa != zrTrasa || trybNapis != zrTrasaK || dlTrasy != zrTrasaDl)
             {
                 zrTrasa = trasa;
-                zrTrasaK = tryw;
-                zrTrasaDl = tryt;
+                zrTrasaK = trybNapis;
+                zrTrasaDl = dlTrasy;
                 int i = trasa.IndexOf(" · ", StringComparison.Ordinal);
                 trasaNazwa = i > 0 ? trasa.Substring(0, i) : trasa;
                 // i+3 skips the three-character " · " separator. A separator at index 0 is not
@@ -304,10 +304,10 @@ namespace GarvoRia
                 Ustaw(st.licz, Cy(tekst));
                 if (rodz == 0)
                 {
-                    string poper = PodpisStat(0);
+                    string podpis = PodpisStat(0);
                     // A changed time label (e.g. gun-time mode toggled) resets slad to -1, as a
                     // mode change does.
-                    if (st.pod.text != poper) slad = -1;
+                    if (st.pod.text != podpis) slad = -1;
                 }
             }
             ChwilaKm();
@@ -382,7 +382,7 @@ namespace GarvoRia
             Wiersz z = lWiersz[lWiersz.Length - 1];
             var o = lewyStary != null ? lewyStary.NOdcinki : null;
             int km = o != null && o.Count > 0 ? (int)o[0].x : 0;
-            bool togj = tryb == Tryb.Wyscig || tryb == Tryb.Trening || odcinekTrwa;
+            bool pokazujKm = tryb == Tryb.Wyscig || tryb == Tryb.Trening || odcinekTrwa;
             // The first call only records the current km, so a ride resumed mid-way does not pop a
             // tile.
             if (!chwilaZnana) { chwilaZnana = true; chwilaKm = km; }
@@ -392,7 +392,7 @@ namespace GarvoRia
                 // just resync chwilaKm.
                 bool uko = km > chwilaKm && km > 0;
                 chwilaKm = km;
-                if (uko && togj && Efekty)
+                if (uko && pokazujKm && Efekty)
                 {
                     chwilaT = Time.unscaledTime;
                     Widac(z.rt, true);
@@ -404,7 +404,7 @@ namespace GarvoRia
             }
             if (chwilaT < 0f) return;
             float t = Time.unscaledTime - chwilaT;
-            if (t >= 3.9f || !togj)
+            if (t >= 3.9f || !pokazujKm)
             {
                 chwilaT = -1f;
                 // The last row is hidden only when it is not also one of the regular lWierszy
@@ -617,9 +617,9 @@ namespace GarvoRia
             for (int i = 0; i < oW.Length; i++)
             {
                 OWiersz w = oW[i];
-                bool ziom = i < oWierszy;
-                Widac(w.rt, ziom);
-                if (!ziom) continue;
+                bool widoczny = i < oWierszy;
+                Widac(w.rt, widoczny);
+                if (!widoczny) continue;
                 // Rows are 31 units apart, which assumes OWierszH plus a 3-unit gap.
                 P(w.rt, 0f, y3 + i * 31f, szer, OWierszH);
                 P(w.nr, nrSzer, 0f, wysW, OWierszH);
