@@ -118,14 +118,14 @@ namespace GarvoRia
                 // Bindposes map world to bone space, so bindposes[root] times the inverse of
                 // bindposes[saddle] gives the saddle in root space as the mesh expects it,
                 // comparable with the scene matrix below.
-                var bindSiecRootIzSaddle =
+                var siodloWgSiatki =
                     bindposes[iRoot] * bindposes[iSaddle].inverse;                // siodło względem korzenia wg siatki
-                var bindSadDoRootReal =
+                var siodloNaScenie =
                     root.worldToLocalMatrix * saddle.localToWorldMatrix;          // rzeczywisty układ na scenie
-                Vector3 pozJakaBylaWymagana = bindSiecRootIzSaddle.GetColumn(3);
-                Vector3 pozJakJestReal = bindSadDoRootReal.GetColumn(3);
+                Vector3 pozWgSiatki = siodloWgSiatki.GetColumn(3);
+                Vector3 pozNaScenie = siodloNaScenie.GetColumn(3);
                 // Within 3 cm the scene bone already matches the mesh, so nothing is replaced.
-                if ((pozJakaBylaWymagana - pozJakJestReal).magnitude < 0.03f)
+                if ((pozWgSiatki - pozNaScenie).magnitude < 0.03f)
                 {
                     return;
                 }
@@ -134,12 +134,12 @@ namespace GarvoRia
                 // a mesh offset (0.1, 0.2, 0.5) becomes (-0.1, 0.5, 0.2); the fix applies only
                 // when that rotated offset lands within 5 cm of the scene.
                 var rotKorekta = Matrix4x4.Rotate(Quaternion.AngleAxis(180f, new Vector3(0f, 1f, 1f).normalized));
-                var wklaWklas = rotKorekta * bindSiecRootIzSaddle;
-                Vector3 pozC = wklaWklas.GetColumn(3);
-                if ((pozC - pozJakJestReal).magnitude > 0.05f)
+                var siodloObrocone = rotKorekta * siodloWgSiatki;
+                Vector3 pozC = siodloObrocone.GetColumn(3);
+                if ((pozC - pozNaScenie).magnitude > 0.05f)
                 {
                     Debug.LogWarning("[rower] siodło szosowe: siatka i kości nie pasują w nieznany sposób (siatka " +
-                                     pozJakaBylaWymagana.ToString("F3") + ", scena " + pozJakJestReal.ToString("F3") + "), zostawiam");
+                                     pozWgSiatki.ToString("F3") + ", scena " + pozNaScenie.ToString("F3") + "), zostawiam");
                     return;
                 }
 
@@ -148,7 +148,7 @@ namespace GarvoRia
                 // offsets from Dummy_RB_Root.
                 dummy.SetParent(root, false);
                 dummy.localPosition = pozC;
-                dummy.localRotation = wklaWklas.rotation;
+                dummy.localRotation = siodloObrocone.rotation;
                 dummy.localScale = Vector3.one;
 
                 bonesSiatki[iSaddle] = dummy;
