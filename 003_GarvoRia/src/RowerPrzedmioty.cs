@@ -155,12 +155,12 @@ namespace GarvoRia
             if (def != null && (def.slot != SlotPrzedmiotu.Kola
                 || def.prefab == null || def.prefabTyl == null))
                 def = null;
-            var przkosc = Znajdz(bv, "Dummy_RB_Front_Wheel");
-            var tylkosc = Znajdz(bv, "Dummy_RB_Rear_Wheel");
-            Jedno(przkosc, NazwaKolaP, def == null ? null : def.prefab);
-            Jedno(tylkosc, NazwaKolaT, def == null ? null : def.prefabTyl);
+            var koscPrzod = Znajdz(bv, "Dummy_RB_Front_Wheel");
+            var koscTyl = Znajdz(bv, "Dummy_RB_Rear_Wheel");
+            Jedno(koscPrzod, NazwaKolaP, def == null ? null : def.prefab);
+            Jedno(koscTyl, NazwaKolaT, def == null ? null : def.prefabTyl);
             // Bez obu kości koła roweru zostają widoczne.
-            Pokaz(bv, Kola, def == null || przkosc == null || tylkosc == null);
+            Pokaz(bv, Kola, def == null || koscPrzod == null || koscTyl == null);
         }
 
         private void Jedno(Transform kosc, string nazwa, GameObject prefab)
