@@ -428,13 +428,13 @@ namespace GarvoRia
             float srodek = w - 2f * (b + 14f);
             Image pole = MenuNowe.Prost(rodzic, "Pole" + y, x + b + 14f, y + 4f, srodek, 80f, new Color(0.02f, 0.043f, 0.118f, 0.7f));
             MenuNowe.Obwodka(pole.transform, MenuNowe.Lewa, 1.5f);
-            TMP_Text walue = MenuNowe.Napis(pole.transform, "W", "", 10f, 0f, srodek - 20f, 80f,
+            TMP_Text wartosc = MenuNowe.Napis(pole.transform, "W", "", 10f, 0f, srodek - 20f, 80f,
                 58f, MenuNowe.Lim, MenuNowe.Gruby, TextAlignmentOptions.Center);
-            walue.fontStyle = FontStyles.Bold;
+            wartosc.fontStyle = FontStyles.Bold;
             MenuNowe.GuzikZnak(rodzic, "Plus" + y, null, "+", x + w - b, y + bY, b, b,
                 MenuNowe.Niebieski, Color.white, Tel ? 30f : 48f, plus, MenuNowe.Gruby, 4f);
             m.hover.jasnosc = 1.25f;
-            return walue;
+            return wartosc;
         }
 
         /// <summary>Pole ze stałą wartością, z kłódką i dopiskiem, jeśli są podane.</summary>
@@ -446,16 +446,16 @@ namespace GarvoRia
             float dlugi = ma ? (klodka ? 104f : 150f) : 0f;
             // A note, if there is one, takes space from the value text: 104 units when the field
             // has a lock, 150 when it does not.
-            TMP_Text walue = MenuNowe.Napis(pole.transform, "W", "", 12f, 0f, w - 24f - dlugi, 80f,
+            TMP_Text wartosc = MenuNowe.Napis(pole.transform, "W", "", 12f, 0f, w - 24f - dlugi, 80f,
                 Pion & klodka ? 44f : 58f, klodka ? MenuNowe.Tekst : MenuNowe.Lim, MenuNowe.Gruby,
                 TextAlignmentOptions.Center);
-            walue.fontStyle = FontStyles.Bold;
+            wartosc.fontStyle = FontStyles.Bold;
             if (klodka)
                 wzrostIk = MenuNowe.Ik(pole.transform, "klodka", 12f, 26f, 28f, MenuNowe.Lim);
             if (ma)
                 MenuNowe.Napis(pole.transform, "Stala", dopisek, w - dlugi - 14f, 0f, dlugi, 80f,
                     15f, MenuNowe.Jasny, MenuNowe.Gruby, TextAlignmentOptions.Right, true);
-            return walue;
+            return wartosc;
         }
 
         private TMP_Text Wynik(RectTransform rodzic, string n, string pod, float x, float y, float w, float h)
@@ -468,15 +468,15 @@ namespace GarvoRia
                 MenuNowe.Jasny, MenuNowe.Tytul, TextAlignmentOptions.Left).characterSpacing = 2f;
             // The value line grows with the font size: its box is 1.24 times the size and starts a
             // little higher for bigger sizes.
-            TMP_Text walue = MenuNowe.Napis(pole.transform, "W", "", pad, 34f - walW * 0.12f, w - 2f * pad, walW * 1.24f,
+            TMP_Text wartosc = MenuNowe.Napis(pole.transform, "W", "", pad, 34f - walW * 0.12f, w - 2f * pad, walW * 1.24f,
                 walW, MenuNowe.Lim, MenuNowe.Gruby, TextAlignmentOptions.Left);
-            walue.fontStyle = FontStyles.Bold;
-            walue.characterSpacing = -1f;
+            wartosc.fontStyle = FontStyles.Bold;
+            wartosc.characterSpacing = -1f;
             // The caption takes whatever height is left below the value, less an 8-unit bottom
             // margin.
             MenuNowe.Napis(pole.transform, "P", pod, pad, 34f + walW + 4f, w - 2f * pad, h - (34f + walW + 4f) - 8f,
                 15f, MenuNowe.Tekst2, MenuNowe.Tekstowy, TextAlignmentOptions.TopLeft, true);
-            return walue;
+            return wartosc;
         }
 
         private TMP_Text Sek(RectTransform rodzic, string tekst, float y, float w, string dopisek, float x = -1f)
