@@ -170,8 +170,8 @@ void BuildFooter() {
         def_lbl.font = UiRuntimeFonts.Bold; def_lbl.fontStyle = FontStyles.UpperCase | FontStyles.Underline;
         def_lbl.color = HudSkin.Text2; def_lbl.alignment = TextAlignmentOptions.Left;
         def_lbl.enableAutoSizing = false; def_lbl.characterSpacing = 1f; EventUi.Stretch(def_lbl.rectTransform, 0, 0, 0, 0);
-        var pefka = EventUi.Text(frame, "Zapamietamy", RememberedPion, S(17f), HudSkin.Muted, UiRuntimeFonts.Bold, TextAlignmentOptions.Right);
-        pefka.enableAutoSizing = true; pefka.fontSizeMin = S(16f); pefka.fontSizeMax = S(17f); EventUi.TopLeft(pefka.rectTransform, S(270f), S(bh - 46f), S(bw - 262f - 8f), S(46f));
+        var zapamietamy = EventUi.Text(frame, "Zapamietamy", RememberedPion, S(17f), HudSkin.Muted, UiRuntimeFonts.Bold, TextAlignmentOptions.Right);
+        zapamietamy.enableAutoSizing = true; zapamietamy.fontSizeMin = S(16f); zapamietamy.fontSizeMax = S(17f); EventUi.TopLeft(zapamietamy.rectTransform, S(270f), S(bh - 46f), S(bw - 262f - 8f), S(46f));
     }
 }
 
