@@ -344,11 +344,11 @@ namespace GarvoRia
         /// <summary>Ten sam guzik powrotu do listy tras na obu orientacjach.</summary>
         void GuzikListy(RectTransform P, float x, float y, float h)
         {
-            var fasa = MenuNowe.Skos(P, "ListaTras", x, y, 196f, h, MenuNowe.Niebieski, PionOdstep, true, true, true);
-            MenuNowe.Znak(fasa.transform, "lewo", 22f, (h - 16f) * 0.5f, 16f, Color.white, 2.4f);
-            MenuNowe.Napis(fasa.transform, "T", "LISTA TRAS", 46f, 0f, 138f, h, 15f,
+            var guzik = MenuNowe.Skos(P, "ListaTras", x, y, 196f, h, MenuNowe.Niebieski, PionOdstep, true, true, true);
+            MenuNowe.Znak(guzik.transform, "lewo", 22f, (h - 16f) * 0.5f, 16f, Color.white, 2.4f);
+            MenuNowe.Napis(guzik.transform, "T", "LISTA TRAS", 46f, 0f, 138f, h, 15f,
                            Color.white, MenuNowe.Tytul, TextAlignmentOptions.MidlineLeft).characterSpacing = 1f;
-            MenuNowe.Klik(fasa, WrocDoListy);
+            MenuNowe.Klik(guzik, WrocDoListy);
         }
 
         /// <summary>Tel Poz: środek to otwarte okno albo kwadratowa mapa trasy.</summary>
