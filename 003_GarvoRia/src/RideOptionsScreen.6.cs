@@ -150,15 +150,15 @@ namespace GarvoRia
                 sub != null ? TextAlignmentOptions.BottomLeft : TextAlignmentOptions.MidlineLeft, false);
             // The name width is what is left after the number column, gap, right column and a
             // 20-unit margin. On narrow cards this can go to zero or below.
-            float zzb = w - textX - rw - 20f;
+            float nameW = w - textX - rw - 20f;
             // With a subtitle, the name takes the top 55 % of the row and the subtitle takes the
             // bottom 45 %.
-            EventUi.TopLeft(EventUi.Ellipsis(name_t).rectTransform, S(textX), 0f, S(zzb), S(sub != null ? (h - 4f) * 0.55f : h - 4f));
+            EventUi.TopLeft(EventUi.Ellipsis(name_t).rectTransform, S(textX), 0f, S(nameW), S(sub != null ? (h - 4f) * 0.55f : h - 4f));
             if (sub != null)
             {
                 TMP_Text su = EventUi.Text(fill, "S", sub, S(kom ? 11f : 14f), HudSkin.Muted, UiRuntimeFonts.Bold,
                     TextAlignmentOptions.TopLeft, false);
-                EventUi.TopLeft(EventUi.Ellipsis(su).rectTransform, S(textX), S((h - 4f) * 0.55f), S(zzb), S((h - 4f) * 0.45f));
+                EventUi.TopLeft(EventUi.Ellipsis(su).rectTransform, S(textX), S((h - 4f) * 0.55f), S(nameW), S((h - 4f) * 0.45f));
             }
             if (prog >= 0)
             {
