@@ -184,10 +184,10 @@ namespace GarvoRia
             maxDeg = Mathf.Max(1f, maxDeg);
             // Equilibrium lean for v²·curvature/g; at 10 m/s and 0.05 rad/m that is atan(0.51),
             // about 27°.
-            float tyu = Mathf.Atan(v * v * krzywizna / 9.81f) * Mathf.Rad2Deg;
+            float rownowaga = Mathf.Atan(v * v * krzywizna / 9.81f) * Mathf.Rad2Deg;
             // tanh keeps the target below maxDeg without a hard clip; small angles pass almost
             // unchanged. The sign is flipped to match the roll convention.
-            float cel = -maxDeg * (float)System.Math.Tanh(tyu / maxDeg);
+            float cel = -maxDeg * (float)System.Math.Tanh(rownowaga / maxDeg);
             float wn = 1f / Mathf.Max(0.05f, TorOpcje.V("tau", 0.22f));
             // Capping dt at 0.25 s and integrating in 0.02 s substeps keeps the second-order
             // filter stable after a long frame hitch.
@@ -539,7 +539,7 @@ namespace GarvoRia
                 // inspector defaults.
                 float κ = wzor != null ? wzor.leanMax : 14f;
                 float τ = wzor != null ? wzor.leanTau : 0.5f;
-                float exx = wzor != null ? wzor.steerGain : 0.12f;
+                float wzmSkretu = wzor != null ? wzor.steerGain : 0.12f;
                 float skr = wzor != null ? wzor.steerMax : 8f;
                 float st = wzor != null ? wzor.steerTau : 0.22f;
                 float dp = wzor != null ? Mathf.Clamp(v * wzor.lookAheadTime, wzor.lookAheadMin, wzor.lookAheadMax) : Mathf.Clamp(v * 0.3f, 1.2f, 6f);
@@ -548,7 +548,7 @@ namespace GarvoRia
                 float cel = kr * Mathf.Max(0f, v); // deg/s
                 tempo = (float)GarvoRia.Core.RuchKolarzaModel.Krok(tempo, cel, dt, τ);
                 lean = (float)GarvoRia.Core.RuchKolarzaModel.Krok(lean, GarvoRia.Core.RuchKolarzaModel.PrzechylCel(tempo, v, g, κ), dt, τ);
-                steer = (float)GarvoRia.Core.RuchKolarzaModel.Krok(steer, Mathf.Clamp(tempo * exx, -skr, skr), dt, st);
+                steer = (float)GarvoRia.Core.RuchKolarzaModel.Krok(steer, Mathf.Clamp(tempo * wzmSkretu, -skr, skr), dt, st);
             }
 
             public void KrokTor(float krzywizna, float krzywiznaPrzed, float v, float dt)
