@@ -126,11 +126,11 @@ namespace GarvoRia
             var t = Tor; tempo = 1f;
             if (t == null) { pos = default; rot = Quaternion.identity; krzywizna = krzywiznaPrzed = 0f; return false; }
             // Wygaszenie na pierwszych 40 m (i ostatnich, gdy bez pętli).
-            float rozpq = Mathf.SmoothStep(0f, 1f, dist / 40f);
+            float wygaszenie = Mathf.SmoothStep(0f, 1f, dist / 40f);
             // On an open route the fade also closes over the last 40 m; SmoothStep clamps, so the
             // factor stays in 0–1 past either end.
-            if (!loop) rozpq *= Mathf.SmoothStep(0f, 1f, (TotalLength - dist) / 40f);
-            var q = t.Probkuj(dist, lane, biegacz, rozpq, wyprzM);
+            if (!loop) wygaszenie *= Mathf.SmoothStep(0f, 1f, (TotalLength - dist) / 40f);
+            var q = t.Probkuj(dist, lane, biegacz, wygaszenie, wyprzM);
             pos = new Vector3((float)q.x, (float)q.y, (float)q.z);
             float pitch = Mathf.Atan((float)q.nachylenie) * Mathf.Rad2Deg;
             // Heading is reduced to ±π before conversion to degrees, so very large accumulated
