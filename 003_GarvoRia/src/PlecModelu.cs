@@ -294,9 +294,9 @@ namespace GarvoRia
                 int ile = matIle[i];
                 // HelmetTT has no female counterpart. That renderer keeps its mesh and materials
                 // in both directions.
-                bool hetAvat = smr != null && smr.name == "Helmet" && smr.sharedMesh != null && smr.sharedMesh.name == "HelmetTT";
+                bool kaskTT = smr != null && smr.name == "Helmet" && smr.sharedMesh != null && smr.sharedMesh.name == "HelmetTT";
                 Mesh km;
-                if (!hetAvat && smr != null && siatkiK.TryGetValue(smr.name, out km))
+                if (!kaskTT && smr != null && siatkiK.TryGetValue(smr.name, out km))
                 {
                     smr.sharedMesh = km;
                     smr.localBounds = km.bounds;
@@ -359,8 +359,8 @@ namespace GarvoRia
             {
                 var smr = rend[i];
                 int ile = matIle[i];
-                bool hetAvat = smr != null && smr.name == "Helmet" && smr.sharedMesh != null && smr.sharedMesh.name == "HelmetTT";
-                if (!hetAvat && smr != null && siatkaM[i] != null)
+                bool kaskTT = smr != null && smr.name == "Helmet" && smr.sharedMesh != null && smr.sharedMesh.name == "HelmetTT";
+                if (!kaskTT && smr != null && siatkaM[i] != null)
                 {
                     smr.sharedMesh = siatkaM[i];
                     smr.localBounds = siatkaM[i].bounds;
