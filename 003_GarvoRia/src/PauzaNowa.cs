@@ -140,13 +140,13 @@ namespace GarvoRia
             // zero rect.
             if (cv.x < 10f || cv.y < 10f) return;
             var ins = f == FormatMenu.Komputer ? Vector4.zero : MenuNowe.InsetyBezpieczne(okno);
-            bool izmiana = f != FormatMenu.Komputer &&
+            bool zmiana = f != FormatMenu.Komputer &&
                 (Mathf.Abs(cv.x - rozmiar.x) > 0.5f || Mathf.Abs(cv.y - rozmiar.y) > 0.5f ||
                  (ins - insetyZbudowane).sqrMagnitude > 1f);
             // The layer is rebuilt on a format change, and on tablet or phone also when the canvas
             // size moves by more than half a unit or the safe insets change. On desktop the size
             // is followed below by refitting the frame only.
-            if (warstwa == null || f != fmt || izmiana)
+            if (warstwa == null || f != fmt || zmiana)
             {
                 // The capture coroutine holds references to the frame, freeze image and dim.
                 // Rebuilding now would destroy them mid-capture, so the rebuild waits for a later
@@ -276,10 +276,10 @@ namespace GarvoRia
                 MenuNowe.NaCalyEkran((RectTransform)mrok.transform);
                 // A landscape phone lays out inside the safe insets (x left, y top, z right, w
                 // bottom). A tablet uses the whole canvas.
-                var povrh = f == FormatMenu.Tablet ? cv
+                var obszar = f == FormatMenu.Tablet ? cv
                     : new Vector2(cv.x - ins.x - ins.z, cv.y - ins.y - ins.w);
                 var wik = f == FormatMenu.Tablet ? Vector4.zero : ins;
-                float sk = MenuNowe.SkalaFormatuPx(f, okno, povrh);
+                float sk = MenuNowe.SkalaFormatuPx(f, okno, obszar);
                 float FW, FH;
                 rama = MenuNowe.RamaFormatu(warstwa, cv, wik, sk, out FW, out FH);
                 if (f == FormatMenu.Tablet)
