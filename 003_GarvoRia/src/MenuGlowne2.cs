@@ -783,7 +783,7 @@ namespace GarvoRia
             // makes it grow from the left.
             pasek.rectTransform.localScale = new Vector3(0, 1, 1);
             float statusY = h - 46, statusH = 24, tytulY = h - 80, tytulH = 32;
-            float gulY = 10, gulR = h - 39;
+            float kropkaBok = 10, kropkaY = h - 39;
             // Only non-default sizes (the phone ones) lay out the text from font metrics. The
             // desktop defaults keep fixed positions.
             if (krojT != 26 || krojS != 17 || pad != 32)
@@ -792,12 +792,12 @@ namespace GarvoRia
                 statusY = h - 14 - statusH;
                 tytulH = Mathf.Round(krojT * 1.25f);
                 tytulY = statusY - tytulH + 2;
-                gulY = Mathf.Round(krojS * 0.6f);
-                gulR = statusY + Mathf.Round((statusH - gulY) * 0.5f);
+                kropkaBok = Mathf.Round(krojS * 0.6f);
+                kropkaY = statusY + Mathf.Round((statusH - kropkaBok) * 0.5f);
             }
             k.tytul = MenuNowe.Napis(k.tlo.transform, "Tytul", tytul, pad, tytulY, w - prawy, tytulH, krojT,
                 wkrotce ? MenuNowe.Tekst2 : MenuNowe.Tekst, MenuNowe.Tytul, TextAlignmentOptions.MidlineLeft);
-            k.kropka = MenuNowe.Pusty(k.tlo.transform, "Kropka", pad, gulR, gulY, gulY).gameObject.AddComponent<UiKropka>();
+            k.kropka = MenuNowe.Pusty(k.tlo.transform, "Kropka", pad, kropkaY, kropkaBok, kropkaBok).gameObject.AddComponent<UiKropka>();
             k.kropka.raycastTarget = false;
             k.kropka.gameObject.SetActive(false);
             k.stan = MenuNowe.Napis(k.tlo.transform, "Stan", "", pad, statusY, w - prawy, statusH, krojS,
@@ -1093,7 +1093,7 @@ namespace GarvoRia
             }
 
             string s;
-            bool gul = false;
+            bool kropkaWidoczna = false;
             Color kolorStanu = MenuNowe.Lim;
             if (k.wkrotce)
             {
@@ -1114,7 +1114,7 @@ namespace GarvoRia
                 s = ub
                     ? (con ? "bieżnia połączona" : "brak bieżni")
                     : (con ? (menu.SimOn ? "symulator włączony" : "trenażer połączony") : "brak połączenia");
-                gul = true;
+                kropkaWidoczna = true;
                 kolorStanu = con ? new Color(0.235f, 0.769f, 0.42f, 1f) : new Color(0.486f, 0.541f, 0.647f, 1f);
                 k.stan.color = con ? MenuNowe.Lim : MenuNowe.Tekst2;
             }
@@ -1136,13 +1136,13 @@ namespace GarvoRia
                 }
             }
             k.stan.text = s;
-            if (k.kropka.gameObject.activeSelf != gul)
+            if (k.kropka.gameObject.activeSelf != kropkaWidoczna)
             {
-                k.kropka.gameObject.SetActive(gul);
+                k.kropka.gameObject.SetActive(kropkaWidoczna);
             }
             // With the dot showing, the status text shifts 18 right and shrinks by the same
             // amount. It is not shifted back, but on these tiles the dot never turns off.
-            if (gul)
+            if (kropkaWidoczna)
             {
                 k.kropka.color = kolorStanu;
                 RectTransform sr = k.stan.rectTransform;
