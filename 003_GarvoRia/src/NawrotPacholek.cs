@@ -462,17 +462,17 @@ namespace GarvoRia
 
                 // The loop index is also the shader pass, and road (0) is drawn before obstacles
                 // (1) so that obstacles overwrite road.
-                for (int passna = 0; passna < 2; passna++)
+                for (int przebieg = 0; przebieg < 2; przebieg++)
                 {
                     foreach (Wpis wpis in jezdnia)
                     {
-                        if (wpis.przebieg != passna || wpis.r == null || !wpis.r.enabled) { continue; }
+                        if (wpis.przebieg != przebieg || wpis.r == null || !wpis.r.enabled) { continue; }
 
                         if (!wpis.r.bounds.Intersects(stref)) { continue; }
-                        cb.DrawRenderer(wpis.r, mat, wpis.sub, passna);
+                        cb.DrawRenderer(wpis.r, mat, wpis.sub, przebieg);
                         // Only road renderers are counted; zero means there is no road under the
                         // window.
-                        if (passna == 0) { narysowane++; }
+                        if (przebieg == 0) { narysowane++; }
                     }
                 }
                 Graphics.ExecuteCommandBuffer(cb);
