@@ -437,7 +437,7 @@ namespace GarvoRia
                 }
 
                 RouteEntry e = WpisTrasy(uklad[i]);
-                string quid = uklad[i];
+                string idTrasy = uklad[i];
                 if (e != null)
                 {
                     // Total distance and climb only count entries that resolve to a route. An
@@ -459,13 +459,13 @@ namespace GarvoRia
                 // Rows after the first leave extra space on the right for the remove button.
                 float etw = k - nz - (i > 0 ? PionJedz : PionOdstep);
 
-                MenuNowe.Napis(pole2.transform, "N", (e != null ? TytulTrasy(e) : quid.ToUpperInvariant()), nz, w3 * 0.5f - 21f, etw, 22f, Tel ? 15f : 13.5f, MenuNowe.Tekst, MenuNowe.Tytul, TextAlignmentOptions.Left, false).gameObject.AddComponent<JezykBez>();
+                MenuNowe.Napis(pole2.transform, "N", (e != null ? TytulTrasy(e) : idTrasy.ToUpperInvariant()), nz, w3 * 0.5f - 21f, etw, 22f, Tel ? 15f : 13.5f, MenuNowe.Tekst, MenuNowe.Tytul, TextAlignmentOptions.Left, false).gameObject.AddComponent<JezykBez>();
                 MenuNowe.Napis(pole2.transform, "P", e != null ? (RouteEntry.Km(e.km) + " km · w górę " + Mathf.RoundToInt(Przewyzszenie(e)).ToString() + " m") : "", nz, w3 * 0.5f + 1f, etw, Tel ? 20f : 18f, Tel ? 14f : 12.5f, MenuNowe.Tekst2, MenuNowe.Tekstowy, TextAlignmentOptions.Left, false);
 
                 // The first route is the selected one and cannot be removed from the queue.
                 if (i > 0)
                 {
-                    MenuNowe.Guzik(pole2.transform, "Usun", "USUŃ", k - 78f, (w3 - 30f) * 0.5f, 68f, 30f, MenuNowe.Oliwka, Color.white, 11f, () => KilkaKlik(quid), 6f);
+                    MenuNowe.Guzik(pole2.transform, "Usun", "USUŃ", k - 78f, (w3 - 30f) * 0.5f, 68f, 30f, MenuNowe.Oliwka, Color.white, 11f, () => KilkaKlik(idTrasy), 6f);
                 }
             }
             y += kol * w2 + 2f;
