@@ -280,8 +280,7 @@ namespace GarvoRia
             if (widokTrasy) { BudujProfil(wybProfil, 0, 0, pw, ph); return; }
             var panel = MenuNowe.Prost(wybProfil, "Profil", 0, 0, pw, ph, PolePanel, true);
             bool ok = ZakresProfilu(out float mn, out float mx);
-            float lpadTz = 20f;
-            NapisW(panel.transform, "N", "PROFIL TRASY", lpadTz, 18f, 14f, MenuNowe.Podpis, false, 5f, false, MenuNowe.TytulLzejszy, 15f);
+            NapisW(panel.transform, "N", "PROFIL TRASY", 20f, 18f, 14f, MenuNowe.Podpis, false, 5f, false, MenuNowe.TytulLzejszy, 15f);
             string opis = ok ? (Jezyk.En ? "elevation range " : "różnica wysokości ") + Mathf.RoundToInt(mx - mn) + " m · " + Jezyk.Liczba(KartaWpis.km, "0.0") + " km" : Jezyk.T("profil pojawi się po pobraniu mapy");
             var opisT = NapisW(panel.transform, "O", opis, 0f, 19f, 15f, MenuNowe.Tekst2, false, 0f, true, null, 15f);
             opisT.rectTransform.anchoredPosition = new Vector2(pw - 20f - opisT.rectTransform.sizeDelta.x, -15f);
