@@ -754,7 +754,7 @@ namespace GarvoRia
                     // Oncoming cars between 380 m and 1000 m ahead are moved to 1000 to 1600 m
                     // ahead. That clears the zone OncomingClear checks, so the action is not held
                     // up waiting for them.
-                    if (g > 380f && g < 1000f)
+                    if (g > OncClearM && g < 1000f)
                     {
                         Teleport(o, riderD + 1000f + (float)rnd.NextDouble() * OncHoldM);
                         // The car is now ahead of the rider, so marking it keeps the pass-honk
