@@ -322,14 +322,13 @@ namespace GarvoRia
         // czy przed zawodnikiem nie ma auta z naprzeciwka
         bool OncomingClear(float riderD)
         {
-            const float clear = 380f;
             foreach (var a in autos)
             {
                 if (a.kier != Kier.Naprzeciw || a.tr == null) continue;
                 float g = Rel(a.d, riderD);
                 // A car up to 30 m behind the rider still counts as blocking, so a car that has
                 // only just passed is included.
-                if (g > -30f && g < clear) return false;
+                if (g > -30f && g < OncClearM) return false;
             }
             return true;
         }
