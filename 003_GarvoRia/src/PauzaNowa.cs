@@ -21,7 +21,7 @@ namespace GarvoRia
         private bool Tel => fmt == FormatMenu.TelPoz;
 
         void Awake() { Ja = this; hud = GetComponent<HudV3Controller>(); }
-        void OnDestroy() { if (Ja == this) Ja = null; OnDestroy2(); }
+        void OnDestroy() { if (Ja == this) Ja = null; ZwolnijKadr(); }
 
         private HudV3Controller hud;
         private BridgeClient bridge;
@@ -508,7 +508,7 @@ namespace GarvoRia
                     h = Mathf.Max(8, h / 2);
                 }
                 // The persistent texture is recreated only when the size changes and is released
-                // in OnDestroy2.
+                // in ZwolnijKadr.
                 if (kadrRt == null || kadrRt.width != w || kadrRt.height != h)
                 {
                     if (kadrRt != null)
@@ -554,7 +554,7 @@ namespace GarvoRia
             zrzutTrwa = false;
         }
 
-        private void OnDestroy2()
+        private void ZwolnijKadr()
         {
             if (kadrRt != null)
             {
