@@ -165,10 +165,10 @@ namespace GarvoRia
                 Cykl * k, et, MenuNowe.Podpis, MenuNowe.Tytul, TextAlignmentOptions.MidlineLeft, false);
             ut.characterSpacing = 10f;
 
-            float enn = (waski ? 15f : 17f) * k;
-            nz = MenuNowe.Napis(pole, "Nazwa", "", Cykl * k, 34f * k, W * (waski ? 0.44f : 0.58f), 3f * enn * 1.2f, enn,
+            float krojNazwy = (waski ? 15f : 17f) * k;
+            nz = MenuNowe.Napis(pole, "Nazwa", "", Cykl * k, 34f * k, W * (waski ? 0.44f : 0.58f), 3f * krojNazwy * 1.2f, krojNazwy,
                 MenuNowe.Tekst, MenuNowe.Tytul, TextAlignmentOptions.TopLeft, true);
-            nz.enableAutoSizing = false; nz.fontSize = enn; nz.lineSpacing = -10f;
+            nz.enableAutoSizing = false; nz.fontSize = krojNazwy; nz.lineSpacing = -10f;
             nz.overflowMode = TextOverflowModes.Overflow;
             nz.gameObject.AddComponent<JezykBez>();
 
