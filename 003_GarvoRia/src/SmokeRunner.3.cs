@@ -76,9 +76,9 @@ namespace GarvoRia
             if (zListy)
             {
                 // An explicit list must hold 2 to 6 unique routes.
-                if (plan.Count < 2 || plan.Count > 6)
+                if (plan.Count < 2 || plan.Count > KilkaTras.Max)
                 {
-                    Debug.LogError("[kilkatest] BLAD — -garvoria-kilkaroutes: tras " + plan.Count + ", ma być od 2 do " + 6);
+                    Debug.LogError("[kilkatest] BLAD — -garvoria-kilkaroutes: tras " + plan.Count + ", ma być od 2 do " + KilkaTras.Max);
                     Application.Quit(1);
                     yield break;
                 }
