@@ -205,10 +205,10 @@ namespace GarvoRia
                 int.TryParse((input.text ?? "").Trim(), out int cm);
                 // The same 140–215 cm range appears in the server's "range" reply text; change
                 // both together.
-                if (cm < 140 || cm > 215)
+                if (cm < RideOpts.WZROST_MIN || cm > RideOpts.WZROST_MAX)
                 {
-                    errT.text = "Wpisz wzrost w centymetrach, od " + 140
-                              + " do " + 215 + ".";
+                    errT.text = "Wpisz wzrost w centymetrach, od " + RideOpts.WZROST_MIN
+                              + " do " + RideOpts.WZROST_MAX + ".";
                     Uloz();
                     input.ActivateInputField();
                     return;
@@ -276,7 +276,7 @@ namespace GarvoRia
                      : m.reason == "auth" ? "Sesja wygasła. Zaloguj się ponownie i podaj wzrost."
                      : m.reason == "offline" ? "Brak połączenia z serwerem Ligi. Spróbuj jeszcze raz."
                      : m.reason == "range" ? "Wpisz wzrost w centymetrach, od "
-                        + 140 + " do " + 215 + "."
+                        + RideOpts.WZROST_MIN + " do " + RideOpts.WZROST_MAX + "."
                      : !string.IsNullOrEmpty(m.message) ? m.message
                      : "Serwer nie zapisał wzrostu. Spróbuj jeszcze raz albo napisz na " + Mail + ".");
                 return;
