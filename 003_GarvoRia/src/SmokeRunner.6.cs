@@ -22,38 +22,38 @@ namespace GarvoRia
             /// </summary>
             public string W(string k, string def) { string v; return wyg != null && wyg.TryGetValue(k, out v) && v != "" ? (v == "-" ? "" : v) : def; } }
 
-        struct aca { public RouteManager rm; public RiderController rider; public RoadPath path; public float len; }
+        struct ClipLocals { public RouteManager rm; public RiderController rider; public RoadPath path; public float len; }
 
-        static void arb(float d, ref aca l)
+        static void PlaceRider(float d, ref ClipLocals l)
         {
             l.path.Sample(d, out Vector3 pos, out Quaternion rot);
             l.rider.transform.position = pos + Vector3.up * l.rider.rideHeight;
             l.rider.transform.rotation = rot;
         }
 
-        System.Collections.IEnumerator ClipRoutine() { return new ach(0) { dht = this }; }
+        System.Collections.IEnumerator ClipRoutine() { return new ClipIterator(0) { owner = this }; }
 
-        sealed class ach : System.Collections.Generic.IEnumerator<System.Object>
+        sealed class ClipIterator : System.Collections.Generic.IEnumerator<System.Object>
         {
             const float ClipFps = 24f;
 
             System.Int32 state;
             System.Object current;
-            public SmokeRunner dht;
-            SmokeRunner.aca locals;
+            public SmokeRunner owner;
+            SmokeRunner.ClipLocals locals;
             System.Int32 routeIndex;
             System.Single startDist, step;
             System.Int32 frameCount;
             System.String folder;
             System.Int32 frame;
             [System.Diagnostics.DebuggerHidden]
-            public ach(int a) { state = a; }
+            public ClipIterator(int a) { state = a; }
             [System.Diagnostics.DebuggerHidden]
             void System.IDisposable.Dispose() { }
 
             bool System.Collections.IEnumerator.MoveNext()
             {
-                var t = dht; switch (state)
+                var t = owner; switch (state)
                 {
                     default: return false;
                     case 0:
@@ -81,7 +81,7 @@ namespace GarvoRia
                         state = -1;
                         locals.rider = locals.rm.rider; locals.path = locals.rm.CurrentPath;
                         if (locals.rider == null || locals.path == null) { Debug.LogError("[klip] brak ridera/trasy"); Application.Quit(1); return false; }
-                        // The rider controller is disabled so only arb moves the rider along the
+                        // The rider controller is disabled so only PlaceRider moves the rider along the
                         // path during the clip.
                         locals.path.Build(); locals.rider.enabled = false;
                         var bs = locals.rider.GetComponent<BikeSync>();
@@ -114,7 +114,7 @@ namespace GarvoRia
                         Debug.Log($"[klip] trasa #{routeIndex} {locals.len / 1000f:F2} km · podjazd km {startDist / 1000f:F2}–{km2 / 1000f:F2} " +
                                   $"(+{najTrudna:F0} m) · {frameCount} klatek @ {ClipFps:F0} fps = {frameCount / ClipFps:F0} s · {folder}");
                         if (bs != null) bs.overrideSpeed = 9f;
-                        arb(startDist, ref locals);
+                        PlaceRider(startDist, ref locals);
                         current = new WaitForSeconds(2.5f); state = 4; return true;
                     case 4:
                         state = -1;
@@ -147,7 +147,7 @@ namespace GarvoRia
             {
                 if (frame < frameCount)
                 {
-                    arb(startDist + frame * step, ref locals);
+                    PlaceRider(startDist + frame * step, ref locals);
                     current = new WaitForEndOfFrame(); state = 5; return true;
                 }
                 // The capture frame rate is reset before quitting so normal timing resumes during
