@@ -53,7 +53,7 @@ namespace GarvoRia
 
             bool System.Collections.IEnumerator.MoveNext()
             {
-                var t = owner; switch (state)
+                switch (state)
                 {
                     default: return false;
                     case 0:
@@ -75,8 +75,8 @@ namespace GarvoRia
                         state = -1;
                         // The route index is clamped into the valid range. When routeIds is null
                         // it falls back to index 0.
-                        routeIndex = Mathf.Clamp(t.clipRoute, 0, (locals.rm.routeIds?.Length ?? 1) - 1);
-                        current = t.SelectWait(locals.rm, routeIndex, 60f); state = 3; return true;
+                        routeIndex = Mathf.Clamp(owner.clipRoute, 0, (locals.rm.routeIds?.Length ?? 1) - 1);
+                        current = owner.SelectWait(locals.rm, routeIndex, 60f); state = 3; return true;
                     case 3:
                         state = -1;
                         locals.rider = locals.rm.rider; locals.path = locals.rm.CurrentPath;
