@@ -236,7 +236,7 @@ namespace GarvoRia
                 var maska = rt.GetComponentInParent<RectMask2D>();
                 // Only the nearest RectMask2D ancestor is checked, using the same camera as the
                 // projection.
-                if (maska != null && maska.transform != (Transform)rt
+                if (maska != null && maska.transform != rt
                     && !RectTransformUtility.RectangleContainsScreenPoint(
                         (RectTransform)maska.transform, scr, cam))
                     continue;

@@ -67,7 +67,7 @@ namespace GarvoRia
             sb.Append("\"waves\":[");
             for (int i = 0; i < ile; i++)
             {
-                long start = pierwsza + (long)i * co;
+                long start = pierwsza + i * co;
                 // Wave state follows the same windows as grid_open_sec 900 and cutoff_sec 5400: a
                 // 09:00 wave is "upcoming" until 08:45, "grid" until 09:00, "racing" until 10:30,
                 // then "closed".

@@ -246,7 +246,7 @@ namespace GarvoRia
             }
             // Blur radius in texels: metres divided by metres per texel, never below half a texel;
             // 0.45 m at 256 m / 1024 px gives 1.8 px.
-            float skalaPx = Mathf.Max(0.5f, V("rozm", 0.45f) / (bok / (float)px));
+            float skalaPx = Mathf.Max(0.5f, V("rozm", 0.45f) / (bok / px));
             cmd.SetGlobalTexture(ZrodloId, mapa);
             cmd.SetGlobalVector(KrokId, new Vector4(1f / px, 0f, skalaPx, 0f));
             // The blur is separable: pass 2 runs horizontally into pom, pass 3 vertically back
