@@ -157,10 +157,10 @@ namespace GarvoRia
             bool inRide = menu != null && menu.hudCanvas != null && menu.hudCanvas.activeSelf;
             var nextB = transform.Find("BtnNext");
             var nextT = nextB != null ? nextB.GetComponentInChildren<TMPro.TMP_Text>(true) : null;
-            bool trainig = DyscyplinaGry.BiegTejJazdy;
-            if (nextT != null) nextT.text = inRide ? (trainig ? "WRÓĆ DO BIEGU" : "WRÓĆ DO JAZDY") : "DALEJ DO MENU";
+            bool biegTejJazdy = DyscyplinaGry.BiegTejJazdy;
+            if (nextT != null) nextT.text = inRide ? (biegTejJazdy ? "WRÓĆ DO BIEGU" : "WRÓĆ DO JAZDY") : "DALEJ DO MENU";
             if (inRide)
-                SetHint(trainig
+                SetHint(biegTejJazdy
                     ? "Bieg czeka w pauzie: po połączeniu bieżni albo czujnika biegowego wróć do biegu i zacznij biec."
                     : "Jazda czeka w pauzie — po połączeniu trenażera wróć do jazdy i zacznij pedałować.");
             else if (hint != null && dyscHint != "" && hint.text == dyscHint)
