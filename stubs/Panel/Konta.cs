@@ -97,7 +97,7 @@ partial class Store
         var o = Czytaj(plik) as JsonObject;
         var l = (o["list"] as JsonArray).OfType<JsonObject>().OrderBy(x => N(x, "time_ms")).ToList();
         for (int i = 0; i < l.Count; i++) { l[i]["rank"] = i + 1; l[i]["me"] = uid > 0 && N(l[i], "uid") == uid; }
-        o["list"] = new JsonArray(l.Select(x => (JsonNode)x.DeepClone()).ToArray());
+        o["list"] = new JsonArray(l.Select(x => x.DeepClone()).ToArray());
         o["riders"] = l.Count; o["logged"] = uid > 0;
         return o.ToJsonString(Zwarty);
     }
