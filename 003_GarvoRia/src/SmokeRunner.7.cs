@@ -47,13 +47,13 @@ namespace GarvoRia
             // -garvoria-fpsposkoku: pierwsze 3 s po ustawieniu punktu — liczba klatek i długich klatek
             var vFpsPoSkoku = System.Array.IndexOf(vargs, "-garvoria-fpsposkoku") >= 0;
             var vskokiOkna = new List<(float czas, float dt, bool gc)>();
-            const int vSkSql = 3;
-            var vSkN = new int[vSkSql];
-            var vSkCpu = new double[vSkSql];
-            var vSkMain = new double[vSkSql];
-            var vSkWait = new double[vSkSql];
-            var vSkRend = new double[vSkSql];
-            var vSkGpu = new double[vSkSql];
+            const int vSkKoszy = 3;
+            var vSkN = new int[vSkKoszy];
+            var vSkCpu = new double[vSkKoszy];
+            var vSkMain = new double[vSkKoszy];
+            var vSkWait = new double[vSkKoszy];
+            var vSkRend = new double[vSkKoszy];
+            var vSkGpu = new double[vSkKoszy];
             var vNograss = System.Array.IndexOf(vargs, "-garvoria-nograss") >= 0;
             var vNotrees = System.Array.IndexOf(vargs, "-garvoria-notrees") >= 0;
             var vNoshadows = System.Array.IndexOf(vargs, "-garvoria-noshadows") >= 0;
@@ -509,7 +509,7 @@ namespace GarvoRia
                     vskokiOkna.Clear();
                     // The per-bucket sums are shared across km points and routes, so they are
                     // cleared here before each window.
-                    for (int lp = 0; lp < vSkSql; lp++) { vSkN[lp] = 0; vSkCpu[lp] = vSkMain[lp] = vSkWait[lp] = vSkRend[lp] = vSkGpu[lp] = 0; }
+                    for (int lp = 0; lp < vSkKoszy; lp++) { vSkN[lp] = 0; vSkCpu[lp] = vSkMain[lp] = vSkWait[lp] = vSkRend[lp] = vSkGpu[lp] = 0; }
                     // Gen-0 collection count at window start. The log reports the difference as
                     // collections during the window.
                     int vzbGcStart = System.GC.CollectionCount(0);
