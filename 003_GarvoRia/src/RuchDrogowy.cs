@@ -322,14 +322,13 @@ namespace GarvoRia
         // czy przed zawodnikiem nie ma auta z naprzeciwka
         bool OncomingClear(float riderD)
         {
-            const float clear = 380f;
             foreach (var a in autos)
             {
                 if (a.kier != Kier.Naprzeciw || a.tr == null) continue;
                 float g = Rel(a.d, riderD);
                 // A car up to 30 m behind the rider still counts as blocking, so a car that has
                 // only just passed is included.
-                if (g > -30f && g < clear) return false;
+                if (g > -30f && g < OncClearM) return false;
             }
             return true;
         }
@@ -754,7 +753,7 @@ namespace GarvoRia
                     // Oncoming cars between 380 m and 1000 m ahead are moved to 1000 to 1600 m
                     // ahead. That clears the zone OncomingClear checks, so the action is not held
                     // up waiting for them.
-                    if (g > 380f && g < 1000f)
+                    if (g > OncClearM && g < 1000f)
                     {
                         Teleport(o, riderD + 1000f + (float)rnd.NextDouble() * OncHoldM);
                         // The car is now ahead of the rider, so marking it keeps the pass-honk
