@@ -165,20 +165,20 @@ namespace GarvoRia.Core
             OknaM = okna.ToArray();
         }
 
-        public Probka Probkuj(float dist, float lane, bool biegacz, float rozpq, float wyprzM)
+        public Probka Probkuj(float dist, float lane, bool biegacz, float wygaszenie, float wyprzM)
         {
             const double e = 0.5;
             var q = new Probka();
-            Punkt(dist - e, lane, biegacz, rozpq, out double x0, out _, out double z0);
-            Punkt(dist, lane, biegacz, rozpq, out q.x, out q.y, out q.z);
-            Punkt(dist + e, lane, biegacz, rozpq, out double x2, out _, out double z2);
+            Punkt(dist - e, lane, biegacz, wygaszenie, out double x0, out _, out double z0);
+            Punkt(dist, lane, biegacz, wygaszenie, out q.x, out q.y, out q.z);
+            Punkt(dist + e, lane, biegacz, wygaszenie, out double x2, out _, out double z2);
             double dx = x2 - x0, dz = z2 - z0;
             q.psi = Math.Atan2(dx, dz);
             // Tempo: długość toru na metr osi (na końcu trasy oś jest krótsza niż 2e).
             double ds = Wrap(dist + e) - Wrap(dist - e);
             q.tempo = Math.Min(3, Math.Max(0.05, Math.Sqrt(dx * dx + dz * dz) / (ds > 1e-6 ? ds : 2 * e)));
-            q.krzywizna = Krzywizna(dist, lane, biegacz, rozpq);
-            q.krzywiznaPrzed = Krzywizna(dist + wyprzM, lane, biegacz, rozpq);
+            q.krzywizna = Krzywizna(dist, lane, biegacz, wygaszenie);
+            q.krzywiznaPrzed = Krzywizna(dist + wyprzM, lane, biegacz, wygaszenie);
             Os(dist - 2, out _, out double ya, out _);
             Os(dist + 2, out _, out double yb, out _);
             q.nachylenie = (yb - ya) / 4;
@@ -195,7 +195,7 @@ namespace GarvoRia.Core
             return Roznica(Math.Atan2(x2 - x0, z2 - z0), p0);
         }
 
-        void Punkt(double s, double lane, bool bieg, double rozpq, out double x, out double y, out double z)
+        void Punkt(double s, double lane, bool bieg, double wygaszenie, out double x, out double y, out double z)
         {
             s = Wrap(s);
             Os(s, out double px, out y, out double pz);
@@ -213,7 +213,7 @@ namespace GarvoRia.Core
                 x += u * (ex - (w.cx - r * sg * w.rx)); z += u * (ez - (w.cz - r * sg * w.rz));
                 return;
             }
-            Normalny(s, lane, bieg ? 0 : rozpq, out x, out z);
+            Normalny(s, lane, bieg ? 0 : wygaszenie, out x, out z);
             if (w != null)
             {
                 double k = 1 - Math.Min(1, (Math.Abs(s - w.sA) - hw) / Ramp);
@@ -221,11 +221,11 @@ namespace GarvoRia.Core
             }
         }
 
-        void Normalny(double s, double lane, double rozpq, out double x, out double z)
+        void Normalny(double s, double lane, double wygaszenie, out double x, out double z)
         {
             Os(s, out x, out _, out z);
             Kierunek(s, out double fx, out double fz);
-            double o = lane + rozpq * Interp(lin, Wrap(s));
+            double o = lane + wygaszenie * Interp(lin, Wrap(s));
             x += o * fz; z -= o * fx;
         }
 
@@ -272,11 +272,11 @@ namespace GarvoRia.Core
         static double Roznica(double a, double b) => Math.IEEERemainder(a - b, 2 * Math.PI);
 
         // Krzywizna [rad/m] przez trzy punkty toru co 1,5 m (gładko mimo załamań łamanej), > 0 skręt w prawo.
-        double Krzywizna(double s, double lane, bool bieg, double rozpq)
+        double Krzywizna(double s, double lane, bool bieg, double wygaszenie)
         {
-            Punkt(s - 1.5, lane, bieg, rozpq, out double x0, out _, out double z0);
-            Punkt(s, lane, bieg, rozpq, out double x1, out _, out double z1);
-            Punkt(s + 1.5, lane, bieg, rozpq, out double x2, out _, out double z2);
+            Punkt(s - 1.5, lane, bieg, wygaszenie, out double x0, out _, out double z0);
+            Punkt(s, lane, bieg, wygaszenie, out double x1, out _, out double z1);
+            Punkt(s + 1.5, lane, bieg, wygaszenie, out double x2, out _, out double z2);
             double l = Math.Sqrt((x1 - x0) * (x1 - x0) + (z1 - z0) * (z1 - z0)) + Math.Sqrt((x2 - x1) * (x2 - x1) + (z2 - z1) * (z2 - z1));
             if (l < 1e-6) return 0;
             return 2 * Roznica(Math.Atan2(x2 - x1, z2 - z1), Math.Atan2(x1 - x0, z1 - z0)) / l;
