@@ -154,7 +154,7 @@ namespace GarvoRia.Tests
             var angielskie = JezykSlownikEn.Pary.Where((_, i) => i % 2 == 1).SelectMany(Slowa).ToHashSet();
             var polskie = JezykSlownikEn.Pary.Where((_, i) => i % 2 == 0).SelectMany(Slowa).Except(angielskie).ToHashSet();
             var nazwy = Directory.GetFiles(Gra.Repo("stubs/Panel/data"), "*.json", SearchOption.AllDirectories)
-                .Concat(Directory.GetFiles(Gra.Repo("003_GarvoRia/Resources/Routes")))
+                .Concat(Directory.GetFiles(Gra.Repo("GarvoRia/Resources/Routes")))
                 .SelectMany(f => Regex.Matches(File.ReadAllText(f), "\"(name|hudName|odcinek|displayName|label|city|desc|badge)\": *\"(?<v>[^\"]+)\"|(?<=\"rules\": *\\[[^\\]]*)\"(?<v>[^\"]+)\"").Select(m => m.Groups["v"].Value))
                 .SelectMany(n => new[] { n, n.ToUpperInvariant(), n.ToLowerInvariant() }).Distinct().OrderByDescending(n => n.Length).ToList();
             var slowaNazw = nazwy.SelectMany(Slowa).Except(angielskie).ToHashSet();
