@@ -369,7 +369,7 @@ namespace GarvoRia
         {
             if(mapaW == null) return;
             float zoom = mapaW.ZoomCel;
-            float nowyZoom = Mathf.Clamp(zoom * razy, 1f, mapaW.ZoomMax);
+            float nowyZoom = Mathf.Clamp(zoom * razy, TrasyMapaLogika.ZoomMin, mapaW.ZoomMax);
             Vector2 srodek = mapaW.SrodekCel;
             Poz wybrana = PozWpisu();
             if(wybrana != null)

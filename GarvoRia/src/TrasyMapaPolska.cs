@@ -166,7 +166,7 @@ namespace GarvoRia
             Rect r = rectTransform.rect;
             // The zoom range is 1 (the whole country) to ZoomMax. The centre is clamped by the
             // half-panel size in km, so the fit depends on zoom.
-            z = Mathf.Clamp(z, 1f, ZoomMax);
+            z = Mathf.Clamp(z, TrasyMapaLogika.ZoomMin, ZoomMax);
             float s = Skala0 * z;
             float x = c.x, y = c.y;
             TrasyMapaLogika.OgraniczSrodek(ref x, ref y, r.width * 0.5f / s, r.height * 0.5f / s, margines);
@@ -188,7 +188,7 @@ namespace GarvoRia
         /// <summary>Nowy widok; czas <= 0 = skok natychmiastowy.</summary>
         public void Animuj(float z, Vector2 c, float czas = 0.22f)
         {
-            z = Mathf.Clamp(z, 1f, ZoomMax);
+            z = Mathf.Clamp(z, TrasyMapaLogika.ZoomMin, ZoomMax);
             if (czas <= 0f || !isActiveAndEnabled)
             {
                 anim = false;
@@ -298,7 +298,7 @@ namespace GarvoRia
         {
             Rect r = rectTransform.rect;
             Vector2 m = NaMape(przed);
-            z = Mathf.Clamp(z, 1f, ZoomMax);
+            z = Mathf.Clamp(z, TrasyMapaLogika.ZoomMin, ZoomMax);
             float s = Skala0 * z;
             // Finds the centre that puts map point m, taken under the old view at przed, at panel
             // point po under the new scale.
