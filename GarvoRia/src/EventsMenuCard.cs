@@ -73,7 +73,6 @@ namespace GarvoRia
 
             button = card.GetComponent<Button>();
             // SetLive is called here so the newly found card is always set up, logged in or not.
-            live = false;        // wymuś przeliczenie stanu kafla
             SetLive(client != null && EventsClient.Supported && client.Logged);
             badgeShown = null;
             Refresh();

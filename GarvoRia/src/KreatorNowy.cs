@@ -595,8 +595,8 @@ namespace GarvoRia
                 if (bieg)
                 {
                     Stat(0, "CZAS", Minuty(sek));
-                    Stat(1, "DYSTANS", df != null ? WorkoutBieg.FmtKm(WorkoutBieg.DystansKm(df)).Replace(" KM", " km") : "–");
                     float km = df != null ? WorkoutBieg.DystansKm(df) : 0f;
+                    Stat(1, "DYSTANS", df != null ? WorkoutBieg.FmtKm(km).Replace(" KM", " km") : "–");
                     float tempo = km > 0f ? sek / km : 0f;
                     Stat(2, "ŚREDNIE TEMPO", tempo > 0f ? WorkoutMath.FmtPace(Mathf.RoundToInt(tempo)) + " /km" : "–");
                     Stat(3, "BLOKI", bk.ToString());

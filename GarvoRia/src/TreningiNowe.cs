@@ -934,8 +934,8 @@ namespace GarvoRia
             if (bieg)
             {
                 Stat(0, "CZAS", Czas(sek));
-                Stat(1, "DYSTANS", WorkoutBieg.FmtKm(WorkoutBieg.DystansKm(d)).Replace(" KM", " km"));
                 float km = WorkoutBieg.DystansKm(d);
+                Stat(1, "DYSTANS", WorkoutBieg.FmtKm(km).Replace(" KM", " km"));
                 Stat(2, "ŚREDNIE TEMPO", km > 0f ? WorkoutMath.FmtPace(Mathf.RoundToInt(sek / km)) + " /km" : "–");
                 Stat(3, "BLOKI", n.ToString());
                 uwaga.text = "Tempo jest celem biegu. Bieżnia albo zegarek mówią, czy biegniesz w celu.";
