@@ -77,6 +77,8 @@ namespace GarvoRia
             if (!was || prevUid != UserId)
             {
                 // Pierwsze logowanie: najpierw pamięć, potem WP. Tak samo przy zmianie konta.
+                // On a switch the last account's list goes first, so LoadCache reads the new account's copy.
+                if (was) { fromCache = false; Events = new EvEventDto[0]; Loaded = false; Raise(); }
                 LoadCache();
                 // The cache is loaded before the request so the screen has a list at once; the
                 // server reply then replaces it or drops it.
@@ -163,12 +165,15 @@ namespace GarvoRia
             // the request.
             lastFetch = Time.unscaledTime;
             long sent = ServerClock.LocalNowMs();
+            int uid = UserId;
             bridge.SendWpApi("GET", "/ride/events?platform=" + Platform, null, (status, body) =>
             {
                 // Cleared before any other check so a reply that arrives after DebugInject still
                 // frees the client.
                 Loading = false;
                 if (injected) return;
+                // A reply for an account signed out or switched meanwhile is dropped; the current one is fetched.
+                if (!Logged || uid != UserId) { wantRefresh = false; Refresh(true); return; }
                 if (status != 200)
                 {
                     var err = EvJson.Parse<EvErr>(body);

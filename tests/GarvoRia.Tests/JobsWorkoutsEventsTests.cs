@@ -250,6 +250,36 @@ namespace GarvoRia.Tests
             Assert.True(Gra.Shows("ETAP NA KOD"), Gra.Do("screen"));
         }
 
+        // Another account signed in on the Panel: the last account's list goes at once, and its reply still on the way
+        // is neither shown nor kept under the new account (jan sees the hidden stage he is signed up for, ola doesn't).
+        [Fact]
+        public void H1_AnotherAccountSignedInDropsTheLastOnesListAndReplyOnTheWay()
+        {
+            string konto = System.IO.Path.Combine(Gra.PanelData, "users/101/events-state.json");
+            string zapis = System.IO.File.Exists(konto) ? System.IO.File.ReadAllText(konto) : null;
+            System.IO.File.WriteAllText(konto, "{ \"etap-kod\": { \"signed\": 1 } }");
+            var bridge = Menu();
+            var ev = EventsClient.Instance;
+            try
+            {
+                Assert.True(Gra.Until(() => ev.Find("etap-kod") != null && !ev.Loading), Gra.Do("screen"));
+                ev.Refresh(true);
+                bridge.SendWpLogin("ola", "bieg456");
+                bridge.InjectLocal("{\"type\":\"wpauth\",\"logged\":true,\"userId\":102}");   // the Panel's word before jan's list
+                Assert.Null(ev.Find("etap-kod"));
+                Assert.True(Gra.Until(() => ev.Loaded && !ev.Loading));
+                Gra.Frames(30);
+                Assert.Null(ev.Find("etap-kod"));
+                Assert.DoesNotContain("etap-kod", PlayerPrefs.GetString("bramevel.u102.events", ""));
+            }
+            finally
+            {
+                if (zapis != null) System.IO.File.WriteAllText(konto, zapis); else System.IO.File.Delete(konto);
+                bridge.SendWpLogin("jan", "rower123");
+                Gra.Until(() => ev.UserId == 101, 5f);
+            }
+        }
+
         [Fact]
         public void I2_SegmentBoardListsItsTimes()
         {
